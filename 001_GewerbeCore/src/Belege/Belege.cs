@@ -1,0 +1,76 @@
+/*
+ * Shared categories for business documents: document type, tax category, processing state, invoice
+ * kind, e-invoice output format and payment method. No enum here sets explicit values, so each
+ * member's number is its declared position from 0. The 0 values are Angebot, S, Entwurf, Standard,
+ * Standard and Ueberweisung.
+ */
+namespace Gewerbe.Core.Belege;
+
+/// <summary>
+/// Art eines Belegs.
+/// </summary>
+public enum BelegTyp
+{
+    Angebot,
+    Rechnung,
+    Stornorechnung,
+    Auftragsbestaetigung,
+    Rechnungskorrektur,
+}
+
+/// <summary>
+/// Steuer-Kategorie einer Position.
+/// </summary>
+public enum UstKategorie
+{
+    /// <summary>Umsatzsteuerpflichtig (Regelsteuersatz).</summary>
+    S,
+
+    /// <summary>Steuerfrei (§ 4 UStG).</summary>
+    E,
+}
+
+/// <summary>Bearbeitungsstand eines Belegs.</summary>
+public enum BelegStatus
+{
+    Entwurf,
+    Versendet,
+    Angenommen,
+    Abgelehnt,
+    Abgerechnet,
+    Offen,
+    Bezahlt,
+    Storniert,
+    Gestellt,
+    Bestaetigt,
+    Aufgehoben,
+}
+
+/// <summary>Art einer Rechnung.</summary>
+public enum Rechnungsart
+{
+    Standard,
+    Abschlag,
+    Schluss,
+}
+
+/// <summary>Ausgabeformat der E-Rechnung (XRechnung/ZUGFeRD).</summary>
+public enum ERechnungFormat
+{
+    Standard,
+    NurPdf,
+    Zugferd,
+    XRechnung,
+}
+
+/// <summary>Zahlungsart für Schnellzahlung.</summary>
+public enum Zahlungsart
+{
+    Ueberweisung,
+    Bar,
+    PayPal,
+    Karte,
+    Lastschrift,
+    Verrechnung,
+    Sonstige,
+}
