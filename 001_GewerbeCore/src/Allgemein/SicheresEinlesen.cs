@@ -20,6 +20,9 @@ namespace Gewerbe.Core.Allgemein;
 //   4. Eine DATEI wird vor dem Lesen am Dateisystem gewogen: <see cref="Datei"/>.
 public static class SicheresEinlesen
 {
+    /// <summary>Größte Datei, die hochgeladen bzw. eingelesen wird (50 MB).</summary>
+    public const long MaximalgroesseUploadBytes = 50 * 1024 * 1024;
+
     /// <summary>
     /// XML-Leser OHNE DTD, ohne Resolver, ohne Entitaeten und mit einer Obergrenze fuer den Umfang.
     /// <paramref name="kommentareIgnorieren"/>: Kommentare werden beim Lesen ueberlesen.

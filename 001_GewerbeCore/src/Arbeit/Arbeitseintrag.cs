@@ -83,6 +83,9 @@ public sealed partial class Arbeitseintrag : Entitaet
     /// <summary>Läuft noch die Uhr? Dann haben Dauer und Ende noch keinen Wert.</summary>
     public DateTime? TimerStartUtc { get; private set; }
 
+    /// <summary>Läuft die Uhr noch (gestartet, nicht gestoppt)?</summary>
+    public bool LaeuftTimer => TimerStartUtc is not null;
+
     /// <summary>Der Betrag ohne Fahrtkosten.</summary>
     public decimal Betrag => Geld.Runden(Stunden * Stundensatz);
 

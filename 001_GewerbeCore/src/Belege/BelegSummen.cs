@@ -70,6 +70,9 @@ public sealed class BelegPosition : Entitaet
     /// <summary>§ 14 Abs. 5 S. 2 UStG – für Schluss(teil)rechnungen der Verweis auf den Vorbeleg.</summary>
     public Guid? AbzugVonBelegId { get; private set; }
 
+    /// <summary>Abzugszeile einer Schlussrechnung (verweist auf die abgezogene Abschlagsrechnung).</summary>
+    public bool IstAbzug => AbzugVonBelegId is not null;
+
     /// <summary>Die rohen Positionswerte – für den Positions-Dialog (Bearbeiten) 0.6.0.</summary>
     public PositionDaten AlsDaten() =>
         new(Bezeichnung, Beschreibung!, Menge, Einheit, Einzelpreis, RabattProzent, UstSatz,

@@ -28,6 +28,12 @@ public enum UstKategorie
 
     /// <summary>Steuerfrei (§ 4 UStG).</summary>
     E,
+
+    /// <summary>Regelbesteuert, wie <see cref="S"/>.</summary>
+    Standard = S,
+
+    /// <summary>Kleinunternehmer (§ 19 UStG): ohne Umsatzsteuer, wie <see cref="E"/>.</summary>
+    Kleinunternehmer = E,
 }
 
 /// <summary>Bearbeitungsstand eines Belegs.</summary>
@@ -52,6 +58,7 @@ public enum Rechnungsart
     Standard,
     Abschlag,
     Schluss,
+    Voll = Standard,
 }
 
 /// <summary>Ausgabeformat der E-Rechnung (XRechnung/ZUGFeRD).</summary>

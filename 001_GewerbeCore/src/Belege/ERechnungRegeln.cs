@@ -55,7 +55,7 @@ public static class ERechnungRegeln
         // Korrekturen sind Rechnungen: auch sie sind, wenn das so gewünscht ist, als
         // E-Rechnung auszugeben, die übrigen Belege nicht.
         bool istRechnung = beleg.Typ
-            is BelegTyp.Rechnung or BelegTyp.Schlussrechnung or BelegTyp.Rechnungskorrektur;
+            is BelegTyp.Rechnung or BelegTyp.Rechnungskorrektur;
         // Offers and other non-invoice types leave before the customer or profile is read, and
         // they carry no hints.
         if (!istRechnung)

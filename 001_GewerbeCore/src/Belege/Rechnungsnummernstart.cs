@@ -79,10 +79,10 @@ public static partial class Rechnungsnummernstart
             && Nummernfolge.LeiteMusterAb(nummer, heute) is { } mitJahr)
         {
             // Ein Jahr in der Zukunft kann nicht stimmen.
-            if (zerlegt.jahr > heute.Year)
-                throw new GeschaeftsregelException($"Die Nummer enthält das Jahr {zerlegt.jahr} – das liegt in der Zukunft. Bitte die Nummer prüfen.");
+            if (zerlegt.Jahr > heute.Year)
+                throw new GeschaeftsregelException($"Die Nummer enthält das Jahr {zerlegt.Jahr} – das liegt in der Zukunft. Bitte die Nummer prüfen.");
 
-            (muster, jahr, letzte) = (mitJahr, zerlegt.jahr, zerlegt.laufende);
+            (muster, jahr, letzte) = (mitJahr, zerlegt.Jahr, zerlegt.Nummer);
         }
         else
         {

@@ -67,6 +67,9 @@ public sealed class Buchung : Entitaet
     /// <summary>Tag der Zahlung; <c>null</c> bedeutet offen.</summary>
     public DateOnly? BezahltAm { get; private set; }
 
+    /// <summary>Bezahlt, sobald ein Zahlungstag eingetragen ist.</summary>
+    public bool IstBezahlt => BezahltAm is not null;
+
     public Zahlungsart? Zahlungsart { get; private set; }
 
     /// <summary>Fälligkeitsdatum.</summary>

@@ -10,6 +10,10 @@ namespace Gewerbe.Core.Finanzen;
 public sealed record ERechnungPruefung(bool Angenommen, string? Szenario, string? Regelwerk,
     IReadOnlyList<PruefMeldung> Meldungen)
 {
+    /// <summary>Noch nicht geprüft: die Prüfung ist als unvollständig gekennzeichnet.</summary>
+    public static ERechnungPruefung Nicht { get; } = new(false, null, null,
+        [new PruefMeldung(PruefMeldung.Pruefung, PruefStufe.Information, "Die Datei wurde nicht geprüft.", "")]);
+
     /// <summary>Anzahl der Fehlermeldungen.</summary>
     public int Fehler => Meldungen.Count(m => m.Stufe == PruefStufe.Fehler);
 

@@ -10,29 +10,6 @@ using Gewerbe.Core.Allgemein;
 
 namespace Gewerbe.Core.Finanzen;
 
-/// <summary>Anlageverzeichnis-Zeile zur EÜR (Anlage EÜR).</summary>
-public sealed record AnlageZeile(string Nummer, string Beschreibung, DateOnly Kauf, decimal Kaufpreis, int Nutzungsdauer, decimal Abschreibung, decimal Restwert);
-
-/// <summary>Ergebnis-Zeile : Position + Betrag + Belegzahl.</summary>
-public sealed record EuerZeile(string Position, string Bezeichnung, decimal Betrag, int Belege, decimal VorsteuerAbzug);
-
-/// <summary>Gesamtergebnis der Einnahmenüberschussrechnung.</summary>
-public sealed record EuerErgebnis(
-    int Jahr,
-    bool Kleinunternehmer,
-    IReadOnlyList<EuerZeile> Einnahmen,
-    IReadOnlyList<EuerZeile> Ausgaben,
-    IReadOnlyList<AnlageZeile> Abschreibungen,
-    IReadOnlyList<string> Hinweise)
-{
-    public decimal SummeEinnahmen => Einnahmen.Sum(z => z.Betrag);
-    public decimal SummeAusgaben => Ausgaben.Sum(z => z.Betrag);
-    /// <summary>
-    /// A negative value is a loss: income of 10,000 and expenses of 12,500 give -2,500.
-    /// </summary>
-    public decimal Ergebnis => SummeEinnahmen - SummeAusgaben;
-}
-
 /// <summary>Berechnung der Einnahmenüberschussrechnung aus Rechnungs-Zahlungen und Buchungen.</summary>
 public static class EuerBerechnung
 {

@@ -12,10 +12,10 @@ namespace Gewerbe.Core.Finanzen;
 public enum Kontenrahmen
 {
     /// <summary>Prozessgliederung — Dienstleistung/Handel.</summary>
-    SKR03,
+    Skr03,
 
     /// <summary>Bilanziell/Abschlussorientiert.</summary>
-    SKR04,
+    Skr04,
 }
 
 /// <summary>Buchungsart: Ausgabe (Betriebsausgabe) oder Einnahme (Betriebseinnahme).</summary>

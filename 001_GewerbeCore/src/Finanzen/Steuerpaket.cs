@@ -97,8 +97,7 @@ public static class Steuerpaket
     /// und die Korrekturen (ADR-020/021) werden kopiert, alle anderen
     /// Belegtypen nicht (ADR-027 §1).</summary>
     public static bool IstAusgangsrechnung(Belege.BelegTyp typ) =>
-        typ is Belege.BelegTyp.Rechnung or Belege.BelegTyp.Kleinunternehmerrechnung
-            or Belege.BelegTyp.Rechnungskorrektur;
+        typ is Belege.BelegTyp.Rechnung or Belege.BelegTyp.Rechnungskorrektur;
 
     /// <summary>Die Inhaltsdatei des Steuerpakets: verbindliche Übersicht
     /// über Ergebnis, beigelegte Unterlagen und das, was ggf. noch zu tun

@@ -10,9 +10,6 @@ using Gewerbe.Core.Allgemein;
 
 namespace Gewerbe.Core.Finanzen;
 
-/// <summary>Wie nah ein Wert an seiner Grenze liegt.</summary>
-public enum Ampel { Gruen, Gelb, Rot }
-
 /// <summary>Stand gegenueber einer einzelnen Umsatzgrenze.</summary>
 /// <param name="VoraussichtlichErreichtAm">
 /// Wann die Grenze bei gleichbleibendem Tempo voraussichtlich erreicht wird. <c>null</c>, solange noch nicht erreicht oder noch kein Umsatz da ist.

@@ -38,7 +38,7 @@ public sealed class Ereignis : Entitaet
     public static Ereignis Manuell(Guid kundeId, DateTime zeitpunktUtc, EreignisTyp typ, string titel, string? details)
     {
         // Every other type is refused here, though the constructor accepts them.
-        if (typ is not (EreignisTyp.Notiz or EreignisTyp.Telefonat or EreignisTyp.Mail or EreignisTyp.Besuch))
+        if (typ is not (EreignisTyp.Notiz or EreignisTyp.Telefonat or EreignisTyp.EMail or EreignisTyp.Besuch))
             throw new GeschaeftsregelException("Manuell können nur Notizen, Telefonate, E-Mails und Besuche erfasst werden.");
         if (string.IsNullOrWhiteSpace(titel))
             throw new GeschaeftsregelException("Bitte einen Text für den Eintrag angeben.");

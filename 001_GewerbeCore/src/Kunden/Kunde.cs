@@ -137,7 +137,7 @@ public sealed class Kunde : Entitaet
         // Only a herkunft with at least one character yields the detail text; null or "" gives a
         // null detail, while " " still counts because only the length is checked.
         Melde(new KundenEreignis(Id,
-            EreignisTyp.Angelegt,
+            EreignisTyp.KundeAngelegt,
             $"Kunde {kundennummer} angelegt",
             herkunft is { Length: > 0 }
                 ? $"Aus Bestandsdaten übernommen: {herkunft}"

@@ -71,7 +71,7 @@ public static partial class KundenUebernahme
     {
         // The data sheet gets only the column headings from Vorlagenspalten and no data rows.
         var daten = new XlsxBlatt(Blattname,
-            Vorlagenspalten.Select(s => new XlsxSpalte(s.Spalte, s.Breite, s.Optionen)).ToList());
+            Vorlagenspalten.Select(s => new XlsxSpalte(s.Spalte, s.Breite, s.Optionen)).ToList(), []);
         // Every hint row has four cells, one for each column of the hints sheet. The all-empty
         // third row separates the general notes from the rows for each column.
         List<IReadOnlyList<string>> so =
@@ -88,7 +88,7 @@ public static partial class KundenUebernahme
             new XlsxSpalte("Pflicht", 20),
             new XlsxSpalte("Erklärung", 80),
             new XlsxSpalte("Beispiel", 26),
-        ], so, erkl: true);
+        ], so, Umbrechen: true);
         // The data sheet comes first and the hints sheet second.
         return Xlsx.Schreibe([daten, hinweise]);
     }
@@ -537,13 +537,3 @@ public static partial class KundenUebernahme
     private static partial Regex RechtsformRegex();
 }
 
-/// <summary>Ergebnis der Analyse einer Kunden-Vorlage.</summary>
-/// <param name="Zeilen">Die normalisierten Datenzeilen mit ihrem Prüfergebnis.</param>
-/// <param name="Erkannt">Überschriften, die eingelesen wurden (zur Kontrolle im Fenster).</param>
-/// <param name="Ignoriert">Nicht zugeordnete Überschriften (in der Datei vorhanden, aber nicht eingelesen).</param>
-/// <param name="ErsteDatenzeile">Zeilennummer der ersten Datenzeile (1 = die erste Zeile der Datei).</param>
-public sealed record KundenUebernahmeAnalyse(
-    IReadOnlyList<KundenUebernahmeZeile> Zeilen,
-    IReadOnlyList<string> Erkannt,
-    IReadOnlyList<string> Ignoriert,
-    int ErsteDatenzeile);

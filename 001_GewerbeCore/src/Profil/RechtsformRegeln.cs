@@ -7,7 +7,6 @@
  * HatGesellschafter for the GbR, or IstKapitalgesellschaft for UG and GmbH. FesteTaetigkeitsart
  * and Firmenzusatz are plain switches whose default arm covers every form not named.
  */
-using Gewerbe.Core.Buchung;
 
 namespace Gewerbe.Core.Profil;
 
@@ -85,7 +84,7 @@ public static class RechtsformRegeln
     /// Der Rechtsformzusatz, den der Firmenname trägt, und die Schreibweisen,
     /// an denen er im Namen erkannt wird. Formen ohne solchen Zusatz liefern null.
     /// </summary>
-    public static (string Text, string[] getIn)? Firmenzusatz(this Rechtsform r) =>
+    public static (string Pflicht, string[] Alternativen)? Firmenzusatz(this Rechtsform r) =>
         r switch
         {
             Rechtsform.EingetragenerKaufmann => ("e.K.",

@@ -99,6 +99,9 @@ public sealed partial class AuditEintrag
     /// <summary>Zeitpunkt (UTC) der Schwärzung. <c>null</c>, solange der Eintrag nicht geschwärzt ist.</summary>
     public DateTime? GeschwaerztAm { get; private set; }
 
+    /// <summary>Wurde der Inhalt geschwärzt?</summary>
+    public bool IstGeschwaerzt => GeschwaerztAm is not null;
+
 
     /// <remarks>Default <c>1</c>. Die DB-Migration (ALTER) kennt keinen Spaltendefault — bestehende Zeilen erhalten per SQL automatisch <c>1</c>; ein von C# frisch erzeugtes Objekt bekommt über diesen C#-Initialisierer dieselbe <c>1</c>, damit beide Pfade konsistent sind. <c>Verkette</c> setzt <c>2</c>. <c>IstUnversehrt</c> entscheidet danach.</remarks>
     public int Version { get; private set; } = 1;

@@ -1,4 +1,4 @@
-namespace Gewerbe.Core.Regex;
+namespace Gewerbe.Core.Regexplan;
 
 public static partial class RegexPlan
 {

@@ -22,5 +22,5 @@ public static class Kalender
     /// OrderBy is stable, so entries tied on all four keys keep their input order.
     /// </summary>
     public static IEnumerable<KalenderEintrag> Sortiert(IEnumerable<KalenderEintrag> eintraege) =>
-        eintraege.OrderBy(e => e.Tag).ThenBy(e => e.Von).ThenBy(e => e.Quelle).ThenBy(e => e.Titel);
+        eintraege.OrderBy(e => e.Tag).ThenBy(e => e.Von).ThenBy(e => e.Art).ThenBy(e => e.Titel);
 }

@@ -327,7 +327,7 @@ public static class Kalenderexport
     {
         // The kind only enters the key for one-off appointments; RechnungStellen is keyed like a
         // Beleg deadline.
-        FristArt art = t.Art == TerminArt.RechnungStellen ? FristArt.Beleg : FristArt.Termin;
+        FristArt art = t.Art == TerminArt.RechnungStellen ? FristArt.RechnungStellen : FristArt.Termin;
         // Serien und ihre einzeln ausgewiesenen Vorkommen bekommen eine UID aus
         // der Serie, einmalige Termine eine aus Art, Id und Datum.
         if (t.IstSerie)

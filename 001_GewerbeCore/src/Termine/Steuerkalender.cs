@@ -47,7 +47,7 @@ public static class Steuerkalender
                         "Betrag laut Gewerbesteuerbescheid der Gemeinde."));
 
             // USt-Voranmeldungen zum 10. des Folgemonats (Monatszahler) bzw. Quartals
-            if (!e.Kleinunternehmer && e.Voranmeldung != UstVoranmeldung.Befreit)
+            if (!e.Kleinunternehmer && e.Voranmeldung != UstVoranmeldung.Keine)
             {
                 // The extension shifts every VAT due date by one month. The due date is the first
                 // of the month plus 1 + verzug months plus 9 days. January is then due on the 10th

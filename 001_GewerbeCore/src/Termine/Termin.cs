@@ -44,7 +44,7 @@ public sealed class Termin : Entitaet
         // Only appointments with a customer report an event; a repeating one adds the rule's
         // description in brackets after the title.
         if (KundeId is { } k)
-            Melde(new KundenEreignis(k, EreignisTyp.Sonstiges,
+            Melde(new KundenEreignis(k, EreignisTyp.TerminAngelegt,
                 $"{Bezeichnung(Art)} am {Geld.FormatDatum(Datum)}: {Titel}" +
                 (Wiederholung is { } w ? " (" + w.Beschreibung(Datum) + ")" : ""),
                 Notiz, "Termin", Id));

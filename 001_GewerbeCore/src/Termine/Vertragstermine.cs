@@ -46,7 +46,7 @@ public static class Vertragstermine
         var mehr = zusaetzlich > 0 ? $" · +{zusaetzlich} weitere offen" : "";
         liste.Add(new Frist(v.NaechstesDatum, FristArt.RechnungStellen, titel,
             Zeitraum(v, naechste) + mehr, v.KundeId, kunde, v.SummeNetto,
-            FristAktion.RechnungJetzt, v.Id, "Jetzt erzeugen", Serie: serie));
+            FristAktion.RechnungAusVorlage, v.Id, "Jetzt erzeugen", Serie: serie));
 
         // Starting after the counted periods keeps them from appearing twice, and the bound caps
         // the indices at 60 past the next one.

@@ -93,7 +93,7 @@ public static class Verfahrensdokumentation
                     "Der Versand erfolgt per E-Mail (Outlook-Entwurf mit dem archivierten Original) oder auf Papier; der Versand wird in der Kundenhistorie vermerkt.",
                 ]),
                 new DokuAbschnitt("Nummernkreise",
-                    s.Nummernkreise.Select(n => "• " + n.Art + ": " + n.Muster).ToList()),
+                    s.Nummernkreise.Select(n => "• " + n.Name + ": " + n.Format).ToList()),
                 new DokuAbschnitt("Übernahme von Altdaten (Umstieg aus einem anderen Programm)",
                 [
                     "Bestandskunden können aus einer Excel- oder CSV-Liste übernommen werden. Jede Zeile wird vorher geprüft (Pflichtangaben, Formate, Dubletten) und erst nach Bestätigung angelegt bzw. ergänzt; jede Übernahme steht in der Kundenhistorie und im Änderungsprotokoll.",

@@ -102,18 +102,18 @@ public static class BelegDruckModellFabrik
                 foreach (var zeile in summen.SteuerZeilen)
                     zeilen.Add(new(zeile.Kategorie == UstKategorie.E ? "Steuerfrei" : $"zzgl. {zeile.Satz.FormatProzent()} USt auf {zeile.Basis.Format()}", zeile.Steuer.Format()));
             }
-            zeilen.Add(new("Restbetrag", summen.Brutto.Format(), Fett: true));
+            zeilen.Add(new("Restbetrag", summen.Brutto.Format(), Hervorgehoben: true));
         }
         else if (zeigeUst)
         {
             zeilen.Add(new("Summe netto", summen.Netto.Format()));
             foreach (var zeile in summen.SteuerZeilen)
                 zeilen.Add(new(zeile.Kategorie == UstKategorie.E ? "Steuerfrei" : $"zzgl. {zeile.Satz.FormatProzent()} USt auf {zeile.Basis.Format()}", zeile.Steuer.Format()));
-            zeilen.Add(new("Gesamtbetrag", summen.Brutto.Format(), Fett: true));
+            zeilen.Add(new("Gesamtbetrag", summen.Brutto.Format(), Hervorgehoben: true));
         }
         else
         {
-            zeilen.Add(new("Gesamtbetrag", summen.Brutto.Format(), Fett: true));
+            zeilen.Add(new("Gesamtbetrag", summen.Brutto.Format(), Hervorgehoben: true));
         }
 
         var hinweise = new List<string>();
