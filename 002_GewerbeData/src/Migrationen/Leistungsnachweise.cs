@@ -15,8 +15,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Gewerbe.Data.Migrationen
 {
     /// <inheritdoc />
-    [DbContext(typeof(GewerbeDbContext))]
-    [Migration("20261128194900_Leistungsnachweise")]
     public partial class Leistungsnachweise : Migration
     {
         /// <inheritdoc />

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Gewerbe.Data.Kontext;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
