@@ -53,6 +53,9 @@ public sealed class Leistungsnachweis : Entitaet
     /// <summary>Wann unterschrieben wurde. <c>null</c>, solange nicht unterschrieben ist.</summary>
     public DateTime? UnterschriebenAm { get; private set; }
 
+    /// <summary>Mit Name und Zeitpunkt unterschrieben?</summary>
+    public bool IstUnterschrieben => UnterschriebenAm is not null && Unterzeichner is not null;
+
     /// <summary>Wie viele Fotos zum Nachweis gehören.</summary>
     public int AnzahlFotos { get; private set; }
 
