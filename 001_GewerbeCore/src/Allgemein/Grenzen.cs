@@ -12,7 +12,7 @@ public static class Grenzen
     public static readonly TimeSpan Regexzeit = TimeSpan.FromSeconds(2);
 
     /// <summary>Kürzt auf höchstens <paramref name="laenge"/> Zeichen; null wird leer.</summary>
-    public static string Kuerze(string? text, int laenge) =>
+    public static string Kuerze(this string? text, int laenge) =>
         text is null ? "" : text.Length <= laenge ? text : text[..laenge];
 
     /// <summary>Begrenzt einen fremden Text auf <see cref="MaximaleTextlaenge"/>.</summary>

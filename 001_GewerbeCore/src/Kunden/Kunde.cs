@@ -179,6 +179,9 @@ public sealed class Kunde : Entitaet
     /// </summary>
     public DateOnly? GesperrtBis { get; private set; }
 
+    /// <summary>Nach einem Löschantrag gesperrt (Art. 18 DSGVO)?</summary>
+    public bool IstGesperrt => GesperrtAm is not null;
+
     /// <summary>
     /// Sperrt den Kunden wegen einer Löschanforderung (DSGVO Art. 17 und
     /// AO § 147 / HGB § 257): die Aufbewahrungspflicht wiegt schwerer als

@@ -73,7 +73,7 @@ public sealed class AnliegenService
             .Select(a => new AnliegenListenEintrag(a.Id, a.Nummer, a.KundeId, kunden.GetValueOrDefault(a.KundeId, "?"),
                 a.Titel, a.Kanal, a.Prioritaet, a.Status, a.EingangAm, a.Wunschtermin, a.Wiedervorlage,
                 sum.GetValueOrDefault(a.Id), anzahl.GetValueOrDefault(a.Id)))
-            .OrderBy(a => a.Status is AnliegenStatus.Erledigt or AnliegenStatus.Abgewiesen)
+            .OrderBy(a => a.Status is AnliegenStatus.Erledigt or AnliegenStatus.Abgelehnt)
             .ThenByDescending(a => a.Prioritaet)
             .ThenByDescending(a => a.EingangAm)
             .ToList();

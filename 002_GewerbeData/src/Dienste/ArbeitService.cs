@@ -66,7 +66,7 @@ public sealed class ArbeitService
         {
             var v = von.Value;
             // Laufende Timer immer zeigen — sonst verschwindet die laufende Zeiterfassung.
-            abfrage = abfrage.Where(a => a.Datum >= v || a.Status == ArbeitStatus.Erfasst || a.TimerStartUtc != null);
+            abfrage = abfrage.Where(a => a.Datum >= v || a.Status == ArbeitStatus.Unabgerechnet || a.TimerStartUtc != null);
         }
         // The end date has no status exception, so an Erfasst entry dated after bis is dropped and
         // only running timers get past it.
@@ -112,9 +112,9 @@ public sealed class ArbeitService
         // Only these three statuses can be selected and any other status is left out; the newest
         // received comes first.
         return await ctx.Anliegen.AsNoTracking()
-            .Where(a => a.Status == AnliegenStatus.Offen
+            .Where(a => a.Status == AnliegenStatus.Neu
                      || a.Status == AnliegenStatus.InBearbeitung
-                     || a.Status == AnliegenStatus.Umgesetzt)
+                     || a.Status == AnliegenStatus.Erledigt)
             .OrderByDescending(a => a.EingangAm)
             .Select(a => new AnliegenAuswahl(a.Id, a.Nummer, a.Titel, a.KundeId))
             .ToListAsync(ct);
@@ -246,7 +246,7 @@ public sealed class ArbeitService
         // These are the same conditions RechnungErstellenAsync uses for its candidates, only
         // without the customer filter.
         var offen = await ctx.Arbeitseintraege.AsNoTracking()
-            .Where(a => a.Status == ArbeitStatus.Erfasst && a.RechnungId == null
+            .Where(a => a.Status == ArbeitStatus.Unabgerechnet && a.RechnungId == null
                      && a.TimerStartUtc == null) // laufende Timer gehören noch nicht zur Abrechnung
             .ToListAsync(ct);
 
@@ -288,7 +288,7 @@ public sealed class ArbeitService
         await using var transaktion = await ctx.Database.BeginTransactionAsync(ct);
 
         var kandidaten = await ctx.Arbeitseintraege
-            .Where(a => a.Status == ArbeitStatus.Erfasst && a.RechnungId == null
+            .Where(a => a.Status == ArbeitStatus.Unabgerechnet && a.RechnungId == null
                      && a.KundeId == kundeId && a.TimerStartUtc == null)
             .ToListAsync(ct);
 
@@ -350,15 +350,15 @@ public sealed class ArbeitService
         }
 
         // The header is replaced as a whole: due date, introduction and closing text are taken
-        // from the new invoice, while the additional id and the routing id are cleared.
+        // from the new invoice, while the validity date and the customer reference are cleared.
         rechnung.SetzeKopf(new BelegKopf(
-            RechnungsDatum: _uhr.Heute,
-            LeistungsDatumVon: von,
-            LeistungsDatumBis: bis,
+            Belegdatum: _uhr.Heute,
+            LeistungVon: von,
+            LeistungBis: bis,
             FaelligAm: rechnung.FaelligAm,
-            WeitereId: null,
+            GueltigBis: null,
             Betreff: betreff,
-            LeitwegId: null,
+            KundenReferenz: null,
             Einleitung: rechnung.Einleitung,
             Schlusstext: rechnung.Schlusstext));
 

@@ -128,7 +128,7 @@ public sealed class ArchivService
             inhalt.Length,
             Hash(inhalt),
             _uhr.JetztUtc,
-            ArchivArt.BeleglagerUnveraendert,
+            ArchivArt.Original,
             new DateOnly(jahr + AufbewahrungJahre, 12, 31));
 
         // The entry is only added, not saved: the caller must save the context and, if that fails,

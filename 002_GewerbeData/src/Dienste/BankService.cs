@@ -10,7 +10,7 @@
  */
 using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Bank;
-using Gewerbe.Core.Bank.Zahlungsabgleich;
+using static Gewerbe.Core.Bank.Zahlungsabgleich;
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Finanzen;
 using Gewerbe.Core.Protokoll;
@@ -176,9 +176,9 @@ public sealed class BankService(
             }
         }
 
-        // Umsaetze.Count is every row read, which equals Neu plus Bekannt.
+        // Umsaetze.Count is every row read, which equals Neu plus Doppelt.
         return new BankImportErgebnis(auszug.Format, auszug.Konto, auszug.Umsaetze.Count,
-            Neu: neu.Count, Bekannt: bekannt.Count, Zugeordnet: zugeordnet, Hinweise: hinweise);
+            Neu: neu.Count, Doppelt: bekannt.Count, AutomatischZugeordnet: zugeordnet, Hinweise: hinweise);
     }
 
     /// <summary>
@@ -333,16 +333,19 @@ public sealed class BankService(
         // The amount is stored as an absolute value, while the direction comes from IstEingang
         // through art. The booking is marked as paid on the booking date.
         Buchung buchung = new(nummer, art, new BuchungDaten(
-            datum: u.Buchungsdatum,
-            partner: partner,
-            belegnummer: null,
-            beschreibung: Grenzen.Kuerze(beschreibung2, 200),
-            kategorie: kategorie,
-            brutto: Math.Abs(u.Betrag),
-            ustSatz: ustSatz,
-            bezahltAm: u.Buchungsdatum,
-            zahlungsart: Zahlungsart.Ueberweisung,
-            notiz: $"Aus Bankumsatz vom {Geld.FormatDatum(u.Buchungsdatum)}"));
+            Belegdatum: u.Buchungsdatum,
+            Partner: partner,
+            Belegnummer: null,
+            Beschreibung: Grenzen.Kuerze(beschreibung2, 200),
+            Kategorie: kategorie,
+            Brutto: Math.Abs(u.Betrag),
+            UstSatz: ustSatz,
+            BezahltAm: u.Buchungsdatum,
+            Zahlungsart: Zahlungsart.Ueberweisung,
+            FaelligAm: null,
+            Wiederkehrend: false,
+            Nutzungsdauer: null,
+            Notiz: $"Aus Bankumsatz vom {Geld.FormatDatum(u.Buchungsdatum)}"));
         ctx.Buchungen.Add(buchung);
 
         u.BuchungZuordnen(buchung.Id);

@@ -96,7 +96,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         // Follow-up documents are all documents whose source is this one, except cancellations,
         // which are reached through StorniertDurchId instead.
         var folge = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen)
-            .Where(b => b.QuellBelegId == id && b.Typ != BelegTyp.Storno).ToListAsync(ct);
+            .Where(b => b.QuellBelegId == id && b.Typ != BelegTyp.Stornorechnung).ToListAsync(ct);
         // Was diese (Schluss-)Rechnung abzieht.
         var abschlaege = beleg.Rechnungsart == Rechnungsart.Schluss && beleg.QuellBelegId is { } qid0
             ? await GestellteAbschlaegeAsync(ctx, qid0, ct)
@@ -122,11 +122,11 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
     {
         // Cancellations and corrections cannot start as free drafts; they only come out of
         // StornierenAsync and PreisnachlassAsync, which finalize them immediately.
-        if (typ == BelegTyp.Storno)
+        if (typ == BelegTyp.Stornorechnung)
         {
             throw new GeschaeftsregelException("Stornorechnungen entstehen nur durch Stornieren einer Rechnung.");
         }
-        if (typ == BelegTyp.Korrektur)
+        if (typ == BelegTyp.Rechnungskorrektur)
         {
             throw new GeschaeftsregelException("Rechnungskorrekturen entstehen nur über „Preisnachlass“ an einer gestellten Rechnung.");
         }
@@ -174,7 +174,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         var profil = await ctx.Firmenprofile.SingleAsync(ct);
         // A cancellation keeps its customer snapshot; every other type takes over the customer's
         // current data, which also allows the customer to be switched.
-        if (beleg.Typ != BelegTyp.Storno)
+        if (beleg.Typ != BelegTyp.Stornorechnung)
         {
             beleg.SetzeKunde(kunde);
         }
@@ -245,11 +245,11 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             var beleg = await LadeTrackedAsync(ctx, id, ct);
             // Cancellations and corrections are finalized inside StornierenAsync and
             // PreisnachlassAsync and must not come through here.
-            if (beleg.Typ == BelegTyp.Storno)
+            if (beleg.Typ == BelegTyp.Stornorechnung)
             {
                 throw new GeschaeftsregelException("Stornorechnungen werden über „Stornieren“ erzeugt.");
             }
-            if (beleg.Typ == BelegTyp.Korrektur)
+            if (beleg.Typ == BelegTyp.Rechnungskorrektur)
             {
                 throw new GeschaeftsregelException("Rechnungskorrekturen werden über „Preisnachlass“ erzeugt.");
             }
@@ -269,7 +269,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
                 .Concat(entscheidung.Hinweise).ToList();
             // Aborting on a missing mandatory detail happens before a number is drawn, so a
             // rejected document never uses up a number.
-            if (pruefung.Any(h => h.Schwere == PruefSchwere.MussFehlen))
+            if (pruefung.Any(h => h.Schwere == PruefSchwere.Fehler))
             {
                 throw new PflichtangabenException(pruefung);
             }
@@ -369,7 +369,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         var beleg = await ctx.Belege.AsNoTracking().SingleAsync(b => b.Id == belegId, ct);
         // For a finalized document the only number it can still lead to here is a cancellation's,
         // so the cancellation number range is previewed.
-        var typ = beleg.Festgeschrieben ? BelegTyp.Storno : beleg.Typ;
+        var typ = beleg.Festgeschrieben ? BelegTyp.Stornorechnung : beleg.Typ;
         var kreis = await ctx.Nummernkreise.AsNoTracking()
             .SingleAsync(k => k.Schluessel == NummernkreisSchluessel.Fuer(typ), ct);
         return kreis.Vorschau(NummerDatum(beleg));
@@ -456,7 +456,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             // Finalized corrections to the invoice are loaded with their positions so that the
             // cancellation can reflect the reductions already granted.
             var korrekturen = await ctx.Belege.AsNoTracking().Include(b => b.Positionen)
-                .Where(b => b.QuellBelegId == original.Id && b.Typ == BelegTyp.Korrektur && b.Festgeschrieben)
+                .Where(b => b.QuellBelegId == original.Id && b.Typ == BelegTyp.Rechnungskorrektur && b.Festgeschrieben)
                 .ToListAsync(ct);
             // The cancellation draft is dated today; ErzeugeStornoEntwurf gets the corrections to
             // build its positions from.
@@ -583,7 +583,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         // not deducted.
         var abschlaege = await GestellteAbschlaegeAsync(ctx, auftragId, ct);
         var rechnung = auftrag.ErzeugeRechnungAusAuftrag(kunde, profil, uhr.Heute,
-            gestellteAbschlaege: abschlaege.Count > 0);
+            schluss: abschlaege.Count > 0);
         // With finalized partials of 3,000 and 2,000 to an order, the new invoice is created as a
         // final invoice and carries both as deduction rows.
         if (abschlaege.Count > 0)
@@ -764,7 +764,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         await using var ctx = await fabrik.CreateDbContextAsync(ct);
         var beleg = await ctx.Belege.AsNoTracking().SingleAsync(b => b.Id == id, ct);
         // Only the two e-invoice formats have XML; documents stored as PDF only are rejected.
-        if (beleg.ERechnung is not (ERechnungFormat.ZugferdBasic or ERechnungFormat.XRechnung))
+        if (beleg.ERechnung is not (ERechnungFormat.Zugferd or ERechnungFormat.XRechnung))
         {
             throw new GeschaeftsregelException("Dieser Beleg wurde ohne E-Rechnung gestellt.");
         }
@@ -808,12 +808,12 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             BelegTyp.Angebot => "Angebote",
             BelegTyp.Auftragsbestaetigung => "Auftragsbestaetigungen",
             BelegTyp.Rechnung => "Rechnungen",
-            BelegTyp.Korrektur => "Rechnungskorrekturen",
+            BelegTyp.Rechnungskorrektur => "Rechnungskorrekturen",
             _ => "Stornorechnungen"
         };
         // Only documents with one of the two e-invoice formats get XML; every other document is
         // archived as a plain PDF.
-        if (beleg.ERechnung is { } format and (ERechnungFormat.ZugferdBasic or ERechnungFormat.XRechnung))
+        if (beleg.ERechnung is { } format and (ERechnungFormat.Zugferd or ERechnungFormat.XRechnung))
         {
             var absender = AbsenderDaten.AusJson(beleg.AbsenderJson, profil); // die archivierten, nicht die heutigen
             // The original is passed so that cancellations and corrections can refer to the
@@ -821,7 +821,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             var xml = eRechnung.Xml(new ERechnungQuelle(beleg, kunde, absender, original, format));
             // ZUGFeRD puts the XML into the PDF, and the combined PDF is what gets checked;
             // XRechnung keeps the XML as a separate archive file.
-            if (format == ERechnungFormat.ZugferdBasic)
+            if (format == ERechnungFormat.Zugferd)
             {
                 // From here on inhalt is the PDF with the XML embedded, and that is what is
                 // archived below.
@@ -857,7 +857,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         // Hints starting with "Gutschrift" are ignored only for cancellations and corrections; for
         // every other type each hint counts as an error.
         var zubehoer = daten?.Pruefhinweise
-            .Where(h => beleg.Typ is not (BelegTyp.Storno or BelegTyp.Korrektur) || !h.StartsWith("Gutschrift", StringComparison.Ordinal))
+            .Where(h => beleg.Typ is not (BelegTyp.Stornorechnung or BelegTyp.Rechnungskorrektur) || !h.StartsWith("Gutschrift", StringComparison.Ordinal))
             .ToList();
         // If nothing could be read, the list stays empty and the null case of the switch below
         // reports the failure.
@@ -908,7 +908,8 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             var vorschlag = await Rechnungsnummern.PruefeAsync(ctx, kreis, datum, ct);
             if (vorschlag is not null)
             {
-                throw new NummernfolgeException(vorschlag);
+                throw new NummernfolgeException(
+                    $"Die Rechnungsnummern {vorschlag.Jahr} folgen einem anderen Muster (z. B. {vorschlag.Beispiel}). Bitte wählen, wie weiter nummeriert wird.", vorschlag);
             }
         }
         // Ziehe changes the tracked number range, which is saved and committed, or rolled back,
@@ -973,7 +974,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         var abschlaege = await GestellteAbschlaegeAsync(ctx, auftragId, ct);
         // A plain invoice with no finalized partials stays as it is; with at least one it is
         // turned into a final invoice.
-        if (beleg.Rechnungsart == Rechnungsart.Default)
+        if (beleg.Rechnungsart == Rechnungsart.Standard)
         {
             if (abschlaege.Count == 0)
             {
@@ -996,7 +997,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         await AbzuegeAktualisierenAsync(ctx, beleg, ct);
         // A plain invoice without partials returns here, so the open-order check applies only to
         // partial and final invoices.
-        if (beleg.Rechnungsart == Rechnungsart.Default)
+        if (beleg.Rechnungsart == Rechnungsart.Standard)
         {
             return;
         }

@@ -18,23 +18,6 @@ using Gewerbe.Core.Protokoll;
 
 namespace Gewerbe.Data.Dienste;
 
-/// <summary>Eine Buchung in der Liste über Einnahmen und Ausgaben.</summary>
-public sealed record BuchungListenEintrag(
-    Guid Id,
-    string Nummer,
-    BuchungsArt Art,
-    DateOnly Belegdatum,
-    string Partner,
-    string Beschreibung,
-    string Kategorie,
-    decimal Brutto,
-    DateOnly? BezahltAm,
-    DateOnly? FaelligAm,
-    bool Storniert,
-    int Belege,
-    bool IstERechnung = false,
-    string? Infotext = null);
-
 /// <summary>Anlegen, Ändern, Stornieren und Verknüpfen von Buchungen.</summary>
 public sealed class BuchungService(
     IDbContextFactory<GewerbeDbContext> fabrik,

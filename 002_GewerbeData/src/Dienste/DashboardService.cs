@@ -116,7 +116,7 @@ public sealed class DashboardService
         // Seite, ein halbfertiges Angebot soll nicht sofort mit Summe aufstehen.
         List<Gewerbe.Core.Belege.Beleg> angebote = belege
             .Where(b => b.Typ == Gewerbe.Core.Belege.BelegTyp.Angebot
-                && b.Status == Gewerbe.Core.Belege.BelegStatus.Festgeschrieben
+                && b.Status == Gewerbe.Core.Belege.BelegStatus.Versendet
                 && !b.IstAbgelaufen(heute)).ToList();
 
         // Days overdue is today minus the due date, and only when the due date lies before today.
@@ -178,7 +178,7 @@ public sealed class DashboardService
         // Timer ist.
         List<Gewerbe.Core.Arbeit.Arbeitseintrag> eintraege =
             await ctx.Arbeitseintraege.AsNoTracking()
-            .Where(a => a.Status == Gewerbe.Core.Arbeit.ArbeitsStatus.Offen
+            .Where(a => a.Status == Gewerbe.Core.Arbeit.ArbeitStatus.Unabgerechnet
                 && a.RechnungId == null && a.TimerStartUtc == null)
             .ToListAsync(ct);
 

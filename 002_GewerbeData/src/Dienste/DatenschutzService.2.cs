@@ -1,9 +1,9 @@
 /*
  * Builds per-process overviews of quotes, orders and invoices for data-protection deletion, then
- * derives deadlines for work proofs from them. VorgaengeLadenAsync reads documents, reminders,
+ * derives deadlines for work proofs from them. VorgaengeAsync reads documents, reminders,
  * payments and archive copies without tracking. It reduces each document to the latest year that
  * can start its retention and hands these to Aufbewahrung.Vorgaenge for grouping.
- * NachweisvorgaengeLadenAsync reuses that result, following each proof's entries to their invoices
+ * NachweiseAsync reuses that result, following each proof's entries to their invoices
  * and those invoices' processes.
  */
 using System.Text.Json;
@@ -11,10 +11,8 @@ using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Arbeit;
 using Gewerbe.Core.Bank;
 using Gewerbe.Core.Belege;
-using Gewerbe.Core.Betrieb;
 using Gewerbe.Core.Datenschutz;
 using Gewerbe.Core.Fahrten;
-using Gewerbe.Core.Haushalt;
 using Gewerbe.Core.Kunden;
 using Gewerbe.Core.Kundenanliegen;
 using Gewerbe.Core.Protokoll;
@@ -23,11 +21,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Gewerbe.Data.Dienste;
 
-public sealed partial class DatenschutzService(BetriebDbContext datenbank, BetriebsPfade pfade, FristenRechner? fristen = null)
+public sealed partial class DatenschutzService
 {
     // Vorgänge auf einen Blick: wo jeder steht und bis wann er aufbewahrt
     // werden muss.
-    public async Task<IReadOnlyList<VorgangInfo>> VorgaengeLadenAsync(Guid? kundeId = null, bool ohneEntwuerfe = false,
+    private async Task<IReadOnlyList<VorgangInfo>> VorgaengeAsync(GewerbeDbContext datenbank, Guid? kundeId, bool ohneEntwuerfe,
         CancellationToken abbruch = default)
     {
         // Keyed by document id so the local Info function and the filters below can look up each
@@ -60,8 +58,8 @@ public sealed partial class DatenschutzService(BetriebDbContext datenbank, Betri
 
         // Archivkopien einer Mahnung zählen bei ihrer Rechnung.
         var archivJahr = (await datenbank.Archivdateien.AsNoTracking()
-                .Where(d => d.ZuordnungId != null)
-                .Select(d => new { BezugId = d.ZuordnungId!.Value, Datum = DateOnly.FromDateTime(d.ArchiviertAm) })
+                .Where(d => d.BezugId != null)
+                .Select(d => new { BezugId = d.BezugId, Datum = DateOnly.FromDateTime(d.ArchiviertAm) })
                 .ToListAsync(abbruch))
             .GroupBy(d => mahnungZuRechnung.GetValueOrDefault(d.BezugId, d.BezugId))
             .ToDictionary(g => g.Key, g => g.Max(d => d.Datum.Year));
@@ -92,7 +90,7 @@ public sealed partial class DatenschutzService(BetriebDbContext datenbank, Betri
             // For an invoice process the gross totals of all members except quotes and orders are
             // added; otherwise the gross total of the most recent document is taken.
             var betrag = v.HatRechnung
-                ? glieder.Where(b => b.Typ is not (BelegTyp.Angebot or BelegTyp.Auftrag)).Sum(b => b.SummeBrutto)
+                ? glieder.Where(b => b.Typ is not (BelegTyp.Angebot or BelegTyp.Auftragsbestaetigung)).Sum(b => b.SummeBrutto)
                 : glieder.OrderBy(b => b.Belegdatum).Last().SummeBrutto;
 
             // Reminder ids are collected for every invoice that belongs to the process.
@@ -112,12 +110,13 @@ public sealed partial class DatenschutzService(BetriebDbContext datenbank, Betri
 
     // Leistungsnachweise mit ihrer Frist: acht Jahre ab Datum, verlängert bis
     // zum Ende der Vorgänge, deren Rechnungen die Einträge abrechnen.
-    public async Task<IReadOnlyList<NachweisFrist>> NachweisvorgaengeLadenAsync(Guid? kundeId = null,
+    private async Task<IReadOnlyList<NachweisFrist>> NachweiseAsync(GewerbeDbContext datenbank, Guid? kundeId,
+        IReadOnlyList<VorgangInfo> vorgaenge,
         CancellationToken abbruch = default)
     {
-        // Maps every document id to its process, passing the customer filter through so only that
-        // customer's processes can extend a deadline.
-        var vorgangVonBeleg = (await VorgaengeLadenAsync(kundeId, abbruch: abbruch))
+        // Maps every document id to one of the given processes, so only those processes can
+        // extend a deadline.
+        var vorgangVonBeleg = vorgaenge
             .SelectMany(v => v.Vorgang.BelegIds.Select(id => (id, v)))
             .ToDictionary(x => x.id, x => x.v);
 
@@ -128,7 +127,7 @@ public sealed partial class DatenschutzService(BetriebDbContext datenbank, Betri
                 .ToListAsync(abbruch))
             .ToDictionary(a => a.Id, a => a.RechnungId!.Value);
 
-        var nachweise = await datenbank.Nachweise.AsNoTracking()
+        var nachweise = await datenbank.Leistungsnachweise.AsNoTracking()
             .Where(n => kundeId == null || n.KundeId == kundeId)
             .Select(n => new { n.Id, n.Nummer, n.KundeId, n.Datum, n.EintraegeJson })
             .ToListAsync(abbruch);

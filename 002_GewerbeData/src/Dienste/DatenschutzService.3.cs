@@ -24,6 +24,9 @@ namespace Gewerbe.Data.Dienste;
 
 public sealed partial class DatenschutzService
 {
+    /// <summary>Für die maschinenlesbare Kopie: eingerückt, Zyklen zwischen Entitäten werden ausgelassen.</summary>
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles };
+
     /// <summary>
     /// Returns the ZIP bytes and a download file name. The whole archive, including every attached
     /// document, is built in memory and held as one byte array.
@@ -32,7 +35,7 @@ public sealed partial class DatenschutzService
     {
         // The context stays open until the method ends, because PlaneAsync near the end is given
         // this same context.
-        await using var db = await bah.CreateDbContextAsync(ct);
+        await using var db = await _fabrik.CreateDbContextAsync(ct);
         // SingleAsync throws when the id matches no customer, and the profile query throws unless
         // exactly one company profile row exists; AsNoTracking is used throughout because nothing
         // is written back.
@@ -92,7 +95,7 @@ public sealed partial class DatenschutzService
         var abschnitte = new List<AuskunftAbschnitt>
         {
             new("Gespeicherte Stammdaten",
-                Hinweis: kunde.IstGesperrt ? $"Nach Ihrem Löschantrag gesperrt (Art. 18 DSGVO) bis {kunde.GesperrtBis.Value.FormatDatum()}." : null,
+                Text: kunde.IstGesperrt ? $"Nach Ihrem Löschantrag gesperrt (Art. 18 DSGVO) bis {kunde.GesperrtBis.Value.FormatDatum()}." : null,
                 Spalten: ["Feld", "Wert"],
                 Zeilen: [.. new[]
                 {
@@ -111,53 +114,63 @@ public sealed partial class DatenschutzService
                  .Select(z => new List<string> { z.Item1, z.Item2 } as IReadOnlyList<string>)]),
 
             new("Angebote und Rechnungen",
+                Text: null,
                 Spalten: ["Nummer", "Art", "Datum", "Betrag", "Status"],
                 Zeilen: [.. belege.Select(b => new List<string>
                 {
                     b.Nummer ?? "Entwurf", b.Bezeichnung, b.Belegdatum.FormatDatum(), b.SummeBrutto.Format(), b.Status.ToString(),
                 } as IReadOnlyList<string>)]),
             new("Zahlungen",
+                Text: null,
                 Spalten: ["Rechnung", "Datum", "Betrag", "Art"],
                 Zeilen: [.. belege.SelectMany(b => b.Zahlungen.Select(z => new List<string>
                 {
                     b.Nummer ?? "", z.Datum.FormatDatum(), z.Betrag.Format(), z.Art.ToString(),
                 } as IReadOnlyList<string>))]),
             new("Mahnungen",
+                Text: null,
                 Spalten: ["Nummer", "Datum", "Stufe", "Betrag"],
                 Zeilen: [.. mahnungen.Select(m => new List<string> { m.Nummer, m.Datum.FormatDatum(), m.Bezeichnung, m.Gesamt.Format() } as IReadOnlyList<string>)]),
             new("Kundenanliegen",
+                Text: null,
                 Spalten: ["Nummer", "Titel", "Status"],
                 Zeilen: [.. anliegen.Select(a => new List<string> { a.Nummer, a.Titel, a.Status.ToString() } as IReadOnlyList<string>)]),
             new("Arbeitsprotokoll",
+                Text: null,
                 Spalten: ["Datum", "Tätigkeit", "Stunden"],
                 Zeilen: [.. arbeit.Select(a => new List<string> { a.Datum.FormatDatum(), a.Taetigkeit, a.Stunden.FormatMenge() } as IReadOnlyList<string>)]),
             new("Leistungsnachweise",
+                Text: null,
                 Spalten: ["Nummer", "Zeitraum", "Unterschrieben von"],
                 Zeilen: [.. nachweise.Select(n => new List<string> { n.Nummer, Leistungsnachweis.Zeitraum(n.Von, n.Bis), n.Unterzeichner ?? "–" } as IReadOnlyList<string>)]),
             new("Fahrten (Fahrtenbuch)",
+                Text: null,
                 Spalten: ["Datum", "Ziel", "Zweck", "km"],
                 Zeilen: [.. fahrten.Select(f => new List<string> { f.Datum.FormatDatum(), f.Ziel, f.Zweck, f.Kilometer.FormatMenge() } as IReadOnlyList<string>)]),
             new("Zugeordnete Bankumsätze",
+                Text: null,
                 Spalten: ["Datum", "Name", "Verwendungszweck", "Betrag"],
                 Zeilen: [.. umsaetze.Select(u => new List<string>
                 {
                     u.Buchungsdatum.FormatDatum(), u.Name, u.Verwendungszweck.Kuerze(60), u.Betrag.Format(),
                 } as IReadOnlyList<string>)]),
             new("Termine",
+                Text: null,
                 Spalten: ["Datum", "Titel"],
                 Zeilen: [.. termine.Select(t => new List<string> { t.Datum.FormatDatum(), t.Titel } as IReadOnlyList<string>)]),
             new("Kundenhistorie",
+                Text: null,
                 Spalten: ["Zeitpunkt", "Eintrag"],
                 Zeilen: [.. ereignisse.Select(e => new List<string>
                 {
                     DateTime.SpecifyKind(e.Zeitpunkt, DateTimeKind.Utc).ToLocalTime().ToString("dd.MM.yyyy HH:mm", Geld.De), e.Titel,
                 } as IReadOnlyList<string>)]),
             new("Änderungsprotokoll",
-                Hinweis: $"{ids.Count} Einträge des Änderungsprotokolls zu Ihren Daten – vollständig in der Datei daten.json.",
+                Text: $"{ids.Count} Einträge des Änderungsprotokolls zu Ihren Daten – vollständig in der Datei daten.json.",
                 Spalten: [],
                 Zeilen: []),
             new("Beigefügte Dokumente",
-                Hinweis: "Kopien der archivierten Originale liegen im Ordner „Dokumente“ dieser Auskunft.",
+                Text: "Kopien der archivierten Originale liegen im Ordner „Dokumente“ dieser Auskunft.",
                 Spalten: ["Datei", "Archiviert am"],
                 Zeilen: [.. dateien.Select(d => new List<string> { d.Dateiname, DateTime.SpecifyKind(d.ArchiviertAm, DateTimeKind.Utc).ToLocalTime().ToString("dd.MM.yyyy", Geld.De) } as IReadOnlyList<string>)]),
         };
@@ -169,26 +182,26 @@ public sealed partial class DatenschutzService
         // come after the data sections, ahead of the retention section, which is added last.
         abschnitte.AddRange(Auskunftstexte.Pflichtangaben(profil.MitSteuerberatung));
         abschnitte.Add(new AuskunftAbschnitt("Aufbewahrung Ihrer Daten",
-            Hinweis: plan.GesperrtBis is { } ende
+            Text: plan.GesperrtBis is { } ende
                 ? $"Rechnungen und andere Unterlagen, die wir aufbewahren müssen (§ 147 AO, § 14b UStG), werden bis spätestens {ende.FormatDatum()} aufbewahrt und danach gelöscht. Alles andere löschen wir auf Wunsch sofort."
                 : "Für Ihre Daten besteht keine gesetzliche Aufbewahrungspflicht (mehr). Auf Wunsch löschen wir sie vollständig.",
             Spalten: [],
             Zeilen: []));
 
         // The sender comes from the company profile and the recipient lines from the customer's
-        // address; bal.Heute dates the letter and also the returned file name.
+        // address; _uhr.Heute dates the letter and also the returned file name.
         var auskunft = new DatenauskunftDruck(
             AbsenderDaten.Aus(profil),
             kunde.ErzeugeAnschrift().Zeilen(),
-            bal.Heute,
+            _uhr.Heute,
             abschnitte);
-        // baj renders the assembled sections into the PDF bytes that become the first ZIP entry.
-        var pdf = baj.Datenauskunft(auskunft);
+        // _berichte renders the assembled sections into the PDF bytes that become the first ZIP entry.
+        var pdf = _berichte.Datenauskunft(auskunft);
 
         // Kopie: dieselbe Auskunft maschinenlesbar, zusätzlich alle beigefügten Originale.
         var daten = new
         {
-            Erstellt = bal.JetztUtc,
+            Erstellt = _uhr.JetztUtc,
             Verantwortlicher = profil.Anzeigename,
             Kunde = kunde,
             Belege = belege,
@@ -215,26 +228,26 @@ public sealed partial class DatenschutzService
             // the change log only as a count.
             Eintrag(zip, "Auskunft.pdf", pdf);
             Eintrag(zip, "daten.json", JsonSerializer.SerializeToUtf8Bytes(daten, Json));
-            // Archived files are read through bai and stored under Dokumente with their recorded
+            // Archived files are read through _archiv and stored under Dokumente with their recorded
             // file name.
             foreach (var datei in dateien)
-                Eintrag(zip, $"Dokumente/{datei.Dateiname}", bai.Lese(datei));
+                Eintrag(zip, $"Dokumente/{datei.Dateiname}", _archiv.Lese(datei));
             // Case attachments are looked up on disk in a folder named after the sanitized case
-            // number under bak.Dokumente; cases without such a folder add nothing.
+            // number under _pfade.Dokumente; cases without such a folder add nothing.
             foreach (var vorgang in anliegen)
             {
-                var ordner = Path.Combine(bak.Dokumente, "Anliegen", Dateinamen.Bereinige(vorgang.Nummer));
+                var ordner = Path.Combine(_pfade.Dokumente, "Anliegen", Dateinamen.Bereinige(vorgang.Nummer));
                 if (!Directory.Exists(ordner)) continue;
-                // When bam is null each file is read straight from disk; otherwise bam.LeseDatei
+                // When _tresor is null each file is read straight from disk; otherwise _tresor.LeseDatei
                 // supplies the bytes.
                 foreach (var file in Directory.EnumerateFiles(ordner))
                     Eintrag(zip, $"Dokumente/Anliegen {vorgang.Nummer}/{Path.GetFileName(file)}",
-                        bam?.LeseDatei(file) ?? await File.ReadAllBytesAsync(file, ct));
+                        _tresor?.LeseDatei(file) ?? await File.ReadAllBytesAsync(file, ct));
             }
         }
 
-        // The download name is built from the sanitized customer number and the same bal.Heute
+        // The download name is built from the sanitized customer number and the same _uhr.Heute
         // date printed on the letter.
-        return (buffer.ToArray(), Exporthinweis.AuskunftDateiname(Dateinamen.Bereinige(kunde.Kundennummer), bal.Heute));
+        return (buffer.ToArray(), Exporthinweis.AuskunftDateiname(Dateinamen.Bereinige(kunde.Kundennummer), _uhr.Heute));
     }
 }

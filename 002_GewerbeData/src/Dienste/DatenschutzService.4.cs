@@ -22,11 +22,11 @@ public sealed partial class DatenschutzService
 {
     /// <summary>Alle Posten mit abgelaufener Frist (Vorgang · Nachweis · Fahrt · Bankumsatz · Kontoauszug · gesperrter Kunde).
     /// Jeder trägt den Fingerabdruck seiner Löschmenge.</summary>
-    public async Task<List<FristTeil>> ListeAsync(GewerbeDbContext ctx, CancellationToken ct = default)
+    private async Task<List<FristTeil>> FristenTeileAsync(GewerbeDbContext ctx, CancellationToken ct = default)
     {
         // Every expiry check below compares against this one date, so all sections judge by the
         // same day.
-        var heute = bal.Heute;
+        var heute = _uhr.Heute;
         var teile = new List<FristTeil>();
 
         // 1. Vorgänge — mit Mahnungen und den abgerechneten Arbeitseinträgen ihrer Belege

@@ -11,8 +11,6 @@ using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Arbeit;
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Datenschutz;
-using Gewerbe.Core.DomainEvents;
-using Gewerbe.Core.Konfiguration;
 using Gewerbe.Core.Kunden;
 using Gewerbe.Core.Kundenanliegen;
 using Gewerbe.Core.Termine;
@@ -28,16 +26,16 @@ namespace Gewerbe.Data.Dienste;
 public sealed partial class DatenschutzService
 {
   /// <summary>Der Löschplan eines Kunden: was gelöscht wird und was wegen Aufbewahrungsfristen bestehen bleibt.</summary>
-  private async Task<(LoeschPlan Plan, Loeschmenge Menge)> PlanAsync(Guid kundeId, GewerbeDbContext ctx, CancellationToken ct)
+  private async Task<(LoeschPlan Plan, Loeschmenge Menge)> PlaneAsync(GewerbeDbContext ctx, Guid kundeId, CancellationToken ct)
   {
     // The reference date for every retention check below, taken once so all checks agree.
-    var heute = bal.Heute;
+    var heute = _uhr.Heute;
     // SingleAsync throws if no customer has this ID, so the caller must pass an existing one.
     var kunde = await ctx.Kunden.AsNoTracking().SingleAsync(k => k.Id == kundeId, ct);
     var menge = new Loeschmenge();
     var name = kunde.Anzeigename;
     // Offene Rechnungen verhindern das Löschen.
-    var entwuerfe = await ctx.Belege.CountAsync(b => b.KundeId == kundeId && b.Typ == TypBeleg.Rechnung && b.Status == StatusBeleg.Entwurf, ct);
+    var entwuerfe = await ctx.Belege.CountAsync(b => b.KundeId == kundeId && b.Typ == BelegTyp.Rechnung && b.Status == BelegStatus.Entwurf, ct);
     // A refusal carries empty protocol and locked lists, a null end date and an empty deletion
     // set.
     if (entwuerfe > 0)
@@ -176,7 +174,7 @@ public sealed partial class DatenschutzService
       menge.Anliegen.Add(anlieg.Id);
       // The folder is stored relative to the base directory, built from the documents directory,
       // an Anliegen subfolder and the cleaned request number.
-      menge.Ordner.Add(Path.GetRelativePath(bak.Basis, Path.Combine(bak.Dokumente, "Anliegen", Druck.Dateinamen.Bereinige(anlieg.Nummer))));
+      menge.Ordner.Add(Path.GetRelativePath(_pfade.Basis, Path.Combine(_pfade.Dokumente, "Anliegen", Gewerbe.Core.Belege.Druck.Dateinamen.Bereinige(anlieg.Nummer))));
     }
     if (anliegen.Count > 0)
     {
@@ -208,7 +206,7 @@ public sealed partial class DatenschutzService
     foreach (var ordner in dateien)
     {
       // Paths are stored relative to the same base directory as the request folders.
-      menge.Dateien.Add(Path.GetRelativePath(bak.Basis, ordner));
+      menge.Dateien.Add(Path.GetRelativePath(_pfade.Basis, ordner));
     }
     if (dateien.Count > 0)
     {

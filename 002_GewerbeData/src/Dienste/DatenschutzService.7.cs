@@ -7,14 +7,9 @@
  * document ids from the first query.
  */
 using Gewerbe.Core.Allgemein;
-using Gewerbe.Core.Auswertungen;
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Datenschutz;
-using Gewerbe.Core.Firma;
-using Gewerbe.Core.Logistik;
-using Gewerbe.Core.Personal;
 using Gewerbe.Core.Protokoll;
-using Gewerbe.SharedKernel.Zeit;
 using Microsoft.EntityFrameworkCore;
 
 namespace Gewerbe.Data.Dienste;

@@ -109,17 +109,17 @@ public sealed partial class DatenschutzService
 
     public async Task<LoeschPruefung> PruefeAsync(Guid kundeId, CancellationToken ct = default)
     {
-        // Maps the plan to three states: not possible becomes Nicht, partial becomes
-        // TeilweiseHeute with the end date, and complete becomes Endgueltig.
+        // Maps the plan to three states: not possible becomes Aktiv, partial becomes
+        // Aufbewahrungspflicht with the end date, and complete becomes Loeschbar.
         var plan = await PlanAsync(kundeId, ct);
         if (!plan.Moeglich)
-            return new LoeschPruefung(LoeschStatus.Nicht, null, plan.Zusammenfassung);
+            return new LoeschPruefung(LoeschStatus.Aktiv, null, plan.Zusammenfassung);
         if (!plan.Vollstaendig)
-            return new LoeschPruefung(LoeschStatus.TeilweiseHeute, plan.GesperrtBis,
+            return new LoeschPruefung(LoeschStatus.Aufbewahrungspflicht, plan.GesperrtBis,
                 "Unterlagen dieses Kunden unterliegen der Aufbewahrungspflicht bis " +
                 $"{plan.GesperrtBis!.Value.FormatDatum()} (§ 147 AO, § 14b UStG). " +
                 "Ein Löschantrag löscht sofort alles andere und sperrt den Rest bis dahin.");
-        return new LoeschPruefung(LoeschStatus.Endgueltig, null,
+        return new LoeschPruefung(LoeschStatus.Loeschbar, null,
             "Für diesen Kunden besteht keine Aufbewahrungspflicht (mehr). Er kann endgültig gelöscht werden.");
     }
 

@@ -55,7 +55,7 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
         // Each payment in the year becomes its own income row, dated and valued by the payment
         // rather than by the invoice total.
         var rechnungen = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen)
-            .Where(b => b.Typ == BelegTyp.AusgangsRechnung && b.Festgeschrieben).ToListAsync(ct);
+            .Where(b => b.Typ == BelegTyp.Rechnung && b.Festgeschrieben).ToListAsync(ct);
         // A missing customer id yields an empty partner name instead of an exception.
         var kunden = await ctx.Kunden.AsNoTracking().ToDictionaryAsync(k => k.Id, k => k.Anzeigename, ct);
         foreach (var r in rechnungen)
@@ -136,7 +136,7 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
         var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
         var kunden = await ctx.Kunden.AsNoTracking().ToDictionaryAsync(k => k.Id, k => k.Anzeigename, ct);
         var belege = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen).Include(b => b.Positionen)
-            .Where(b => b.Typ == BelegTyp.AusgangsRechnung && b.Festgeschrieben).ToListAsync(ct);
+            .Where(b => b.Typ == BelegTyp.Rechnung && b.Festgeschrieben).ToListAsync(ct);
         var zahlungen = new List<DatevZahlung>();
         foreach (var r in belege)
         {
@@ -149,7 +149,7 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
                 : summen.SteuerZeilen.Select(z => (SteuerSatz: z.Satz, Anteil: (z.Basis + z.Steuer) / summen.Brutto)).ToList();
             foreach (var z in r.Zahlungen.Where(z => z.Datum.Year == jahr))
                 zahlungen.Add(new DatevZahlung(z.Datum, z.Betrag, r.Nummer ?? "", kunden.GetValueOrDefault(r.KundeId, ""),
-                    z.Art == Zahlungsart.Rueckzahlung, r.IstKleinunternehmer, steuerrechnung));
+                    z.Art == Zahlungsart.Bar, r.IstKleinunternehmer, steuerrechnung));
         }
         // All bookings, cancelled ones included, are passed on together with the year, the
         // profile's small-business flag and its chart of accounts.
@@ -238,7 +238,7 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
         await using var ctx = await fabrik.CreateDbContextAsync(ct);
         var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
         var rechnungen = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen)
-            .Where(b => b.Typ == BelegTyp.AusgangsRechnung && b.Festgeschrieben).ToListAsync(ct);
+            .Where(b => b.Typ == BelegTyp.Rechnung && b.Festgeschrieben).ToListAsync(ct);
         // Payments of all years are flattened, each carrying its invoice's gross and tax totals
         // and small-business flag.
         var zahlungen = rechnungen
@@ -274,10 +274,10 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
     /// </summary>
     private static bool Relevant(Buchung b, int jahr) => b.KategorieInfo.Abschreibung switch
     {
-        Abschreibungsart.Sofort => (b.BezahltAm is { } zahlung
+        Abschreibungsart.Keine => (b.BezahltAm is { } zahlung
             ? (b.Art == BuchungsArt.Ausgabe ? EuerBerechnung.AbflussJahr(b) : EuerBerechnung.ZuflussJahr(b))
             : b.Belegdatum.Year) == jahr,
-        Abschreibungsart.Anlage => b.Belegdatum.Year == jahr,
+        Abschreibungsart.Sofort => b.Belegdatum.Year == jahr,
         _ => b.Belegdatum.Year <= jahr && b.Belegdatum.Year + (b.Nutzungsdauer ?? 1) >= jahr,
     };
 }

@@ -1,8 +1,5 @@
 using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Fahrten;
-using Gewerbe.Core.Stammdaten;
-using Gewerbe.Core.Steuer;
-using Gewerbe.Core.Umsatz;
 
 using Microsoft.EntityFrameworkCore;
 

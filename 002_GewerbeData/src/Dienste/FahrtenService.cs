@@ -112,9 +112,9 @@ public sealed class FahrtenService(
         // Newest trips come first. Within a day, trips sort by start reading and then by creation
         // time, and trips without a start reading sort last because null compares lowest.
         return fahrten.OrderByDescending(f => f.Datum).ThenByDescending(f => f.KmStart).ThenByDescending(f => f.ErstelltAm)
-            .Select(f => new FahrtListenEintrag(f.Id, f.FahrzeugId, f.Datum, f.Art, Fahrtenbuchrechnung.Text(f.Art),
-                f.Start, f.Ziel, f.Zweck, f.KundeId is { } kid && kunden.TryGetValue(kid, out var name) ? name : null,
-                f.KmStart, f.KmEnde, f.Kilometer, f.ArbeitseintragId, gebucht.Contains(f.Id), f.Festgeschrieben))
+            .Select(f => new FahrtListenEintrag(f.Id, f.FahrzeugId, f.Datum, f.Art,
+                f.Start, f.Ziel, f.Zweck, f.KundeId, f.KundeId is { } kid && kunden.TryGetValue(kid, out var name) ? name : null,
+                f.KmStart, f.KmEnde, f.Kilometer, f.Festgeschrieben, gebucht.Contains(f.Id), f.ArbeitseintragId != null))
             .ToList();
     }
 
@@ -227,7 +227,7 @@ public sealed class FahrtenService(
             // gives just "Kunde".
             string ziel = kunde is null ? "Kunde" : string.Join(", ", new[] { kunde.Anzeigename, kunde.Strasse, $"{kunde.Plz} {kunde.Ort}".Trim() }.Where(s => !string.IsNullOrWhiteSpace(s)));
             // Kilometerstände kennt das Protokoll nicht; sie bleiben leer.
-            ctx.Fahrten.Add(new Fahrt(new FahrtDaten(fahrzeugId, a.Datum, FahrtArt.GeschaeftlicheFahrt,
+            ctx.Fahrten.Add(new Fahrt(new FahrtDaten(fahrzeugId, a.Datum, FahrtArt.Geschaeftlich,
                 start, ziel, a.Taetigkeit, a.KundeId, null, null, a.Kilometer, "Aus dem Arbeitsprotokoll übernommen"),
                 a.Id));
         }
@@ -303,11 +303,11 @@ public sealed class FahrtenService(
             var buchungId = await buchungen.AnlegenAsync(BuchungsArt.Ausgabe,
                 new BuchungDaten(buchungsdatum, "Eigenbeleg Fahrtenbuch", null,
                     $"Kilometerpauschale {zeitraum}: {Gewerbe.Core.Allgemein.Geld.FormatMenge(km)} km × {Gewerbe.Core.Allgemein.Geld.Format(satz)}",
-                    "fahrtkosten", betrag, 0m, buchungsdatum, Zahlungsart.Privat, null, false, null,
+                    "fahrtkosten", betrag, 0m, buchungsdatum, Zahlungsart.Sonstige, null, false, null,
                     $"{ids.Count} Fahrten, {fahrzeug.Anzeigename}",
                     $"Kilometerpauschale {zeitraum} ({fahrzeug.Anzeigename})",
                     null),
-                new Optional<string>(pdf), null, ct,
+                [pdf], null, ct,
                 async (a, buchung, t) =>
                 {
                     // Innerhalb der Buchung erneut prüfen: hat sich eine Fahrt oder der Satz inzwischen
@@ -376,7 +376,7 @@ public sealed class FahrtenService(
             // Trimming spaces and dashes drops a dangling separator. Start "Betrieb" with an empty
             // Ziel becomes "Betrieb – " and then "Betrieb". A private trip with no destination
             // prints "Privatfahrt".
-            var ziel = f.Art == FahrtArt.Privatfahrt && string.IsNullOrWhiteSpace(f.Ziel) ? "Privatfahrt" : $"{f.Start} – {f.Ziel}".Trim(' ', '–');
+            var ziel = f.Art == FahrtArt.Privat && string.IsNullOrWhiteSpace(f.Ziel) ? "Privatfahrt" : $"{f.Start} – {f.Ziel}".Trim(' ', '–');
             // Purpose and customer name are joined with " · ". Blank parts are dropped, so a trip
             // with neither gets an empty reason.
             var begruendung = string.Join(" · ", new[] { f.Zweck, f.KundeId is { } kid && kunden.TryGetValue(kid, out var kn) ? kn : null }.Where(s => !string.IsNullOrWhiteSpace(s)));
@@ -398,7 +398,7 @@ public sealed class FahrtenService(
     {
         // Only business trips of this vehicle within the inclusive date range are candidates.
         var kandidaten = await ctx.Fahrten.AsNoTracking()
-            .Where(f => f.FahrzeugId == fahrzeugId && f.Art == FahrtArt.GeschaeftlicheFahrt && f.Datum >= von && f.Datum <= bis)
+            .Where(f => f.FahrzeugId == fahrzeugId && f.Art == FahrtArt.Geschaeftlich && f.Datum >= von && f.Datum <= bis)
             .ToListAsync(ct);
         // Als gebucht gilt eine Fahrt nur, solange ihre Buchung nicht storniert ist.
         var gebucht = await GueltigGebuchtAsync(ctx, kandidaten, ct);

@@ -73,7 +73,7 @@ public sealed class FristenService
 
         // Offene, noch nicht abgerechnete Arbeit ohne laufenden Timer, je Kunde gesammelt.
         var arbeitseintraege = await db.Arbeitseintraege.AsNoTracking()
-            .Where(a => a.Status == ArbeitStatus.Offen && a.RechnungId == null
+            .Where(a => a.Status == ArbeitStatus.Unabgerechnet && a.RechnungId == null
                 && a.TimerStartUtc == null)
             .ToListAsync(ct);
         foreach (var tag in arbeitseintraege.GroupBy(a => a.KundeId))
@@ -83,9 +83,9 @@ public sealed class FristenService
             var monatEnde = new DateOnly(ältester.Year, ältester.Month, 1).AddMonths(1).AddDays(-1);
             // The amount is the group's summed Betrag, and the customer id doubles as the action
             // target for creating the invoice.
-            liste.Add(new Frist(monatEnde, FristArt.Abrechnung, $"Arbeit abrechnen: {Kunde(tag.Key)}",
+            liste.Add(new Frist(monatEnde, FristArt.RechnungStellen, $"Arbeit abrechnen: {Kunde(tag.Key)}",
                 $"{tag.Count()} Einträge · {Geld.FormatMenge(tag.Sum(a => a.Stunden))} h · seit {Geld.FormatDatum(ältester)}",
-                tag.Key, Kunde(tag.Key), tag.Sum(a => a.Betrag), FristAktion.RechnungStellen, tag.Key, "Rechnung erstellen"));
+                tag.Key, Kunde(tag.Key), tag.Sum(a => a.Betrag), FristAktion.RechnungAusArbeit, tag.Key, "Rechnung erstellen"));
         }
 
         // Angenommene und versendete Angebote.
@@ -100,14 +100,14 @@ public sealed class FristenService
         var weitergefuehrt = await db.Belege.AsNoTracking()
             .Where(b => b.QuellBelegId != null
                 && (b.Typ == BelegTyp.Rechnung
-                    || b.Typ == BelegTyp.Auftrag && b.Status != BelegStatus.Entwurf))
+                    || b.Typ == BelegTyp.Auftragsbestaetigung && b.Status != BelegStatus.Entwurf))
             .Select(b => new { Quelle = b.QuellBelegId!.Value, b.Typ, b.Rechnungsart })
             .ToListAsync(ct);
         // A source counts as done once it has any invoice other than a partial one, or any
         // non-draft order; drafts were already excluded by the query. For example, an offer with
         // only two partial invoices stays open and lands in mitAbschlaegen.
         var erledigt = weitergefuehrt
-            .Where(f => f.Typ == BelegTyp.Auftrag || f.Rechnungsart != Rechnungsart.Abschlag)
+            .Where(f => f.Typ == BelegTyp.Auftragsbestaetigung || f.Rechnungsart != Rechnungsart.Abschlag)
             .Select(f => f.Quelle).ToHashSet();
         // Quellen mit Abschlagsrechnungen: dort steht noch die Schlussrechnung aus.
         var mitAbschlaegen = weitergefuehrt
@@ -117,7 +117,7 @@ public sealed class FristenService
         // Confirmed orders are loaded separately from the offers above, because an order needs
         // invoicing whether or not it came from an offer.
         var auftraege = await db.Belege.AsNoTracking()
-            .Where(b => b.Typ == BelegTyp.Auftrag && b.Status == BelegStatus.Bestaetigt)
+            .Where(b => b.Typ == BelegTyp.Auftragsbestaetigung && b.Status == BelegStatus.Bestaetigt)
             .ToListAsync(ct);
 
         // Angenommene Angebote und bestätigte Aufträge, die noch in Rechnung zu stellen sind.
@@ -134,13 +134,13 @@ public sealed class FristenService
             // to local date) plus 14 days; offers always use the change date plus 14. No bis check
             // applies here, so these entries appear however far out their date lies.
             liste.Add(new Frist(
-                art.Typ == BelegTyp.Auftrag
+                art.Typ == BelegTyp.Auftragsbestaetigung
                     ? art.LeistungBis ?? art.LeistungVon ?? DateOnly.FromDateTime(art.GeaendertAm.ToLocalTime()).AddDays(14)
                     : DateOnly.FromDateTime(art.GeaendertAm.ToLocalTime()).AddDays(14),
-                FristArt.Abrechnung,
+                FristArt.RechnungStellen,
                 titel, art.Betreff,
                 art.KundeId, Kunde(art.KundeId), art.SummeBrutto,
-                FristAktion.RechnungAusBeleg, art.Id,
+                FristAktion.RechnungAusAngebot, art.Id,
                 art.Typ == BelegTyp.Angebot ? "Rechnung aus Angebot" : "Rechnung aus Auftrag"));
         }
 
@@ -153,11 +153,11 @@ public sealed class FristenService
             // switches to "abgelaufen" once GueltigBis lies before heute.
             liste.Add(new Frist(
                 beleg.GueltigBis!.Value,
-                FristArt.AngebotNachfassen,
+                FristArt.Angebot,
                 "Angebot " + beleg.Nummer + (beleg.GueltigBis < heute ? " abgelaufen – nachfassen" : " läuft ab – nachfassen"),
                 beleg.Betreff,
                 beleg.KundeId, Kunde(beleg.KundeId), beleg.SummeBrutto,
-                FristAktion.Nachfassen, beleg.Id, "Öffnen"));
+                FristAktion.BelegOeffnen, beleg.Id, "Öffnen"));
         }
 
         // Fällige wiederkehrende Rechnungen.
@@ -200,10 +200,10 @@ public sealed class FristenService
                         FristAktion.Mahnen, r.Id, "Mahnen"));
                 else
                     // Gemahnt, aber die Frist der letzten Mahnung läuft noch.
-                    liste.Add(new Frist(v.LetzteFrist ?? faellig, FristArt.Zahlung,
+                    liste.Add(new Frist(v.LetzteFrist ?? faellig, FristArt.Forderung,
                         "Zahlung überfällig: " + r.Nummer, v.Hinweis,
                         r.KundeId, Kunde(r.KundeId), r.OffenerBetrag,
-                        FristAktion.Nachfassen, r.Id, "Öffnen"));
+                        FristAktion.BelegOeffnen, r.Id, "Öffnen"));
                 // Skipping ahead keeps an invoice from getting both a dunning entry and an
                 // expected-payment entry.
                 continue;
@@ -211,29 +211,29 @@ public sealed class FristenService
 
             // Ohne Mahnvorschlag bleibt die Frist an ihrem Fälligkeitstag.
             if (faellig <= bis)
-                liste.Add(new Frist(faellig, FristArt.Zahlung, "Zahlung erwartet: " + r.Nummer,
+                liste.Add(new Frist(faellig, FristArt.Forderung, "Zahlung erwartet: " + r.Nummer,
                     r.Betreff, r.KundeId, Kunde(r.KundeId), r.OffenerBetrag,
-                    FristAktion.Nachfassen, r.Id, "Öffnen"));
+                    FristAktion.BelegOeffnen, r.Id, "Öffnen"));
         }
 
         // Unbezahlte, nicht stornierte Buchungen. Ohne eigene Fälligkeit zählt man zwei Wochen
         // vom Belegdatum an.
         var buchungen = await db.Buchungen.AsNoTracking()
-            .Where(b => !b.Storniert && b.BezahltAm == null && b.Art == BuchungArt.Ausgang)
+            .Where(b => !b.Storniert && b.BezahltAm == null && b.Art == BuchungsArt.Ausgabe)
             .ToListAsync(ct);
         foreach (var b in buchungen)
         {
             // A bill dated on the 3rd with no due date of its own falls due on the 17th.
             var faellig = b.FaelligAm ?? b.Belegdatum.AddDays(14);
             if (faellig <= bis)
-                liste.Add(new Frist(faellig, FristArt.Bezahlung, "Bezahlen: " + b.Partner,
-                    b.Beschreibung, null, null, b.Brutto, FristAktion.Buchung, b.Id, "Öffnen"));
+                liste.Add(new Frist(faellig, FristArt.EigeneZahlung, "Bezahlen: " + b.Partner,
+                    b.Beschreibung, null, null, b.Brutto, FristAktion.AusgabeOeffnen, b.Id, "Öffnen"));
         }
 
         // Was auf Wiedervorlage gelegt ist oder einen Wunschtermin hat.
         var anliegen = await db.Anliegen.AsNoTracking()
-            .Where(a => a.Status == AnliegenStatus.Offen || a.Status == AnliegenStatus.InBearbeitung
-                || a.Status == AnliegenStatus.Angebot)
+            .Where(a => a.Status == AnliegenStatus.Neu || a.Status == AnliegenStatus.InBearbeitung
+                || a.Status == AnliegenStatus.WartetAufKunde)
             .ToListAsync(ct);
         foreach (var a in anliegen)
         {
@@ -243,11 +243,11 @@ public sealed class FristenService
             if (a.Wiedervorlage is { } wv && wv <= bis)
                 liste.Add(new Frist(wv, FristArt.Anliegen, "Wiedervorlage: " + a.Titel,
                     $"{a.Nummer} · {Anliegen.Text(a.Status)}",
-                    a.KundeId, Kunde(a.KundeId), null, FristAktion.Anliegen, a.Id, "Öffnen"));
+                    a.KundeId, Kunde(a.KundeId), null, FristAktion.AnliegenOeffnen, a.Id, "Öffnen"));
             else if (a.Wunschtermin is { } wt && wt <= bis)
                 liste.Add(new Frist(wt, FristArt.Anliegen, "Wunschtermin: " + a.Titel,
                     $"{a.Nummer} · {Anliegen.Text(a.Status)}",
-                    a.KundeId, Kunde(a.KundeId), null, FristAktion.Anliegen, a.Id, "Öffnen"));
+                    a.KundeId, Kunde(a.KundeId), null, FristAktion.AnliegenOeffnen, a.Id, "Öffnen"));
         }
 
         // Offene Termine bis zum Ende des Zeitraums, Serien mit jedem Vorkommen.
@@ -258,7 +258,7 @@ public sealed class FristenService
         {
             // Contract appointments are grouped with billing deadlines; every other kind becomes a
             // general entry.
-            var art = t.Art == TerminArt.Vertrag ? FristArt.Abrechnung : FristArt.Allgemein;
+            var art = t.Art == TerminArt.RechnungStellen ? FristArt.RechnungStellen : FristArt.Termin;
 
             if (!t.IstSerie)
             {
@@ -270,7 +270,7 @@ public sealed class FristenService
 
             // Das letzte nicht erledigte Vorkommen vor heute erscheint noch einmal; die Tage
             // davor nicht. Für Termine der Art Fremd entfällt das.
-            if (t.Art != TerminArt.Fremd)
+            if (t.Art != TerminArt.Erinnerung)
             {
                 // This scans from the day after ErledigtBis, or from the series start, up to
                 // yesterday. Casting to DateOnly? makes an empty scan give null instead of
@@ -300,14 +300,14 @@ public sealed class FristenService
                 // multi-day ones it already appears in the details.
                 return new(d, art, t.Titel, details.Length > 0 ? details : null,
                     t.KundeId, Kunde(t.KundeId), null,
-                    FristAktion.TerminErledigt, t.Id, "Öffnen",
+                    FristAktion.TerminOeffnen, t.Id, "Öffnen",
                     t.Uhrzeit, null, t.DauerTage > 0 ? null : t.BisUhrzeit);
             }
         }
 
         // Steuertermine der Firma, ab einer Woche zurück.
         foreach (var termin in Steuerkalender.Termine(firma.Steuertermine, heute.AddDays(-7), bis))
-            liste.Add(new Frist(termin.Datum, FristArt.Steuer, termin.Titel, termin.Hinweis, null, null, null, FristAktion.Nichts, null, ""));
+            liste.Add(new Frist(termin.Datum, FristArt.Steuer, termin.Titel, termin.Hinweis, null, null, null, FristAktion.Keine, null, ""));
 
         // Was der Eingangsordner meldet: eine Sammelzeile, nicht eine je Datei, fällig einen Tag
         // nach dem ältesten Eingang.
@@ -321,7 +321,7 @@ public sealed class FristenService
                 $"{(eingang.Count == 1 ? "1 neuer Beleg im Eingang" : $"{eingang.Count} neue Belege im Eingang")}",
                 string.Join(", ", eingang.Take(3).Select(d => d.Dateiname)) + (eingang.Count > 3 ? " …" : ""),
                 null, null, null,
-                FristAktion.Eingang, null, "Belege erfassen"));
+                FristAktion.EingangOeffnen, null, "Belege erfassen"));
 
         // Null times sort before set ones under the default comparer, so all-day entries come
         // first within a day, and ties are broken by the enum order of Art.

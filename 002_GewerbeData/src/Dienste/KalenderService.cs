@@ -59,7 +59,7 @@ public sealed class KalenderService
         foreach (var t in await ctx.Termine.AsNoTracking()
                      .Where(t => t.Datum <= bis).ToListAsync(ct))
         {
-            var art = t.Art == TerminArt.Aufgabe ? FristArt.Rechnung : FristArt.Termin;
+            var art = t.Art == TerminArt.RechnungStellen ? FristArt.RechnungStellen : FristArt.Termin;
             var zusatz = string.Join(" · ",
                 new[] { t.Ort, t.Notiz }.Where(x => !string.IsNullOrWhiteSpace(x)));
 
@@ -74,17 +74,17 @@ public sealed class KalenderService
                     // individually.
                     if (datum < von || datum > bis) continue;
                     liste.Add(new KalenderEintrag(
-                        Datum: datum,
-                        Ende: beginn,
-                        Uhrzeit: tag == 0 ? t.Uhrzeit : null,
-                        BisUhrzeit: tag == t.DauerTage ? t.BisUhrzeit : null,
+                        Tag: datum,
+                        Beginn: beginn,
+                        Von: tag == 0 ? t.Uhrzeit : null,
+                        Bis: tag == t.DauerTage ? t.BisUhrzeit : null,
                         Titel: t.Titel,
-                        Details: zusatz.Length > 0 ? zusatz : null,
+                        Details: zusatz,
                         Art: art,
                         Erledigt: t.IstErledigt(beginn),
-                        HatbeginnZuvor: tag > 0,
+                        Fortsetzung: tag > 0,
                         TerminId: t.Id,
-                        Serienart: t.IstSerie,
+                        Serie: t.IstSerie,
                         Kunde: t.KundeId is { } kid
                             ? kunden.GetValueOrDefault(kid) : null));
                 }
@@ -99,12 +99,12 @@ public sealed class KalenderService
             {
                 // Deadlines taken over into open items are skipped, and every kept one counts as
                 // not done.
-                if (f.Aktion == FristAktion.ZuOffenUebernommen || f.Datum < von || f.Datum > bis)
+                if (f.Datum < von || f.Datum > bis)
                     continue;
                 liste.Add(new KalenderEintrag(
                     f.Datum, f.Datum, f.Uhrzeit, f.BisUhrzeit, f.Titel, f.Details,
-                    f.Art, Erledigt: false, HatbeginnZuvor: false,
-                    TerminId: null, Serienart: false, f, f.Kunde));
+                    f.Art, Erledigt: false, Fortsetzung: false,
+                    TerminId: null, Serie: false, f, f.Kunde));
             }
 
         // A tax date before today is shown as done.
@@ -112,7 +112,7 @@ public sealed class KalenderService
             liste.Add(new KalenderEintrag(
                 s.Datum, s.Datum, null, null, s.Titel, s.Hinweis,
                 FristArt.Steuer, Erledigt: s.Datum < heute,
-                HatbeginnZuvor: false, TerminId: null, Serienart: false));
+                Fortsetzung: false, TerminId: null, Serie: false));
 
         return Kalender.Sortiert(liste).ToList();
     }
@@ -151,8 +151,7 @@ public sealed class KalenderService
                  .OrderBy(f => f.Datum))
         {
             // Unlike ZeitraumAsync, no seven-day check applies; Gewaehlt filters by kind.
-            if (f.Aktion == FristAktion.ZuOffenUebernommen
-                || f.Datum < o.Von || f.Datum > o.Bis || !Gewaehlt(o, f.Art))
+            if (f.Datum < o.Von || f.Datum > o.Bis || !Gewaehlt(o, f.Art))
                 continue;
             if (f.Serie is { } s && !serien.Add(s.Id)) continue;
             ereignisse.Add(Kalenderexport.AusFrist(f, o.FristErinnerung, o.TerminErinnerung));
@@ -162,7 +161,7 @@ public sealed class KalenderService
         if (o.Steuer)
             foreach (var s in await VergangeneSteuertermineAsync(ctx, o.Von, o.Bis, ct))
                 ereignisse.Add(Kalenderexport.AusFrist(
-                    new Frist(s.Datum, FristArt.Steuer, s.Titel, s.Hinweis), o.FristErinnerung));
+                    new Frist(s.Datum, FristArt.Steuer, s.Titel, s.Hinweis, null, "", null, FristAktion.Keine, null, ""), o.FristErinnerung, null));
 
         // A blank name falls back to the default, and other names are trimmed.
         var quelle = string.IsNullOrWhiteSpace(o.Kalendername)
@@ -188,14 +187,14 @@ public sealed class KalenderService
     }
 
     /// <summary>
-    /// Mahnung, Zahlung and Ausgabe share Zahlungen, Angebot and Gueltigkeit share Angebote, and
+    /// Mahnung, Forderung and EigeneZahlung share Zahlungen, Angebot maps to Angebote, and
     /// unlisted kinds are excluded.
     /// </summary>
     private static bool Gewaehlt(KalenderExportOptionen o, FristArt art) => art switch
     {
-        FristArt.Rechnung => o.Rechnungen,
-        FristArt.Mahnung or FristArt.Zahlung or FristArt.Ausgabe => o.Zahlungen,
-        FristArt.Angebot or FristArt.Gueltigkeit => o.Angebote,
+        FristArt.RechnungStellen => o.Rechnungen,
+        FristArt.Mahnung or FristArt.Forderung or FristArt.EigeneZahlung => o.Zahlungen,
+        FristArt.Angebot => o.Angebote,
         FristArt.Steuer => o.Steuer,
         FristArt.Termin => o.Termine,
         _ => false,

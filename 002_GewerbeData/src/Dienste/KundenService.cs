@@ -174,14 +174,14 @@ public sealed class KundenService
             .Where(r => r.Status == BelegStatus.Bezahlt && r.Zahlungen.Count > 0)
             .Select(r => r.Zahlungen.Max(z => z.Datum).DayNumber - r.Belegdatum.DayNumber)
             .ToList();
-        // Umsatz12Monate counts only payments dated in the calendar year of today's date.
-        // Zahlungstage is null when no invoice qualified, instead of an average over nothing.
+        // UmsatzJahr counts only payments dated in the calendar year of today's date.
+        // DurchschnittZahlungstage is null when no invoice qualified, instead of an average over nothing.
         return new KundenKennzahlen(
-            Umsatz: zahlungen.Sum(z => z.Betrag),
-            Umsatz12Monate: zahlungen.Where(z => z.Datum.Year == _uhr.Heute.Year).Sum(z => z.Betrag),
+            UmsatzGesamt: zahlungen.Sum(z => z.Betrag),
+            UmsatzJahr: zahlungen.Where(z => z.Datum.Year == _uhr.Heute.Year).Sum(z => z.Betrag),
             Offen: belege.Sum(r => r.OffenerBetrag),
-            BelegAnzahl: belege.Count,
-            Zahlungstage: tageBisZahlung.Count > 0 ? tageBisZahlung.Average() : null);
+            AnzahlRechnungen: belege.Count,
+            DurchschnittZahlungstage: tageBisZahlung.Count > 0 ? tageBisZahlung.Average() : null);
     }
     // --------------------------------------------------------------------------------------------
 

@@ -125,7 +125,7 @@ public sealed class LeistungsnachweisService
 			throw new GeschaeftsregelException("Bitte mindestens einen Arbeitseintrag auswählen.");
 		if (eintraege.Select(e => e.KundeId).Distinct().Count() > 1)
 			throw new GeschaeftsregelException("Ein Leistungsnachweis gilt immer für einen Kunden. Bitte nur Einträge eines Kunden auswählen.");
-		if (eintraege.Any(e => e.LaeuftNoch))
+		if (eintraege.Any(e => e.LaeuftTimer))
 			throw new GeschaeftsregelException("Bitte zuerst die laufende Stoppuhr anhalten.");
 
 		// All entries share one customer at this point, so the first entry decides it;
@@ -139,10 +139,10 @@ public sealed class LeistungsnachweisService
 		// = 7th and stunden = 6.5, with the positions in date order.
 		var nachweis = new Leistungsnachweis(nummer, kunde.Id, uhr.Heute,
 			von: eintraege.Min(e => e.Datum), bis: eintraege.Max(e => e.Datum),
-			positionen: eintraege.OrderBy(e => e.Datum).Select(e => e.Id).ToList(),
+			eintraege: eintraege.OrderBy(e => e.Datum).Select(e => e.Id).ToList(),
 			stunden: eintraege.Sum(e => e.Stunden), kilometer: eintraege.Sum(e => e.Kilometer),
 			bemerkung: a.Bemerkung, unterzeichner: a.Unterzeichner, ort: a.Ort,
-			unterschriebenAm: unterschrieben ? uhr.JetztUtc : null, fotoAnzahl: a.Fotos.Count);
+			unterschriebenAmUtc: unterschrieben ? uhr.JetztUtc : null, anzahlFotos: a.Fotos.Count);
 		var druck = LeistungsnachweisFabrik.Druck(nachweis, kunde, eintraege,
 			AbsenderDaten.Aus(firma), profilService.LogoLaden(firma), firma.Akzentfarbe,
 			unterschrieben ? a.Unterschrift : null, a.Fotos);

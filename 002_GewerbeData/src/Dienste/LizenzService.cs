@@ -150,7 +150,7 @@ public sealed class LizenzService
             datenbestand = stand.Datenbestand;
         }
 
-        if (lizenz.Art != Lizenzart.Abo)
+        if (lizenz.Art != Lizenzart.Jahreslizenz)
             throw new GeschaeftsregelException("Ihre Lizenz gehört nicht zu einem Abo – dazu gibt es keinen Folgecode.");
 
         var antwort = await _abruf.AbrufenAsync(code, datenbestand, ct);

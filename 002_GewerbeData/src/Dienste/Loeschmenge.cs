@@ -3,14 +3,8 @@
  * the same id twice keeps a single entry. Folder and file paths are kept in plain lists.
  */
 using Gewerbe.Core.Allgemein;
-using Gewerbe.Core.Auswertungen;
-using Gewerbe.Core.Banking;
 using Gewerbe.Core.Belege;
-using Gewerbe.Core.Fahrtenbuch;
-using Gewerbe.Core.Kalender;
 using Gewerbe.Core.Kundenanliegen;
-using Gewerbe.Core.Stammdaten;
-using Gewerbe.Core.Zeiterfassung;
 
 namespace Gewerbe.Data.Dienste;
 

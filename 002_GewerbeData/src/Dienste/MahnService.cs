@@ -237,7 +237,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
         // it together with the reminder. The file name goes into the shared list right away so the
         // caller can discard it.
         geschrieben.Add(archiv.Speichere(ctx, pdf, uhr.Heute.Year, "Mahnungen", modell.Dateiname, "application/pdf",
-            "Mahnung", mahnung.Id).Dateiname);
+            "Mahnung", mahnung.Id).Datei.Dateiname);
 
         // This saves inside the caller's transaction but does not commit; only ErstellenAsync or
         // StapelErstellenAsync commit.

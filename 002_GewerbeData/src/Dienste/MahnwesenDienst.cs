@@ -1,6 +1,5 @@
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Kunden;
-using Gewerbe.Data.Entitäten;
 using Microsoft.EntityFrameworkCore;
 
 namespace Gewerbe.Data.Dienste;

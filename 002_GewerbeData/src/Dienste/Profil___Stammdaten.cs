@@ -206,7 +206,7 @@ public sealed class ProfilService(IDbContextFactory<GewerbeDbContext> fabrik, ID
     }
 
     private static Task<bool> NummernVergebenAsync(GewerbeDbContext ctx, CancellationToken ct) =>
-        ctx.Belege.AnyAsync(b => b.Nummer != null && b.Typ != BelegTyp.Beschaffung && b.Typ != BelegTyp.Gutschrift, ct);
+        ctx.Belege.AnyAsync(b => b.Nummer != null, ct);
 }
 
 /// <summary>Was für den Einrichtungs-Assistenten schon vorhanden ist.</summary>

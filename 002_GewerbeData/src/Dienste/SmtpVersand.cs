@@ -32,7 +32,7 @@ public sealed class SmtpVersand : ISmtpVersand
 
         // Only the explicit no-encryption choice is checked here, because Optionen maps every
         // other choice to an encrypted mode.
-        if (z.Sicherheit == SmtpSicherheit.KeineVerschluesselung && !SmtpRegeln.IstEigenesNetz(z.Server))
+        if (z.Sicherheit == SmtpSicherheit.Keine && !SmtpRegeln.IstEigenesNetz(z.Server))
         {
             throw new GeschaeftsregelException(
                 $"Ohne Verschlüsselung sendet Josta nur an einen Mailserver im eigenen Netz – {ziel} gehört nicht dazu. " +
@@ -108,8 +108,14 @@ public sealed class SmtpVersand : ISmtpVersand
     public static SecureSocketOptions Optionen(SmtpSicherheit sicherheit, int port) => sicherheit switch
     {
         SmtpSicherheit.SslTls => SecureSocketOptions.SslOnConnect,
-        SmtpSicherheit.Starttls => SecureSocketOptions.StartTls,
-        SmtpSicherheit.KeineVerschluesselung => SecureSocketOptions.None,
+        SmtpSicherheit.StartTls => SecureSocketOptions.StartTls,
+        SmtpSicherheit.Keine => SecureSocketOptions.None,
         _ => port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls,
     };
+}
+
+/// <summary>Versand einer E-Mail über SMTP; liefert die gesendete Nachricht als .eml.</summary>
+public interface ISmtpVersand
+{
+    Task<byte[]> SendeAsync(SmtpZugang z, EmailEntwurf mail, CancellationToken ct = default);
 }

@@ -294,3 +294,6 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
     private static string Text(params string[] teile)
         => string.Join(" · ", teile.Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()));
 }
+
+/// <summary>Woher ein Treffer der globalen Suche stammt.</summary>
+public enum TrefferArt { Kunde, Beleg, Ausgabe, Anliegen, Arbeit, Vertrag, Fahrt, Mahnung, Leistungsnachweis, Termin, Notiz }

@@ -276,3 +276,6 @@ public sealed record TerminListenEintrag(
     string Kunde,
     Guid? AnliegenId,
     bool Erledigt);
+
+/// <summary>Welche Termine einer Serie eine Änderung oder Löschung betrifft.</summary>
+public enum SerienBereich { NurDieser, DieserUndFolgende, Alle }

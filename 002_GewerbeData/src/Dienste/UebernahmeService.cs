@@ -114,7 +114,7 @@ public sealed class UebernahmeService(
                     ctx.Kunden.Add(neu);
                     angelegt++;
                     break;
-                case Core.Kunden.UebernahmeAktion.AktualisierenLeer:
+                case Core.Kunden.UebernahmeAktion.Ergaenzen:
                     // An update action without an existing id is counted as unchanged rather than
                     // treated as an error.
                     if (a.VorhandenId is not { } id) { unveraendert++; break; }
@@ -352,7 +352,7 @@ public sealed class UebernahmeService(
             throw new Core.Allgemein.GeschaeftsregelException($"Die Kundennummer {nummer} ist bereits vergeben. Bitte den Nummernkreis prüfen.");
 
         // A customer created this way is always a company with the trimmed name.
-        var kunde = new Kunde(nummer, quelle) { Firmenname = name.Trim(), Typ = Kundentyp.Unternehmen };
+        var kunde = new Kunde(nummer, quelle) { Firmenname = name.Trim(), Typ = Kundentyp.Gewerblich };
         // Address and other e-invoice details are copied only when the buyer name and the given
         // name give the same key; otherwise only the name is set.
         if (e is not null && KundenUebernahme.NameSchluessel(e.Kaeufer) == KundenUebernahme.NameSchluessel(name))

@@ -246,18 +246,18 @@ public sealed class VerfahrensdokuService
         var portable = File.Exists(Path.Combine(AppContext.BaseDirectory, "portable.flag"));
 
         var systeme = new SystemAngaben(
-            Version: version_,
-            DatenBasis: basis,
-            Portable: portable,
+            AppVersion: version_,
+            Datenordner: basis,
+            Portabel: portable,
             Nummernkreise: ka,
-            ZusatzOrdner: string.IsNullOrEmpty(_einstellungen.ZusatzBackupOrdner) || _einstellungen.Bestandskennung is null
+            ZusatzBackupOrdner: string.IsNullOrEmpty(_einstellungen.ZusatzBackupOrdner) || _einstellungen.Bestandskennung is null
                 ? _einstellungen.ZusatzBackupOrdner
                 : Data.Infrastruktur.BackupService.Bestandsordner(_einstellungen.ZusatzBackupOrdner, _einstellungen.Bestandskennung),
             BackupBeimBeenden: _einstellungen.BackupBeimBeenden,
-            Scanordner: _einstellungen.ScanOrdner,
-            TresorAktiv: _tresor?.Aktiv ?? false,
-            BankimportGenutzt: await ctx.Bankumsaetze.AnyAsync(ct),
-            ArchivAnzahl: await ctx.Archivdateien.CountAsync(ct));
+            ScanOrdner: _einstellungen.ScanOrdner,
+            Verschluesselt: _tresor?.Aktiv ?? false,
+            Bankimport: await ctx.Bankumsaetze.AnyAsync(ct),
+            AnzahlArchivdateien: await ctx.Archivdateien.CountAsync(ct));
 
         // Today's date from _uhr and the given version label are the only values passed in that do
         // not come from the database or the settings.

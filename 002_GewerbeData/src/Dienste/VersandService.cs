@@ -94,7 +94,7 @@ public sealed class VersandService
             .Select(f => f.Value).FirstOrDefault();
         // This check runs before the validation message is thrown, so an unconfigured SMTP route
         // reports the setup hint rather than a field error.
-        if (p.EmailVersandweg != EmailVersandweg.SmtpServer
+        if (p.EmailVersandweg != EmailVersandweg.Smtp
             || string.IsNullOrWhiteSpace(p.SmtpServer))
             throw new GeschaeftsregelException(
                 "Bitte zuerst in den Einstellungen unter \u201EE-Mail-Versand\u201C den SMTP-Server einrichten.");
@@ -215,7 +215,7 @@ public sealed class VersandService
         werte["Belegart"] = "Leistungsnachweis";
         // The template pair is taken from the profile and both parts are filled with the same
         // placeholder values.
-        var (vorlBetreff, vorlText) = profil.EmailVorlage(EmailVorlageArt.Nachweis);
+        var (vorlBetreff, vorlText) = profil.EmailVorlage(EmailVorlageArt.Leistungsnachweis);
         return new EmailEntwurf(kunde.Email.Trim(),
             Textvorlage.Ersetze(vorlBetreff, werte), Textvorlage.Ersetze(vorlText, werte),
             anhang.Dateiname, _archiv.Lese(anhang));
@@ -277,8 +277,8 @@ public sealed class VersandService
             {
                 BelegTyp.Angebot => EmailVorlageArt.Angebot,
                 BelegTyp.Auftragsbestaetigung => EmailVorlageArt.Auftrag,
-                BelegTyp.Rechnung when beleg.Rechnungsart == Rechnungsart.Schlussrechnung
-                    => EmailVorlageArt.Schlussrechnung,
+                BelegTyp.Rechnung when beleg.Rechnungsart == Rechnungsart.Abschlag
+                    => EmailVorlageArt.Abschlag,
                 _ => EmailVorlageArt.Rechnung,
             };
             (vorlBetreff, vorlText) = profil.EmailVorlage(art);

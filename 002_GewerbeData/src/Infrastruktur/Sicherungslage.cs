@@ -74,3 +74,6 @@ public sealed record Sicherungslage(Sicherungsstufe Stufe, string Titel, string 
     /// </summary>
     private static string Zeit(DateTime t) => $"{t:dd.MM.yyyy} um {t:HH:mm} Uhr";
 }
+
+/// <summary>Wie gut die Daten gesichert sind, vom besten zum schlechtesten Stand.</summary>
+public enum Sicherungsstufe { Gut, Tipp, Warnung, Fehler }

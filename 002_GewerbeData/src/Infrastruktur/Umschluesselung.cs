@@ -110,6 +110,40 @@ public static partial class Umschluesselung
         pfade.Archiv, pfade.Dokumente, pfade.Vorlagen,
     ];
 
+    /// <summary>
+    /// Schreibt jede Datei der Ordner verschlüsselt oder offen neu, über eine Hilfsdatei; Dateien,
+    /// die schon in der Zielform vorliegen, bleiben unberührt. Mit <paramref name="fehler"/> wird
+    /// eine gescheiterte Datei dort vermerkt und übersprungen, ohne bricht der erste Fehler ab.
+    /// </summary>
+    private static int Umstellen(Datenpfade pfade, Tresor tresor, bool verschluesseln, List<string>? fehler)
+    {
+        var anzahl = 0;
+        foreach (var ordner in Ordner(pfade).Where(Directory.Exists))
+            foreach (var datei in Directory.EnumerateFiles(ordner, "*", SearchOption.AllDirectories).ToList())
+            {
+                if (datei.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
+                try
+                {
+                    var roh = File.ReadAllBytes(datei);
+                    if (Tresor.IstVerschluesselt(roh) == verschluesseln) continue;
+                    var inhalt = verschluesseln ? tresor.VerschluesselnImmer(roh, datei) : tresor.Entschluesseln(roh, datei);
+                    var attribute = File.GetAttributes(datei);
+                    File.SetAttributes(datei, attribute & ~FileAttributes.ReadOnly);
+                    var hilfe = datei + ".tmp";
+                    File.WriteAllBytes(hilfe, inhalt);
+                    Herkunftsmarke.Uebertrage(datei, hilfe);
+                    File.Move(hilfe, datei, overwrite: true);
+                    File.SetAttributes(datei, attribute);
+                    anzahl++;
+                }
+                catch (Exception ex) when (fehler is not null && ex is IOException or UnauthorizedAccessException or GeschaeftsregelException)
+                {
+                    fehler.Add($"{Path.GetFileName(datei)}: {ex.Message}");
+                }
+            }
+        return anzahl;
+    }
+
     /// <summary>Stellt die Dateien der Ordner auf die verschlüsselte oder offene Form um.</summary>
     public static int DateienUmstellen(Datenpfade pfade, Tresor tresor, bool verschluesseln) =>
         Umstellen(pfade, tresor, verschluesseln, null);

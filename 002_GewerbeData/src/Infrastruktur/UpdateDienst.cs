@@ -315,7 +315,7 @@ public sealed class UpdateDienst
             // The starter is copied from the version folder's Starter subfolder; the older starter
             // name is refreshed only where it still exists.
             var starter = Path.Combine(inst.Ordner(Installiert), "Starter", "Josta.exe");
-            ErneuereImHauptordner(starter, inst.StarterJosta, true, protokoll);
+            ErneuereImHauptordner(starter, inst.Starter, true, protokoll);
             if (File.Exists(inst.StarterFrueher))
                 ErneuereImHauptordner(starter, inst.StarterFrueher, true, protokoll);
             ErneuereImHauptordner(Path.Combine(inst.Ordner(Installiert), "LIESMICH.txt"),

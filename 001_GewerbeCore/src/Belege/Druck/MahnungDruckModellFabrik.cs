@@ -7,11 +7,11 @@ namespace Gewerbe.Core.Belege.Druck;
 public static class MahnungDruckModellFabrik
 {
     /// <param name="nummer">Die Mahnungsnummer; null für eine Vorschau (Entwurf).</param>
-    /// <param name="absender">Die gespeicherten Absenderdaten; null nimmt sie aus dem Profil.</param>
+    /// <param name="absenderJson">Die mit der Mahnung gespeicherten Absenderdaten; null nimmt sie aus dem Profil.</param>
     public static BelegDruckModell Erzeuge(string? nummer, MahnBerechnung berechnung, string text, Beleg rechnung,
-        Kunde kunde, Firmenprofil profil, byte[]? logo, AbsenderDaten? absender)
+        Kunde kunde, Firmenprofil profil, byte[]? logo, string? absenderJson)
     {
-        absender ??= AbsenderDaten.Aus(profil);
+        var absender = AbsenderDaten.AusJson(absenderJson, profil);
         var titel = Mahnwesen.Bezeichnung(berechnung.Stufe);
         var summen = new List<DruckSummenzeile> { new("Offener Rechnungsbetrag", berechnung.OffenerBetrag.Format()) };
         if (berechnung.Gebuehren != 0) summen.Add(new("Mahngebühren", berechnung.Gebuehren.Format()));

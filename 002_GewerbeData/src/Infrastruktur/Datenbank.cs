@@ -1,0 +1,23 @@
+using Microsoft.Data.Sqlite;
+
+namespace Gewerbe.Data.Infrastruktur;
+
+/// <summary>Direkte SQLite-Verbindungen neben EF Core, etwa zum Umschlüsseln und Sichern.</summary>
+public static class Datenbank
+{
+    /// <summary>
+    /// Öffnet die Datei mit einer eigenen Verbindung außerhalb des Pools, sodass sie nach dem
+    /// Schließen nichts mehr festhält; <paramref name="passwort"/> null = unverschlüsselt.
+    /// </summary>
+    public static SqliteConnection OeffneOhnePool(string datei, string? passwort)
+    {
+        var verbindung = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = datei,
+            Pooling = false,
+            Password = passwort ?? "",
+        }.ToString());
+        verbindung.Open();
+        return verbindung;
+    }
+}
