@@ -30,6 +30,6 @@ internal sealed class AuditEintragKonfiguration : IEntityTypeConfiguration<Audit
         // this index, because EntitaetTyp comes first.
         b.HasIndex(x => new { x.EntitaetTyp, x.EntitaetId });
         b.Property(x => x.Hash).HasMaxLength(64);
-        b.Property(x => x.VorgaengerHash).HasMaxLength(64);
+        b.Property(x => x.VorgaengerHash).IsRequired().HasMaxLength(64);
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 
 namespace Gewerbe.Data.Infrastruktur;
 
@@ -20,4 +21,8 @@ public static class Datenbank
         verbindung.Open();
         return verbindung;
     }
+
+    /// <summary>Richtet einen Kontext auf die Datenbankdatei ein; <paramref name="passwort"/> null = unverschlüsselt.</summary>
+    public static DbContextOptionsBuilder Konfiguriere(DbContextOptionsBuilder optionen, string datei, string? passwort) =>
+        optionen.UseSqlite(new SqliteConnectionStringBuilder { DataSource = datei, Password = passwort ?? "" }.ToString());
 }

@@ -17,50 +17,6 @@ namespace Gewerbe.Data.Migrationen{
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.CreateTable(
-                name: "Bankumsaetze",
-                columns: table => new
-                {
-                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    BelegId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    Betrag = table.Column<long>(type: "INTEGER", nullable: false),
-                    BuchungId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    Buchungsdatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    Hash = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                    Iban = table.Column<string>(type: "TEXT", maxLength: 34, nullable: true),
-                    ImportId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    Konto = table.Column<string>(type: "TEXT", maxLength: 34, nullable: true),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
-                    Referenz = table.Column<string>(type: "TEXT", nullable: true),
-                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    Valuta = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    Verwendungszweck = table.Column<string>(type: "TEXT", nullable: false),
-                    Waehrung = table.Column<string>(type: "TEXT", nullable: false),
-                    ZahlungId = table.Column<Guid>(type: "TEXT", nullable: true)
-                },
-                constraints: table =>
-                {
-                    table.PrimaryKey("PK_Bankumsaetze", x => x.Id);
-                });
-
-            migrationBuilder.CreateTable(
-                name: "Basiszinsen",
-                columns: table => new
-                {
-                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    GueltigAb = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Satz = table.Column<long>(type: "INTEGER", nullable: false)
-                },
-                constraints: table =>
-                {
-                    table.PrimaryKey("PK_Basiszinsen", x => x.Id);
-                });
-
             migrationBuilder.AddColumn<string>(
                 name: "DatevBeraternummer",
                 table: "Firmenprofile",
@@ -217,27 +173,11 @@ namespace Gewerbe.Data.Migrationen{
                 nullable: false,
                 defaultValue: 0);
 
-            migrationBuilder.CreateTable(
-                name: "Termine",
-                columns: table => new
-                {
-                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    AnliegenId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    Art = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    Datum = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Erledigt = table.Column<bool>(type: "INTEGER", nullable: false),
-                    ErledigtAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    KundeId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
-                    Titel = table.Column<string>(type: "TEXT", nullable: false),
-                    Uhrzeit = table.Column<TimeOnly>(type: "TEXT", nullable: true)
-                },
-                constraints: table =>
-                {
-                    table.PrimaryKey("PK_Termine", x => x.Id);
-                });
+            migrationBuilder.AddColumn<Guid>(
+                name: "AnliegenId",
+                table: "Belege",
+                type: "TEXT",
+                nullable: true);
 
             migrationBuilder.CreateTable(
                 name: "Anliegen",
@@ -303,40 +243,81 @@ namespace Gewerbe.Data.Migrationen{
                         onDelete: ReferentialAction.Restrict);
                 });
 
-            migrationBuilder.AddColumn<Guid>(
-                name: "AnliegenId",
-                table: "Belege",
-                type: "TEXT",
-                nullable: true);
-
             migrationBuilder.CreateTable(
-                name: "WiederkehrendeRechnungen",
+                name: "Bankumsaetze",
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    Aktiv = table.Column<bool>(type: "INTEGER", nullable: false),
-                    AnzahlErzeugt = table.Column<int>(type: "INTEGER", nullable: false),
-                    Beginn = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Betreff = table.Column<string>(type: "TEXT", nullable: false),
-                    Bezeichnung = table.Column<string>(type: "TEXT", nullable: false),
-                    Ende = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    BelegId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Betrag = table.Column<long>(type: "INTEGER", nullable: false),
+                    BuchungId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Buchungsdatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
                     ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
                     GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    Intervall = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    KundeId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    LetzteErzeugung = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    NaechstesDatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    PositionenJson = table.Column<string>(type: "TEXT", nullable: false)
+                    Hash = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                    Iban = table.Column<string>(type: "TEXT", maxLength: 34, nullable: true),
+                    ImportId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Konto = table.Column<string>(type: "TEXT", maxLength: 34, nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: false),
+                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
+                    Referenz = table.Column<string>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    Valuta = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    Verwendungszweck = table.Column<string>(type: "TEXT", nullable: false),
+                    Waehrung = table.Column<string>(type: "TEXT", nullable: false),
+                    ZahlungId = table.Column<Guid>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {
-                    table.PrimaryKey("PK_WiederkehrendeRechnungen", x => x.Id);
-                    table.ForeignKey(
-                        name: "FK_WiederkehrendeRechnungen_Kunden_KundeId",
-                        column: x => x.KundeId,
-                        principalTable: "Kunden",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Restrict);
+                    table.PrimaryKey("PK_Bankumsaetze", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Basiszinsen",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    GueltigAb = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    Satz = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Basiszinsen", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Buchungen",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Art = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    Belegdatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    Belegnummer = table.Column<string>(type: "TEXT", nullable: true),
+                    Beschreibung = table.Column<string>(type: "TEXT", nullable: false),
+                    BezahltAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    Brutto = table.Column<long>(type: "INTEGER", nullable: false),
+                    ERechnungFormat = table.Column<string>(type: "TEXT", nullable: true),
+                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    FaelligAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IstERechnung = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Kategorie = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
+                    Nummer = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                    Nutzungsdauer = table.Column<int>(type: "INTEGER", nullable: true),
+                    Partner = table.Column<string>(type: "TEXT", nullable: false),
+                    Steuer = table.Column<long>(type: "INTEGER", nullable: false),
+                    Storniert = table.Column<bool>(type: "INTEGER", nullable: false),
+                    StornoGrund = table.Column<string>(type: "TEXT", nullable: true),
+                    UstSatz = table.Column<long>(type: "INTEGER", nullable: false),
+                    Wiederkehrend = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Zahlungsart = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Buchungen", x => x.Id);
                 });
 
             migrationBuilder.CreateTable(
@@ -384,6 +365,63 @@ namespace Gewerbe.Data.Migrationen{
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Restrict);
                 });
+
+            migrationBuilder.CreateTable(
+                name: "Termine",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AnliegenId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Art = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    Datum = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    Erledigt = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ErledigtAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    KundeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
+                    Titel = table.Column<string>(type: "TEXT", nullable: false),
+                    Uhrzeit = table.Column<TimeOnly>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Termine", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "WiederkehrendeRechnungen",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Aktiv = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AnzahlErzeugt = table.Column<int>(type: "INTEGER", nullable: false),
+                    Beginn = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    Betreff = table.Column<string>(type: "TEXT", nullable: false),
+                    Bezeichnung = table.Column<string>(type: "TEXT", nullable: false),
+                    Ende = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Intervall = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    KundeId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    LetzteErzeugung = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    NaechstesDatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                    PositionenJson = table.Column<string>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_WiederkehrendeRechnungen", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_WiederkehrendeRechnungen_Kunden_KundeId",
+                        column: x => x.KundeId,
+                        principalTable: "Kunden",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Restrict);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Belege_AnliegenId",
+                table: "Belege",
+                column: "AnliegenId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_Anliegen_KundeId_EingangAm",
@@ -449,9 +487,20 @@ namespace Gewerbe.Data.Migrationen{
                 unique: true);
 
             migrationBuilder.CreateIndex(
-                name: "IX_Belege_AnliegenId",
-                table: "Belege",
-                column: "AnliegenId");
+                name: "IX_Buchungen_Belegdatum",
+                table: "Buchungen",
+                column: "Belegdatum");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Buchungen_BezahltAm",
+                table: "Buchungen",
+                column: "BezahltAm");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Buchungen_Nummer",
+                table: "Buchungen",
+                column: "Nummer",
+                unique: true);
 
             migrationBuilder.CreateIndex(
                 name: "IX_Mahnungen_KundeId",

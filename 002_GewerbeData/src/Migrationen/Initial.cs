@@ -82,39 +82,6 @@ namespace Gewerbe.Data.Migrationen
                 });
 
             migrationBuilder.CreateTable(
-                name: "Buchungen",
-                columns: table => new
-                {
-                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                    Art = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    Belegdatum = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                    Belegnummer = table.Column<string>(type: "TEXT", nullable: true),
-                    Beschreibung = table.Column<string>(type: "TEXT", nullable: false),
-                    BezahltAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    Brutto = table.Column<long>(type: "INTEGER", nullable: false),
-                    ERechnungFormat = table.Column<string>(type: "TEXT", nullable: true),
-                    ErstelltAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    FaelligAm = table.Column<DateOnly>(type: "TEXT", nullable: true),
-                    GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    IstERechnung = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Kategorie = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
-                    Notiz = table.Column<string>(type: "TEXT", nullable: true),
-                    Nummer = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
-                    Nutzungsdauer = table.Column<int>(type: "INTEGER", nullable: true),
-                    Partner = table.Column<string>(type: "TEXT", nullable: false),
-                    Steuer = table.Column<long>(type: "INTEGER", nullable: false),
-                    Storniert = table.Column<bool>(type: "INTEGER", nullable: false),
-                    StornoGrund = table.Column<string>(type: "TEXT", nullable: true),
-                    UstSatz = table.Column<long>(type: "INTEGER", nullable: false),
-                    Wiederkehrend = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Zahlungsart = table.Column<string>(type: "TEXT", maxLength: 20, nullable: true)
-                },
-                constraints: table =>
-                {
-                    table.PrimaryKey("PK_Buchungen", x => x.Id);
-                });
-
-            migrationBuilder.CreateTable(
                 name: "Firmenprofile",
                 columns: table => new
                 {
@@ -130,9 +97,8 @@ namespace Gewerbe.Data.Migrationen
                     Finanzamt = table.Column<string>(type: "TEXT", nullable: false),
                     Firmenname = table.Column<string>(type: "TEXT", nullable: false),
                     GeaendertAm = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    Geschaeftsfuehrer = table.Column<string>(type: "TEXT", nullable: false),
-                    Gesellschafter = table.Column<string>(type: "TEXT", nullable: false),
                     Gewerbeamt = table.Column<string>(type: "TEXT", nullable: false),
+                    Handelsregister = table.Column<string>(type: "TEXT", nullable: false),
                     Iban = table.Column<string>(type: "TEXT", nullable: false),
                     InhaberNachname = table.Column<string>(type: "TEXT", nullable: false),
                     InhaberVorname = table.Column<string>(type: "TEXT", nullable: false),
@@ -148,9 +114,6 @@ namespace Gewerbe.Data.Migrationen
                     RechnungEinleitung = table.Column<string>(type: "TEXT", nullable: false),
                     RechnungSchluss = table.Column<string>(type: "TEXT", nullable: false),
                     Rechtsform = table.Column<string>(type: "TEXT", nullable: false),
-                    Registergericht = table.Column<string>(type: "TEXT", nullable: false),
-                    Registernummer = table.Column<string>(type: "TEXT", nullable: false),
-                    Sitz = table.Column<string>(type: "TEXT", nullable: false),
                     StandardUstSatz = table.Column<long>(type: "INTEGER", nullable: false),
                     StandardZahlungszielTage = table.Column<int>(type: "INTEGER", nullable: false),
                     Steuernummer = table.Column<string>(type: "TEXT", nullable: false),
@@ -390,22 +353,6 @@ namespace Gewerbe.Data.Migrationen
                 name: "IX_BelegPositionen_BelegId_Reihenfolge",
                 table: "BelegPositionen",
                 columns: new[] { "BelegId", "Reihenfolge" });
-
-            migrationBuilder.CreateIndex(
-                name: "IX_Buchungen_Belegdatum",
-                table: "Buchungen",
-                column: "Belegdatum");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_Buchungen_BezahltAm",
-                table: "Buchungen",
-                column: "BezahltAm");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_Buchungen_Nummer",
-                table: "Buchungen",
-                column: "Nummer",
-                unique: true);
 
             migrationBuilder.CreateIndex(
                 name: "IX_Ereignisse_KundeId_Zeitpunkt",
