@@ -39,7 +39,7 @@ public sealed class KundenService
 
     /// <summary>Alle Kunden für die Liste. Archivierte nur auf Wunsch.</summary>
     public async Task<IReadOnlyList<KundenListenEintrag>> ListeAsync(
-        bool mitArchivierten, CancellationToken ct = default)
+        bool mitArchivierten = false, CancellationToken ct = default)
     {
         await using var ctx = await _fabrik.CreateDbContextAsync(ct);
         // Sorting happens after loading, in memory, so the current culture's case-insensitive
