@@ -91,9 +91,9 @@ public sealed class ERechnungErzeuger : IERechnungErzeuger
 	public byte[] Xml(ERechnungQuelle q)
 	{
 		var d = Beschreibung(q);
-		// Format ZugferdCiiFactur is saved with the XRechnung profile and any other format with
+		// Format XRechnung is saved with the XRechnung profile and any other format with
 		// Basic; both use schema version 2.3.
-		var profil = q.Format == ERechnungFormat.ZugferdCiiFactur ? Profile.XRechnung : Profile.Basic;
+		var profil = q.Format == ERechnungFormat.XRechnung ? Profile.XRechnung : Profile.Basic;
 		using var ms = new MemoryStream();
 		d.Save(ms, ZUGFeRDVersion.Version23, profil);
 		return ms.ToArray();

@@ -16,6 +16,7 @@ public enum BelegTyp
     Stornorechnung,
     Auftragsbestaetigung,
     Rechnungskorrektur,
+    Gutschrift = Rechnungskorrektur,
 }
 
 /// <summary>
@@ -59,6 +60,7 @@ public enum Rechnungsart
     Abschlag,
     Schluss,
     Voll = Standard,
+    Teilrechnung = Abschlag,
 }
 
 /// <summary>Ausgabeformat der E-Rechnung (XRechnung/ZUGFeRD).</summary>

@@ -96,6 +96,9 @@ public enum PruefStufe
     Fehler,
     Warnung,
     Information,
+    Fachfehler = Fehler,
+    Hinweis = Warnung,
+    Auskunft = Information,
 }
 
 /// <summary>Vertrag des Bericht-Bauwerks (EÜR-Übersicht, E-Rechnung-Lesekopie).</summary>

@@ -12,7 +12,7 @@ namespace Gewerbe.Core.Finanzen;
 /// <param name="Text">Meldungstext des Regelwerks (samt Präfix durch die Auswertung).</param>
 /// <param name="Ort">Betroffener Pfad in der Datei, zum Beispiel „/ubl:Invoice/cbc:Note".</param>
 /// <param name="Regeltext">Wortlaut der zugehörigen Regel, sofern bekannt.</param>
-public sealed record PruefMeldung(string Code, PruefStufe Stufe, string Text, string Ort,
+public sealed record PruefMeldung(string Code, PruefStufe Stufe, string Text, string Ort = "",
     string? Regeltext = null)
 {
     /// <summary>Meldungscode, der eine unvollständige Auswertung kennzeichnet.</summary>
