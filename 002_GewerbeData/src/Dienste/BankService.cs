@@ -419,11 +419,11 @@ public sealed class BankService(
         Dictionary<Guid, string> kunden = await ctx.Kunden.AsNoTracking()
             .ToDictionaryAsync(k => k.Id, k => k.Anzeigename, ct);
 
-        // Loads only invoices with status Versendet, together with their payments, so the open
-        // amount can be computed in memory.
+        // Loads only open invoices, together with their payments, so the open amount can be
+        // computed in memory.
         List<Beleg> rechnungenDb = await ctx.Belege.AsNoTracking()
             .Include(b => b.Zahlungen)
-            .Where(b => b.Typ == BelegTyp.Rechnung && b.Status == BelegStatus.Versendet)
+            .Where(b => b.Typ == BelegTyp.Rechnung && b.Status == BelegStatus.Offen)
             .ToListAsync(ct);
 
         // IBANs je Kunde, von denen bereits zugeordnete Zahlungen kamen

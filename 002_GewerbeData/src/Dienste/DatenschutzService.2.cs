@@ -43,8 +43,8 @@ public sealed partial class DatenschutzService
 
         // Only the year of the latest payment per document is kept, since the trigger below
         // compares whole years.
-        var zahlungen = (await datenbank.Belege.AsNoTracking()
-                .SelectMany(b => b.Zahlungen.Select(z => new { BelegId = b.Id, z.Datum }))
+        var zahlungen = (await datenbank.Zahlungen.AsNoTracking()
+                .Select(z => new { z.BelegId, z.Datum })
                 .ToListAsync(abbruch))
             .GroupBy(z => z.BelegId)
             .ToDictionary(g => g.Key, g => g.Max(z => z.Datum.Year));

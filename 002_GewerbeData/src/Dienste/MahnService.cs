@@ -39,7 +39,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
             // Payments are loaded with each open invoice so that Mahnwesen.Vorschlaege has them in
             // memory; only issued invoices count, not drafts or paid ones.
             List<Beleg> offen = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen)
-                .Where(b => b.Typ == BelegTyp.Rechnung && b.Status == BelegStatus.Gestellt).ToListAsync(ct);
+                .Where(b => b.Typ == BelegTyp.Rechnung && b.Status == BelegStatus.Offen).ToListAsync(ct);
             Dictionary<Guid, string> kunden = await ctx.Kunden.AsNoTracking().ToDictionaryAsync(k => k.Id, k => k.Anzeigename, ct);
             List<Mahnung> mahnungen = await ctx.Mahnungen.AsNoTracking().ToListAsync(ct);
             // A customer id missing from the lookup shows as "?" and does not fail; the
@@ -73,7 +73,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
             // comparison.
             return mahnungen.Select(m => new MahnungListenEintrag(m.Id, m.Nummer, m.RechnungId, rechnungen.GetValueOrDefault(m.RechnungId)?.Nummer ?? "?",
                     m.KundeId, kunden.GetValueOrDefault(m.KundeId, "?"), m.Stufe, m.Datum, m.NeueFrist, m.Gesamt,
-                    rechnungen.GetValueOrDefault(m.RechnungId)?.Status == BelegStatus.Bezahlt))
+                    rechnungen.GetValueOrDefault(m.RechnungId)?.Status == BelegStatus.Offen))
                 .OrderByDescending(m => m.Datum).ThenByDescending(m => m.Nummer).ToList();
         }
         finally { await ctx.DisposeAsync(); }
@@ -320,7 +320,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
         Beleg rechnung = await ctx.Belege.AsNoTracking().Include(b => b.Zahlungen).SingleAsync(b => b.Id == rechnungId, ct);
         // Drafts, paid invoices and other document types are refused here, before any calculation
         // or number draw takes place.
-        if (rechnung.Typ != BelegTyp.Rechnung || rechnung.Status != BelegStatus.Gestellt)
+        if (rechnung.Typ != BelegTyp.Rechnung || rechnung.Status != BelegStatus.Offen)
             throw new GeschaeftsregelException("Gemahnt werden können nur gestellte, noch offene Rechnungen.");
         Kunde kunde = await ctx.Kunden.AsNoTracking().SingleAsync(k => k.Id == rechnung.KundeId, ct);
         List<Mahnung> bisher = await ctx.Mahnungen.AsNoTracking().Where(m => m.RechnungId == rechnungId).OrderBy(m => m.Datum).ToListAsync(ct);
