@@ -29,7 +29,7 @@ public sealed class Betrieb : IDisposable
         {
             p.Firmenname = "Malerbetrieb Muster"; p.InhaberVorname = "Max"; p.InhaberNachname = "Muster";
             p.Strasse = "Hauptstraße 1"; p.Plz = "12345"; p.Ort = "Musterstadt"; p.Steuernummer = "12/345/67890";
-            p.IstKleinunternehmer = false; p.Iban = "DE89370400440532013000"; p.Email = "info@muster.de"; p.ZugferdStandard = false;
+            p.IstKleinunternehmer = false; p.Iban = "DE89370400440532013000"; p.Email = "info@muster.de"; p.ZugferdStandard = true;
         }).GetAwaiter().GetResult();
         KundeId = Kunden.AnlegenAsync(k =>
         {
