@@ -70,25 +70,20 @@ public static class Anzeige
     /// </summary>
     public static string Icon(EreignisTyp typ) => typ switch
     {
-        EreignisTyp.Angelegt            => "\uE77B",
+        EreignisTyp.KundeAngelegt            => "\uE77B",
         EreignisTyp.Notiz               => "\uE70B",
         EreignisTyp.Telefonat           => "\uE717",
-        EreignisTyp.Email               => "\uE715",
+        EreignisTyp.EMail               => "\uE715",
         EreignisTyp.Besuch              => "\uE787",
-        EreignisTyp.Angebot             => "\uE8A5", // Dokument
+        EreignisTyp.AngebotVersendet             => "\uE8A5", // Dokument
         EreignisTyp.AngebotAngenommen   => "\uE8FB",
         EreignisTyp.AngebotAbgelehnt    => "\uE711",
-        EreignisTyp.Rechnung            => "\uE8C7",
-        EreignisTyp.Storno              => "\uE7A7",
-        EreignisTyp.Zahlung             => "\uE825",
-        EreignisTyp.Geloescht           => "\uE74D",
-        EreignisTyp.AnliegenEingang     => "\uEE56",
-        EreignisTyp.Gesperrt            => "\uE72E",
-        EreignisTyp.AnliegenErledigt    => "\uE8FB",
-        EreignisTyp.AnliegenAbgelehnt   => "\uE711",
-        EreignisTyp.Projekt             => "\uE8F4",
-        EreignisTyp.Import              => "\uE8B5",
-        EreignisTyp.Preiserhoehung      => "\uE8EC",
+        EreignisTyp.RechnungGestellt            => "\uE8C7",
+        EreignisTyp.RechnungStorniert              => "\uE7A7",
+        EreignisTyp.ZahlungEingegangen             => "\uE825",
+        EreignisTyp.ZahlungEntfernt           => "\uE74D",
+        EreignisTyp.AnliegenErstellt     => "\uEE56",
+        EreignisTyp.RechnungUebernommen              => "\uE8B5",
         _                               => "\uE946",
     };
 
@@ -98,14 +93,14 @@ public static class Anzeige
     /// </summary>
     public static StatusArt Art(EreignisTyp typ) => typ switch
     {
-        EreignisTyp.AngebotAngenommen or EreignisTyp.Zahlung or EreignisTyp.AnliegenErledigt
+        EreignisTyp.AngebotAngenommen or EreignisTyp.ZahlungEingegangen
                                 => StatusArt.Erfolg,
-        EreignisTyp.AngebotAbgelehnt or EreignisTyp.Storno or EreignisTyp.Geloescht
+        EreignisTyp.AngebotAbgelehnt or EreignisTyp.RechnungStorniert or EreignisTyp.ZahlungEntfernt
                                 => StatusArt.Fehler,
-        EreignisTyp.Mahnung or EreignisTyp.Preiserhoehung
+        EreignisTyp.MahnungErstellt
                                 => StatusArt.Warnung,
-        EreignisTyp.Angebot or EreignisTyp.Rechnung or EreignisTyp.AnliegenEingang
-        or EreignisTyp.Import    => StatusArt.Info,
+        EreignisTyp.AngebotVersendet or EreignisTyp.RechnungGestellt or EreignisTyp.AnliegenErstellt
+        or EreignisTyp.RechnungUebernommen    => StatusArt.Info,
         _                        => StatusArt.Neutral,
     };
 
@@ -227,7 +222,7 @@ public static class Anzeige
     [
         new(EreignisTyp.Notiz,    "Notiz"),
         new(EreignisTyp.Telefonat, "Telefonat"),
-        new(EreignisTyp.Email,     "E-Mail"),
+        new(EreignisTyp.EMail,     "E-Mail"),
         new(EreignisTyp.Besuch,    "Besuch / Termin"),
     ];
 

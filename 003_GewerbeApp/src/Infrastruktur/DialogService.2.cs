@@ -72,7 +72,7 @@ public interface IDialogService
     /// </summary>
     KalenderExportOptionen? KalenderExport(KalenderExportOptionen vorlage, Func<KalenderExportOptionen, Task<KalenderDatei>> vorschau);
     Guid? Mahnung(MahnService dienst, Guid rechnungId);
-    (Guid Id, byte[] Pdf, string Archiv)? Leistungsnachweis(
+    (Guid Id, byte[] Pdf, string Dateiname)? Leistungsnachweis(
         LeistungsnachweisService dienst, ArbeitService arbeit,
         IReadOnlyList<KundeAuswahl> kunden, Guid? kundeId, DateOnly von, DateOnly bis, IReadOnlyCollection<Guid> vorauswahl);
     VerschluesselungEingabe? Verschluesselung(VerschluesselungModus modus, Tresor tresor, string datenordner);

@@ -29,7 +29,7 @@ namespace Gewerbe.App.Infrastruktur
 
         public bool KannZurueck => _verlauf.Count > 0;
 
-        public async Task GeheZuAsync<T>(Func<T, Task>? init = null, bool alsHauptseite = false) where T : SeiteViewModel
+        public async Task GeheZuAsync<T>(Func<T, Task>? init = null, bool trenne = false) where T : SeiteViewModel
         {
             // A refused confirmation stops here, before any page is created.
             if (!DarfVerlassen())
@@ -55,7 +55,7 @@ namespace Gewerbe.App.Infrastruktur
             }
 
             // A main page starts a new history, and the page being left is not kept.
-            if (alsHauptseite)
+            if (trenne)
                 _verlauf.Clear();
             else if (AktuelleSeite is not null)
                 _verlauf.Push(AktuelleSeite);

@@ -6,6 +6,7 @@
  * the poll whenever the settings change. A flag keeps fetches from overlapping, and no fetch runs
  * while the write protection is active.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using Gewerbe.Data.Dienste;

@@ -90,7 +90,7 @@ public sealed partial class EinstellungenViewModel(
     [
         new(UstVoranmeldung.Keine, "keine (Kleinunternehmer)"),
         new(UstVoranmeldung.Monatlich, "monatlich"),
-        new(UstVoranmeldung.Vierteljaehrlich, "vierteljährlich"),
+        new(UstVoranmeldung.Quartalsweise, "vierteljährlich"),
     ];
 
     /// <summary>

@@ -368,18 +368,18 @@ public sealed partial class TermineViewModel(
         // case, and nothing happens.
         switch (f.Aktion)
         {
-            case FristAktion.ArbeitAbrechnen when f.BezugId is { } id:
+            case FristAktion.RechnungAusArbeit when f.BezugId is { } id:
                 // The three invoice-creating cases open the new draft and do not reload this page.
                 var neu = await _arbeit.RechnungErstellenAsync(id);
                 _info.Zeige("Rechnungsentwurf aus Arbeit erstellt");
                 await _belegAktionen.OeffnenAsync(neu);
                 break;
-            case FristAktion.AngebotUebernehmen when f.BezugId is { } id:
+            case FristAktion.RechnungAusAngebot when f.BezugId is { } id:
                 var vonAngebot = await _belege.RechnungAusAngebotAsync(id);
                 _info.Zeige("Rechnungsentwurf aus Angebot erstellt");
                 await _belegAktionen.OeffnenAsync(vonAngebot);
                 break;
-            case FristAktion.VertragAbrechnen when f.BezugId is { } id:
+            case FristAktion.RechnungAusVorlage when f.BezugId is { } id:
                 var neue = await _vorlagen.RechnungErzeugenAsync(id);
                 _info.Zeige("Rechnungsentwurf erzeugt – bitte prüfen und stellen");
                 await _belegAktionen.OeffnenAsync(neue);
@@ -387,7 +387,7 @@ public sealed partial class TermineViewModel(
             case FristAktion.BelegOeffnen when f.BezugId is { } id:
                 await _belegAktionen.OeffnenAsync(id);
                 break;
-            case FristAktion.MahnungSchreiben when f.BezugId is { } id:
+            case FristAktion.Mahnen when f.BezugId is { } id:
                 // A null result from the dialog skips the message and the PDF; the reload below
                 // runs either way.
                 if (Dialoge.Mahnung(_mahnungen, id) is { } mahnung)
@@ -399,7 +399,7 @@ public sealed partial class TermineViewModel(
 
                 await LadenAsync();
                 break;
-            case FristAktion.AusgabenOeffnen:
+            case FristAktion.AusgabeOeffnen:
                 // No single item is involved, so the callback after navigation does nothing.
                 await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(_ => Task.CompletedTask);
                 break;
