@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace Gewerbe.App.Fenster;
 
-using Data.Einstellungen;
+using Data.Infrastruktur;
 using Core.Allgemein;
 
 /// <summary>Ein Foto mit optionaler Bildunterschrift.</summary>
