@@ -55,7 +55,7 @@ public partial class HilfeFenster : Window
         // back to plain text with 10 units below.
         return block.Art switch
         {
-            HilfeBlockArt.Abschnitt => new TextBlock
+            HilfeBlockArt.Ueberschrift => new TextBlock
             {
                 Text = block.Text, FontSize = 15, FontWeight = FontWeights.SemiBold,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, erster ? 0 : 18, 0, 8)

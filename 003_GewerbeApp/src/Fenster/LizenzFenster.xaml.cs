@@ -38,8 +38,8 @@ namespace Gewerbe.App.Fenster
             // The buy link needs an address and a state other than Gueltig, and a yearly
             // subscription in state Getruebt also hides it. Example: Abgelaufen without
             // subscription shows it, while Getruebt with Jahresabo does not.
-            if (kaufenAdresse is not null && aktuell.Zustand != Lizenzzustand.Gueltig
-                && (!aktuell.Jahresabo || aktuell.Zustand != Lizenzzustand.Getruebt))
+            if (kaufenAdresse is not null && aktuell.Zustand != Lizenzzustand.Lizenziert
+                && (!aktuell.Jahresabo || aktuell.Zustand != Lizenzzustand.Kulanz))
                 KaufenZeile.Visibility = Visibility.Visible;
             // Focus is set on Loaded, once the text box can take it.
             Loaded += (_, _) => Code.Focus();
@@ -56,9 +56,9 @@ namespace Gewerbe.App.Fenster
             // not named here.
             var (symbol, farbe) = lage.Zustand switch
             {
-                Lizenzzustand.Ohne => ("\uE823", Color.FromRgb(0x3b, 0x82, 0xf6)),
-                Lizenzzustand.Gueltig when !lage.HinweisZeigen => ("\uE73E", Color.FromRgb(0x22, 0xc5, 0x5e)),
-                Lizenzzustand.Abgelaufen or Lizenzzustand.Gesperrt => ("\uE72E", Color.FromRgb(0xd9, 0x77, 0x06)),
+                Lizenzzustand.Test => ("\uE823", Color.FromRgb(0x3b, 0x82, 0xf6)),
+                Lizenzzustand.Lizenziert when !lage.HinweisZeigen => ("\uE73E", Color.FromRgb(0x22, 0xc5, 0x5e)),
+                Lizenzzustand.Abgelaufen or Lizenzzustand.TestAbgelaufen => ("\uE72E", Color.FromRgb(0xd9, 0x77, 0x06)),
                 _ => ("\uE7BA", Color.FromRgb(0xd9, 0x77, 0x06)),
             };
             LageSymbol.Text = symbol;

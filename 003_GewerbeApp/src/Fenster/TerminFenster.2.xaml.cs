@@ -66,7 +66,7 @@ public partial class TerminFenster : Window
     private void Art_SelectionChanged(object sender, Controls::SelectionChangedEventArgs e)
     {
         // The hint appears only when offering a contract is allowed and the type is Vertrag.
-        VertragHinweis.Visibility = _vertragAnbieten && Art.SelectedValue is TerminArt.Vertrag
+        VertragHinweis.Visibility = _vertragAnbieten && Art.SelectedValue is TerminArt.RechnungStellen
             ? Visibility.Visible : Visibility.Collapsed;
         // Ein neuer Termin einer anderen als der Grundart ist ganztägig – die Uhrzeiten kann man bei Bedarf einblenden.
         if (!_laedt && !_vorhanden && Art.SelectedValue is TerminArt art)
@@ -262,7 +262,7 @@ public partial class TerminFenster : Window
         // The radio buttons are checked in order; if none of the first two is checked, the
         // day-of-month rule applies.
         var monatsregel = AmWochentag.IsChecked == true ? MonatsRegel.AmWochentag
-            : AmLetzten.IsChecked == true ? MonatsRegel.AmLetztenWochentag : MonatsRegel.AmTagDesMonats;
+            : AmLetzten.IsChecked == true ? MonatsRegel.AmLetztenWochentag : MonatsRegel.AmTag;
         // Der erste Termin muss zur Serie gehören, sonst wäre er nur Beleg und im Kalender unsichtbar.
         var tage = _tage.Append(_beginn.DayOfWeek).Distinct().ToList();
         // The weekday list goes only to weekly series with more than one day; otherwise null is

@@ -82,7 +82,7 @@ public sealed partial class Aktualisierung : ObservableObject
         }
         // The backing fields are set directly because no view is bound yet during construction, so
         // no change notifications are needed.
-        _zustand = dienst.Moeglich ? UpdateZustand.Bereit : UpdateZustand.OhneBeziehung;
+        _zustand = dienst.Moeglich ? UpdateZustand.Bereit : UpdateZustand.NichtMoeglich;
         _statusText = dienst.Moeglich
             ? ""
             : "Updates per Knopfdruck gibt es in der Ordnerstruktur ab Version 0.6.0 (Josta.exe bzw. Gewerbe.exe mit den Ordnern „Programm“ und „Daten“).";

@@ -31,8 +31,8 @@ public static class Anzeige
         // Only some statuses read the flags: abgelaufen matters only for Versendet, and
         // ueberfaellig and teilbezahlt only for Offen, where overdue wins. For example, Offen with
         // both flags true gives ("Überfällig", Fehler), and with only teilbezahlt it gives
-        // ("Teilbezahlt", Warnung). Ersetzt is labelled by the document type: "Storno" for a
-        // Rechnung and "Nachlass" for a Gutschrift.
+        // ("Teilbezahlt", Warnung). Gestellt is labelled by the document type: "Storno" for a
+        // Stornorechnung and "Nachlass" for a Gutschrift.
         return status switch
         {
             BelegStatus.Entwurf      => ("Entwurf", StatusArt.Neutral),
@@ -46,14 +46,14 @@ public static class Anzeige
                                                      : ("Offen", StatusArt.Info),
             BelegStatus.Bezahlt      => ("Bezahlt", StatusArt.Erfolg),
             BelegStatus.Storniert    => ("Storniert", StatusArt.Neutral),
-            BelegStatus.Ersetzt      => typ switch
+            BelegStatus.Gestellt     => typ switch
                 {
-                    BelegTyp.Rechnung    => ("Storno", StatusArt.Neutral),
+                    BelegTyp.Stornorechnung => ("Storno", StatusArt.Neutral),
                     BelegTyp.Gutschrift  => ("Nachlass", StatusArt.Neutral),
                     _                    => (status.ToString(), StatusArt.Neutral),
                 },
             BelegStatus.Bestaetigt   => ("Bestätigt", StatusArt.Info),
-            BelegStatus.Zurueckgezogen => ("Aufgehoben", StatusArt.Neutral),
+            BelegStatus.Aufgehoben => ("Aufgehoben", StatusArt.Neutral),
             _ => (status.ToString(), StatusArt.Neutral),
         };
     }
@@ -115,7 +115,7 @@ public static class Anzeige
         return status switch
         {
             ArbeitStatus.Abgerechnet   => ("Abgerechnet", StatusArt.Erfolg),
-            ArbeitStatus.EntwurfIgnoriert => ("Nicht abrechenbar", StatusArt.Neutral),
+            ArbeitStatus.NichtAbrechenbar => ("Nicht abrechenbar", StatusArt.Neutral),
             _ when imEntwurf           => ("Im Entwurf", StatusArt.Info),
             _                          => ("Offen", StatusArt.Warnung),
         };
@@ -153,7 +153,7 @@ public static class Anzeige
     {
         Dringlichkeit.Ueberfaellig => StatusArt.Fehler,
         Dringlichkeit.Heute        => StatusArt.Warnung,
-        Dringlichkeit.NaechstesMal => StatusArt.Info,
+        Dringlichkeit.DieseWoche => StatusArt.Info,
         _                          => StatusArt.Neutral,
     };
 
@@ -161,7 +161,7 @@ public static class Anzeige
     {
         Dringlichkeit.Ueberfaellig => "Überfällig",
         Dringlichkeit.Heute        => "Heute",
-        Dringlichkeit.NaechstesMal => "Nächste 7 Tage",
+        Dringlichkeit.DieseWoche => "Nächste 7 Tage",
         _                          => "Später",
     };
 
@@ -171,14 +171,12 @@ public static class Anzeige
     /// </summary>
     public static string Icon(FristArt a) => a switch
     {
-        FristArt.AngebotGueltig => "\uE8C7",
-        FristArt.Bauzeit        => "\uE825",
-        FristArt.Gewaehrleistung => "\uE7BA",
-        FristArt.Verjaehrung    => "\uE7BF",
-        FristArt.Mahnstufe      => "\uE8A5",
-        FristArt.Reklamation    => "\uE787",
-        FristArt.Vertrag        => "\uE8BD",
-        FristArt.WiederkehrendeRechnung => "\uE896",
+        FristArt.Angebot => "\uE8C7",
+        FristArt.Termin        => "\uE825",
+        FristArt.Forderung    => "\uE7BF",
+        FristArt.Mahnung      => "\uE8A5",
+        FristArt.Anliegen    => "\uE787",
+        FristArt.RechnungStellen => "\uE896",
         _                       => "\uE8D4",
     };
 
@@ -209,9 +207,9 @@ public static class Anzeige
 
     public static IReadOnlyList<KeyValuePair<Kundentyp, string>> Kundentypen { get; } =
     [
-        new(Kundentyp.Geschaeftskunde,      "Geschäftskunde"),
-        new(Kundentyp.Privatkunde,          "Privatkunde"),
-        new(Kundentyp.OeffentlicherAuftraggeber, "Öffentlicher Auftraggeber"),
+        new(Kundentyp.Gewerblich,      "Geschäftskunde"),
+        new(Kundentyp.Privat,          "Privatkunde"),
+        new(Kundentyp.Oeffentlich, "Öffentlicher Auftraggeber"),
     ];
 
     /// <summary>

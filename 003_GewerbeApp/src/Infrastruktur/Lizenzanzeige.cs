@@ -47,7 +47,7 @@ namespace Gewerbe.App.Infrastruktur
         /// <summary>
         /// True for every state except Unbekannt, Vollversion included.
         /// </summary>
-        public bool Warnung => Lage.Zustand != Lizenzzustand.Unbekannt;
+        public bool Warnung => Lage.Zustand != Lizenzzustand.Test;
 
         /// <summary>
         /// Arms are tried from top to bottom, so the Jahresabo guards must come before the plain
@@ -57,14 +57,14 @@ namespace Gewerbe.App.Infrastruktur
         public string Zusatz =>
             Lage.Zustand switch
             {
-                Lizenzzustand.Gesperrt or Lizenzzustand.Abgelaufen =>
+                Lizenzzustand.TestAbgelaufen or Lizenzzustand.Abgelaufen =>
                     "Ihre Daten bleiben vollständig erhalten: Ansehen, Suchen, Drucken und Exportieren gehen weiter. "
                     + "Zum Ändern und Neuanlegen brauchen Sie eine Lizenz.",
-                Lizenzzustand.LaeuftAus when Lage.Jahresabo =>
+                Lizenzzustand.Kulanz when Lage.Jahresabo =>
                     "Danach nur noch lesend. Ist Ihr Abo verlängert, holen Sie den neuen Code mit „Folgecode abrufen“.",
-                Lizenzzustand.LaeuftAus =>
+                Lizenzzustand.Kulanz =>
                     "Danach nur noch lesend – bitte geben Sie Ihren neuen Lizenzcode ein.",
-                Lizenzzustand.Vollversion when Lage.Jahresabo =>
+                Lizenzzustand.Lizenziert when Lage.Jahresabo =>
                     "Ist Ihr Abo verlängert, holen Sie den neuen Code mit „Folgecode abrufen“.",
                 _ => ""
             };
@@ -76,9 +76,9 @@ namespace Gewerbe.App.Infrastruktur
         public string Symbol =>
             Lage.Zustand switch
             {
-                Lizenzzustand.Unbekannt => "\uE823",
-                Lizenzzustand.Vollversion when !Lage.HinweisZeigen => "\uE73E",
-                Lizenzzustand.Gesperrt or Lizenzzustand.Abgelaufen => "\uE72E",
+                Lizenzzustand.Test => "\uE823",
+                Lizenzzustand.Lizenziert when !Lage.HinweisZeigen => "\uE73E",
+                Lizenzzustand.TestAbgelaufen or Lizenzzustand.Abgelaufen => "\uE72E",
                 _ => "\uE7BA"
             };
 
@@ -86,8 +86,8 @@ namespace Gewerbe.App.Infrastruktur
         // Verlängerung des Abos ersetzt werden, sonst lägen zwei parallele Jahreslaufzeiten übereinander.
         public bool KannKaufen =>
             !string.IsNullOrWhiteSpace("https://www.checkout-ds24.com/product/PRODUCT_ID")
-            && Lage.Zustand != Lizenzzustand.Vollversion
-            && !(Lage.Jahresabo && Lage.Zustand == Lizenzzustand.LaeuftAus);
+            && Lage.Zustand != Lizenzzustand.Lizenziert
+            && !(Lage.Jahresabo && Lage.Zustand == Lizenzzustand.Kulanz);
 
         public bool KannFolgecode => _lizenz.KannAbrufen && Lage.KannFolgecode;
 

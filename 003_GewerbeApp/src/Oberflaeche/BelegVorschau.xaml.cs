@@ -179,14 +179,14 @@ namespace Gewerbe.App.Oberflaeche;
                 menu.Items.Add(eintrag);
             }
 
-            if (werte.Nummer != null) Anbieten($"Als Rechnungsnummer übernehmen: {werte.Nummer}", BelegFeld.Nummer, werte.Nummer);
+            if (werte.Nummer != null) Anbieten($"Als Rechnungsnummer übernehmen: {werte.Nummer}", BelegFeld.Rechnungsnummer, werte.Nummer);
             // An amount of zero or less is not offered.
             if (werte.Betrag is decimal betrag && betrag > 0) Anbieten($"Als Betrag übernehmen: {Geld.Format(betrag)}", BelegFeld.Betrag, betrag);
             if (werte.Datum is DateOnly dat)
             {
                 // One date is offered twice, once as the document date and once as the due date.
-                Anbieten($"Als Belegdatum übernehmen: {Geld.FormatDatum(dat)}", BelegFeld.Rechnungsdatum, dat);
-                Anbieten($"Als Fälligkeit übernehmen: {Geld.FormatDatum(dat)}", BelegFeld.Zahlungsziel, dat);
+                Anbieten($"Als Belegdatum übernehmen: {Geld.FormatDatum(dat)}", BelegFeld.Datum, dat);
+                Anbieten($"Als Fälligkeit übernehmen: {Geld.FormatDatum(dat)}", BelegFeld.Faelligkeit, dat);
             }
             // Text is offered as the supplier only when it contains at least two letters and
             // nothing else was recognised in it.

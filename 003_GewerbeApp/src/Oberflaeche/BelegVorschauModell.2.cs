@@ -94,10 +94,10 @@ public sealed partial class BelegVorschauModell : ObservableObject
     {
         [BelegFeld.Lieferant] = Color.FromRgb(106, 76, 226),
         [BelegFeld.Rechnungsnummer] = Color.FromRgb(238, 127, 172),
-        [BelegFeld.Belegdatum] = Color.FromRgb(37, 125, 224),
+        [BelegFeld.Datum] = Color.FromRgb(37, 125, 224),
         [BelegFeld.Betrag] = Color.FromRgb(0, 138, 23),
-        [BelegFeld.UstSatz] = Color.FromRgb(242, 166, 0),
-        [BelegFeld.FaelligAm] = Color.FromRgb(244, 114, 48),
+        [BelegFeld.Ust] = Color.FromRgb(242, 166, 0),
+        [BelegFeld.Faelligkeit] = Color.FromRgb(244, 114, 48),
         [BelegFeld.Kategorie] = Color.FromRgb(0, 184, 148),
     };
 
@@ -131,10 +131,10 @@ public sealed partial class BelegVorschauModell : ObservableObject
     {
         BelegFeld.Lieferant => "Lieferant",
         BelegFeld.Rechnungsnummer => "Rechnungsnummer",
-        BelegFeld.Belegdatum => "Belegdatum",
+        BelegFeld.Datum => "Belegdatum",
         BelegFeld.Betrag => "Betrag",
-        BelegFeld.UstSatz => "USt",
-        BelegFeld.FaelligAm => "Fällig am",
+        BelegFeld.Ust => "USt",
+        BelegFeld.Faelligkeit => "Fällig am",
         BelegFeld.Kategorie => "Kategorie",
         _ => feld.ToString(),
     };
@@ -301,7 +301,7 @@ public sealed partial class BelegVorschauModell : ObservableObject
         // The legend lists every field that has a value, flagged as found or not. UstSatz and
         // Kategorie appear only when found.
         Legende = Gesucht(werte)
-            .Where(f => f is not (BelegFeld.UstSatz or BelegFeld.Kategorie) || gefunden.Contains(f))
+            .Where(f => f is not (BelegFeld.Ust or BelegFeld.Kategorie) || gefunden.Contains(f))
             .Select(f => new FeldLegende(f, Name(f), Farbe(f), gefunden.Contains(f)))
             .ToList();
         // First match wins: no recognised text, then no position data, then the click hint, but
@@ -320,11 +320,11 @@ public sealed partial class BelegVorschauModell : ObservableObject
     {
         if (!string.IsNullOrWhiteSpace(w.Lieferant)) yield return BelegFeld.Lieferant;
         if (!string.IsNullOrWhiteSpace(w.Rechnungsnummer)) yield return BelegFeld.Rechnungsnummer;
-        if (w.Datum is not null) yield return BelegFeld.Belegdatum;
+        if (w.Datum is not null) yield return BelegFeld.Datum;
         // An amount of zero counts as no value, like an empty text.
         if (w.Betrag is { } betrag && betrag != 0) yield return BelegFeld.Betrag;
-        if (w.UstSatz is not null) yield return BelegFeld.UstSatz;
-        if (w.FaelligAm is not null) yield return BelegFeld.FaelligAm;
+        if (w.UstSatz is not null) yield return BelegFeld.Ust;
+        if (w.FaelligAm is not null) yield return BelegFeld.Faelligkeit;
         // The category "sonstige" is treated like an empty one and is not searched.
         if (!string.IsNullOrEmpty(w.Kategorie) && w.Kategorie != "sonstige") yield return BelegFeld.Kategorie;
     }

@@ -61,9 +61,9 @@ public sealed record ArbeitZeile(ArbeitListenEintrag Eintrag, string StatusText,
 
     public static ArbeitZeile Aus(ArbeitListenEintrag e)
     {
-        // The third argument is true only for a finished entry that has a linked invoice. A linked
+        // The third argument is true only for an unbilled entry that has a linked invoice. A linked
         // invoice on any other status does not count.
-        var (stext, art) = Anzeige.Status(e.Status, e.LaeuftTimer, e.RechnungId is not null && e.Status == ArbeitStatus.Erledigt);
+        var (stext, art) = Anzeige.Status(e.Status, e.LaeuftTimer, e.RechnungId is not null && e.Status == ArbeitStatus.Unabgerechnet);
         return new ArbeitZeile(e, stext, art);
     }
 }

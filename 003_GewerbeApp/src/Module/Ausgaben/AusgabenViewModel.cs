@@ -222,7 +222,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
 
     /// <summary>Die ersten Meldungen unter der Zusammenfassung – der Rest steht im Prüfbericht.</summary>
     public IReadOnlyList<string> FormatpruefungMeldungen => Formatpruefung?.Meldungen
-        .Where(m => m.Stufe != PruefStufe.Ok)
+        .Where(m => m.Stufe != PruefStufe.Information)
         .Take(3)
         .Select(m => $"{m.Code}: {m.Klartext}")
         .ToList() ?? [];
@@ -636,10 +636,10 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         // and returns without a notification.
         switch (feld)
         {
-            case BelegFeld.Partner when wert is string s: Partner = s; break;
-            case BelegFeld.Belegnummer when wert is string s: Belegnummer = s; break;
-            case BelegFeld.Belegdatum when wert is DateOnly d: Belegdatum = d.ToDateTime(TimeOnly.MinValue); break;
-            case BelegFeld.Brutto when wert is decimal b: Brutto = b; break;
+            case BelegFeld.Lieferant when wert is string s: Partner = s; break;
+            case BelegFeld.Rechnungsnummer when wert is string s: Belegnummer = s; break;
+            case BelegFeld.Datum when wert is DateOnly d: Belegdatum = d.ToDateTime(TimeOnly.MinValue); break;
+            case BelegFeld.Betrag when wert is decimal b: Brutto = b; break;
             // Taking a due date implies the invoice is still unpaid, so Bezahlt is cleared before
             // the date is set.
             case BelegFeld.Faelligkeit when wert is DateOnly f:

@@ -101,7 +101,7 @@ public abstract partial class BelegListeViewModel : SeiteViewModel
         Zusammenfassung = NeuTyp switch
         {
             BelegTyp.Rechnung => $"{Liste.Count} Belege · Summe {Geld.Format(volumen)} · offen {Geld.Format(offen)}",
-            BelegTyp.Auftrag => $"{Liste.Count} Aufträge · Volumen {Geld.Format(volumen)}",
+            BelegTyp.Auftragsbestaetigung => $"{Liste.Count} Aufträge · Volumen {Geld.Format(volumen)}",
             _ => $"{Liste.Count} Angebote · Volumen {Geld.Format(volumen)}",
         };
     }
@@ -177,8 +177,8 @@ public sealed class AuftraegeViewModel : BelegListeViewModel
         BelegAktionen aktionen) : base(dialoge, belege, aktionen) { }
 
     public override string Titel => "Aufträge";
-    protected override IReadOnlyCollection<BelegTyp> Typen { get; } = [BelegTyp.Auftrag];
-    protected override BelegTyp NeuTyp => BelegTyp.Auftrag;
+    protected override IReadOnlyCollection<BelegTyp> Typen { get; } = [BelegTyp.Auftragsbestaetigung];
+    protected override BelegTyp NeuTyp => BelegTyp.Auftragsbestaetigung;
     public override string NeuText => "Neue Auftragsbestätigung";
 
     public override string LeerText =>
@@ -244,7 +244,7 @@ public sealed record BelegZeile(
         : Eintrag.Typ switch
         {
             BelegTyp.Angebot => "Angebot",
-            BelegTyp.Auftrag => "Auftragsbestätigung",
+            BelegTyp.Auftragsbestaetigung => "Auftragsbestätigung",
             BelegTyp.Rechnung => "Rechnung",
             BelegTyp.Gutschrift => "Rechnungskorrektur",
             _ => "Stornorechnung",
@@ -265,7 +265,7 @@ public sealed record BelegZeile(
     // Erfüllungstag, bei Rechnungen die Fälligkeit.
     public System.DateOnly? Frist => Eintrag.Typ == BelegTyp.Angebot
         ? Eintrag.GueltigBis
-        : Eintrag.Typ == BelegTyp.Auftrag ? Eintrag.Leistung : Eintrag.FaelligAm;
+        : Eintrag.Typ == BelegTyp.Auftragsbestaetigung ? Eintrag.Leistung : Eintrag.FaelligAm;
 
     public string Betreff => Eintrag.Betreff;
     public decimal Brutto => Eintrag.Brutto;

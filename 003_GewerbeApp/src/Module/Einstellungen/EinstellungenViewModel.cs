@@ -453,7 +453,7 @@ public sealed partial class EinstellungenViewModel(
         // unencrypted backup data over encrypted current data needs an extra choice.
         var wechsel = backup.WechselBeiWiederherstellung(datei);
         var anpassen = false;
-        if (wechsel == BackupService.Schutzwechsel.EntschluesseltBleiben)
+        if (wechsel == BackupService.Schutzwechsel.SicherungUnverschluesselt)
         {
             // Die Sicherung liefert unverschlüsselte Daten, die jetzigen Daten sind verschlüsselt.
             var wahl = Dialoge.Auswahl("Sicherung ohne Verschlüsselung",
@@ -826,7 +826,7 @@ public sealed partial class EinstellungenViewModel(
     /// </summary>
     partial void OnSmtpSicherheitChanged(SmtpSicherheit value)
     {
-        if (value == SmtpSicherheit.Smtps && SmtpPort is 25 or 587)
+        if (value == SmtpSicherheit.SslTls && SmtpPort is 25 or 587)
         {
             SmtpPort = 465;
         }
@@ -877,7 +877,7 @@ public sealed partial class EinstellungenViewModel(
             [
                 new(SmtpSicherheit.Automatisch, "Automatisch (empfohlen)"),
                 new(SmtpSicherheit.StartTls, "STARTTLS (meist Port 587)"),
-                new(SmtpSicherheit.Smtps, "SSL/TLS (meist Port 465)"),
+                new(SmtpSicherheit.SslTls, "SSL/TLS (meist Port 465)"),
             ];
             // „Keine“ steht nur zur Wahl, wenn sie bereits gespeichert ist;
             // so lässt sich ein unverschlüsselter Server wenigstens unverändert speichern.
@@ -977,7 +977,7 @@ public sealed partial class EinstellungenViewModel(
         return profil.SpeichernAsync(p =>
         {
             // Anything other than SMTP is stored as sending through software.
-            p.EmailVersandweg = VersandSmtp ? EmailVersandweg.Smtp : EmailVersandweg.Software;
+            p.EmailVersandweg = VersandSmtp ? EmailVersandweg.Smtp : EmailVersandweg.Outlook;
             p.SmtpServer = SmtpServer.Trim();
             p.SmtpPort = SmtpPort;
             p.SmtpSicherheit = SmtpSicherheit;

@@ -69,7 +69,7 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
     [ObservableProperty] private string _zusammenfassung = "";
     [ObservableProperty] private string? _pauschaleText;
 
-    public bool IstPrivatfahrzeug => Fahrzeug?.Art == FahrzeugArt.Privat;
+    public bool IstPrivatfahrzeug => Fahrzeug?.Art == FahrzeugArt.Privatfahrzeug;
 
     public string FahrzeugArtText => Fahrzeug is null ? "" : Fahrtenbuchrechnung.Text(Fahrzeug.Art);
 
@@ -254,11 +254,11 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         // %.
         Zusammenfassung = $"{Fahrtenbuchrechnung.Text(fahrzeug.Art)} · {Liste.Count} Fahrten · {Geld.FormatMenge(gesamt)} km, " +
             $"davon {Geld.FormatMenge(geschaeft)} km geschäftlich" +
-            (fahrzeug.Art == FahrzeugArt.Betrieblich && gesamt > 0 ? $" · Privatanteil {privat / gesamt * 100:0.0} %" : "");
+            (fahrzeug.Art == FahrzeugArt.Betriebsfahrzeug && gesamt > 0 ? $" · Privatanteil {privat / gesamt * 100:0.0} %" : "");
 
         // Only private vehicles get the allowance text. It stays null when the period has no
         // unbooked business trips.
-        if (fahrzeug.Art == FahrzeugArt.Privat)
+        if (fahrzeug.Art == FahrzeugArt.Privatfahrzeug)
         {
             var (km, betrag, satz, anzahl) = await fahrten.OffenePauschaleAsync(von, bis, fahrzeug.Id);
             PauschaleText = anzahl == 0 ? null : $"Noch nicht gebucht: {anzahl} geschäftliche Fahrten, {Geld.FormatMenge(km)} km × {Geld.Format(satz)} = {Geld.Format(betrag)}";
@@ -499,7 +499,7 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
             "Privatfahrzeug: Geschäftliche Fahrten werden über die Kilometerpauschale als Betriebsausgabe gebucht.",
             bestaetigenText: "Betriebsfahrzeug", abbrechenText: "Privatfahrzeug");
         var id = await fahrten.FahrzeugSpeichernAsync(null, teile[0], teile.Length > 1 ? teile[1] : null,
-            istBetrieb ? FahrzeugArt.Betrieblich : FahrzeugArt.Privat);
+            istBetrieb ? FahrzeugArt.Betriebsfahrzeug : FahrzeugArt.Privatfahrzeug);
         Fahrzeuge = await fahrten.FahrzeugeAsync();
         // Selecting the new vehicle outside loading triggers OnFahrzeugChanged, which reloads the
         // list for it.

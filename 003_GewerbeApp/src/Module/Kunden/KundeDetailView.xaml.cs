@@ -38,5 +38,7 @@ public sealed partial record HistorienZeile(
     /// <summary>
     /// Yields " öffnen" with its leading space when KannOeffnen is true, otherwise an empty string.
     /// </summary>
+    public bool KannOeffnen => BezugId is not null;
+
     public string OeffnenText => KannOeffnen ? " öffnen" : "";
 }

@@ -73,7 +73,7 @@ public sealed partial class KundenUebernahmeZeileViewModel : ObservableObject
     /// </summary>
     private static readonly Dictionary<UebernahmeAktion, string> Texte = new()
     {
-        [UebernahmeAktion.NeuAnlegen] = "Neu anlegen",
+        [UebernahmeAktion.Anlegen] = "Neu anlegen",
         [UebernahmeAktion.Ergaenzen] = "Vorhandenen ergänzen",
         [UebernahmeAktion.Ueberspringen] = "Überspringen"
     };
@@ -121,8 +121,8 @@ public sealed partial class KundenUebernahmeZeileViewModel : ObservableObject
     public string StatusText => Zeile.Status switch
     {
         UebernahmeStatus.Neu => "Neu",
-        UebernahmeStatus.Vorhanden => "Vorhanden",
-        UebernahmeStatus.Doppelt => "Doppelt",
+        UebernahmeStatus.Dublette => "Vorhanden",
+        UebernahmeStatus.DoppeltInDatei => "Doppelt",
         _ => "Fehler"
     };
 
@@ -130,8 +130,8 @@ public sealed partial class KundenUebernahmeZeileViewModel : ObservableObject
     public StatusArt StatusArt => Zeile.Status switch
     {
         UebernahmeStatus.Neu => StatusArt.Erfolg,
-        UebernahmeStatus.Vorhanden => StatusArt.Warnung,
-        UebernahmeStatus.Doppelt => StatusArt.Neutral,
+        UebernahmeStatus.Dublette => StatusArt.Warnung,
+        UebernahmeStatus.DoppeltInDatei => StatusArt.Neutral,
         _ => StatusArt.Fehler
     };
 

@@ -231,7 +231,7 @@ public sealed partial class AnliegenViewModel(
             // "Offen" covers the three statuses Neu, InArbeit and WartetAufKunde.
             return Filter switch
             {
-                "Offen" => z.Eintrag.Status is AnliegenStatus.Neu or AnliegenStatus.InArbeit or AnliegenStatus.WartetAufKunde,
+                "Offen" => z.Eintrag.Status is AnliegenStatus.Neu or AnliegenStatus.InBearbeitung or AnliegenStatus.WartetAufKunde,
                 "Erledigt" => z.Eintrag.Status == AnliegenStatus.Erledigt,
                 "Abgelehnt" => z.Eintrag.Status == AnliegenStatus.Abgelehnt,
                 _ => true
@@ -241,7 +241,7 @@ public sealed partial class AnliegenViewModel(
         // The summary counts all rows and ignores the filter and the search. For example, 5 open
         // rows, 2 of them Dringend and 1 waiting, give "5 offen · 2 mit hoher Priorität · 1 warten
         // auf Kunden".
-        var offen = _alle.Where(z => z.Eintrag.Status is AnliegenStatus.Neu or AnliegenStatus.InArbeit or AnliegenStatus.WartetAufKunde).ToList();
+        var offen = _alle.Where(z => z.Eintrag.Status is AnliegenStatus.Neu or AnliegenStatus.InBearbeitung or AnliegenStatus.WartetAufKunde).ToList();
         Zusammenfassung = offen.Count == 0
             ? "Keine offenen Anliegen"
             : $"{offen.Count} offen · {offen.Count(z => z.Dringend)} mit hoher Priorität · {offen.Count(z => z.Eintrag.Status == AnliegenStatus.WartetAufKunde)} warten auf Kunden";
@@ -470,7 +470,7 @@ public sealed partial class AnliegenViewModel(
             // A request still marked Neu moves to InArbeit when a quote is started from it.
             if (Status == AnliegenStatus.Neu)
             {
-                await anliegen.StatusSetzenAsync(id, AnliegenStatus.InArbeit);
+                await anliegen.StatusSetzenAsync(id, AnliegenStatus.InBearbeitung);
             }
 
             // The draft is created with the request's customer, the request id and its title.
@@ -500,7 +500,7 @@ public sealed partial class AnliegenViewModel(
 
             if (Status == AnliegenStatus.Neu)
             {
-                await anliegen.StatusSetzenAsync(id, AnliegenStatus.InArbeit);
+                await anliegen.StatusSetzenAsync(id, AnliegenStatus.InBearbeitung);
             }
 
             // The customer is copied into a local before the lambda, so navigation uses the value
@@ -530,7 +530,7 @@ public sealed partial class AnliegenViewModel(
                 null,
                 TitelText,
                 null,
-                TerminArt.Besuch,
+                TerminArt.Termin,
                 KundeId,
                 id,
                 null,

@@ -76,10 +76,10 @@ public sealed record KalenderChip(Core.Termine.KalenderEintrag Eintrag, DateOnly
         : Eintrag.Frist is { } f && f.Datum < Heute ? StatusArt.Fehler
         : Eintrag.Art switch
         {
-            FristArt.Frist => StatusArt.Erfolg,
-            FristArt.Bescheid or FristArt.Rechnung or FristArt.Versenden => StatusArt.Warnung,
+            FristArt.Termin => StatusArt.Erfolg,
+            FristArt.Steuer or FristArt.RechnungStellen or FristArt.Mahnung => StatusArt.Warnung,
             FristArt.Forderung => StatusArt.Fehler,
-            FristArt.Rueckgabe => StatusArt.Neutral,
+            FristArt.EigeneZahlung => StatusArt.Neutral,
             _ => StatusArt.Info
         };
 }

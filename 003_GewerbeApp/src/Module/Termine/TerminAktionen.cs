@@ -92,7 +92,7 @@ public sealed class TerminAktionen(
                 var bereich = Bereich("Termin einer Serie löschen", $"Welche Termine von „{termin.Titel}“ möchten Sie löschen?", gemeint, termin.Datum, true, "Löschen");
                 if (bereich is null) return false;
                 await termine.LoeschenAsync(id, bereich.Value, gemeint);
-                info.Zeige(bereich == SerienBereich.NurDieses ? $"Termin am {gemeint.FormatDatum()} gelöscht" : "Termine gelöscht");
+                info.Zeige(bereich == SerienBereich.NurDieser ? $"Termin am {gemeint.FormatDatum()} gelöscht" : "Termine gelöscht");
                 return true;
             }
         }
@@ -121,7 +121,7 @@ public sealed class TerminAktionen(
         // order.
         var optionen = new List<(SerienBereich, Auswahloption)>();
         if (nurDieserMoeglich)
-            optionen.Add((SerienBereich.NurDieses, new Auswahloption($"Nur diesen Termin ({tag.ToString("ddd, dd.MM.yyyy", Geld.De)})", "Die anderen Termine der Serie bleiben, wie sie sind.")));
+            optionen.Add((SerienBereich.NurDieser, new Auswahloption($"Nur diesen Termin ({tag.ToString("ddd, dd.MM.yyyy", Geld.De)})", "Die anderen Termine der Serie bleiben, wie sie sind.")));
         // Offered only when the occurrence lies after the series start.
         if (tag > beginn)
             optionen.Add((SerienBereich.DieserUndFolgende, new Auswahloption("Diesen und alle folgenden Termine", "Frühere Termine bleiben unverändert; die Serie wird an dieser Stelle geteilt.")));

@@ -180,11 +180,11 @@ public sealed partial class TermineViewModel(
     /// <summary>Ob die Art zum gewählten Filter gehört.</summary>
     private bool PasstZumFilter(FristArt art) => Filter switch
     {
-        "Rechnungen stellen" => art == FristArt.ZuStellenderBeleg,
-        "Zahlungen" => art is FristArt.OffenerBeleg or FristArt.UeberfaelligerBeleg,
-        "Mahnen" => art == FristArt.FaelligeMahnung,
-        "Termine" => art is FristArt.KundenFrist or FristArt.Wiedervorlage or FristArt.BezahlterTermin,
-        "Steuer" => art == FristArt.Steuerzahlung,
+        "Rechnungen stellen" => art == FristArt.RechnungStellen,
+        "Zahlungen" => art is FristArt.Forderung or FristArt.EigeneZahlung,
+        "Mahnen" => art == FristArt.Mahnung,
+        "Termine" => art is FristArt.Termin or FristArt.Anliegen,
+        "Steuer" => art == FristArt.Steuer,
         _ => true,
     };
 
@@ -201,7 +201,7 @@ public sealed partial class TermineViewModel(
             .Select(g => new FristGruppe(Anzeige.Text(g.Key), Anzeige.Art(g.Key), g.Count(), [.. g.Select(f => new FristZeile(f, heute))]))];
 
         var ueberfaellig = _alle.Count(f => f.Dringlichkeit(heute) == Dringlichkeit.Ueberfaellig);
-        var zuStellen = _alle.Where(f => f.Art == FristArt.ZuStellenderBeleg).ToList();
+        var zuStellen = _alle.Where(f => f.Art == FristArt.RechnungStellen).ToList();
         // Example: 12 entries, 3 overdue, and two invoices to issue worth 300 and 150 give "12
         // Einträge · 3 überfällig · 2 Rechnungen zu stellen" plus the formatted 450. A missing
         // amount counts as 0, and a total of 0 drops the bracket.

@@ -193,7 +193,7 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
 
         var lage = Sicherungslage.Bewerte(vv, DateTime.Now);
         // Only the lowest backup level produces a hint; null hides it.
-        BackupHinweis = lage.Stufe == Sicherungsstufe.Sicherheitsluecke ? lage.Text : null;
+        BackupHinweis = lage.Stufe == Sicherungsstufe.Fehler ? lage.Text : null;
         AboHinweis = vy.Lage.AboErinnerung;
         UpdateHinweis = vz.Erinnerung(DateTime.Now);
 
