@@ -64,7 +64,7 @@ public interface IDialogService
     ZahlungsEingabe? Zahlung(string belegNummer, decimal vorschlag, DateOnly heute);
     PreisnachlassEingabe? Preisnachlass(string belegNummer, decimal rechnungsbetrag, decimal offen);
     Guid? KundeWaehlen(IReadOnlyList<KundenListenEintrag> kunden, string titel);
-    void PdfAnzeigen(byte[] pdf, string dateiname, string archivPfad);
+    void PdfAnzeigen(byte[] pdf, string dateiname, string? archivPfad = null);
     TerminErgebnis? Termin(TerminDaten vorlage, IReadOnlyList<KundeAuswahl> kunden, bool vorhanden, bool vertragAnbieten = false, bool serienTermin = false);
     /// <summary>
     /// vorschau is an asynchronous callback that turns the current options into a KalenderDatei, so

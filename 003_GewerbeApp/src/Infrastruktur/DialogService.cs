@@ -168,7 +168,7 @@ public sealed class DialogService : IDialogService
         return Zeige(fenster) ? fenster.Ausgewaehlt : null;
     }
 
-    public void PdfAnzeigen(byte[] pdf, string dateiname, string archivPfad)
+    public void PdfAnzeigen(byte[] pdf, string dateiname, string? archivPfad = null)
     {
         // Unlike Zeige, the owner is assigned here without the IsLoaded check. In test mode the
         // preview opens without taking focus.

@@ -31,7 +31,7 @@ public sealed record AnliegenZeile(
     /// <summary>
     /// Compares enum values, so any priority at or above Hoch counts as urgent.
     /// </summary>
-    public bool Dringend => Eintrag.Prioritaet >= Prioritaet.Hoch;
+    public bool Dringend => Eintrag.Prioritaet >= Gewerbe.Core.Kundenanliegen.Prioritaet.Hoch;
     /// <summary>
     /// A follow-up date wins over the requested date and gets the prefix WV; with neither set, the
     /// text is empty.
