@@ -86,7 +86,7 @@ namespace Gewerbe.App.Fenster
                 // notice instead of the licence.
                 text = $"Die Datei „{link.Datei}“ fehlt im Ordner „{Path.GetDirectoryName(datei)}“.";
             }
-            DialogService.ZeigeUeber(this, new TextFenster($"{link.Komponente} – {link.Bezeichnung}", link.Datei, text, festeBreite: true));
+            DialogService.ZeigeUeber(this, new TextFenster($"{link.Komponente} – {link.Bezeichnung}", link.Datei, text, umbrechen: false));
         }
 
         private void Projektseite_Click(object sender, RoutedEventArgs e)

@@ -56,7 +56,7 @@ namespace Gewerbe.App.Fenster
         {
             await SicherAsync(async () =>
             {
-                var vorschau = await _dienst.BerechneAsync(_rechnungId);
+                var vorschau = await _dienst.BerechneAsync(_rechnungId, null, true, true);
                 Ueberschrift.Text = $"Mahnung zu {vorschau.Rechnungsnummer}";
                 Untertitel.Text = $"{vorschau.Kunde} · {(vorschau.Kundentyp == Kundentyp.Privat ? "Privatkunde" : "Geschäftskunde")}";
                 // Private customers get no flat fee: the box is disabled and, below, left

@@ -123,7 +123,7 @@ public partial class PdfVorschauFenster : Window
             Cursor = Cursors.Wait;
             // Renders at 300 dpi with int.MaxValue as the page limit, so printing is not held to
             // the preview's page count.
-            var seiten = await PdfRenderer.RendereAsync(_pdf, DruckDpi, int.MaxValue, amDrucken: true);
+            var seiten = await PdfRenderer.RendereAsync(_pdf, DruckDpi, int.MaxValue, vollstaendig: true);
             var dokument = new FixedDocument();
             foreach (var seite in seiten)
             {

@@ -397,7 +397,7 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         // Only a stored trip can be deleted.
         if (BearbeitetId is not { } id) return;
         if (!Dialoge.Bestaetigen("Fahrt löschen?", "Die Fahrt wird gelöscht. Der Vorgang steht im Änderungsprotokoll.",
-            "Löschen", "Abbrechen", bestaetigenAlsGefaehrlich: true)) return;
+            "Löschen", "Abbrechen", gefaehrlich: true)) return;
         await fahrten.LoeschenAsync(id);
         HatAenderungen = false;
         FormularSichtbar = false;
@@ -497,7 +497,7 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         var istBetrieb = Dialoge.Bestaetigen("Gehört das Fahrzeug zum Betriebsvermögen?",
             "Betriebsfahrzeug: Das Fahrtenbuch weist den privaten Nutzungsanteil nach; Kosten erfassen Sie mit Beleg als Ausgabe.\n\n" +
             "Privatfahrzeug: Geschäftliche Fahrten werden über die Kilometerpauschale als Betriebsausgabe gebucht.",
-            bestaetigenText: "Betriebsfahrzeug", abbrechenText: "Privatfahrzeug");
+            ja: "Betriebsfahrzeug", nein: "Privatfahrzeug");
         var id = await fahrten.FahrzeugSpeichernAsync(null, teile[0], teile.Length > 1 ? teile[1] : null,
             istBetrieb ? FahrzeugArt.Betriebsfahrzeug : FahrzeugArt.Privatfahrzeug);
         Fahrzeuge = await fahrten.FahrzeugeAsync();
