@@ -31,6 +31,9 @@ public sealed class AppEinstellungen
     /// <summary>Programmsperre nach so vielen Minuten ohne Eingabe; 0 = nie.</summary>
     public int SperreNachMinuten { get; set; }
 
+    /// <summary>Adresse des Lizenzservers; die Vorgabe zeigt auf diesen Rechner.</summary>
+    public string LizenzDienst { get; set; } = "http://127.0.0.1:5089/";
+
     public string TermineAnsicht { get; set; } = "Liste";
     public KalenderExportAuswahl KalenderExport { get; set; } = new();
 

@@ -37,12 +37,12 @@ namespace Gewerbe.App.Fenster
     {
         public Drittanbieterkomponente Komponente { get; } = komponente;
         public string Name => Komponente.Name;
-        public string Beschreibung => Komponente.Beschreibung;
+        public string Beschreibung => Komponente.Zweck;
         public string Lizenz => Komponente.Lizenz;
-        public string Ausgabe => Komponente.Ausgabe;
-        public string UrheberOderAutoren => Komponente.UrheberOderAutoren;
+        public string Ausgabe => Komponente.PaketText;
+        public string UrheberOderAutoren => Komponente.Copyright ?? "";
         public string Copyright => Komponente.Copyright;
-        public bool HatProjektseite => Komponente.HatProjektseite;
+        public bool HatProjektseite => !string.IsNullOrWhiteSpace(Komponente.Url);
         public IReadOnlyList<LizenzLink> Links { get; } = links;
         public bool HatPakete => Komponente.Pakete.Count > 0;
     }
