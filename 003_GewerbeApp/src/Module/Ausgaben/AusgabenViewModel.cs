@@ -1230,7 +1230,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
             }
 
             // The stored format belongs to this entry only and is cleared right after creation.
-            var id = await _buchungService.AnlegenAsync(art, daten, NeueDateien.ToList(), _eRechnungFormat);
+            var neueId = await _buchungService.AnlegenAsync(art, daten, NeueDateien.ToList(), _eRechnungFormat);
             _eRechnungFormat = null;
 
             // Die verarbeitete E-Rechnung ist archiviert – die Datei aus dem Eingang räumen, sonst
@@ -1246,7 +1246,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
             Eingang = _eingangService.Liste();
 
             // The new entry is loaded only for the number shown in the notification.
-            var (neu, _) = await _buchungService.LadenAsync(id);
+            var (neu, _) = await _buchungService.LadenAsync(neueId);
             HatAenderungen = false;
             // Unlike editing, creating closes the form so the next receipt can follow.
             FormularSchliessen();
