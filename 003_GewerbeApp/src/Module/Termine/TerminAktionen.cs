@@ -33,7 +33,7 @@ public sealed class TerminAktionen(
     /// </summary>
     public async Task<TerminErgebnis?> NeuAsync(TerminDaten? vorlage = null, bool vertragAnbieten = false)
     {
-        var ergebnis = dialoge.Termin(vorlage, await KundenAsync(), vertragAnbieten: vertragAnbieten);
+        var ergebnis = dialoge.Termin(vorlage, await KundenAsync(), vorhanden: false, vertragAnbieten: vertragAnbieten);
         if (ergebnis is null) return null; // abgebrochen
         if (ergebnis.Aktion == TerminAktion.Speichern)
         {
@@ -63,7 +63,7 @@ public sealed class TerminAktionen(
             Datum = gemeint,
             BisDatum = termin.DauerTage > 0 ? gemeint.AddDays(termin.DauerTage) : null,
         };
-        var ergebnis = dialoge.Termin(vorlage, await KundenAsync(), bestehend: true, bestand: termin.IstSerie);
+        var ergebnis = dialoge.Termin(vorlage, await KundenAsync(), vorhanden: true, serienTermin: termin.IstSerie);
         if (ergebnis is null) return false; // abgebrochen
 
         switch (ergebnis.Aktion)

@@ -399,12 +399,12 @@ public sealed partial class TermineViewModel(
 
                 await LadenAsync();
                 break;
+            case FristAktion.AusgabeOeffnen when f.BezugId is { } id:
+                await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(vm => vm.OeffneAsync(id));
+                break;
             case FristAktion.AusgabeOeffnen:
                 // No single item is involved, so the callback after navigation does nothing.
                 await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(_ => Task.CompletedTask);
-                break;
-            case FristAktion.AusgabeOeffnen when f.BezugId is { } id:
-                await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(vm => vm.OeffneAsync(id));
                 break;
             case FristAktion.AnliegenOeffnen when f.BezugId is { } id:
                 await _navigation.GeheZuAsync<Kundenanliegen.AnliegenViewModel>(vm => vm.OeffneAsync(id));
@@ -488,8 +488,8 @@ public sealed partial class TermineViewModel(
     private async Task NeuerTerminAmAsync(DateOnly? tag)
     {
         // Without a day, no prefilled data is passed and the dialog starts empty.
-        var daten = tag is { } t ? new TerminDaten(t) : null;
-        var ergebnis = await _terminAktionen.NeuAsync(daten, erinnerung: true);
+        var daten = tag is { } t ? new TerminDaten(t, null, "", null, TerminArt.Termin, null, null) : null;
+        var ergebnis = await _terminAktionen.NeuAsync(daten, vertragAnbieten: true);
         // A null result means the dialog was cancelled, so nothing reloads.
         if (ergebnis is null)
             return;

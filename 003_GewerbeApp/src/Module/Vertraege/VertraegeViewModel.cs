@@ -42,11 +42,11 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
     }
 
     /// <summary>Ein neuer Vertrag für den Kunden, mit Bezeichnung und optionalem Beginn.</summary>
-    public async Task NeuAsync(Guid kundeId, string bezeichnung, DateOnly? beginn)
+    public async Task NeuAsync(Guid? kundeId, string bezeichnung, DateOnly? beginn)
     {
         await LadenAsync();
         _id = null;
-        Setze(new VorlageDaten(kundeId, bezeichnung, Intervall.Monatlich, beginn ?? uhr.Heute, null, bezeichnung,
+        Setze(new VorlageDaten(kundeId ?? Guid.Empty, bezeichnung, Intervall.Monatlich, beginn ?? uhr.Heute, null, bezeichnung,
             [new VorlagePosition(bezeichnung, null, 1, "Monat", 0)], true));
     }
 
