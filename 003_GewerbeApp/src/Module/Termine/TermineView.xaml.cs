@@ -68,6 +68,6 @@ public sealed record FristZeile(Frist Frist, DateOnly Heute)
     /// </summary>
     public string Betrag => Frist.Betrag is { } betrag ? Geld.Format(betrag) : "";
 
-    public bool HatAktion => Frist.Aktion != FristAktion.NichtsAnzusehen;
+    public bool HatAktion => Frist.Aktion != FristAktion.Keine;
     public string AktionText => Frist.AktionText;
 }
