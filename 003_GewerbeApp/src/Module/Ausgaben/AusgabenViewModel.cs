@@ -1296,6 +1296,50 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         FormularSchliessen();
     }
 
+    /// <summary>Öffnet ein leeres Formular der Art, auf Wunsch mit den Werten eines Vorschlags.</summary>
+    private void NeuesFormular(BuchungsArt art, BuchungDaten? vorschlag)
+    {
+        BearbeitetId = null;
+        Ausgewaehlt = null;
+        Nummer = "";
+        Art = art;
+        NeueDateien = [];
+        Belege = [];
+        (Storniert, StornoGrund) = (false, null);
+        Fuelle(vorschlag ?? new BuchungDaten(_uhr.Heute, "", "", "", "sonstige", 0m, 19m, _uhr.Heute,
+            Zahlungsart.Ueberweisung, null, false, null, ""));
+    }
+
+    /// <summary>Lädt eine gespeicherte Buchung mit ihren Belegdateien ins Formular.</summary>
+    private async Task LadeFormularAsync(Guid id)
+    {
+        var (b, dateien) = await _buchungService.LadenAsync(id);
+        BearbeitetId = id;
+        Nummer = b.Nummer;
+        Art = b.Art;
+        NeueDateien = [];
+        Belege = dateien;
+        (Storniert, StornoGrund) = (b.Storniert, b.StornoGrund);
+        Fuelle(new BuchungDaten(b.Belegdatum, b.Partner, b.Belegnummer ?? "", b.Beschreibung, b.Kategorie, b.Brutto,
+            b.UstSatz, b.BezahltAm, b.Zahlungsart, b.FaelligAm, b.Wiederkehrend, b.Nutzungsdauer, b.Notiz ?? "",
+            b.Infotext, b.Zugehoerigkeitsjahr));
+    }
+
+    private void Fuelle(BuchungDaten d)
+    {
+        Belegdatum = d.Belegdatum.ToDateTime(TimeOnly.MinValue);
+        (Partner, Belegnummer, Beschreibung, Kategorie, Brutto, UstSatz) = (d.Partner, d.Belegnummer, d.Beschreibung, d.Kategorie, d.Brutto, d.UstSatz);
+        Bezahlt = d.BezahltAm is not null;
+        BezahltAm = d.BezahltAm?.ToDateTime(TimeOnly.MinValue);
+        Zahlungsart = d.Zahlungsart ?? Zahlungsart.Ueberweisung;
+        FaelligAm = d.FaelligAm?.ToDateTime(TimeOnly.MinValue);
+        Wiederkehrend = d.Wiederkehrend;
+        Nutzungsdauer = d.Nutzungsdauer?.ToString() ?? "";
+        (Notiz, Infotext, Zugehoerigkeitsjahr) = (d.Notiz, d.Infotext ?? "", d.Zugehoerigkeitsjahr);
+        FormularSichtbar = true;
+        HatAenderungen = false;
+    }
+
     /// <summary>
     /// Resets every piece of per-form state, including the same-file hit, the inbox file and the
     /// check result, so nothing carries over to the next entry.
