@@ -32,7 +32,7 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
     [ObservableProperty] private string _bankname = "";
     [ObservableProperty] private string? _logoPfad;
     [ObservableProperty] private string _akzentfarbe = "#2563EB";
-    [ObservableProperty] private IReadOnlyList<string> _fehlendeAngaben = [];
+    [ObservableProperty] private IReadOnlyList<Profilangabe> _fehlendeAngaben = [];
 
     public Feldfehler Fehler { get; } = new();
 
@@ -52,7 +52,7 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
     {
         base.OnPropertyChanged(e);
         if (e.PropertyName is nameof(FehlendeAngaben) or nameof(HatAenderungen) or nameof(Beschaeftigt) or nameof(Gesperrt)) return;
-        FehlendeAngaben = Entwurf().FehlendeAngaben();
+        FehlendeAngaben = Entwurf().FehlendePflichtangaben();
         HatAenderungen = true;
     }
 
