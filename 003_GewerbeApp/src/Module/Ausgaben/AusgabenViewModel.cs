@@ -1327,6 +1327,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
 
     private void Fuelle(BuchungDaten d)
     {
+        _laedt = true;
         Belegdatum = d.Belegdatum.ToDateTime(TimeOnly.MinValue);
         (Partner, Belegnummer, Beschreibung, Kategorie, Brutto, UstSatz) = (d.Partner, d.Belegnummer, d.Beschreibung, d.Kategorie, d.Brutto, d.UstSatz);
         Bezahlt = d.BezahltAm is not null;
@@ -1338,6 +1339,8 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         (Notiz, Infotext, Zugehoerigkeitsjahr) = (d.Notiz, d.Infotext ?? "", d.Zugehoerigkeitsjahr);
         FormularSichtbar = true;
         HatAenderungen = false;
+        _laedt = false;
+        FormularGewechselt?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>
