@@ -97,9 +97,9 @@ public sealed class KalenderService
             foreach (var f in await _fristen.LadenAsync(
                          Math.Max(0, bis.DayNumber - heute.DayNumber), ct))
             {
-                // Deadlines taken over into open items are skipped, and every kept one counts as
-                // not done.
-                if (f.Datum < von || f.Datum > bis)
+                // Appointments came from the loop above and are skipped here, and every kept
+                // deadline counts as not done.
+                if (f.Datum < von || f.Datum > bis || f.Aktion == FristAktion.TerminOeffnen)
                     continue;
                 liste.Add(new KalenderEintrag(
                     f.Datum, f.Datum, f.Uhrzeit, f.BisUhrzeit, f.Titel, f.Details,
@@ -150,8 +150,9 @@ public sealed class KalenderService
                                Math.Max(0, o.Bis.DayNumber - heute.DayNumber), ct))
                  .OrderBy(f => f.Datum))
         {
-            // Unlike ZeitraumAsync, no seven-day check applies; Gewaehlt filters by kind.
-            if (f.Datum < o.Von || f.Datum > o.Bis || !Gewaehlt(o, f.Art))
+            // Unlike ZeitraumAsync, no seven-day check applies; Gewaehlt filters by kind, and
+            // appointments were exported above.
+            if (f.Datum < o.Von || f.Datum > o.Bis || !Gewaehlt(o, f.Art) || f.Aktion == FristAktion.TerminOeffnen)
                 continue;
             if (f.Serie is { } s && !serien.Add(s.Id)) continue;
             ereignisse.Add(Kalenderexport.AusFrist(f, o.FristErinnerung, o.TerminErinnerung));

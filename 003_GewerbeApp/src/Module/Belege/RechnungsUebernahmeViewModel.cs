@@ -17,6 +17,7 @@ public sealed partial class RechnungsUebernahmeViewModel(IDialogService dialoge,
     [ObservableProperty] private Guid? _kundeId;
     [ObservableProperty] private string _nummer = "";
     [ObservableProperty] private DateOnly _datum;
+    [ObservableProperty] private string _betreff = "";
     [ObservableProperty] private DateOnly? _leistungVon;
     [ObservableProperty] private DateOnly? _leistungBis;
     [ObservableProperty] private DateOnly? _faelligAm;
@@ -46,7 +47,7 @@ public sealed partial class RechnungsUebernahmeViewModel(IDialogService dialoge,
     {
         var id = await uebernahme.RechnungUebernehmenAsync(pfad,
             KundeId ?? throw new GeschaeftsregelException("Bitte den Kunden der Rechnung wählen."),
-            new UebernahmeRechnung(Nummer, Datum, LeistungVon, LeistungBis, FaelligAm, null, Brutto, UstSatz, Steuer), null);
+            new UebernahmeRechnung(Nummer, Datum, LeistungVon, LeistungBis, FaelligAm, Betreff, Brutto, UstSatz, Steuer), null);
         Status = UebernahmeDateiStatus.Uebernommen;
         await belegAktionen.OeffnenAsync(id);
     });

@@ -84,7 +84,7 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
     {
         var kunde = new Kunde("K-0000") { Firmenname = "Muster GmbH", Strasse = "Beispielweg 1", Plz = "12345", Ort = "Musterstadt" };
         var beleg = Beleg.NeueRechnung(kunde, entwurf, uhr.Heute);
-        beleg.SetzeKopf(new BelegKopf(uhr.Heute, uhr.Heute, uhr.Heute, uhr.Heute.AddDays(entwurf.StandardZahlungszielTage), null, "Musterrechnung", null, null, null));
+        beleg.SetzeKopf(new BelegKopf(uhr.Heute, uhr.Heute, uhr.Heute, uhr.Heute.AddDays(entwurf.StandardZahlungszielTage), null, "Musterrechnung", null, "", ""));
         beleg.SetzePositionen([(null, new PositionDaten("Beispielleistung", "", 2m, "Std.", 50m, 0m, entwurf.IstKleinunternehmer ? 0m : entwurf.StandardUstSatz,
             entwurf.IstKleinunternehmer ? UstKategorie.E : UstKategorie.S))]);
         return pdf.Erzeuge(BelegDruckModellFabrik.Erzeuge(beleg, kunde, entwurf, profilService.LogoLaden(entwurf)));
