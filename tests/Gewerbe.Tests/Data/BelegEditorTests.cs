@@ -143,6 +143,27 @@ public class BelegEditorTests
     }
 
     [Fact]
+    public async Task Nach_uebernommenen_Rechnungen_wird_die_Nummernfolge_vor_dem_Festschreiben_festgelegt()
+    {
+        using var b = new Betrieb();
+        var id = await b.Belege.NeuerEntwurfAsync(BelegTyp.Rechnung, b.KundeId);
+        await b.Belege.EntwurfSpeichernAsync(id, b.KundeId, Kopf(b, b.Uhr.Heute), [(null, Position("Decke", 1m, 100m))]);
+        var alt = Path.Combine(b.Db.Pfade.Basis, "alt.pdf");
+        File.WriteAllBytes(alt, (await b.Belege.PdfAsync(id)).Inhalt);
+        await new Gewerbe.Data.Dienste.UebernahmeService(b.Db, b.Archiv, new Gewerbe.Documents.ERechnungLeser(), b.Uhr)
+            .RechnungUebernehmenAsync(alt, b.KundeId, new UebernahmeRechnung("2026-17", b.Uhr.Heute.AddDays(-5), null, null, null, "Alt", 119m, 19m), null);
+
+        await Assert.ThrowsAsync<NummernfolgeException>(() => b.Belege.FestschreibenAsync(id));
+        var vorschlag = await b.Belege.NummernfolgePruefenAsync(id);
+        Assert.True(vorschlag!.AltesFormatMoeglich);
+        await b.Belege.NummernfolgeFestlegenAsync(id, vorschlag, altesFormat: true);
+
+        Assert.Equal(vorschlag.NaechsteAltesFormat, await b.Belege.NaechsteNummerAsync(id));
+        Assert.Equal("2026-18", (await b.Belege.FestschreibenAsync(id)).Nummer);
+        Assert.Null(await b.Belege.NummernfolgePruefenAsync(id));
+    }
+
+    [Fact]
     public async Task Zahlung_auf_Entwurf_Nachlass_in_voller_Hoehe_und_zu_hoher_Abschlag_werden_abgelehnt()
     {
         using var b = new Betrieb();

@@ -96,6 +96,7 @@ public sealed partial class BelegEditorViewModel(IDialogService dialoge, BelegSe
     public string StatusText => B is { } b ? Anzeige.Status(b.Typ, b.Status, b.IstUeberfaellig(uhr.Heute), b.IstAbgelaufen(uhr.Heute), Teilbezahlt(b)).Text : "";
     public bool IstEntwurf => B is { Festgeschrieben: false };
     public bool IstGestellt => B is { Festgeschrieben: true };
+    public bool HatERechnung => B?.ERechnung is ERechnungFormat.Zugferd or ERechnungFormat.XRechnung;
     public bool IstRechnung => B is { Typ: BelegTyp.Rechnung, Festgeschrieben: true };
     public bool IstAngebot => B is { Typ: BelegTyp.Angebot, Festgeschrieben: true };
     public bool IstOffenesAngebot => IstAngebot && B!.IstOffenerAuftrag;
@@ -227,7 +228,7 @@ public sealed partial class BelegEditorViewModel(IDialogService dialoge, BelegSe
         var format = await belege.GeplantesFormatAsync(d.Beleg.Id);
         var punkte = hinweise.Select(h => (h.Schwere == PruefSchwere.Fehler ? "Fehlt: " : "Hinweis: ") + h.Text).ToList();
         Dialoge.Hinweisliste("Prüfung", (punkte.Count == 0 ? "Alle Pflichtangaben sind vorhanden." : "Bitte prüfen Sie:")
-            + " Format: " + format, punkte);
+            + " Format: " + Anzeige.RechnungsFormen.FirstOrDefault(f => f.Key == format).Value, punkte);
     });
 
     [RelayCommand]
