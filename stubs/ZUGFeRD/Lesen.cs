@@ -1,5 +1,5 @@
 // Stand-in for the ZUGFeRD library (not served by this machine's package registry): reads an
-// invoice back from UN/CEFACT Cross Industry Invoice XML.
+// invoice back from UN/CEFACT Cross Industry Invoice XML (UBL: LesenUbl.cs).
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
@@ -15,17 +15,15 @@ public sealed partial class InvoiceDescriptor
         using (var leser = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
             dok = XDocument.Load(leser);
         var wurzel = dok.Root;
+        if (wurzel is not null && (wurzel.Name == UblRechnung + "Invoice" || wurzel.Name == UblGutschrift + "CreditNote"))
+            return LadeUbl(wurzel);
         if (wurzel is null || wurzel.Name != Rsm + "CrossIndustryInvoice")
-            throw new InvalidDataException("Keine Cross Industry Invoice (rsm:CrossIndustryInvoice).");
+            throw new InvalidDataException("Keine Cross Industry Invoice (rsm:CrossIndustryInvoice) und keine UBL-Rechnung.");
 
         var d = new InvoiceDescriptor();
         var kontext = wurzel.Element(Rsm + "ExchangedDocumentContext");
         d.BusinessProcess = kontext?.Element(Ram + "BusinessProcessSpecifiedDocumentContextParameter")?.Element(Ram + "ID")?.Value;
-        var kennung = kontext?.Element(Ram + "GuidelineSpecifiedDocumentContextParameter")?.Element(Ram + "ID")?.Value.Trim();
-        d.Profile = Kennungen.FirstOrDefault(k => k.Value == kennung) is { Value: not null } treffer ? treffer.Key
-            : kennung is not null && kennung.Contains("xrechnung", StringComparison.OrdinalIgnoreCase) ? Profile.XRechnung
-            : kennung is not null && kennung.StartsWith("urn:cen.eu:en16931:2017", StringComparison.Ordinal) ? Profile.Comfort
-            : Profile.Basic;
+        d.Profile = ProfilZu(kontext?.Element(Ram + "GuidelineSpecifiedDocumentContextParameter")?.Element(Ram + "ID")?.Value.Trim());
 
         var kopf = wurzel.Element(Rsm + "ExchangedDocument");
         d.InvoiceNo = kopf?.Element(Ram + "ID")?.Value;
@@ -94,6 +92,13 @@ public sealed partial class InvoiceDescriptor
             d.AddInvoiceReferencedDocument(r.Element(Ram + "IssuerAssignedID")?.Value ?? "", LeseDatum(r.Element(Ram + "FormattedIssueDateTime")));
         return d;
     }
+
+    /// <summary>Das Profil zur Spezifikationskennung (BT-24).</summary>
+    private static Profile ProfilZu(string? kennung)
+        => Kennungen.FirstOrDefault(k => k.Value == kennung) is { Value: not null } treffer ? treffer.Key
+            : kennung is not null && kennung.Contains("xrechnung", StringComparison.OrdinalIgnoreCase) ? Profile.XRechnung
+            : kennung is not null && kennung.StartsWith("urn:cen.eu:en16931:2017", StringComparison.Ordinal) ? Profile.Comfort
+            : Profile.Basic;
 
     private static TradeLineItem LesePosition(XElement p)
     {

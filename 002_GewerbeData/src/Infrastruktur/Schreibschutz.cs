@@ -28,10 +28,10 @@ public sealed class Schreibschutz
 
     public void Setze(Lizenzlage lage)
     {
-        // The message is rebuilt even when NurLesen is false. The trial state gets the trial
+        // The message is rebuilt even when NurLesen is false. The expired trial gets the trial
         // wording, and every other state gets the licence wording.
         Aktiv = lage.NurLesen;
-        Meldung = $"{(lage.Zustand == Lizenzzustand.Test ? "Der Testzeitraum ist abgelaufen" : "Die Lizenz ist abgelaufen")} – Josta ist im Nur-Lesen-Modus. "
+        Meldung = $"{(lage.Zustand == Lizenzzustand.TestAbgelaufen ? "Der Testzeitraum ist abgelaufen" : "Die Lizenz ist abgelaufen")} – Josta ist im Nur-Lesen-Modus. "
                 + "Ansehen, Suchen, Drucken und Exportieren gehen weiter. Zum Ändern und Neuanlegen geben Sie bitte unter „Hilfe & Feedback“ einen Lizenzcode ein.";
     }
 
