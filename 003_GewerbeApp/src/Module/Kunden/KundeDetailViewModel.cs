@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Gewerbe.App.Infrastruktur;
 using Gewerbe.App.Module.Belege;
+using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Kunden;
 using Gewerbe.Data.Dienste;
@@ -17,6 +18,13 @@ public sealed partial class KundeDetailViewModel(IDialogService dialoge, KundenS
     /// <summary>Die Angaben, an die die Felder gebunden sind; gespeichert wird beim Speichern.</summary>
     [ObservableProperty] private Kunde _kunde = new("");
     [ObservableProperty] private IReadOnlyList<BelegListenEintrag> _belege = [];
+    [ObservableProperty] private IReadOnlyList<HistorienZeile> _historie = [];
+    [ObservableProperty] private KundenKennzahlen? _kennzahlen;
+
+    /// <summary>Der Eintrag, den <see cref="EintragHinzufuegenCommand"/> von Hand in die Historie schreibt.</summary>
+    [ObservableProperty] private EreignisTyp _eintragTyp = EreignisTyp.Notiz;
+    [ObservableProperty] private string _eintragTitel = "";
+    [ObservableProperty] private string _eintragDetails = "";
 
     public override string Titel => _id is null ? "Neuer Kunde" : Kunde.Anzeigename;
 
@@ -25,6 +33,8 @@ public sealed partial class KundeDetailViewModel(IDialogService dialoge, KundenS
         _id = null;
         Kunde = new Kunde("");
         Belege = [];
+        Historie = [];
+        Kennzahlen = null;
         return Task.CompletedTask;
     }
 
@@ -33,6 +43,11 @@ public sealed partial class KundeDetailViewModel(IDialogService dialoge, KundenS
         _id = id;
         Kunde = await kunden.LadenAsync(id);
         Belege = await belege.ListeAsync(Enum.GetValues<BelegTyp>(), id);
+        Kennzahlen = await kunden.KennzahlenAsync(id);
+        // Only document references can be opened from here, so other references are not carried.
+        Historie = (await kunden.HistorieAsync(id)).Select(e => new HistorienZeile(Anzeige.Icon(e.Typ), e.Titel, e.Details ?? "",
+            e.Zeitpunkt.ToLocalTime().ToString("dd.MM.yyyy HH:mm", Geld.De), Anzeige.Art(e.Typ), e.ManuellErfasst,
+            e.BezugTyp == "Beleg" ? e.BezugTyp : null, e.BezugTyp == "Beleg" ? e.BezugId : null)).ToList();
     }
 
     [RelayCommand]
@@ -49,6 +64,25 @@ public sealed partial class KundeDetailViewModel(IDialogService dialoge, KundenS
     [RelayCommand]
     private Task BelegOeffnenAsync(BelegListenEintrag? eintrag) =>
         eintrag is null ? Task.CompletedTask : SicherAsync(() => belegAktionen.OeffnenAsync(eintrag.Id));
+
+    [RelayCommand]
+    private Task EintragHinzufuegenAsync() => _id is not { } id ? Task.CompletedTask : SicherAsync(async () =>
+    {
+        await kunden.EintragHinzufuegenAsync(id, EintragTyp, EintragTitel, EintragDetails);
+        (EintragTitel, EintragDetails) = ("", "");
+        await LadeAsync(id);
+    });
+
+    [RelayCommand]
+    private Task ArchivierenAsync() => _id is not { } id ? Task.CompletedTask : SicherAsync(async () =>
+    {
+        await kunden.ArchivierenAsync(id, !Kunde.Archiviert);
+        await LadeAsync(id);
+    });
+
+    [RelayCommand]
+    private Task HistorieOeffnenAsync(HistorienZeile? zeile) =>
+        zeile?.BezugId is not { } belegId ? Task.CompletedTask : SicherAsync(() => belegAktionen.OeffnenAsync(belegId));
 
     [RelayCommand]
     private Task ZurueckAsync() => SicherAsync(() => navigation.GeheZuAsync<KundenListeViewModel>(trenne: true));

@@ -183,7 +183,7 @@ public sealed partial class KundenUebernahmeViewModel(
     {
         // Toggle: if every duplicate is already set to Ergaenzen, all are set to Ueberspringen,
         // otherwise all to Ergaenzen; with no duplicates the loop changes nothing.
-        var dubletten = _alle.Where(z => z.Zeile.Status == UebernahmeStatus.DoppeltInDatei).ToList();
+        var dubletten = _alle.Where(z => z.Zeile.Status == UebernahmeStatus.Dublette).ToList();
         var neu = dubletten.All(z => z.Aktion == UebernahmeAktion.Ergaenzen) ? UebernahmeAktion.Ueberspringen : UebernahmeAktion.Ergaenzen;
         foreach (var z in dubletten) z.Aktion = neu;
     }
