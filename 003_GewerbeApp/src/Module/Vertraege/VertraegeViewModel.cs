@@ -41,6 +41,12 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
         Setze(d);
     }
 
+    /// <summary>Ein in der Liste gewählter Vertrag kommt ins Formular.</summary>
+    partial void OnAuswahlChanged(VertragZeile? value)
+    {
+        if (value is { } zeile && zeile.Id != _id) _ = SicherAsync(() => OeffneAsync(zeile.Id));
+    }
+
     /// <summary>Ein neuer Vertrag für den Kunden, mit Bezeichnung und optionalem Beginn.</summary>
     public async Task NeuAsync(Guid? kundeId, string bezeichnung, DateOnly? beginn)
     {
