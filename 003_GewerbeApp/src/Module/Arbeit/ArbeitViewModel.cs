@@ -10,7 +10,8 @@ using Gewerbe.Data.Dienste;
 namespace Gewerbe.App.Module.Arbeit;
 
 /// <summary>Das Arbeitsprotokoll: Einträge erfassen, Stoppuhr und Abrechnung.</summary>
-public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitService arbeit, BelegAktionen belegAktionen, IUhr uhr)
+public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitService arbeit, BelegAktionen belegAktionen, IUhr uhr,
+    KundenService kunden, LeistungsnachweisService nachweise, VersandService versand, EmailVersand email, Benachrichtigung info)
     : SeiteViewModel(dialoge)
 {
     private readonly DispatcherTimer _takt = new() { Interval = TimeSpan.FromMinutes(1) };
@@ -25,6 +26,16 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     [ObservableProperty] private string _beschreibung = "";
     [ObservableProperty] private decimal _stundensatz;
     [ObservableProperty] private decimal _kilometer;
+    [ObservableProperty] private IReadOnlyList<KundeAuswahl> _kunden = [];
+    [ObservableProperty] private IReadOnlyList<AnliegenAuswahl> _anliegen = [];
+    [ObservableProperty] private IReadOnlyList<string> _taetigkeiten = [];
+    [ObservableProperty] private IReadOnlyList<UnabgerechnetSumme> _unabgerechnet = [];
+
+    /// <summary>Die offenen Anliegen des gewählten Kunden.</summary>
+    public IReadOnlyList<AnliegenAuswahl> AnliegenDesKunden => Anliegen.Where(a => a.KundeId == KundeId).ToList();
+
+    partial void OnKundeIdChanged(Guid? value) => OnPropertyChanged(nameof(AnliegenDesKunden));
+    partial void OnAnliegenChanged(IReadOnlyList<AnliegenAuswahl> value) => OnPropertyChanged(nameof(AnliegenDesKunden));
 
     public override string Titel => "Arbeitsprotokoll";
 
@@ -32,6 +43,10 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     {
         Liste = (await arbeit.ListeAsync()).Select(ArbeitZeile.Aus).ToList();
         if (Datum == default) Datum = uhr.Heute;
+        Kunden = (await kunden.ListeAsync()).Select(k => new KundeAuswahl(k.Id, k.Name)).ToList();
+        Anliegen = await arbeit.OffeneAnliegenAsync();
+        Taetigkeiten = await arbeit.TaetigkeitenAsync();
+        Unabgerechnet = await arbeit.UnabgerechnetAsync();
     }
 
     /// <summary>Solange die Seite sichtbar ist, läuft die Anzeige einer laufenden Stoppuhr mit.</summary>
@@ -90,4 +105,28 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     [RelayCommand]
     private Task RechnungErstellenAsync() => Auswahl is not { } zeile ? Task.CompletedTask : SicherAsync(async () =>
         await belegAktionen.OeffnenAsync(await arbeit.RechnungErstellenAsync(zeile.Eintrag.KundeId)));
+
+    /// <summary>Schaltet den gewählten Eintrag zwischen abrechenbar und nicht abrechenbar um.</summary>
+    [RelayCommand]
+    private Task AbrechenbarUmschaltenAsync() => Auswahl is not { } zeile ? Task.CompletedTask : SicherAsync(async () =>
+    {
+        await arbeit.SetzeAbrechenbarAsync(zeile.Id, zeile.Eintrag.Status == ArbeitStatus.NichtAbrechenbar);
+        await LadenAsync();
+    });
+
+    /// <summary>
+    /// Leistungsnachweis für den Kunden des gewählten Eintrags (sonst den gewählten Kunden), ab seiner
+    /// ältesten offenen Arbeit bis heute; erstellt wird er angezeigt und auf Wunsch per E-Mail gesendet.
+    /// </summary>
+    [RelayCommand]
+    private Task LeistungsnachweisAsync() => SicherAsync(async () =>
+    {
+        var kundeId = Auswahl?.Eintrag.KundeId ?? KundeId;
+        var von = Unabgerechnet.FirstOrDefault(s => s.KundeId == kundeId)?.Aeltester ?? uhr.Heute.AddDays(1 - uhr.Heute.Day);
+        if (Dialoge.Leistungsnachweis(nachweise, arbeit, Kunden, kundeId, von, uhr.Heute, []) is not { } nachweis) return;
+        Dialoge.PdfAnzeigen(nachweis.Pdf, nachweis.Dateiname);
+        if (!Dialoge.Bestaetigen("Leistungsnachweis senden?", "Den Leistungsnachweis per E-Mail an den Kunden senden?", "Senden", "Nicht senden")) return;
+        var entwurf = await versand.NachweisAsync(nachweis.Id);
+        if (await email.VersendenAsync(entwurf, nachweis.Id) is { } weg) info.Zeige(EmailVersand.Meldung(weg, entwurf.An));
+    });
 }
