@@ -34,6 +34,12 @@ public sealed class AppEinstellungen
     /// <summary>Adresse des Lizenzservers; die Vorgabe zeigt auf diesen Rechner.</summary>
     public string LizenzDienst { get; set; } = "http://127.0.0.1:5089/";
 
+    /// <summary>Update-Quelle (Ordner oder Adresse); die Vorgabe zeigt auf diesen Rechner.</summary>
+    public string UpdateQuelle { get; set; } = "http://127.0.0.1:5090/";
+
+    /// <summary>Öffentlicher Schlüssel, mit dem das Update-Verzeichnis signiert sein muss.</summary>
+    public string UpdateSchluessel { get; set; } = "";
+
     public string TermineAnsicht { get; set; } = "Liste";
     public KalenderExportAuswahl KalenderExport { get; set; } = new();
 

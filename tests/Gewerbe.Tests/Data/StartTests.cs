@@ -1,11 +1,13 @@
 using Gewerbe.Core.Aktualisierung;
 using Gewerbe.Data.Dienste;
 using Gewerbe.Data.Infrastruktur;
+using Gewerbe.Core.Protokoll;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 
 namespace Gewerbe.Tests.Data;
 
-/// <summary>Was der Programmstart vor dem Öffnen der Datenbank ausführt und was beim Beenden läuft.</summary>
+/// <summary>Was der Programmstart vor und nach dem Öffnen der Datenbank ausführt und was beim Beenden läuft.</summary>
 public class StartTests
 {
     private const string Passwort = "ein langes Passwort";
@@ -107,6 +109,53 @@ public class StartTests
         Assert.True(File.Exists(ergebnis.Sicherung));
         Assert.True(File.Exists(ergebnis.Kopie));
         Assert.Equal(Sicherungsstufe.Gut, Sicherungslage.Bewerte(einstellungen, jetzt).Stufe);
+    }
+
+    [Fact]
+    public async Task Beim_Start_wird_eine_ausstehende_Dateiloeschung_ausgefuehrt()
+    {
+        using var db = new TestDatenbank();
+        var datei = Path.Combine(db.Pfade.Archiv, "2026", "Belege", "offen.pdf");
+        Directory.CreateDirectory(Path.GetDirectoryName(datei)!);
+        File.WriteAllBytes(datei, [1, 2, 3]);
+        var relativ = Path.GetRelativePath(db.Pfade.Basis, datei);
+        await using (var ctx = db.CreateDbContext())
+            await ctx.Database.ExecuteSqlAsync($"INSERT INTO Dateiloeschungen (Pfad, Seit) VALUES ({relativ}, {Uhr.JetztUtc})");
+        var archiv = new ArchivService(db.Pfade, Uhr);
+        var datenschutz = new DatenschutzService(db, archiv, new Gewerbe.Documents.BerichtPdfErzeuger(), db.Pfade, Uhr);
+
+        Assert.Empty(await datenschutz.AusstehendeDateienLoeschenAsync());
+
+        Assert.False(File.Exists(datei));
+        await using var pruefung = db.CreateDbContext();
+        Assert.Empty(await pruefung.Database.SqlQueryRaw<string>("SELECT Pfad AS Value FROM Dateiloeschungen").ToListAsync());
+    }
+
+    [Fact]
+    public async Task Beim_Start_zieht_das_Archiv_unter_aktivem_Tresor_auf_neutrale_Namen_um()
+    {
+        using var db = new TestDatenbank();
+        Archivdatei datei;
+        await using (var ctx = db.CreateDbContext())
+        {
+            datei = new ArchivService(db.Pfade, Uhr).Speichere(ctx, [4, 5, 6], 2026, "Belege", "Rechnung Müller.pdf",
+                "application/pdf", "Beleg", Guid.NewGuid()).Datei;
+            await ctx.SaveChangesAsync();
+        }
+        var lesbar = db.Pfade.Absolut(datei.RelativerPfad);
+        var tresor = new Tresor(db.Pfade.Basis);
+        tresor.Einrichten(Passwort);
+        var archiv = new ArchivService(db.Pfade, Uhr, tresor);
+
+        var (geaendert, probleme) = await archiv.NamenNeutralisierenAsync(db);
+
+        Assert.Equal(1, geaendert);
+        Assert.Empty(probleme);
+        Assert.False(File.Exists(lesbar));
+        await using var lesen = db.CreateDbContext();
+        var neu = await lesen.Archivdateien.SingleAsync();
+        Assert.True(ArchivService.IstNeutral(neu.AblagePfad));
+        Assert.Equal([4, 5, 6], archiv.Lese(neu));
     }
 
     /// <summary>Verschlüsselt Datenbank (mit einem Kunden) und ein Logo; gibt den Tresor und den Pfad des Logos zurück.</summary>
