@@ -11,7 +11,8 @@ namespace Gewerbe.App.Module.Arbeit;
 
 /// <summary>Das Arbeitsprotokoll: Einträge erfassen, Stoppuhr und Abrechnung.</summary>
 public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitService arbeit, BelegAktionen belegAktionen, IUhr uhr,
-    KundenService kunden, LeistungsnachweisService nachweise, VersandService versand, EmailVersand email, Benachrichtigung info)
+    KundenService kunden, LeistungsnachweisService nachweise, VersandService versand, EmailVersand email, Benachrichtigung info,
+    ProfilService profil)
     : SeiteViewModel(dialoge)
 {
     private readonly DispatcherTimer _takt = new() { Interval = TimeSpan.FromMinutes(1) };
@@ -21,6 +22,9 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     [ObservableProperty] private Guid? _kundeId;
     [ObservableProperty] private Guid? _anliegenId;
     [ObservableProperty] private DateOnly _datum;
+    [ObservableProperty] private TimeOnly? _von;
+    [ObservableProperty] private TimeOnly? _bis;
+    [ObservableProperty] private int _pauseMinuten;
     [ObservableProperty] private decimal _stunden;
     [ObservableProperty] private string _taetigkeit = "";
     [ObservableProperty] private string _beschreibung = "";
@@ -42,7 +46,7 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     public override async Task LadenAsync()
     {
         Liste = (await arbeit.ListeAsync()).Select(ArbeitZeile.Aus).ToList();
-        if (Datum == default) Datum = uhr.Heute;
+        if (Datum == default) (Datum, Stundensatz) = (uhr.Heute, (await profil.LadenAsync()).StandardStundensatz);
         Kunden = (await kunden.ListeAsync()).Select(k => new KundeAuswahl(k.Id, k.Name)).ToList();
         Anliegen = await arbeit.OffeneAnliegenAsync();
         Taetigkeiten = await arbeit.TaetigkeitenAsync();
@@ -69,10 +73,11 @@ public sealed partial class ArbeitViewModel(IDialogService dialoge, ArbeitServic
     {
         await LadenAsync();
         (KundeId, AnliegenId, Datum, Taetigkeit, Stunden, Beschreibung) = (kundeId, anliegenId, uhr.Heute, taetigkeit ?? "", 0m, "");
+        (Von, Bis, PauseMinuten, Kilometer) = (null, null, 0, 0m);
     }
 
     private ArbeitDaten Daten() => new(KundeId ?? throw new GeschaeftsregelException("Bitte einen Kunden wählen."),
-        AnliegenId, Datum, null, null, 0, Stunden, Taetigkeit, Beschreibung, Stundensatz, Kilometer, true);
+        AnliegenId, Datum, Von, Bis, PauseMinuten, Stunden, Taetigkeit, Beschreibung, Stundensatz, Kilometer, true);
 
     [RelayCommand]
     private Task SpeichernAsync() => SicherAsync(async () =>

@@ -424,7 +424,8 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
             : "";
 
     /// <summary>
-    /// Starts as true until LadenAsync has read the profile; only the NettoText note depends on it.
+    /// Starts as true until LadenAsync has read the profile; the NettoText note and the categories
+    /// Fuelle offers depend on it.
     /// </summary>
     private bool _kleinunternehmer = true;
 
@@ -1306,7 +1307,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         NeueDateien = [];
         Belege = [];
         (Storniert, StornoGrund) = (false, null);
-        Fuelle(vorschlag ?? new BuchungDaten(_uhr.Heute, "", "", "", "sonstige", 0m, 19m, _uhr.Heute,
+        Fuelle(vorschlag ?? new BuchungDaten(_uhr.Heute, "", "", "", art == BuchungsArt.Einnahme ? EuerKategorien.Einnahme : "sonstige", 0m, 19m, _uhr.Heute,
             Zahlungsart.Ueberweisung, null, false, null, ""));
     }
 
@@ -1328,6 +1329,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
     private void Fuelle(BuchungDaten d)
     {
         _laedt = true;
+        Kategorien = EuerKategorien.Fuer(Art, _kleinunternehmer).ToList();
         Belegdatum = d.Belegdatum.ToDateTime(TimeOnly.MinValue);
         (Partner, Belegnummer, Beschreibung, Kategorie, Brutto, UstSatz) = (d.Partner, d.Belegnummer, d.Beschreibung, d.Kategorie, d.Brutto, d.UstSatz);
         Bezahlt = d.BezahltAm is not null;
@@ -1357,6 +1359,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         ERechnungInfo = null;
         ERechnungHinweise = [];
         Formatpruefung = null;
+        _eRechnungFormat = null;
         _eingangDatei = null;
         Vorschau.Leeren();
         // The pending check is cancelled before Dublette is cleared, so a late result cannot bring

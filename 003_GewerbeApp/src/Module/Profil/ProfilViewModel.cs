@@ -17,6 +17,14 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
     private Firmenprofil _geladen = new();
 
     [ObservableProperty] private string _firmenname = "";
+    [ObservableProperty] private Rechtsform _rechtsform;
+    [ObservableProperty] private Taetigkeitsart _taetigkeitsart;
+    [ObservableProperty] private string _taetigkeit = "";
+    [ObservableProperty] private string _gesellschafter = "";
+    [ObservableProperty] private string _geschaeftsfuehrer = "";
+    [ObservableProperty] private string _sitz = "";
+    [ObservableProperty] private string _registergericht = "";
+    [ObservableProperty] private string _registernummer = "";
     [ObservableProperty] private string _inhaberVorname = "";
     [ObservableProperty] private string _inhaberNachname = "";
     [ObservableProperty] private string _strasse = "";
@@ -36,14 +44,22 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
 
     public Feldfehler Fehler { get; } = new();
 
+    public IReadOnlyList<KeyValuePair<Rechtsform, string>> Rechtsformen => RechtsformRegeln.Auswahl;
+    public IReadOnlyList<Taetigkeitsart> Taetigkeitsarten { get; } = Enum.GetValues<Taetigkeitsart>();
+
     public override string Titel => "Mein Gewerbe";
 
     public override async Task LadenAsync()
     {
         _geladen = await profilService.LadenAsync();
         var p = _geladen;
-        (Firmenname, InhaberVorname, InhaberNachname, Strasse, Plz, Ort, Telefon, Email) = (p.Firmenname, p.InhaberVorname, p.InhaberNachname, p.Strasse, p.Plz, p.Ort, p.Telefon, p.Email);
-        (Steuernummer, UstIdNr, IstKleinunternehmer, Iban, Bic, Bankname, LogoPfad, Akzentfarbe) = (p.Steuernummer, p.UstIdNr, p.IstKleinunternehmer, p.Iban, p.Bic, p.Bankname, p.LogoPfad, p.Akzentfarbe);
+        // One assignment: every setter writes the form back into p (OnPropertyChanged), so all values are read first.
+        (Firmenname, InhaberVorname, InhaberNachname, Strasse, Plz, Ort, Telefon, Email,
+         Steuernummer, UstIdNr, IstKleinunternehmer, Iban, Bic, Bankname, LogoPfad, Akzentfarbe,
+         Rechtsform, Taetigkeitsart, Taetigkeit, Gesellschafter, Geschaeftsfuehrer, Sitz, Registergericht, Registernummer) =
+            (p.Firmenname, p.InhaberVorname, p.InhaberNachname, p.Strasse, p.Plz, p.Ort, p.Telefon, p.Email,
+             p.Steuernummer, p.UstIdNr, p.IstKleinunternehmer, p.Iban, p.Bic, p.Bankname, p.LogoPfad, p.Akzentfarbe,
+             p.Rechtsform, p.Taetigkeitsart, p.Taetigkeit, p.Gesellschafter, p.Geschaeftsfuehrer, p.Sitz, p.Registergericht, p.Registernummer);
         HatAenderungen = false;
     }
 
@@ -67,6 +83,7 @@ public sealed partial class ProfilViewModel(IDialogService dialoge, ProfilServic
     {
         (p.Firmenname, p.InhaberVorname, p.InhaberNachname, p.Strasse, p.Plz, p.Ort, p.Telefon, p.Email) = (Firmenname, InhaberVorname, InhaberNachname, Strasse, Plz, Ort, Telefon, Email);
         (p.Steuernummer, p.UstIdNr, p.IstKleinunternehmer, p.Iban, p.Bic, p.Bankname, p.LogoPfad, p.Akzentfarbe) = (Steuernummer, UstIdNr, IstKleinunternehmer, Iban, Bic, Bankname, LogoPfad, Akzentfarbe);
+        (p.Rechtsform, p.Taetigkeitsart, p.Taetigkeit, p.Gesellschafter, p.Geschaeftsfuehrer, p.Sitz, p.Registergericht, p.Registernummer) = (Rechtsform, Taetigkeitsart, Taetigkeit, Gesellschafter, Geschaeftsfuehrer, Sitz, Registergericht, Registernummer);
     }
 
     /// <summary>Prüft und speichert die Eingaben; false, wenn ein Feld ungültig ist (siehe <see cref="Fehler"/>).</summary>

@@ -364,7 +364,7 @@ public sealed partial class TermineViewModel(
 
     private async Task FristAusfuehrenAsync(Frist f)
     {
-        // Every case except AusgabenOeffnen needs a BezugId. A deadline without one matches no
+        // Every case except EingangOeffnen needs a BezugId. A deadline without one matches no
         // case, and nothing happens.
         switch (f.Aktion)
         {
@@ -402,7 +402,7 @@ public sealed partial class TermineViewModel(
             case FristAktion.AusgabeOeffnen when f.BezugId is { } id:
                 await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(vm => vm.OeffneAsync(id));
                 break;
-            case FristAktion.AusgabeOeffnen:
+            case FristAktion.EingangOeffnen:
                 // No single item is involved, so the callback after navigation does nothing.
                 await _navigation.GeheZuAsync<Ausgaben.AusgabenViewModel>(_ => Task.CompletedTask);
                 break;

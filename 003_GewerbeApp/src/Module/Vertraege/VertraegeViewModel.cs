@@ -10,7 +10,8 @@ using Gewerbe.Data.Dienste;
 namespace Gewerbe.App.Module.Vertraege;
 
 /// <summary>Verträge: wiederkehrende Rechnungen anlegen, bearbeiten und abrechnen.</summary>
-public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenService vorlagen, BelegAktionen belegAktionen, IUhr uhr)
+public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenService vorlagen, BelegAktionen belegAktionen, IUhr uhr,
+    KundenService kunden)
     : SeiteViewModel(dialoge)
 {
     private Guid? _id;
@@ -18,6 +19,7 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
     [ObservableProperty] private IReadOnlyList<VertragZeile> _liste = [];
     [ObservableProperty] private VertragZeile? _auswahl;
     [ObservableProperty] private Guid _kundeId;
+    [ObservableProperty] private IReadOnlyList<KundeAuswahl> _kunden = [];
     [ObservableProperty] private string _bezeichnung = "";
     [ObservableProperty] private Intervall _intervall = Intervall.Monatlich;
     [ObservableProperty] private DateOnly _beginn;
@@ -29,7 +31,11 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
 
     public override string Titel => "Verträge";
 
-    public override async Task LadenAsync() => Liste = (await vorlagen.ListeAsync()).Select(e => VertragZeile.Aus(e)).ToList();
+    public override async Task LadenAsync()
+    {
+        Liste = (await vorlagen.ListeAsync()).Select(e => VertragZeile.Aus(e)).ToList();
+        Kunden = (await kunden.ListeAsync()).Select(k => new KundeAuswahl(k.Id, k.Name)).ToList();
+    }
 
     /// <summary>Zeigt einen Vertrag zum Bearbeiten.</summary>
     public async Task OeffneAsync(Guid id)
@@ -51,7 +57,7 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
     public async Task NeuAsync(Guid? kundeId, string bezeichnung, DateOnly? beginn)
     {
         await LadenAsync();
-        _id = null;
+        (_id, Auswahl) = (null, null);
         Setze(new VorlageDaten(kundeId ?? Guid.Empty, bezeichnung, Intervall.Monatlich, beginn ?? uhr.Heute, null, bezeichnung,
             [new VorlagePosition(bezeichnung, null, 1, "Monat", 0)], true));
     }
@@ -62,6 +68,9 @@ public sealed partial class VertraegeViewModel(IDialogService dialoge, VorlagenS
         Positionen.Clear();
         foreach (var p in d.Positionen) Positionen.Add(VorlagePositionZeile.Aus(p));
     }
+
+    [RelayCommand]
+    private Task NeuerVertragAsync() => SicherAsync(() => NeuAsync(null, "", null));
 
     [RelayCommand]
     private Task SpeichernAsync() => SicherAsync(async () =>
