@@ -1,3 +1,8 @@
+/*
+ * EF Core value converters that store decimals as INTEGER: CentKonverter as whole cents and
+ * Skala4Konverter with four decimal places. GewerbeDbContext applies CentKonverter to every
+ * decimal; the entity configurations switch quantities, prices and rates to Skala4Konverter.
+ */
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Gewerbe.Data;

@@ -1,3 +1,8 @@
+/*
+ * Creates short-lived working folders under Temp for file operations on PDFs and deletes them
+ * again, ignoring a failed delete. BelegPdfErzeuger uses one for batch PDFs, ERechnungErzeuger for
+ * ZUGFeRD.
+ */
 using Gewerbe.Core.Aktualisierung;
 
 namespace Gewerbe.Documents;

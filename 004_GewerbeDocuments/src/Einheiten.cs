@@ -1,3 +1,8 @@
+/*
+ * Maps the units shown in the program (Artikel.UeblicheEinheiten) to UN/ECE Rec. 20 unit codes and
+ * back. ERechnungErzeuger calls ZuCode when it writes an e-invoice, ERechnungLeser calls ZuAnzeige
+ * when it reads one.
+ */
 namespace Gewerbe.Documents;
 
 /// <summary>

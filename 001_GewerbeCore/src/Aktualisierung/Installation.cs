@@ -1,3 +1,8 @@
+/*
+ * Holds an installation's folder layout (starter in the root, one folder per version under
+ * Programm) and Programmstand, the state file the starter and UpdateDienst share. App start finds
+ * it through Ermittle; Updates and UpdateDienst compare versions with IstVersion and Vergleiche.
+ */
 using System.Text.Json;
 
 namespace Gewerbe.Core.Aktualisierung;

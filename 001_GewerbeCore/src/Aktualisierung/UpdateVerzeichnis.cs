@@ -1,3 +1,8 @@
+/*
+ * Records of the signed catalogue of update packages as the update server delivers it: the
+ * catalogue, each package, and the offer chosen for the installed version. Updates reads, checks
+ * and extends them; UpdateDienst and the App's Aktualisierung pass the offer on to the download.
+ */
 using Gewerbe.Core.Hilfe;
 using Gewerbe.Core.Lizenzierung;
 

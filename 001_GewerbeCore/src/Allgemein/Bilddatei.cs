@@ -1,3 +1,8 @@
+/*
+ * Recognises PNG and JPEG images by their leading bytes and rejects empty, oversized or other
+ * files with a GeschaeftsregelException. ProfilService (logo), LeistungsnachweisService (photos),
+ * the Leistungsnachweis window and Bildquelle in Documents call it.
+ */
 namespace Gewerbe.Core.Allgemein;
 
 /// <summary>Erkennt PNG- und JPEG-Bilder an ihren ersten Bytes und prüft ihre Größe.</summary>

@@ -1,3 +1,8 @@
+/*
+ * Makes text fields safe for CSV files opened in spreadsheet programs: a leading =, +, -, @, tab
+ * or carriage return gets an apostrophe so it is not read as a formula; Feld also quotes the
+ * value. DatevExport and the EÜR CSV export in EuerService call it.
+ */
 namespace Gewerbe.Core.Allgemein;
 
 /// <summary>Textfelder für CSV-Dateien, die in Tabellenprogrammen geöffnet werden.</summary>

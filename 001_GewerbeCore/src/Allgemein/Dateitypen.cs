@@ -1,3 +1,8 @@
+/*
+ * Lists the extensions of programs and scripts, which are never opened or filed, and builds the
+ * user message for such a file. AnliegenService, Extern, the document preview and
+ * AnliegenViewModel check files through it before they open or store them.
+ */
 namespace Gewerbe.Core.Allgemein;
 
 /// <summary>Dateitypen, die Programme oder Skripte sind und daher nie geöffnet oder abgelegt werden.</summary>

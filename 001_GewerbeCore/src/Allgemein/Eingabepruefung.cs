@@ -1,3 +1,8 @@
+/*
+ * Plausibility checks of single master-data fields (e-mail, phone, postcode, tax numbers, IBAN,
+ * BIC, colour, day ranges): each returns null for a good or empty value, else a German message for
+ * the user. Firmenprofil, Kunde, KundenUebernahme and EmailPruefung call it.
+ */
 using System.Text.RegularExpressions;
 using Gewerbe.Core.Finanzen;
 

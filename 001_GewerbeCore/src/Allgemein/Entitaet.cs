@@ -1,3 +1,8 @@
+/*
+ * Base class of every stored entity: it creates its own Guid id, carries the creation and change
+ * times and queues customer events. GewerbeDbContext sets the times on saving and moves the queued
+ * events into Ereignis rows written in the same transaction.
+ */
 using Gewerbe.Core.Kunden;
 
 namespace Gewerbe.Core.Allgemein;

@@ -1,3 +1,8 @@
+/*
+ * Commercial rounding to cents and the German formatting of amounts, quantities, percentages and
+ * dates, with De as the shared de-DE culture. Core, Data, Documents and App call these extension
+ * methods wherever a value is shown, printed or exported.
+ */
 using System.Globalization;
 
 namespace Gewerbe.Core.Allgemein;

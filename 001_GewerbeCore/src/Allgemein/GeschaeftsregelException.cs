@@ -1,3 +1,8 @@
+/*
+ * The exception for a broken business rule, with a message meant for the user, and its subclasses
+ * for a forbidden status change and for a locked (GoBD) document. Core and Data throw them; the
+ * App's SeiteViewModel.SicherAsync catches them and shows the message as a hint.
+ */
 namespace Gewerbe.Core.Allgemein;
 
 /// <summary>Eine Eingabe oder Aktion verletzt eine fachliche Regel; die Meldung ist für den Anwender.</summary>

@@ -1,3 +1,8 @@
+/*
+ * Upper limits for foreign text: the longest text that is evaluated and a timeout for every
+ * regular expression, plus helpers that shorten text and turn other scripts' digits into 0-9. Text
+ * analysis, imports, exports and input checks in Core, Data, Documents and App use them.
+ */
 using System.Globalization;
 
 namespace Gewerbe.Core.Allgemein;

@@ -1,3 +1,8 @@
+/*
+ * Writes Excel workbooks from XlsxBlatt sheets (bold header row, column widths, optional pick
+ * lists) and reads one sheet back as rows of text, using ClosedXML. KundenUebernahme writes the
+ * customer import template with it, and UebernahmeService reads uploaded .xlsx files.
+ */
 using ClosedXML.Excel;
 
 namespace Gewerbe.Core.Allgemein;

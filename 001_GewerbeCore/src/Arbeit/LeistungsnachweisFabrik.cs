@@ -1,3 +1,8 @@
+/*
+ * Builds the print data of a service record from the record, its customer, its work entries sorted
+ * by date and time, sender, logo, accent colour, signature and photos. LeistungsnachweisService
+ * calls Druck while it prepares a record.
+ */
 using Gewerbe.Core.Belege.Druck;
 using Gewerbe.Core.Kunden;
 

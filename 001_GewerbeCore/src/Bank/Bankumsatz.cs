@@ -1,3 +1,8 @@
+/*
+ * Holds a statement line as read (GelesenerUmsatz), a candidate open item it may pay
+ * (AbgleichKandidat) and the stored Bankumsatz with its duplicate hash and its link to an invoice,
+ * payment or booking. KontoauszugLeser, Kontoauszug and BankService use them.
+ */
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;

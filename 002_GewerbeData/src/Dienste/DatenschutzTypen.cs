@@ -1,3 +1,8 @@
+/*
+ * Types shared by the parts of DatenschutzService: a transaction with its customer, retention end
+ * and figures, a service record with its retention end, and the private Art and FristTeil of the
+ * retention clean-up. VorgaengeAsync, NachweiseAsync and FristenTeileAsync build them.
+ */
 using Gewerbe.Core.Datenschutz;
 
 namespace Gewerbe.Data.Dienste;

@@ -1,3 +1,8 @@
+/*
+ * Service for recurring invoices: lists, loads, creates and changes templates, and creates the
+ * next period's draft invoice while advancing the template in one transaction. VertraegeViewModel
+ * and TermineViewModel call it; DienstKonfiguration registers it.
+ */
 using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Belege;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,8 @@
+/*
+ * The settings of this PC, kept in einstellungen.json in the data folder rather than the database:
+ * appearance, folders, backup state, window, lock time, licence server and calendar export. App
+ * start loads it; DienstKonfiguration shares it with the services and pages, which save it back.
+ */
 using System.Text.Json;
 
 namespace Gewerbe.Data.Infrastruktur;

@@ -1,3 +1,8 @@
+/*
+ * Opens SQLite connections outside the pool, so a file is released once closed, and points an EF
+ * Core context at the database file, with or without password. BackupService and Umschluesselung
+ * open connections with it; DienstKonfiguration configures the context factory through it.
+ */
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,3 +1,8 @@
+/*
+ * The folders and files inside the data folder: database (current or former name), archive,
+ * documents, templates, backups, logs, settings, lock file and pending restore. App start creates
+ * it, which creates the folders; DienstKonfiguration shares it as IDatenpfade with the services.
+ */
 using Gewerbe.Core.Allgemein;
 
 namespace Gewerbe.Data.Infrastruktur;

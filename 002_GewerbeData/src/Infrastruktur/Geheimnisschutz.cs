@@ -1,3 +1,8 @@
+/*
+ * Protects stored secrets such as the SMTP password: under the Tresor key when encryption is on,
+ * else bound to the Windows user account (DPAPI); a secret that cannot be opened here reads back
+ * as null. VersandService calls it to store and read the SMTP password.
+ */
 using System.Security.Cryptography;
 using System.Text;
 using Gewerbe.Core.Allgemein;

@@ -1,3 +1,8 @@
+/*
+ * Sets or copies the Windows Zone.Identifier stream that marks files from the internet; elsewhere
+ * and on drives without streams it does nothing. Extern sets it on files from outside, and
+ * ArchivService, AnliegenService and Umschluesselung carry it over when they copy a file.
+ */
 namespace Gewerbe.Data.Infrastruktur;
 
 /// <summary>

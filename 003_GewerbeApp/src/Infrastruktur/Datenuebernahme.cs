@@ -1,3 +1,8 @@
+/*
+ * Finds the data of an earlier installation (a folder, or its Daten subfolder, holding a database)
+ * and copies all its files into the new data folder. App start and DatenuebernahmeFenster call
+ * Pruefe; the window runs Uebernehmen for the folder the user picks.
+ */
 using System.IO;
 using Gewerbe.Data.Infrastruktur;
 

@@ -1,3 +1,8 @@
+/*
+ * The search across pages and records: it matches menu entries by title, adds the SucheService
+ * hits and gives each entry the action that opens its page or record. HauptViewModel fills Seiten
+ * with the menu entries and hands EintraegeAsync to the search dialog.
+ */
 using Gewerbe.App.Module.Belege;
 using Gewerbe.Data.Dienste;
 

@@ -1,3 +1,8 @@
+/*
+ * Holds the help topics of this installation and opens the help dialog at a topic, or the dialog
+ * with the third-party licences shipped beside the program. HilfeViewModel calls it;
+ * DienstKonfiguration registers it.
+ */
 using System.IO;
 using Gewerbe.Core.Hilfe;
 using Gewerbe.Data.Infrastruktur;

@@ -1,3 +1,8 @@
+/*
+ * Locks the program after the set minutes without input while password protection is unlocked: it
+ * hides the main window and asks for the password, and shuts down if that is cancelled. App start
+ * calls Beobachten; the settings page offers Stufen as choices.
+ */
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;

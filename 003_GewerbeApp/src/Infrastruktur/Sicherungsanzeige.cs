@@ -1,3 +1,8 @@
+/*
+ * Runs backups to the data folder and the second location, lets the user pick that location, notes
+ * the outcome in the settings and keeps Lage current for the status bar. HauptViewModel holds it;
+ * the settings and setup pages call SichernAsync and ZweitenOrtWaehlenAsync.
+ */
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Gewerbe.Data.Infrastruktur;

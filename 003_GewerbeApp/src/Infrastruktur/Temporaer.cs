@@ -1,3 +1,8 @@
+/*
+ * Writes content to its own temporary file in the Tresor's temp folder, which clears older copies
+ * by itself. App start sets Tresor; e-mail sending, the PDF and document previews and the calendar
+ * file of an appointment call Datei.
+ */
 using Gewerbe.Data.Infrastruktur;
 
 namespace Gewerbe.App.Infrastruktur;

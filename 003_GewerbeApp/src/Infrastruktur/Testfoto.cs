@@ -1,3 +1,8 @@
+/*
+ * Test mode only: saves a PNG image of every open window into a folder. The Testfoto button of the
+ * main window, shown when the program starts with --test, calls AlleSpeichern with the Logs
+ * folder.
+ */
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

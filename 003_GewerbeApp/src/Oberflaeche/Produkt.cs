@@ -1,3 +1,8 @@
+/*
+ * Facts about the program itself: its three-part version from the assembly and the licence
+ * server's public keys, none of which is set here. App start, DienstKonfiguration, help, the
+ * diagnostic report and the changes window read them.
+ */
 namespace Gewerbe.App.Oberflaeche;
 
 /// <summary>Angaben zum Programm selbst: Version und die Schlüssel des Lizenzservers.</summary>

@@ -1,3 +1,7 @@
+/*
+ * Gives the brush for a StatusArt: the strong colour for text, or a light tone of the same colour
+ * for a background. PruefberichtFenster colours its symbol and its report rows with it.
+ */
 using System.Windows.Media;
 using Gewerbe.App.Infrastruktur;
 

@@ -1,3 +1,8 @@
+/*
+ * Holds the colours of printed documents, so far the default accent blue. LeistungsnachweisFabrik,
+ * MahnungDruckModellFabrik and the service-record print data fall back on it when no accent is
+ * set.
+ */
 namespace Gewerbe.Core.Belege.Druck;
 
 /// <summary>Farben der gedruckten Belege.</summary>

@@ -1,3 +1,8 @@
+/*
+ * Turns any text into a file name valid on Windows (forbidden characters replaced, at most 100
+ * characters) and builds the PDF name of a document. The print model factories, ArchivService, the
+ * Anliegen, export and mail services and the App's temporary files call it.
+ */
 using Gewerbe.Core.Kunden;
 
 namespace Gewerbe.Core.Belege.Druck;

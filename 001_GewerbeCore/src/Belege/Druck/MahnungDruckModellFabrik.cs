@@ -1,3 +1,8 @@
+/*
+ * Builds the print model of a payment reminder: title by dunning level, claim with fees, interest
+ * and flat charge, and the invoice reference; without a number it is a draft preview. MahnService
+ * calls it for the preview PDF and for the archived PDF of a created reminder.
+ */
 using Gewerbe.Core.Kunden;
 using Gewerbe.Core.Profil;
 

@@ -1,3 +1,8 @@
+/*
+ * View model of the work log page: records entries, runs the timer (refreshed each minute while
+ * the page is shown), toggles billable, creates invoices and service records. Menu, overview,
+ * search and Anliegen open it; ArbeitView forwards Loaded and Unloaded to AnsichtAktiv.
+ */
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

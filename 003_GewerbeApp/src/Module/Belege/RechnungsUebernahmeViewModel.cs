@@ -1,3 +1,8 @@
+/*
+ * View model of the page that takes over an invoice issued elsewhere (PDF or e-invoice): it
+ * analyses the chosen file through UebernahmeService, prefills the form and stores the invoice
+ * with its file. BelegAktionen.RechnungenUebernehmenAsync opens it.
+ */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Gewerbe.App.Infrastruktur;

@@ -1,3 +1,8 @@
+/*
+ * View model of the catalogue page of services and articles used in documents: it lists them, with
+ * or without archived ones, and saves a new or edited item through KatalogService. The menu entry
+ * Leistungen opens it.
+ */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Gewerbe.App.Infrastruktur;

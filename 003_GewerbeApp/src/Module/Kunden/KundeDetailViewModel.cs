@@ -1,3 +1,8 @@
+/*
+ * View model of the page that creates or edits one customer, with their documents, figures and
+ * history; it saves through KundenService and adds manual history entries. Customer list, search,
+ * overview, setup and BelegAktionen open it through NeuAsync or LadeAsync.
+ */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Gewerbe.App.Infrastruktur;

@@ -1,3 +1,8 @@
+/*
+ * View model of the company profile page with the details printed on every document: it tracks
+ * missing required details, checks and saves the profile and renders a sample invoice PDF. The
+ * menu opens it; EinrichtungViewModel uses it inside the setup assistant.
+ */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Gewerbe.App.Infrastruktur;

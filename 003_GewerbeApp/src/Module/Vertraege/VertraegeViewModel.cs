@@ -1,3 +1,8 @@
+/*
+ * View model of the contracts page for recurring invoices: it lists the templates, loads a chosen
+ * one into the form, saves it and creates the next invoice through VorlagenService. Menu, search
+ * and TermineViewModel open it, the last two through OeffneAsync or NeuAsync.
+ */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
