@@ -36,7 +36,7 @@ public static partial class Namensumstellung
     private const string FruehererProtokollPraefix = "gewerbe-";
 
     /// <summary>Der heutige Dateipräfix der Protokolle.</summary>
-    private const string ProtokollPraefix = "josta-";
+    public const string ProtokollPraefix = "josta-";
 
     /// <summary>Der Arbeitsordner unter Temp aus dem früheren Programmnamen.</summary>
     private const string FruehererTempOrdner = "Gewerbe";

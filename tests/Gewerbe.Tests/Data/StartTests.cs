@@ -158,6 +158,30 @@ public class StartTests
         Assert.Equal([4, 5, 6], archiv.Lese(neu));
     }
 
+    [Fact]
+    public async Task Namensumstellung_beim_Start_fuehrt_Datenbank_und_Sicherung_unter_den_heutigen_Namen()
+    {
+        using var db = new TestDatenbank();
+        await new KundenService(db, Uhr).AnlegenAsync(k => k.Firmenname = "Früher");
+        SqliteConnection.ClearAllPools();
+        File.Move(db.Pfade.Datenbank, Path.Combine(db.Pfade.Basis, Datenpfade.FruehererDatenbankname));
+        Directory.CreateDirectory(db.Pfade.Backups);
+        File.WriteAllBytes(Path.Combine(db.Pfade.Backups, "gewerbe_2026-03-01.zip"), [1]);
+        db.Pfade.DatenbankNeuBestimmen();
+
+        Assert.True(Namensumstellung.Erlaubt(null));
+        var ergebnis = Namensumstellung.Ausfuehren(db.Pfade, db.Pfade.Basis);
+
+        Assert.True(ergebnis.Datenbank);
+        Assert.Equal(Path.Combine(db.Pfade.Basis, Datenpfade.Datenbankname), db.Pfade.Datenbank);
+        await using (var ctx = db.CreateDbContext())
+        {
+            await DatenbankInitialisierung.InitialisierenAsync(ctx, netzlaufwerk: false);
+            Assert.Equal("Früher", (await ctx.Kunden.SingleAsync()).Firmenname);
+        }
+        Assert.True(File.Exists(Path.Combine(db.Pfade.Backups, Namensumstellung.SicherungPraefix + "2026-03-01.zip")));
+    }
+
     /// <summary>Verschlüsselt Datenbank (mit einem Kunden) und ein Logo; gibt den Tresor und den Pfad des Logos zurück.</summary>
     private static async Task<(Tresor, string)> VerschluesseltAsync(TestDatenbank db)
     {
