@@ -161,7 +161,7 @@ public static partial class Zahlungsabgleich
     /// Stored in normalised form, because they are compared after Normalisiere.
     /// </summary>
     private static readonly HashSet<string> Fuellwoerter =
-        ["GMBH", "MBH", "UG", "HAFTUNGSBESCHRAENKT", "KG", "OHG", "GBR", "EK", "AG", "UND", "DER", "DIE", "DAS", "FRAU", "HERR"];
+        ["GMBH", "MBH", "UG", "HAFTUNGSBESCHRAENKT", "HAFTUNGSBESCHRÄNKT", "KG", "OHG", "GBR", "EK", "AG", "UND", "DER", "DIE", "DAS", "FRAU", "HERR"];
 
     private static bool NamePasst(string partner, string normalisierterText)
     {
