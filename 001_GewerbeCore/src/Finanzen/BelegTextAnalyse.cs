@@ -255,7 +255,7 @@ public static partial class BelegTextAnalyse
 
     // Ein Betrag in deutscher oder amerikanischer Schreibung, optional mit
     // Währung. Prozentzahlen ("-1,00%", "2.25 %") zählen nicht.
-    [GeneratedRegex(@"(?<![\d,.])(-?\d{1,3}(?:[.\s]\d{3})*,\d{2}|-?\d+,\d{2}|-?\d{1,3}(?:,\d{3})*\.\d{2})(?![\d])(?!\s*%)\s*(?:€|EUR)?", RegexOptions.IgnoreCase, 1000)]
+    [GeneratedRegex(@"(?<![\d,.])(-?\d{1,3}(?:[.\s]\d{3})*,\d{2}|-?\d+,\d{2}|-?\d{1,3}(?:,\d{3})*\.\d{2})(?![\d]|\.\d)(?!\s*%)\s*(?:€|EUR)?", RegexOptions.IgnoreCase, 1000)]
     private static partial Regex BetragRegex();
 
     // Eine Zelle, die nur die Währung nennt.
@@ -464,7 +464,8 @@ public static partial class BelegTextAnalyse
     /// as " ag", also match a legal form at the very start of the cell.
     /// </summary>
     internal static bool HatRechtsform(string z) =>
-        Rechtsformen.Any(r => (" " + z.ToLowerInvariant()).Contains(r));
+        Rechtsformen.Any(r => Regex.IsMatch(" " + z.ToLowerInvariant(),
+            Regex.Escape(r) + @"(?!\p{L})", RegexOptions.None, Grenzen.Regexzeit));
 
     // Absender: die erste Kopfzeile mit Rechtsform, sonst die erste, die
     // überhaupt als Name taugt. Die eigene Firma bleibt außen vor.
@@ -609,8 +610,8 @@ public static partial class BelegTextAnalyse
     private static double Zeilengewicht(string zeile)
     {
         // A line gets 1.5 when it holds an amount that is not part of a date and no total word,
-        // 0.25 when it looks like a footer, and 1.0 otherwise. The date check matters because
-        // "12.01.25" contains "12.01", which BetragRegex accepts as an amount.
+        // 0.25 when it looks like a footer, and 1.0 otherwise. The date check keeps an amount
+        // that is part of a date from giving the position weight.
         var klein = zeile.ToLowerInvariant();
         if (BetragRegex().Matches(zeile).Any(m => !ImDatum(zeile, m.Groups[1].Index))
             && !SummenWoerter.Any(klein.Contains))
@@ -923,13 +924,13 @@ public static partial class BelegTextAnalyse
     ];
 
     /// <summary>
-    /// Matched as substrings of a space plus the lower-cased cell. The leading space on short forms
+    /// Matched in a space plus the lower-cased cell, with no letter right after. The leading space on short forms
     /// such as " ag" or " kg" demands a blank before them, while forms like "e.k." or "gmbh" need
     /// none.
     /// </summary>
     private static readonly string[] Rechtsformen =
     [
-        "gmbh", " ag", " ug", "e.k.", " ek", " kg", " ohg", "gbr", " se", "e.v.", "ltd", "inc",
+        "gmbh", " ag", " ug", "e.k.", " ek", " kg", " kgaa", " ohg", "gbr", " se", "e.v.", "ltd", "inc",
     ];
 
     // Kategorie, ihre Begriffe und die Anbieter, die für sie stehen.
