@@ -163,7 +163,10 @@ public sealed class Firmenprofil : Allgemein.Entitaet
         F(nameof(MahnungAbstandTage), Eingabepruefung.Tage(MahnungAbstandTage, 1, 90));
         F(nameof(MahnungFristTage), Eingabepruefung.Tage(MahnungFristTage, 1, 60));
         // Mahngebühren nur in Höhe tatsächlicher Kosten, höchstens 50 € je Stufe.
-        if (MahngebuehrStufe1 is < 0 or > 50 || MahngebuehrStufe2 is < 0 or > 50)
+        if (MahngebuehrStufe1 is < 0 or > 50)
+            f[nameof(MahngebuehrStufe1)] =
+                "Mahngebühren müssen zwischen 0 und 50 € liegen (nur tatsächliche Kosten).";
+        if (MahngebuehrStufe2 is < 0 or > 50)
             f[nameof(MahngebuehrStufe2)] =
                 "Mahngebühren müssen zwischen 0 und 50 € liegen (nur tatsächliche Kosten).";
         // The number is optional; a blank value passes. Otherwise it must be 4 to 7 ASCII digits
