@@ -128,8 +128,7 @@ public sealed record Wiederholung
 
     /// <summary>
     /// Yields candidate dates in ascending order starting at beginn, with no end check of its own.
-    /// Each branch is bounded by MaxSchritte, and the monthly and yearly branches also stop after
-    /// year 9000.
+    /// Each branch is bounded by MaxSchritte, and every branch also stops after year 9000.
     /// </summary>
     private IEnumerable<DateOnly> Roh(DateOnly beginn)
     {
@@ -140,7 +139,13 @@ public sealed record Wiederholung
                 {
                     // Step n lands n times Intervall days after beginn; for example, Intervall 3
                     // gives offsets 0, 3, 6 and so on.
-                    yield return beginn.AddDays(schritt * Intervall);
+                    var datum = beginn.AddDays(schritt * Intervall);
+                    if (datum.Year > 9000)
+                    {
+                        break;
+                    }
+
+                    yield return datum;
                 }
 
                 break;
@@ -156,6 +161,11 @@ public sealed record Wiederholung
                     // Weeks advance by 7 times Intervall days; with Intervall 2, every other week
                     // is skipped.
                     var wochenbeginn = montag.AddDays(7 * schritt * Intervall);
+                    if (wochenbeginn.Year > 9000)
+                    {
+                        break;
+                    }
+
                     foreach (var tag in tage)
                     {
                         var datum = wochenbeginn.AddDays(Montagsindex(tag));
