@@ -269,8 +269,8 @@ public sealed class ArchivService
                 continue;
             }
 
-            // Only a GeschaeftsregelException is turned into a report here; exceptions of other
-            // types from reading or decrypting end the whole check.
+            // Read, access, decryption and rule errors are turned into a report here; exceptions
+            // of other types from reading or decrypting end the whole check.
             try
             {
                 byte[] inhalt = await File.ReadAllBytesAsync(pfad, ct);
@@ -279,7 +279,8 @@ public sealed class ArchivService
                     probleme.Add($"Verändert: {Bezeichnung(d)}");
                 }
             }
-            catch (GeschaeftsregelException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException
+                                      or GeschaeftsregelException or CryptographicException)
             {
                 probleme.Add($"Verändert oder nicht lesbar: {Bezeichnung(d)}");
             }
