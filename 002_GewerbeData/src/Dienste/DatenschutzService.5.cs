@@ -60,7 +60,7 @@ public sealed partial class DatenschutzService
                 var faelligAb = fristen.DefaultIfEmpty(DateTime.Today).Min();
                 var tageUeberfaellig = (int)(DateTime.Today - faelligAb).TotalDays;
                 return new NachweisFrist(NachweisId: na.Id, NachweisNummer: na.Nummer, KundeId: na.KundeId,
-                    NachweisDatum: na.Datum, EintraegeMitFrist: eintraege.Count, EintraegeFehlend: fehlend,
+                    NachweisDatum: na.Datum, EintraegeMitFrist: fristen.Count, EintraegeFehlend: fehlend,
                     FaelligAb: faelligAb, TageUeberfaellig: tageUeberfaellig);
             })
             .ToList();
