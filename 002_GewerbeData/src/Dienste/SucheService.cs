@@ -159,7 +159,7 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
             Fuege(TrefferArt.Notiz, art.KundeId, art.Titel,
                 Text(Name(art.KundeId), art.Details),
                 DateOnly.FromDateTime(art.Zeitpunkt.ToLocalTime()), null,
-                abfrage.Bewerte(null, null, art.Titel, art.Details),
+                abfrage.Bewerte(null, null, art.Titel, art.Details, Name(art.KundeId)),
                 bezug: art.Id);
 
         // Best rank comes first; within a rank, customers precede other kinds, then newer dates,
