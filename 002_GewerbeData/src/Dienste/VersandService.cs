@@ -298,10 +298,11 @@ public sealed class VersandService
         var kunde = await ctx.Kunden.AsNoTracking().SingleAsync(k => k.Id == mahnung.KundeId, ct);
         EmailPruefung.PruefeEmpfaenger(kunde.Email, kunde.Anzeigename);
         var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
-        // Unlike the work record lookup there is no MIME filter: the newest archived file linked
-        // to the reminder is attached whatever its type.
+        // Like the work record lookup, only PDFs count: the newest archived PDF linked to the
+        // reminder is attached.
         var pdf = await ctx.Archivdateien.AsNoTracking()
-                .Where(a => a.BezugTyp == "Mahnung" && a.BezugId == mahnungId)
+                .Where(a => a.BezugTyp == "Mahnung" && a.BezugId == mahnungId
+                            && a.MimeType == "application/pdf")
                 .OrderByDescending(a => a.ArchiviertAm).FirstOrDefaultAsync(ct)
             ?? throw new GeschaeftsregelException("Zur Mahnung wurde keine Archivdatei gefunden.");
         var werte = Werte(profil, kunde);
