@@ -247,11 +247,12 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
             // passes, because its original value is still null.
             var gesperrtAm = (DateTime?)e.OriginalValues["GesperrtAm"];
             if (gesperrtAm is null) continue;
-            // For a stored blocked customer, only GesperrtBis and GeaendertAm may be modified. For
-            // example, changing the name together with GesperrtBis throws. Added and deleted
-            // customers are not checked here.
+            // For a stored blocked customer, only GesperrtBis and GeaendertAm may be modified, and
+            // GesperrtAm may be cleared. For example, changing the name together with GesperrtBis
+            // throws. Added and deleted customers are not checked here.
             var aenderung = e.Properties.Any(p => p.IsModified
-                && p.Metadata.Name is not (nameof(Kunde.GesperrtBis) or nameof(Kunde.GeaendertAm)));
+                && p.Metadata.Name is not (nameof(Kunde.GesperrtBis) or nameof(Kunde.GeaendertAm))
+                && !(p.Metadata.Name == nameof(Kunde.GesperrtAm) && p.CurrentValue is null));
             if (aenderung)
                 throw new GeschaeftsregelException(meldung);
         }
