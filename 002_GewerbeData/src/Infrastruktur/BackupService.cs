@@ -527,7 +527,8 @@ public sealed class BackupService
         SqliteConnection.ClearAllPools();
         // A safety backup of the current state runs through the normal path, including rotation.
         // If it throws, nothing has been moved yet, and the staged file stays in place.
-        Erstellen("vor-wiederherstellung");
+        try { Erstellen("vor-wiederherstellung"); }
+        catch { OrdnerLoeschen(temp); throw; }
 
         // The old key bytes are read before the key file is moved away, so they can be written
         // back later.
@@ -716,7 +717,7 @@ public sealed class BackupService
         var anzahl = 0;
         // Verschluesselt is false only for readable unencrypted backups; unreadable ones, where it
         // is null, are kept.
-        foreach (var sicherung in Liste().Where(b => b.Verschluesselt is false)) { TryDelete(sicherung.Pfad); anzahl++; }
+        foreach (var sicherung in Liste().Where(b => b.Verschluesselt is false)) { TryDelete(sicherung.Pfad); if (!File.Exists(sicherung.Pfad)) anzahl++; }
         return anzahl;
     }
 
