@@ -422,14 +422,23 @@ public sealed class UpdateDienst
             // No overall timeout applies, because large packages may take long; the stall timer
             // below limits waiting instead.
             http = Client(Timeout.InfiniteTimeSpan);
-            // ResponseHeadersRead lets the body be streamed to disk rather than buffered in
-            // memory.
-            antwort = await http.GetAsync(new Uri(_quelle, paket.Datei),
-                HttpCompletionOption.ResponseHeadersRead, ct);
-            if (antwort.StatusCode == HttpStatusCode.NotFound)
-                throw new GeschaeftsregelException("Das Paket „" + paket.Datei + "“ fehlt auf dem Update-Server.");
-            antwort.EnsureSuccessStatusCode();
-            quelle = await antwort.Content.ReadAsStreamAsync(ct);
+            try
+            {
+                // ResponseHeadersRead lets the body be streamed to disk rather than buffered in
+                // memory.
+                antwort = await http.GetAsync(new Uri(_quelle, paket.Datei),
+                    HttpCompletionOption.ResponseHeadersRead, ct);
+                if (antwort.StatusCode == HttpStatusCode.NotFound)
+                    throw new GeschaeftsregelException("Das Paket „" + paket.Datei + "“ fehlt auf dem Update-Server.");
+                antwort.EnsureSuccessStatusCode();
+                quelle = await antwort.Content.ReadAsStreamAsync(ct);
+            }
+            catch
+            {
+                antwort?.Dispose();
+                http.Dispose();
+                throw;
+            }
         }
 
         try
@@ -448,7 +457,15 @@ public sealed class UpdateDienst
                 // cancels. Netz reports that as an unresponsive server, because the caller's token
                 // is not cancelled.
                 stillstand.CancelAfter(TimeSpan.FromSeconds(60));
-                var anzahl = await quelle.ReadAsync(puffer.AsMemory(), stillstand.Token);
+                int anzahl;
+                try
+                {
+                    anzahl = await quelle.ReadAsync(puffer.AsMemory(), stillstand.Token);
+                }
+                catch (IOException ex) when (http is not null)
+                {
+                    throw new HttpRequestException(ex.Message, ex);
+                }
                 if (anzahl == 0) break;
 
                 gelesen += anzahl;
