@@ -185,7 +185,7 @@ public partial class DatenuebernahmeFenster : Window
             // Files that are missing are skipped. Files that cannot be deleted are left in place,
             // so cleanup never throws.
             try { if (File.Exists(datei)) File.Delete(datei); }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // Nicht löschbare Restdateien werden übergangen.
             }
