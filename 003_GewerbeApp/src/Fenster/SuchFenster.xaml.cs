@@ -85,6 +85,10 @@ public partial class SuchFenster : Window
         catch (Exception ausnahme)
         {
             Serilog.Log.Error(ausnahme, "Suche fehlgeschlagen");
+            if (nummer != _anfrage)
+            {
+                return;
+            }
             Leer.Text = "Die Suche ist fehlgeschlagen. Details stehen im Protokoll.";
             Leer.Visibility = Visibility.Visible;
             return;
