@@ -206,8 +206,17 @@ public partial class VerschluesselungFenster : Window
         }
         // Overwrites any existing file at that path; the text holds a heading, the key on its own
         // line and the local creation time as day.month.year hour:minute.
-        File.WriteAllText(dialog.FileName,
-            $"Josta – Wiederherstellungsschlüssel{Environment.NewLine}{Environment.NewLine}{Wiederherstellung}{Environment.NewLine}{Environment.NewLine}" +
-            $"Erstellt am {DateTime.Now:dd.MM.yyyy HH:mm}. Sicher und getrennt von den Daten aufbewahren.{Environment.NewLine}");
+        try
+        {
+            File.WriteAllText(dialog.FileName,
+                $"Josta – Wiederherstellungsschlüssel{Environment.NewLine}{Environment.NewLine}{Wiederherstellung}{Environment.NewLine}{Environment.NewLine}" +
+                $"Erstellt am {DateTime.Now:dd.MM.yyyy HH:mm}. Sicher und getrennt von den Daten aufbewahren.{Environment.NewLine}");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            Log.Warning(ex, "Wiederherstellungsschlüssel konnte nicht gespeichert werden");
+            MessageBox.Show(this, "Die Datei konnte nicht gespeichert werden. Bitte wählen Sie einen anderen Speicherort.",
+                "Wiederherstellungsschlüssel", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 }
