@@ -184,15 +184,24 @@ public sealed partial class HauptViewModel : ObservableObject
     {
         // Null arrives when Synchronisiere clears this list because the entry belongs to the other
         // list, and it is ignored. The property hook cannot await, so the task is started and
-        // discarded.
+        // discarded; OeffneMitMeldungAsync reports its errors.
         if (_synchronisiere || value is null) return;
-        _ = OeffneAsync(value);
+        _ = OeffneMitMeldungAsync(value);
+    }
+
+    private async Task OeffneMitMeldungAsync(NavEintrag eintrag)
+    {
+        try { await OeffneAsync(eintrag); return; }
+        catch (GeschaeftsregelException ex) { _dialoge.Hinweis("Hinweis", ex.Message); }
+        catch (Exception ex) { Log.Error(ex, "Menüpunkt konnte nicht geöffnet werden"); _dialoge.Fehler("Fehler", $"Der Eintrag konnte nicht geöffnet werden: {ex.Message}"); }
+        await Task.Yield();
+        Synchronisiere();
     }
 
     partial void OnAusgewaehltUntenChanged(NavEintrag? value)
     {
         // Same rule as OnAusgewaehltChanged, for the lower list.
         if (_synchronisiere || value is null) return;
-        _ = OeffneAsync(value);
+        _ = OeffneMitMeldungAsync(value);
     }
 }
