@@ -52,11 +52,12 @@ public sealed class EinzelInstanz : IDisposable
         }
 
         // Die Sperrdatei bleibt offen, solange die Instanz läuft; ihr Schließen gibt die Sperre frei.
+        FileStream? sperre = null;
         try
         {
             // FileShare.Read lets LeseSperrinfo read the file. Another instance trying to open it
             // ReadWrite gets an IOException for as long as this stream stays open.
-            var sperre = new FileStream(
+            sperre = new FileStream(
                 pfade.Sperrdatei, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
             // Clears content left behind by an instance that ended without deleting the file.
             sperre.SetLength(0);
@@ -69,6 +70,7 @@ public sealed class EinzelInstanz : IDisposable
         }
         catch (IOException)
         {
+            sperre?.Dispose();
             string info = LeseSperrinfo(pfade.Sperrdatei);
             mutex.ReleaseMutex();
             mutex.Dispose();
