@@ -72,10 +72,21 @@ namespace Gewerbe.App.Infrastruktur
             if (_verlauf.Count == 0 || !DarfVerlassen())
                 return;
 
-            SeiteViewModel vorige = _verlauf.Pop();
+            SeiteViewModel vorige = _verlauf.Peek();
             // The earlier page is loaded again before it is shown, so it reflects changes made in
             // the meantime.
-            await vorige.LadenAsync();
+            try
+            {
+                await vorige.LadenAsync();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Seite {Seite} konnte nicht geladen werden", vorige.GetType().Name);
+                _dialoge.Fehler("Seite konnte nicht geladen werden", ex.Message);
+                return;
+            }
+
+            _verlauf.Pop();
             AktuelleSeite = vorige;
             OnPropertyChanged(nameof(KannZurueck));
         }
