@@ -16,6 +16,14 @@ public static class Zwischenablage
 {
     private static DispatcherTimer? _timer;
     private static string? _geheimnis;
+    private static System.TimeSpan _dauer;
+
+    private static void Nachholen()
+    {
+        _timer = new DispatcherTimer(_dauer, DispatcherPriority.Background,
+            (_, _) => Leeren(), Application.Current.Dispatcher);
+        _timer.Start();
+    }
 
     public static void Geheim(string text, System.TimeSpan dauer)
     {
@@ -41,6 +49,7 @@ public static class Zwischenablage
         }
 
         _geheimnis = text;
+        _dauer = dauer;
 
         // Stopping the previous timer first leaves only one clear pending, and a second call
         // restarts the delay for the new text.
@@ -64,8 +73,8 @@ public static class Zwischenablage
             if (Clipboard.ContainsText() && Clipboard.GetText() == _geheimnis)
                 Clipboard.Clear();
         }
-        catch (System.Runtime.InteropServices.COMException) { }
-        catch (System.Runtime.InteropServices.ExternalException) { }
+        catch (System.Runtime.InteropServices.COMException) { Nachholen(); return; }
+        catch (System.Runtime.InteropServices.ExternalException) { Nachholen(); return; }
         _geheimnis = null;
     }
 }
