@@ -76,7 +76,16 @@ public sealed partial class EuerViewModel : SeiteViewModel
         await BerechnenAsync();
     }
 
-    private async Task BerechnenAsync() => Ergebnis = await _euer.BerechneAsync(Jahr);
+    private async Task BerechnenAsync()
+    {
+        var jahr = Jahr;
+        var ergebnis = await _euer.BerechneAsync(jahr);
+        // Only the calculation for the currently selected year may set the result.
+        if (jahr == Jahr)
+        {
+            Ergebnis = ergebnis;
+        }
+    }
 
     partial void OnJahrChanged(int value)
     {
