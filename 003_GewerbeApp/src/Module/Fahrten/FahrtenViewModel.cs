@@ -133,8 +133,12 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         if (e.PropertyName is nameof(KmStartText) or nameof(KmEndeText))
         {
             OnPropertyChanged("KilometerAusStand");
-            if (Lese(KmStartText) is { } von && Lese(KmEndeText) is { } bis && bis > von)
-                KilometerText = Geld.FormatMenge(bis - von);
+            try
+            {
+                if (Lese(KmStartText) is { } von && Lese(KmEndeText) is { } bis && bis > von)
+                    KilometerText = Geld.FormatMenge(bis - von);
+            }
+            catch (Gewerbe.Core.Allgemein.GeschaeftsregelException) { }
         }
         // These computed properties have no field of their own, so their change is announced
         // whenever a property they read changes.
@@ -448,6 +452,7 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         // The message uses the figures returned by the booking, not the preview values.
         var (_, gebuchtKm, gebuchtBetrag) = await fahrten.PauschaleBuchenAsync(von, bis, fahrzeug.Id);
         await ListeLadenAsync();
+        if (BearbeitetId is { } id) await LadeFormularAsync(id);
         info.Zeige($"Kilometerpauschale gebucht: {Geld.FormatMenge(gebuchtKm)} km = {Geld.Format(gebuchtBetrag)} (unter „Ausgaben“)");
     });
 
