@@ -84,11 +84,11 @@ public sealed partial class KundenUebernahmeViewModel(
         if (pfad is null) return;
         try
         {
-            // Only IOException is caught here, and this command is not wrapped in SicherAsync.
+            // Only IOException and UnauthorizedAccessException are caught here, and this command is not wrapped in SicherAsync.
             File.WriteAllBytes(pfad, KundenUebernahme.Vorlage());
             info.Zeige("Vorlage gespeichert – in Excel ausfüllen und hier einlesen");
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Dialoge.Fehler("Vorlage speichern", "Die Datei konnte nicht gespeichert werden (ist sie noch in Excel geöffnet?).\n\n" + e.Message);
         }
