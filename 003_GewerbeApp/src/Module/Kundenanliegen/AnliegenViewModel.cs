@@ -568,6 +568,12 @@ public sealed partial class AnliegenViewModel(
                     await navigation.GeheZuAsync<ArbeitViewModel>();
                     break;
                 case "Termin":
+                    // Pending edits to a loaded request are saved first, so the reload keeps them.
+                    if (BearbeitetId is not null)
+                    {
+                        await GespeichertAsync();
+                    }
+
                     // The form is reloaded only when editing returns true and a request is loaded.
                     if (await terminAktionen.BearbeitenAsync(v.Id))
                     {
