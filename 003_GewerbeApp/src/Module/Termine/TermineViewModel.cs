@@ -219,8 +219,12 @@ public sealed partial class TermineViewModel(
         // Does nothing in list view. The query spans the whole grid, so leading and trailing days
         // of the neighbouring months carry entries too.
         if (!IstMonat) return;
-        var (von, bis) = Kalender.Monatsraster(Jahr, Monat);
-        _monatsEintraege = await _kalender.ZeitraumAsync(von, bis);
+        var (jahr, monat) = (Jahr, Monat);
+        var (von, bis) = Kalender.Monatsraster(jahr, monat);
+        var eintraege = await _kalender.ZeitraumAsync(von, bis);
+        // A later month change makes this result stale; the newer load shows its own month.
+        if (jahr != Jahr || monat != Monat) return;
+        _monatsEintraege = eintraege;
         BaueMonat();
     }
 
