@@ -89,6 +89,11 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
     /// </summary>
     private bool _laedtJahr;
 
+    /// <summary>
+    /// Counts the figure loads; only the most recently started one writes its result.
+    /// </summary>
+    private int _ladeNr;
+
     public UebersichtViewModel(
         IDialogService dialoge, DashboardService dashboard, BelegAktionen belegAktionen,
         Navigation navigation, AppEinstellungen einstellungen, FristenService fristen,
@@ -215,7 +220,9 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
     {
         // The service may answer with a different year than asked for; daten.Jahr is taken as the
         // one actually shown.
+        var nr = ++_ladeNr;
         var daten = await vs.LadenAsync(Jahr);
+        if (nr != _ladeNr) return;
         Daten = daten;
         _laedtJahr = true;
         var jahre = daten.Jahre ?? new[] { daten.Jahr };
