@@ -1,7 +1,7 @@
 /*
  * Attached properties turn a Grid used as a header bar into a layout that folds into one column
  * below a width threshold. Setting EinspaltigUnter hooks the grid's Loaded and SizeChanged events,
- * and the first load also subscribes to width changes of the parent. Anwenden measures the width
+ * and each load also subscribes to width changes of the current parent until unload. Anwenden measures the width
  * available in the parent and decides between one and several columns. It rewrites the layout only
  * when that decision changes. Original column widths, each cell's column and each cell's margin
  * are stored in private attached properties the first time they are seen, so switching back
@@ -64,18 +64,41 @@ public static class Umbruch
         grid.Loaded += Geladen;
         grid.SizeChanged -= GroesseGeaendert;
         grid.SizeChanged += GroesseGeaendert;
+        grid.Unloaded -= Entladen;
+        grid.Unloaded += Entladen;
+    }
+
+    private static void Entladen(object sender, RoutedEventArgs e)
+    {
+        Abmelden((Grid)sender);
+    }
+
+    private static void Abmelden(Grid grid)
+    {
+        if (grid.GetValue(ElternProperty) is FrameworkElement alt
+            && grid.GetValue(ElternHandlerProperty) is SizeChangedEventHandler handler)
+        {
+            alt.SizeChanged -= handler;
+        }
+
+        grid.ClearValue(ElternProperty);
+        grid.ClearValue(ElternHandlerProperty);
     }
 
     private static void Geladen(object sender, RoutedEventArgs e)
     {
         var grid = (Grid)sender;
 
+        if (!ReferenceEquals(grid.GetValue(ElternProperty), grid.Parent))
+        {
+            Abmelden(grid);
+        }
+
         // Von hier kommt die Breite: die Groesse der Kopfleiste selbst aendert
         // sich durch den Umbruch und trieb das Ergebnis hin und her.
         if (grid.Parent is FrameworkElement eltern && grid.GetValue(ElternProperty) is null)
         {
-            grid.SetValue(ElternProperty, eltern);
-            eltern.SizeChanged += (_, args) =>
+            SizeChangedEventHandler handler = (_, args) =>
             {
                 // Nur Breitenänderungen zählen: die Höhe wächst beim Umbruch selbst.
                 if (args.WidthChanged)
@@ -83,6 +106,9 @@ public static class Umbruch
                     Anwenden(grid);
                 }
             };
+            grid.SetValue(ElternProperty, eltern);
+            grid.SetValue(ElternHandlerProperty, handler);
+            eltern.SizeChanged += handler;
         }
 
         // Applies immediately at load, before any size change has happened.
@@ -250,4 +276,8 @@ public static class Umbruch
     /// <summary>Der Elter, an dessen Größenänderung die Leiste hängt.</summary>
     private static readonly DependencyProperty ElternProperty =
         DependencyProperty.RegisterAttached("Eltern", typeof(FrameworkElement), typeof(Umbruch));
+
+    /// <summary>Der am Elter angemeldete Handler.</summary>
+    private static readonly DependencyProperty ElternHandlerProperty =
+        DependencyProperty.RegisterAttached("ElternHandler", typeof(SizeChangedEventHandler), typeof(Umbruch));
 }
