@@ -97,10 +97,10 @@ public sealed class LeistungsnachweisService
 	public async Task<(byte[] Pdf, string Dateiname, string AbsoluterPfad)> PdfAsync(Guid id, CancellationToken ct = default)
 	{
 		await using var ctx = await fabrik.CreateDbContextAsync(ct);
-		// When several archive files point to the same document, the most recently archived one is
-		// returned.
+		// When several archived PDFs point to the same document, the most recently archived one is
+		// returned; the archived copy of a sent e-mail is left out.
 		var archivdatei = await ctx.Archivdateien.AsNoTracking()
-			.Where(d => d.BezugTyp == BezugTyp && d.BezugId == id)
+			.Where(d => d.BezugTyp == BezugTyp && d.BezugId == id && d.MimeType == "application/pdf")
 			.OrderByDescending(d => d.ArchiviertAm)
 			.FirstOrDefaultAsync(ct)
 			?? throw new GeschaeftsregelException("Zum Leistungsnachweis wurde keine Archivdatei gefunden.");

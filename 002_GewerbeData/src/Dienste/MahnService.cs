@@ -251,10 +251,12 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
         GewerbeDbContext ctx = await fabrik.CreateDbContextAsync(ct);
         try
         {
-            // If a reminder has several archive entries, the one with the latest ArchiviertAm
-            // wins; with none, a business-rule exception is thrown.
+            // If a reminder has several archived PDFs, the one with the latest ArchiviertAm wins;
+            // the archived copy of a sent e-mail is not one of them. With none, a business-rule
+            // exception is thrown.
             Archivdatei archivdatei = await ctx.Archivdateien.AsNoTracking()
-                .Where(a => a.BezugTyp == "Mahnung" && a.BezugId == mahnungId)
+                .Where(a => a.BezugTyp == "Mahnung" && a.BezugId == mahnungId
+                            && a.MimeType == "application/pdf")
                 .OrderByDescending(a => a.ArchiviertAm).FirstOrDefaultAsync(ct)
                 ?? throw new GeschaeftsregelException("Zur Mahnung wurde keine Archivdatei gefunden.");
             // Returns the file content, its stored name and its absolute path on disk.
