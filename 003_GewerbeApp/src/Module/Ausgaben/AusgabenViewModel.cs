@@ -488,7 +488,10 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         // "Alle" and any other text that is not a number become null, which asks the service for
         // every year.
         int? filter = int.TryParse(Jahr, out var j) ? j : null;
+        var jahr = Jahr;
         var rohdaten = await _buchungService.ListeAsync(filter);
+        // A later year change makes this result stale; the newer load shows its own year.
+        if (jahr != Jahr) return;
 
         // Rows are built against _uhr.Heute at load time and kept in _alle; Filtern works only on
         // this in-memory copy.

@@ -218,7 +218,10 @@ public sealed partial class BankViewModel : SeiteViewModel
         // The Id is kept because the rows are rebuilt as new objects, and the old selection cannot
         // be found by reference.
         Guid? markiert = Ausgewaehlt?.Id;
+        string jahr = Jahr;
         IReadOnlyList<BankListenEintrag> daten = await _bank.ListeAsync(jahrFilter);
+        // A later year change makes this result stale; the newer load shows its own year.
+        if (jahr != Jahr) return;
         _alle = daten.Select(UmsatzZeile.Aus).ToList();
 
         AnzahlSicher = _alle.Count(z => z.Umsatz.Status == UmsatzStatus.Offen && (z.Eintrag.Vorschlag?.IstSicher ?? false));

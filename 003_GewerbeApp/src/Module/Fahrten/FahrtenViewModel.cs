@@ -246,6 +246,8 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
         if (fahrzeug is null) return;
         var (von, bis) = Zeitraum;
         var eintraege = await fahrten.ListeAsync(von, bis, fahrzeug.Id);
+        // A later change of year or month makes this result stale; the newer load shows its own.
+        if ((von, bis) != Zeitraum) return;
         Liste = eintraege.Select(FahrtZeile.Aus).ToList();
 
         // Business, private and total kilometres are summed over the loaded rows.
