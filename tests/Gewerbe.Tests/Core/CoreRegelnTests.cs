@@ -51,4 +51,15 @@ public class CoreRegelnTests
         Assert.Empty(analyse.Zeilen[0].Fehler);
         Assert.Equal(2, analyse.Zeilen[1].Fehler.Count);
     }
+
+    [Fact]
+    public void Kassenbon_ohne_Summenwort_nimmt_Absender_und_Betrag_nicht_aus_Hotline_und_Datum()
+    {
+        var erkennung = BelegTextAnalyse.Analysiere(
+            "Service-Hotline 0800 123456\nFarbenhandel Schulz GmbH\nLindenweg 4, 12345 Musterstadt\n" +
+            "Datum 24.02.2026\nWandfarbe weiß 10 l 18,90 €\n", new DateOnly(2026, 3, 2));
+
+        Assert.Equal("Farbenhandel Schulz GmbH", erkennung.Lieferant);
+        Assert.Equal(18.90m, erkennung.Brutto);
+    }
 }
