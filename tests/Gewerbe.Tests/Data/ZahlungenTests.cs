@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Gewerbe.Core.Allgemein;
 using Gewerbe.Core.Belege;
 using Gewerbe.Core.Finanzen;
+using Gewerbe.Core.Versand;
 using Gewerbe.Data.Dienste;
 using Gewerbe.Documents;
 
@@ -37,6 +38,33 @@ public class ZahlungenTests
         var mahnung = Assert.Single(await b.Mahnungen.ListeAsync(rechnung.Id));
         Assert.Equal(69m, mahnung.Gesamt);
         Assert.True(mahnung.RechnungNochOffen);
+    }
+
+    [Fact]
+    public async Task Direkt_gesendete_Mahnung_haengt_beim_zweiten_Versand_wieder_ihre_PDF_an()
+    {
+        using var b = new Betrieb();
+        var rechnung = await b.RechnungAsync();
+        b.Uhr.Heute = b.Uhr.Heute.AddDays(30);
+        await b.Mahnungen.ErstellenAsync(rechnung.Id, 0, mitZinsen: false, mitPauschale: false);
+        var mahnung = Assert.Single(await b.Mahnungen.ListeAsync(rechnung.Id));
+        await b.Profil.SpeichernAsync(p => { p.EmailVersandweg = EmailVersandweg.Smtp; p.SmtpServer = "localhost"; });
+        var versand = new VersandService(b.Db, b.Archiv, b.Uhr, new Postausgang());
+
+        var erste = await versand.MahnungAsync(mahnung.Id);
+        b.Uhr.Heute = b.Uhr.Heute.AddDays(1);
+        await versand.SmtpSendenAsync(mahnung.Id, erste);
+        var pdf = Assert.Single(erste.Anhaenge).Inhalt;
+
+        Assert.Equal(pdf, Assert.Single((await versand.MahnungAsync(mahnung.Id)).Anhaenge).Inhalt);
+        Assert.Equal(pdf, (await b.Mahnungen.PdfAsync(mahnung.Id)).Dateiinhalt);
+    }
+
+    /// <summary>Nimmt die Nachricht an, statt sie zu senden, und gibt sie als EML zurück.</summary>
+    private sealed class Postausgang : ISmtpVersand
+    {
+        public Task<byte[]> SendeAsync(SmtpZugang z, EmailEntwurf mail, CancellationToken ct = default) =>
+            Task.FromResult(System.Text.Encoding.UTF8.GetBytes($"To: {mail.An}\r\nSubject: {mail.Betreff}\r\n\r\n{mail.Text}"));
     }
 
     [Fact]
