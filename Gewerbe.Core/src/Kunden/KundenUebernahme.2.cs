@@ -168,8 +168,8 @@ public static partial class KundenUebernahme
                 ? new KundenUebernahmeZeile(nr, daten, UebernahmeStatus.DoppeltInDatei, [], hinweise, null, g.Text, frueher.Zeile)
                 : new KundenUebernahmeZeile(nr, daten, UebernahmeStatus.Neu, [], hinweise, null, null, null));
         }
-        // kopf + 1 is the zero-based table index of the first row after the header. With the
-        // header at index 0 it is 1.
+        // kopf + 1 is the one-based row number of the header, counted like the rows' own numbers.
+        // With the header at index 0 it is 1.
         return new KundenUebernahmeAnalyse(zeilen, erkannt, ignoriert, kopf + 1);
     }
 
