@@ -133,7 +133,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
             // The transaction starts before ErstelleAsync, so the drawn number, the reminder row
             // and the archive record either all commit or are all rolled back.
             IDbContextTransaction tx = await ctx.Database.BeginTransactionAsync(ct);
-            // ErstelleAsync adds each archived file name as soon as the file is written. If
+            // ErstelleAsync adds each archived file's path as soon as the file is written. If
             // anything throws later, including the commit, the catch discards each listed file and
             // rethrows, and disposing the uncommitted transaction rolls the rows back.
             List<string> geschrieben = [];
@@ -143,7 +143,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
                 await tx.CommitAsync(ct);
                 return id;
             }
-            catch { foreach (string dateiname in geschrieben) archiv.Verwerfe(dateiname); throw; }
+            catch { foreach (string pfad in geschrieben) archiv.Verwerfe(pfad); throw; }
             finally { await tx.DisposeAsync(); }
         }
         finally { await ctx.DisposeAsync(); }
@@ -184,7 +184,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
                 await tx.CommitAsync(ct);
                 return ((IReadOnlyList<Guid>)ids, gesamt);
             }
-            catch { foreach (string dateiname in geschrieben) archiv.Verwerfe(dateiname); throw; }
+            catch { foreach (string pfad in geschrieben) archiv.Verwerfe(pfad); throw; }
             finally { await tx.DisposeAsync(); }
         }
         finally { await ctx.DisposeAsync(); }
@@ -192,7 +192,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
 
     /// <summary>Einzelne Mahnung je Rechnung im Kontext und in der Transaktion des Aufrufers: mit
     /// <paramref name="stufe"/> <c>null</c> die nächste der Kette, <paramref name="text"/> <c>null</c> Standardwortlaut.
-    /// Nummer aus dem Nummernkreis, PDF erzeugt und archiviert; der Dateiname landet in <paramref name="geschrieben"/>.</summary>
+    /// Nummer aus dem Nummernkreis, PDF erzeugt und archiviert; der Pfad der Datei landet in <paramref name="geschrieben"/>.</summary>
     private async Task<(Guid Id, byte[] Pdf)> ErstelleAsync(GewerbeDbContext ctx, Guid rechnungId, int? stufe, bool mitZinsen,
         bool mitPauschale, string? text, List<string> geschrieben, CancellationToken ct)
     {
@@ -234,10 +234,10 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
         byte[] pdf = pdfErzeuger.Erzeuge(modell);
 
         // The archive entry is created in the same context, so the SaveChangesAsync below writes
-        // it together with the reminder. The file name goes into the shared list right away so the
+        // it together with the reminder. The file's path goes into the shared list right away so the
         // caller can discard it.
         geschrieben.Add(archiv.Speichere(ctx, pdf, uhr.Heute.Year, "Mahnungen", modell.Dateiname, "application/pdf",
-            "Mahnung", mahnung.Id).Datei.Dateiname);
+            "Mahnung", mahnung.Id).AbsoluterPfad);
 
         // This saves inside the caller's transaction but does not commit; only ErstellenAsync or
         // StapelErstellenAsync commit.

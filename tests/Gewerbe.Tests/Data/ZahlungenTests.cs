@@ -60,6 +60,23 @@ public class ZahlungenTests
         Assert.Equal(pdf, (await b.Mahnungen.PdfAsync(mahnung.Id)).Dateiinhalt);
     }
 
+    [Fact]
+    public async Task Gescheiterter_Mahnstapel_laesst_keine_Mahnung_im_Archiv_zurueck()
+    {
+        using var b = new Betrieb();
+        var faellig = await b.RechnungAsync();
+        var bezahlt = await b.RechnungAsync();
+        await b.Belege.ZahlungErfassenAsync(bezahlt.Id, b.Uhr.Heute.AddDays(3), 119m, Zahlungsart.Ueberweisung, null);
+        b.Uhr.Heute = b.Uhr.Heute.AddDays(30);
+        var vorher = Directory.GetFiles(b.Db.Pfade.Basis, "*.pdf", SearchOption.AllDirectories).Length;
+
+        await Assert.ThrowsAsync<GeschaeftsregelException>(() =>
+            b.Mahnungen.StapelErstellenAsync([faellig.Id, bezahlt.Id], mitZinsen: false, mitPauschale: false));
+
+        Assert.Empty(await b.Mahnungen.ListeAsync());
+        Assert.Equal(vorher, Directory.GetFiles(b.Db.Pfade.Basis, "*.pdf", SearchOption.AllDirectories).Length);
+    }
+
     /// <summary>Nimmt die Nachricht an, statt sie zu senden, und gibt sie als EML zurück.</summary>
     private sealed class Postausgang : ISmtpVersand
     {
