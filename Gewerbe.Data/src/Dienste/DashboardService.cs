@@ -30,16 +30,16 @@ public sealed class DashboardService
     /// Each LadenAsync call creates and disposes its own context from this factory, so no context
     /// or tracked entity outlives a call.
     /// </summary>
-    private readonly IDbContextFactory<GewerbeDbContext> baf;
+    private readonly IDbContextFactory<GewerbeDbContext> _fabrik;
     /// <summary>
     /// Read once per call, so every date comparison in LadenAsync uses the same day.
     /// </summary>
-    private readonly IUhr bag;
+    private readonly IUhr _uhr;
 
     public DashboardService(IDbContextFactory<GewerbeDbContext> fabrik, IUhr uhr)
     {
-        baf = fabrik;
-        bag = uhr;
+        _fabrik = fabrik;
+        _uhr = uhr;
     }
 
     /// <summary>
@@ -52,11 +52,11 @@ public sealed class DashboardService
     {
         // All queries below use AsNoTracking, and the context is disposed when the method ends, so
         // the loaded entities are read-only snapshots.
-        await using GewerbeDbContext ctx = await baf.CreateDbContextAsync(ct);
+        await using GewerbeDbContext ctx = await _fabrik.CreateDbContextAsync(ct);
         // ein Moment für heute UND für den Stichtag: Mitternacht zwischen den
         // zwei Lesungen verschöbe die Fristen sichtbar um einen Tag — genau am
         // Jahreswechsel möglich (PRO0004)
-        DateOnly jetzt = bag.Heute;
+        DateOnly jetzt = _uhr.Heute;
         // nur frühere Jahre sind ein Rückblick, sonst das laufende Jahr
         int gewaehlt = jahr is { } j && j < jetzt.Year ? j : jetzt.Year;
         // Example: today is 2025-06-10. Asking for 2023 gives year 2023 with cutoff 2023-12-31.
