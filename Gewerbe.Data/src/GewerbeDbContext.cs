@@ -216,8 +216,8 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
         {
             // Detached and deleted entities add no events, and their queue is left untouched.
             if (e.State is EntityState.Detached or EntityState.Deleted) continue;
-            foreach (var ke in e.Entity.OffeneEreignisse)
-                ereignisse.Add(new Ereignis(ke.KundeId, jetzt, ke.Typ, ke.Titel, ke.Details, ke.BezugTyp, ke.BezugId, false));
+            foreach (var ereignis in e.Entity.OffeneEreignisse)
+                ereignisse.Add(new Ereignis(ereignis.KundeId, jetzt, ereignis.Typ, ereignis.Titel, ereignis.Details, ereignis.BezugTyp, ereignis.BezugId, false));
             e.Entity.EreignisseUebernommen();
         }
         // These Ereignis rows are added after PruefeSperre has run, so automatic events for

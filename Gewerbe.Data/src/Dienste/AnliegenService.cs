@@ -85,27 +85,27 @@ public sealed class AnliegenService
         // SingleAsync throws if the id does not exist.
         var anliegen = await ctx.Anliegen.AsNoTracking().SingleAsync(x => x.Id == id, ct);
 
-        var verkn = new List<AnliegenVerknuepfung>();
+        var verknuepfungen = new List<AnliegenVerknuepfung>();
         foreach (var b in await ctx.Belege.AsNoTracking().Where(b => b.AnliegenId == id)
                                           .OrderBy(b => b.Belegdatum).ToListAsync(ct))
-            verkn.Add(new AnliegenVerknuepfung("Beleg", b.Id,
+            verknuepfungen.Add(new AnliegenVerknuepfung("Beleg", b.Id,
                 $"{b.Bezeichnung} {b.Anzeigenummer} · {Geld.Format(b.SummeBrutto)}", b.Status.ToString()));
 
         // All work entries become one link that carries the request's own id and shows their count
         // and summed hours and amount. It is added only when there is at least one entry.
         var eintraege = await ctx.Arbeitseintraege.AsNoTracking().Where(x => x.AnliegenId == id).ToListAsync(ct);
         if (eintraege.Count > 0)
-            verkn.Add(new AnliegenVerknuepfung("Arbeit", id,
+            verknuepfungen.Add(new AnliegenVerknuepfung("Arbeit", id,
                 $"{eintraege.Count} Arbeitseinträge · {Geld.FormatMenge(eintraege.Sum(x => x.Stunden))} h · {Geld.Format(eintraege.Sum(x => x.Betrag))}", null));
 
         foreach (var t in await ctx.Termine.AsNoTracking().Where(t => t.AnliegenId == id)
                                            .OrderBy(t => t.Datum).ToListAsync(ct))
-            verkn.Add(new AnliegenVerknuepfung("Termin", t.Id,
+            verknuepfungen.Add(new AnliegenVerknuepfung("Termin", t.Id,
                 $"{Termin.Bezeichnung(t.Art)} {Geld.FormatDatum(t.Datum)}{(t.Uhrzeit is { } u ? " " + u.ToString("HH:mm", Geld.De) : "")}: {t.Titel}",
                 t.Erledigt ? "erledigt" : null));
 
         // The file list is read from disk by request number, not from the database.
-        return new AnliegenDetails(anliegen, verkn, Dateien(anliegen.Nummer));
+        return new AnliegenDetails(anliegen, verknuepfungen, Dateien(anliegen.Nummer));
     }
 
     public async Task<Guid> AnlegenAsync(AnliegenDaten daten, CancellationToken ct = default)

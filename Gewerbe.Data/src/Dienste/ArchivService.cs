@@ -80,7 +80,7 @@ public sealed class ArchivService
         // keeps the descriptive name.
         var verschluesselt = _tresor is { Aktiv: true };
         var stammAlt = Dateinamen.Bereinige(dateiname);
-        byte[] schreibzukunft;
+        byte[] gespeichert;
         string stamm = verschluesselt
             ? Guid.NewGuid().ToString("N")
             : Path.GetFileNameWithoutExtension(stammAlt);
@@ -105,8 +105,8 @@ public sealed class ArchivService
 
         // Verschluesseln is called whenever a Tresor object exists, even an inactive one; the
         // plaintext is written only when there is no Tresor or the call returns null.
-        schreibzukunft = _tresor?.Verschluesseln(inhalt, zielAbsolut) ?? inhalt;
-        File.WriteAllBytes(tmp, schreibzukunft);
+        gespeichert = _tresor?.Verschluesseln(inhalt, zielAbsolut) ?? inhalt;
+        File.WriteAllBytes(tmp, gespeichert);
         File.Move(tmp, zielAbsolut);
         // Because of this read-only attribute, Verwerfe and the migration clear the attributes
         // before deleting.
@@ -115,7 +115,7 @@ public sealed class ArchivService
         // With encryption the record keeps the cleaned descriptive name without any _2 suffix,
         // because the disk name means nothing; in plaintext it is the actual disk name, suffix
         // included.
-        string gebraucht = verschluesselt
+        string gespeicherterName = verschluesselt
             ? Path.GetFileNameWithoutExtension(stammAlt) + endung
             : datei;
         // Size and hash describe the plaintext, not the bytes on disk, so every check decrypts
@@ -123,7 +123,7 @@ public sealed class ArchivService
         var datensatz = new Archivdatei(
             bezugTyp, bezugId,
             Path.Combine(relativerOrdner, datei),
-            gebraucht,
+            gespeicherterName,
             mimeType,
             inhalt.Length,
             Hash(inhalt),

@@ -326,7 +326,7 @@ public sealed class BankService(
         // The partner falls back to "Bank". The description falls back to the purpose text, then
         // to "Bankumsatz", and is cut to 200 characters.
         string partner = string.IsNullOrWhiteSpace(u.Name) ? "Bank" : u.Name;
-        string beschreibung2 = string.IsNullOrWhiteSpace(beschreibung)
+        string buchungstext = string.IsNullOrWhiteSpace(beschreibung)
             ? (u.Verwendungszweck.Length > 0 ? u.Verwendungszweck : "Bankumsatz")
             : beschreibung;
 
@@ -336,7 +336,7 @@ public sealed class BankService(
             Belegdatum: u.Buchungsdatum,
             Partner: partner,
             Belegnummer: null,
-            Beschreibung: Grenzen.Kuerze(beschreibung2, 200),
+            Beschreibung: Grenzen.Kuerze(buchungstext, 200),
             Kategorie: kategorie,
             Brutto: Math.Abs(u.Betrag),
             UstSatz: ustSatz,

@@ -751,9 +751,9 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
             // The source document, if it still exists, goes into the print model just as in
             // Archiviere.
-            var belegdatei = beleg.QuellBelegId is { } qid
+            var quelle = beleg.QuellBelegId is { } qid
                 ? await ctx.Belege.AsNoTracking().SingleOrDefaultAsync(b => b.Id == qid, ct) : null;
-            var modell = BelegDruckModellFabrik.Erzeuge(beleg, kunde, profil, profilService.LogoLaden(profil), null, belegdatei);
+            var modell = BelegDruckModellFabrik.Erzeuge(beleg, kunde, profil, profilService.LogoLaden(profil), null, quelle);
             return (pdfErzeuger.Erzeuge(modell), modell.Dateiname, null);
         }
     }
@@ -856,12 +856,12 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         var daten = eRechnungLeser.Lese(inhalt, dateiname);
         // Hints starting with "Gutschrift" are ignored only for cancellations and corrections; for
         // every other type each hint counts as an error.
-        var zubehoer = daten?.Pruefhinweise
+        var relevanteHinweise = daten?.Pruefhinweise
             .Where(h => beleg.Typ is not (BelegTyp.Stornorechnung or BelegTyp.Rechnungskorrektur) || !h.StartsWith("Gutschrift", StringComparison.Ordinal))
             .ToList();
         // If nothing could be read, the list stays empty and the null case of the switch below
         // reports the failure.
-        zubehoer ??= [];
+        relevanteHinweise ??= [];
         // The first matching case wins. Example: number matches but the read amount is 119.00
         // against 119.01 on the document, so the amount message is returned and the format check
         // is not looked at.
@@ -872,7 +872,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             _ when daten.Rechnungsnummer != beleg.Nummer => "Die Rechnungsnummer stimmt nicht.",
             _ when daten.Brutto != beleg.SummeBrutto =>
                 $"Der Betrag stimmt nicht ({Geld.Format(daten.Brutto)} statt {Geld.Format(beleg.SummeBrutto)}).",
-            _ when zubehoer.Count > 0 => string.Join(" ", zubehoer),
+            _ when relevanteHinweise.Count > 0 => string.Join(" ", relevanteHinweise),
             { Pruefung: null } => "Die offiziellen Prüfregeln fehlen im Programmordner (Pruefregeln).",
             { Pruefung: { Vollstaendig: false } p } => "Die Formatprüfung war unvollständig: "
                                                        + string.Join(" ", p.Meldungen.Where(m => m.Code is "AUSWERTUNG" or "PRUEFUNG")

@@ -56,15 +56,14 @@ public sealed class DashboardService
         // ein Moment für heute UND für den Stichtag: Mitternacht zwischen den
         // zwei Lesungen verschöbe die Fristen sichtbar um einen Tag — genau am
         // Jahreswechsel möglich (PRO0004)
-        DateOnly jetzt = _uhr.Heute;
-        // nur frühere Jahre sind ein Rückblick, sonst das laufende Jahr
-        int gewaehlt = jahr is { } j && j < jetzt.Year ? j : jetzt.Year;
-        // Example: today is 2025-06-10. Asking for 2023 gives year 2023 with cutoff 2023-12-31.
-        // Asking for null or 2026 gives 2025 with cutoff 2025-06-10.
-        DateOnly stichtag = gewaehlt == jetzt.Year ? jetzt : new DateOnly(gewaehlt, 12, 31);
         // Even in a past-year view this stays the real today, so overdue invoices, open-item ages
         // and quote expiry are judged now, not at the cutoff.
-        DateOnly heute = jetzt;
+        DateOnly heute = _uhr.Heute;
+        // nur frühere Jahre sind ein Rückblick, sonst das laufende Jahr
+        int gewaehlt = jahr is { } j && j < heute.Year ? j : heute.Year;
+        // Example: today is 2025-06-10. Asking for 2023 gives year 2023 with cutoff 2023-12-31.
+        // Asking for null or 2026 gives 2025 with cutoff 2025-06-10.
+        DateOnly stichtag = gewaehlt == heute.Year ? heute : new DateOnly(gewaehlt, 12, 31);
 
         // SingleAsync throws unless exactly one profile row exists.
         Gewerbe.Core.Profil.Firmenprofil profil = await ctx.Firmenprofile
@@ -136,8 +135,8 @@ public sealed class DashboardService
         // —— zwölf Monate bis dato ——
         // Letzte zwölf Monate für das laufende Jahr, sonst Januar bis Dezember
         // des gewählten Jahres (PRO0004)
-        DateOnly ersterMonat = gewaehlt == jetzt.Year
-            ? new DateOnly(jetzt.Year, jetzt.Month, 1).AddMonths(-11)
+        DateOnly ersterMonat = gewaehlt == heute.Year
+            ? new DateOnly(heute.Year, heute.Month, 1).AddMonths(-11)
             : new DateOnly(gewaehlt, 1, 1);
 
         // Example: current year with today 2025-06-10 gives July 2024 through June 2025. A past
@@ -151,14 +150,14 @@ public sealed class DashboardService
             .ToList();
 
         // —— EÜR + Umsatzgrenzen ——
-        var rzn = rechnungen.SelectMany(r => r.Zahlungen
+        var rechnungsZahlungen = rechnungen.SelectMany(r => r.Zahlungen
             .Select(z => new RechnungsZahlung(z.Datum, z.Betrag,
                 r.SummeBrutto, r.SummeSteuer, r.IstKleinunternehmer, r.Nummer ?? "")))
             .ToList();
         // Receives the chosen year plus invoice payments and non-cancelled bookings from all
         // years; only its expense total and profit are used below.
         EuerErgebnis euer = EuerBerechnung.Berechne(
-            gewaehlt, rzn, buchungen, profil.IstKleinunternehmer);
+            gewaehlt, rechnungsZahlungen, buchungen, profil.IstKleinunternehmer);
 
         // Jahre mit Buchungen — für den Jahr-Schalter der EÜR
         List<int> jahre = zahlungen.Select(z => z.Tag.Year)
@@ -166,7 +165,7 @@ public sealed class DashboardService
             .Concat(rechnungen.Select(r => r.Belegdatum.Year))
             // künftige Jahre sind nicht wählbar;
             // das laufende Jahr ist immer wählbar, auch ohne eigene Buchungen
-            .Append(jetzt.Year).Where(y => y <= jetzt.Year)
+            .Append(heute.Year).Where(y => y <= heute.Year)
             .Distinct().OrderDescending().ToList();
 
         // Unpaid expenses from every year, not only the chosen one, so this count is the same
@@ -195,7 +194,7 @@ public sealed class DashboardService
             // der Stichtag deckelt den Zufluss: ein zukünftig datierter Eingang
             // zählt noch nicht
             zahlungen.Where(z => z.Tag.Year == gewaehlt && z.Tag <= stichtag).Sum(z => z.Betrag),
-            gewaehlt == jetzt.Year
+            gewaehlt == heute.Year
                 // laufender Monat bis heute; im Rückblick der Monatsdurchschnitt
                 ? zahlungen.Where(z => z.Tag.Year == heute.Year && z.Tag.Month == heute.Month
                     && z.Tag <= heute).Sum(z => z.Betrag)
@@ -211,7 +210,7 @@ public sealed class DashboardService
             euer.SummeAusgaben, euer.Gewinn, unbezahlt.Count,
             unbezahlt.Sum(b => b.Brutto),
             offenesStunden, offenerArbeitswert, offenerArbeitKunden, gewaehlt, jahre,
-            gewaehlt != jetzt.Year,
+            gewaehlt != heute.Year,
             // Vorjahr bis zum gleichen Stichtag
             zahlungen.Where(z => z.Tag.Year == gewaehlt - 1 && z.Tag <= stichtag.AddYears(-1)).Sum(z => z.Betrag));
     }

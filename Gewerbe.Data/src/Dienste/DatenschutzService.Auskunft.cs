@@ -81,7 +81,7 @@ public sealed partial class DatenschutzService
             .Select(id => id.ToString()).ToHashSet();
         // Entries with GeschwaerztAm set are left out, and only the five projected fields reach
         // the report, ordered by Id.
-        var ids = await db.AuditEintraege.AsNoTracking()
+        var protokoll = await db.AuditEintraege.AsNoTracking()
             .Where(a => eigeneIds.Contains(a.EntitaetId) && a.GeschwaerztAm == null)
             .OrderBy(a => a.Id)
             .Select(a => new { a.Zeitpunkt, a.Aktion, a.EntitaetTyp, a.AlteWerteJson, a.NeueWerteJson })
@@ -166,7 +166,7 @@ public sealed partial class DatenschutzService
                     DateTime.SpecifyKind(e.Zeitpunkt, DateTimeKind.Utc).ToLocalTime().ToString("dd.MM.yyyy HH:mm", Geld.De), e.Titel,
                 } as IReadOnlyList<string>)]),
             new("Änderungsprotokoll",
-                Text: $"{ids.Count} Einträge des Änderungsprotokolls zu Ihren Daten – vollständig in der Datei daten.json.",
+                Text: $"{protokoll.Count} Einträge des Änderungsprotokolls zu Ihren Daten – vollständig in der Datei daten.json.",
                 Spalten: [],
                 Zeilen: []),
             new("Beigefügte Dokumente",
@@ -214,7 +214,7 @@ public sealed partial class DatenschutzService
             Fahrten = fahrten,
             Bankumsaetze = umsaetze,
             Kundenhistorie = ereignisse,
-            Aenderungsprotokoll = ids,
+            Aenderungsprotokoll = protokoll,
         };
 
         // The archive is created with leaveOpen so that disposing it, which finishes writing the
@@ -234,14 +234,14 @@ public sealed partial class DatenschutzService
                 Eintrag(zip, $"Dokumente/{datei.Dateiname}", _archiv.Lese(datei));
             // Case attachments are looked up on disk in a folder named after the sanitized case
             // number under _pfade.Dokumente; cases without such a folder add nothing.
-            foreach (var vorgang in anliegen)
+            foreach (var eintrag in anliegen)
             {
-                var ordner = Path.Combine(_pfade.Dokumente, "Anliegen", Dateinamen.Bereinige(vorgang.Nummer));
+                var ordner = Path.Combine(_pfade.Dokumente, "Anliegen", Dateinamen.Bereinige(eintrag.Nummer));
                 if (!Directory.Exists(ordner)) continue;
                 // When _tresor is null each file is read straight from disk; otherwise _tresor.LeseDatei
                 // supplies the bytes.
                 foreach (var file in Directory.EnumerateFiles(ordner))
-                    Eintrag(zip, $"Dokumente/Anliegen {vorgang.Nummer}/{Path.GetFileName(file)}",
+                    Eintrag(zip, $"Dokumente/Anliegen {eintrag.Nummer}/{Path.GetFileName(file)}",
                         _tresor?.LeseDatei(file) ?? await File.ReadAllBytesAsync(file, ct));
             }
         }

@@ -38,9 +38,9 @@ public sealed partial class DatenschutzService
         var vorgaenge = await VorgaengeAsync(ctx, null, false, ct);
         // Only work entries already billed to a receipt are loaded; unbilled ones never join a
         // deletion set.
-        var rechnungsIds = await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.RechnungId != null)
+        var abgerechneteEintraege = await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.RechnungId != null)
             .Select(a => new { a.Id, a.RechnungId }).ToListAsync(ct);
-        var eintraegeVonRechnung = rechnungsIds.ToLookup(a => a.RechnungId!.Value, a => a.Id);
+        var eintraegeVonRechnung = abgerechneteEintraege.ToLookup(a => a.RechnungId!.Value, a => a.Id);
         foreach (var vorgang in vorgaenge)
         {
             // Running transactions, those without an end date and those whose end has not yet
@@ -60,10 +60,10 @@ public sealed partial class DatenschutzService
             if (menge.Arbeitseintraege.Count > 0) mit.Add($"{menge.Arbeitseintraege.Count} abgerechnete Arbeitseinträge");
             mit.Add("mit Zahlungen und archivierten Dateien");
             // der Verweis ist der kleinste Beleg-Schlüssel (Ordinal) — deterministisch über alle Belege
-            var link = "Vorgang:" + vorgang.Vorgang.BelegIds.Select(id => id.ToString("N")).Min(StringComparer.Ordinal)!;
+            var schluessel = "Vorgang:" + vorgang.Vorgang.BelegIds.Select(id => id.ToString("N")).Min(StringComparer.Ordinal)!;
             // The period figure is 8 for transactions with an invoice and 6 for offers or orders;
             // the end date itself comes from VorgaengeAsync.
-            teile.Add(new FristTeil(new FristPosten(link,
+            teile.Add(new FristTeil(new FristPosten(schluessel,
                 vorgang.Vorgang.HatRechnung ? "Rechnungsvorgang" : "Angebot/Auftrag",
                 vorgang.Nummern, Kundenname(vorgang.KundeId), vorgang.Datum, vorgang.Betrag,
                 vorgang.Vorgang.HatRechnung ? 8 : 6,

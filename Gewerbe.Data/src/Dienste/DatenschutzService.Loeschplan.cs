@@ -105,14 +105,14 @@ public sealed partial class DatenschutzService
     }
     // Arbeitseinträge, die zu einer noch aufbewahrungspflichtigen Rechnung gehören, bleiben bestehen.
     var arbeitseintraege = 0;
-    var zuBelegIds = (await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new
+    var eintraege = (await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new
     {
       a.Id,
       a.RechnungId
     }).ToListAsync(ct));
     // Example: an entry billed to a receipt in belegIdsInFrist is skipped, while an entry with no
     // invoice ID, or billed to an expired receipt, is deleted and counted.
-    foreach (var arbeit in zuBelegIds)
+    foreach (var arbeit in eintraege)
     {
       if (arbeit.RechnungId is { } rechnungId && belegIdsInFrist.Contains(rechnungId))
       {
@@ -169,12 +169,12 @@ public sealed partial class DatenschutzService
       a.Id,
       a.Nummer
     }).ToListAsync(ct);
-    foreach (var anlieg in anliegen)
+    foreach (var eintrag in anliegen)
     {
-      menge.Anliegen.Add(anlieg.Id);
+      menge.Anliegen.Add(eintrag.Id);
       // The folder is stored relative to the base directory, built from the documents directory,
       // an Anliegen subfolder and the cleaned request number.
-      menge.Ordner.Add(Path.GetRelativePath(_pfade.Basis, Path.Combine(_pfade.Dokumente, "Anliegen", Gewerbe.Core.Belege.Druck.Dateinamen.Bereinige(anlieg.Nummer))));
+      menge.Ordner.Add(Path.GetRelativePath(_pfade.Basis, Path.Combine(_pfade.Dokumente, "Anliegen", Gewerbe.Core.Belege.Druck.Dateinamen.Bereinige(eintrag.Nummer))));
     }
     if (anliegen.Count > 0)
     {
@@ -203,10 +203,10 @@ public sealed partial class DatenschutzService
     protokoll.Add("Kundenhistorie");
     // Gespeicherte E-Mail-Entwürfe an den Kunden.
     var dateien = EmailEntwuerfe(kunde.Email);
-    foreach (var ordner in dateien)
+    foreach (var datei in dateien)
     {
       // Paths are stored relative to the same base directory as the request folders.
-      menge.Dateien.Add(Path.GetRelativePath(_pfade.Basis, ordner));
+      menge.Dateien.Add(Path.GetRelativePath(_pfade.Basis, datei));
     }
     if (dateien.Count > 0)
     {

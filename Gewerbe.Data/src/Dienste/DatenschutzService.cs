@@ -95,14 +95,14 @@ public sealed partial class DatenschutzService
                 Belege = menge.Belege.Count,
                 Dateien = menge.Archivdateien.Count,
             },
-            plan.Vollstaendig ? null : async (GewerbeDbContext ektr) =>
+            plan.Vollstaendig ? null : async (GewerbeDbContext sperrKontext) =>
             {
                 // The customer is reloaded through the callback's context; SingleAsync throws
                 // unless exactly one row matches. The `!` relies on GesperrtBis being set whenever
                 // the plan is not complete.
-                var k = await ektr.Kunden.SingleAsync(h => h.Id == kundeId, ct);
+                var k = await sperrKontext.Kunden.SingleAsync(h => h.Id == kundeId, ct);
                 k.Sperren(jetzt, gesperrt!.Value);
-                await ektr.SaveChangesAsync(ct);
+                await sperrKontext.SaveChangesAsync(ct);
             }, ct);
         return (plan, hinweise);
     }
@@ -299,12 +299,12 @@ public sealed partial class DatenschutzService
         // Ein gesperrter Kunde darf nur gelöscht werden, wenn danach von ihm nichts mehr übrig ist.
         var ohneKunden = Vereinige(gewaehlt.Where(t => t.GesperrterKunde is null).Select(t => t.Menge));
         // The loop runs over a copy, so removing entries from gewaehlt inside it is allowed.
-        foreach (var gemeinsam in gewaehlt.Where(t => t.GesperrterKunde is not null).ToList())
+        foreach (var kundenTeil in gewaehlt.Where(t => t.GesperrterKunde is not null).ToList())
         {
-            if (!await NichtsUebrigAsync(ctx, gemeinsam.GesperrterKunde!.Value, ohneKunden, ct))
+            if (!await NichtsUebrigAsync(ctx, kundenTeil.GesperrterKunde!.Value, ohneKunden, ct))
             {
-                gewaehlt.Remove(gemeinsam);
-                hinweise.Add($"Kunde {gemeinsam.Posten.Bezeichnung} bleibt gesperrt, weil nicht alle seine Einträge gelöscht wurden.");
+                gewaehlt.Remove(kundenTeil);
+                hinweise.Add($"Kunde {kundenTeil.Posten.Bezeichnung} bleibt gesperrt, weil nicht alle seine Einträge gelöscht wurden.");
             }
         }
 

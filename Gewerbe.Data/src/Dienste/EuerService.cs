@@ -144,12 +144,12 @@ public sealed class EuerService(IDbContextFactory<GewerbeDbContext> fabrik, IBer
             // Each tax rate's share of the gross total: with 119 at 19 % and 107 at 7 %, gross 226
             // gives shares 119/226 and 107/226. A zero gross yields an empty split, avoiding
             // division by zero.
-            var steuerrechnung = summen.Brutto == 0
+            var steueranteile = summen.Brutto == 0
                 ? new List<(decimal SteuerSatz, decimal Anteil)>()
                 : summen.SteuerZeilen.Select(z => (SteuerSatz: z.Satz, Anteil: (z.Basis + z.Steuer) / summen.Brutto)).ToList();
             foreach (var z in r.Zahlungen.Where(z => z.Datum.Year == jahr))
                 zahlungen.Add(new DatevZahlung(z.Datum, z.Betrag, r.Nummer ?? "", kunden.GetValueOrDefault(r.KundeId, ""),
-                    z.Art == Zahlungsart.Bar, r.IstKleinunternehmer, steuerrechnung));
+                    z.Art == Zahlungsart.Bar, r.IstKleinunternehmer, steueranteile));
         }
         // All bookings, cancelled ones included, are passed on together with the year, the
         // profile's small-business flag and its chart of accounts.

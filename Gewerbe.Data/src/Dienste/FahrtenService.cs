@@ -216,9 +216,9 @@ public sealed class FahrtenService(
         var kundenIds = arbeit.Select(a => a.KundeId).Distinct().ToList();
         var kunden = await ctx.Kunden.AsNoTracking().Where(k => kundenIds.Contains(k.Id)).ToDictionaryAsync(k => k.Id, ct);
         // SingleAsync expects exactly one company profile row.
-        var absender = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
+        var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
         // Start und Ziel der Aufzeichnung: Betrieb bis zur Adresse des Kunden.
-        string start = string.IsNullOrWhiteSpace(absender.Ort) ? "Betrieb" : $"Betrieb, {absender.Ort}";
+        string start = string.IsNullOrWhiteSpace(profil.Ort) ? "Betrieb" : $"Betrieb, {profil.Ort}";
         foreach (var a in arbeit)
         {
             var kunde = kunden.GetValueOrDefault(a.KundeId);
@@ -284,9 +284,9 @@ public sealed class FahrtenService(
             km = fahrten.Sum(f => f.Kilometer);
             betrag = Fahrtenbuchrechnung.Pauschale(km, satz);
 
-            var absender = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
+            var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
             // eigenbeleg: true leaves the odometer hints off the receipt PDF.
-            druck = await DruckAsync(ctx, AbsenderDaten.Aus(absender), fahrzeug, von, bis, fahrten, satz, eigenbeleg: true, ct);
+            druck = await DruckAsync(ctx, AbsenderDaten.Aus(profil), fahrzeug, von, bis, fahrten, satz, eigenbeleg: true, ct);
         }
 
         var zeitraum = Zeitraum(von, bis);
@@ -308,11 +308,11 @@ public sealed class FahrtenService(
                     $"Kilometerpauschale {zeitraum} ({fahrzeug.Anzeigename})",
                     null),
                 [pdf], null, ct,
-                async (a, buchung, t) =>
+                async (kontext, buchung, abbruch) =>
                 {
                     // Innerhalb der Buchung erneut prüfen: hat sich eine Fahrt oder der Satz inzwischen
                     // geändert, bricht die Buchung ab, statt Fahrten doppelt oder ungeprüft zu buchen.
-                    var (erneut, satzErneut) = await UngebuchtAsync(a, von, bis, fahrzeugId, t);
+                    var (erneut, satzErneut) = await UngebuchtAsync(kontext, von, bis, fahrzeugId, abbruch);
                     // Any difference in the rate, in the set of trip ids or in the kilometre sum
                     // counts as a change: a trip added, deleted or re-measured since the first
                     // read.
@@ -323,7 +323,7 @@ public sealed class FahrtenService(
                     }
                     // Reloads the trips as tracked entities through the booking's context, so
                     // linking them to the booking belongs to that same unit of work.
-                    foreach (var fahrt in await a.Fahrten.Where(f => ids.Contains(f.Id)).ToListAsync(t))
+                    foreach (var fahrt in await kontext.Fahrten.Where(f => ids.Contains(f.Id)).ToListAsync(abbruch))
                     {
                         fahrt.Gebucht(buchung.Id, uhr.JetztUtc);
                     }
@@ -349,10 +349,10 @@ public sealed class FahrtenService(
         // or not.
         var fahrten = await ctx.Fahrten.AsNoTracking()
             .Where(f => f.FahrzeugId == fahrzeugId && f.Datum >= von && f.Datum <= bis).ToListAsync(ct);
-        var absender = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
+        var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
         // Only private vehicles carry a rate. With null, DruckAsync shows no allowance.
-        var druck = await DruckAsync(ctx, AbsenderDaten.Aus(absender), fahrzeug, von, bis, fahrten,
-            fahrzeug.Art == FahrzeugArt.Privatfahrzeug ? absender.FahrtPauschaleSatz : null, eigenbeleg: false, ct);
+        var druck = await DruckAsync(ctx, AbsenderDaten.Aus(profil), fahrzeug, von, bis, fahrten,
+            fahrzeug.Art == FahrzeugArt.Privatfahrzeug ? profil.FahrtPauschaleSatz : null, eigenbeleg: false, ct);
         // Bereinige cleans the vehicle name and dates so the result can serve as a file name.
         return (berichte.Fahrtenbuch(druck), Bereinige($"Fahrtenbuch_{fahrzeug.Anzeigename}_{von:yyyy-MM-dd}_{bis:yyyy-MM-dd}") + ".pdf");
     }
@@ -379,11 +379,11 @@ public sealed class FahrtenService(
             var ziel = f.Art == FahrtArt.Privat && string.IsNullOrWhiteSpace(f.Ziel) ? "Privatfahrt" : $"{f.Start} – {f.Ziel}".Trim(' ', '–');
             // Purpose and customer name are joined with " · ". Blank parts are dropped, so a trip
             // with neither gets an empty reason.
-            var begruendung = string.Join(" · ", new[] { f.Zweck, f.KundeId is { } kid && kunden.TryGetValue(kid, out var kn) ? kn : null }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            var begruendung = string.Join(" · ", new[] { f.Zweck, f.KundeId is { } kid && kunden.TryGetValue(kid, out var kundenname) ? kundenname : null }.Where(s => !string.IsNullOrWhiteSpace(s)));
             // Ohne abgelesenen Kilometerstand bleibt die Spalte leer.
-            string? km = f.KmStart is { } ks ? Geld.FormatMenge(ks) : null;
-            string? bis = f.KmEnde is { } ke ? Geld.FormatMenge(ke) : null;
-            return new FahrtDruckZeile(f.Datum, Fahrtenbuchrechnung.Text(f.Art), ziel, begruendung, km, bis, f.Kilometer);
+            string? kmStart = f.KmStart is { } ks ? Geld.FormatMenge(ks) : null;
+            string? kmEnde = f.KmEnde is { } ke ? Geld.FormatMenge(ke) : null;
+            return new FahrtDruckZeile(f.Datum, Fahrtenbuchrechnung.Text(f.Art), ziel, begruendung, kmStart, kmEnde, f.Kilometer);
         }).ToList();
         var summen = Fahrtenbuchrechnung.Summen(fahrten);
         // The allowance is computed from the business-kilometre sum only when a rate is given. The

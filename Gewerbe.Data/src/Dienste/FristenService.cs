@@ -76,16 +76,16 @@ public sealed class FristenService
             .Where(a => a.Status == ArbeitStatus.Unabgerechnet && a.RechnungId == null
                 && a.TimerStartUtc == null)
             .ToListAsync(ct);
-        foreach (var tag in arbeitseintraege.GroupBy(a => a.KundeId))
+        foreach (var kundenArbeit in arbeitseintraege.GroupBy(a => a.KundeId))
         {
-            var ältester = tag.Min(a => a.Datum);
+            var ältester = kundenArbeit.Min(a => a.Datum);
             // Fällig zum Ende des Monats, in dem der älteste Eintrag liegt.
             var monatEnde = new DateOnly(ältester.Year, ältester.Month, 1).AddMonths(1).AddDays(-1);
             // The amount is the group's summed Betrag, and the customer id doubles as the action
             // target for creating the invoice.
-            liste.Add(new Frist(monatEnde, FristArt.RechnungStellen, $"Arbeit abrechnen: {Kunde(tag.Key)}",
-                $"{tag.Count()} Einträge · {Geld.FormatMenge(tag.Sum(a => a.Stunden))} h · seit {Geld.FormatDatum(ältester)}",
-                tag.Key, Kunde(tag.Key), tag.Sum(a => a.Betrag), FristAktion.RechnungAusArbeit, tag.Key, "Rechnung erstellen"));
+            liste.Add(new Frist(monatEnde, FristArt.RechnungStellen, $"Arbeit abrechnen: {Kunde(kundenArbeit.Key)}",
+                $"{kundenArbeit.Count()} Einträge · {Geld.FormatMenge(kundenArbeit.Sum(a => a.Stunden))} h · seit {Geld.FormatDatum(ältester)}",
+                kundenArbeit.Key, Kunde(kundenArbeit.Key), kundenArbeit.Sum(a => a.Betrag), FristAktion.RechnungAusArbeit, kundenArbeit.Key, "Rechnung erstellen"));
         }
 
         // Angenommene und versendete Angebote.
@@ -121,27 +121,27 @@ public sealed class FristenService
             .ToListAsync(ct);
 
         // Angenommene Angebote und bestätigte Aufträge, die noch in Rechnung zu stellen sind.
-        foreach (var art in belege.Where(a => a.Status == BelegStatus.Angenommen)
+        foreach (var auftrag in belege.Where(a => a.Status == BelegStatus.Angenommen)
             .Concat(auftraege)
             .Where(a => !erledigt.Contains(a.Id)))
         {
             // The final-invoice title wins over the type check, so an accepted offer with partial
             // invoices is also titled as Auftrag.
-            var titel = mitAbschlaegen.Contains(art.Id) ? "Auftrag " + art.Nummer + ": Schlussrechnung stellen"
-                : art.Typ == BelegTyp.Angebot ? "Angebot " + art.Nummer + " angenommen – Rechnung stellen"
-                : "Auftrag " + art.Nummer + " abrechnen";
+            var titel = mitAbschlaegen.Contains(auftrag.Id) ? "Auftrag " + auftrag.Nummer + ": Schlussrechnung stellen"
+                : auftrag.Typ == BelegTyp.Angebot ? "Angebot " + auftrag.Nummer + " angenommen – Rechnung stellen"
+                : "Auftrag " + auftrag.Nummer + " abrechnen";
             // Orders use the service end, then the service start, then the last change (converted
             // to local date) plus 14 days; offers always use the change date plus 14. No bis check
             // applies here, so these entries appear however far out their date lies.
             liste.Add(new Frist(
-                art.Typ == BelegTyp.Auftragsbestaetigung
-                    ? art.LeistungBis ?? art.LeistungVon ?? DateOnly.FromDateTime(art.GeaendertAm.ToLocalTime()).AddDays(14)
-                    : DateOnly.FromDateTime(art.GeaendertAm.ToLocalTime()).AddDays(14),
+                auftrag.Typ == BelegTyp.Auftragsbestaetigung
+                    ? auftrag.LeistungBis ?? auftrag.LeistungVon ?? DateOnly.FromDateTime(auftrag.GeaendertAm.ToLocalTime()).AddDays(14)
+                    : DateOnly.FromDateTime(auftrag.GeaendertAm.ToLocalTime()).AddDays(14),
                 FristArt.RechnungStellen,
-                titel, art.Betreff,
-                art.KundeId, Kunde(art.KundeId), art.SummeBrutto,
-                FristAktion.RechnungAusAngebot, art.Id,
-                art.Typ == BelegTyp.Angebot ? "Rechnung aus Angebot" : "Rechnung aus Auftrag"));
+                titel, auftrag.Betreff,
+                auftrag.KundeId, Kunde(auftrag.KundeId), auftrag.SummeBrutto,
+                FristAktion.RechnungAusAngebot, auftrag.Id,
+                auftrag.Typ == BelegTyp.Angebot ? "Rechnung aus Angebot" : "Rechnung aus Auftrag"));
         }
 
         // Versendete Angebote, deren Gültigkeit im Zeitraum endet oder vor höchstens 30 Tagen
@@ -166,8 +166,8 @@ public sealed class FristenService
             .ToListAsync(ct);
         // The query only drops contracts whose next date lies past bis; which occurrences become
         // entries is left to Vertragstermine with heute and bis.
-        foreach (var art in vertraege)
-            liste.AddRange(Vertragstermine.Fristen(art, Kunde(art.KundeId), heute, bis));
+        foreach (var vertrag in vertraege)
+            liste.AddRange(Vertragstermine.Fristen(vertrag, Kunde(vertrag.KundeId), heute, bis));
 
         // Offene Rechnungen: Mahnvorschläge nach den Mahnregeln der Firma, sonst die
         // erwartete Zahlung.
@@ -293,7 +293,7 @@ public sealed class FristenService
                 var details = string.Join(" · ", new[]
                     {
                         t.DauerTage > 0 ? "bis " + d.AddDays(t.DauerTage).ToString("ddd, dd.MM.", Geld.De)
-                            + (t.BisUhrzeit is { } bis_ ? " " + bis_.ToString("HH:mm", Geld.De) : "") : null,
+                            + (t.BisUhrzeit is { } bisUhrzeit ? " " + bisUhrzeit.ToString("HH:mm", Geld.De) : "") : null,
                         t.Ort, t.Notiz,
                     }.Where(x => !string.IsNullOrWhiteSpace(x)));
                 // The end time is passed separately only for single-day appointments; for

@@ -62,16 +62,16 @@ public sealed class LeistungsnachweisService
 			// is drawn first because the print data is built with it.
 			var nummer = (await ctx.Nummernkreise.SingleAsync(k => k.Schluessel == BezugTyp, ct))
 				.Ziehe(uhr.Heute);
-			var (nw, druck) = await VorbereitenAsync(ctx, a, nummer, ct);
+			var (nachweis, druck) = await VorbereitenAsync(ctx, a, nummer, ct);
 			var pdf = pdfErzeuger.Erzeuge(druck);
-			(_, geschrieben) = archiv.Speichere(ctx, pdf, nw.Datum.Year, "Leistungsnachweise",
-				druck.Dateiname, "application/pdf", BezugTyp, nw.Id);
-			ctx.Leistungsnachweise.Add(nw);
+			(_, geschrieben) = archiv.Speichere(ctx, pdf, nachweis.Datum.Year, "Leistungsnachweise",
+				druck.Dateiname, "application/pdf", BezugTyp, nachweis.Id);
+			ctx.Leistungsnachweise.Add(nachweis);
 			await ctx.SaveChangesAsync(ct);
 			// Without this commit, disposing tx rolls back the database changes made through ctx,
 			// including the drawn number.
 			await tx.CommitAsync(ct);
-			return (nw.Id, pdf, druck.Dateiname);
+			return (nachweis.Id, pdf, druck.Dateiname);
 		}
 		catch
 		{

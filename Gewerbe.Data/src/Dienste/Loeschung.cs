@@ -99,7 +99,7 @@ internal static class Loeschung
                 // Dependent rows come before their parents, for example Archivablagen before
                 // Archivdateien and Zahlungen and BelegPositionen before Belege. Each statement
                 // selects its rows through the Freigegeben subquery.
-                string[] unterstuetzung =
+                string[] loeschbefehle =
                 [
                     $"DELETE FROM Archivablagen WHERE ArchivdateiId IN {Loeschung.Freigegeben("Archivdateien")}",
                     $"DELETE FROM Archivdateien WHERE Id IN {Loeschung.Freigegeben("Archivdateien")}",
@@ -117,7 +117,7 @@ internal static class Loeschung
                     $"DELETE FROM Ereignisse WHERE KundeId IN {Loeschung.Freigegeben("Kunden")}",
                     $"DELETE FROM Kunden WHERE Id IN {Loeschung.Freigegeben("KundenLoeschen")}",
                 ];
-                foreach (string sql in unterstuetzung)
+                foreach (string sql in loeschbefehle)
                     await ctx.Database.ExecuteSqlRawAsync(sql, ct);
 
                 // The optional callback runs inside the same transaction, so its changes commit or
@@ -128,12 +128,12 @@ internal static class Loeschung
                 const string Nichts = "";
 
                 // Vor dem Schwärzen zählen: danach ließe sich die Unversehrtheit nicht mehr prüfen.
-                var geschwaerzt = await ctx.AuditEintraege.AsNoTracking()
+                var zuSchwaerzen = await ctx.AuditEintraege.AsNoTracking()
                     .Where(a => a.Version < 2 && a.GeschwaerztAm == null && protokollIds.Contains(a.EntitaetId))
                     .ToListAsync(ct);
                 // Example: if 10 unblanked entries with Version below 2 match and 2 fail
                 // IstUnversehrt, then GeschwaerztVersion1 is 10 and Version1VorherUnversehrt is 8.
-                var versehrt = geschwaerzt.Count(a => !a.IstUnversehrt());
+                var versehrt = zuSchwaerzen.Count(a => !a.IstUnversehrt());
 
                 // The affected-row count covers every version. Entries blanked earlier are skipped
                 // and keep their original GeschwaerztAm.
@@ -157,8 +157,8 @@ internal static class Loeschung
                 {
                     Protokoll = protokoll,
                     Geschwaerzt = geschwaerztGesamt,
-                    GeschwaerztVersion1 = geschwaerzt.Count,
-                    Version1VorherUnversehrt = geschwaerzt.Count - versehrt,
+                    GeschwaerztVersion1 = zuSchwaerzen.Count,
+                    Version1VorherUnversehrt = zuSchwaerzen.Count - versehrt,
                 };
                 // The entity id is a fresh Guid, so it matches no Protokoll tag. The payload holds
                 // only the counts and the caller's protokoll object.

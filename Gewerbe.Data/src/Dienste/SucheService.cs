@@ -123,13 +123,13 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
                 abfrage.Bewerte(null, null, r.Bezeichnung, r.Betreff, Name(r.KundeId)));
 
         // A trip without a destination takes its title from its kind via Fahrtenbuchrechnung.Text.
-        foreach (var fhrt in await ctx.Fahrten.AsNoTracking().ToListAsync(ct))
-            Fuege(TrefferArt.Fahrt, fhrt.Id,
-                string.IsNullOrWhiteSpace(fhrt.Ziel) ? Fahrtenbuchrechnung.Text(fhrt.Art) : fhrt.Ziel,
-                Text(fhrt.Zweck, Geld.FormatMenge(fhrt.Kilometer) + " km"),
-                fhrt.Datum, null,
+        foreach (var fahrt in await ctx.Fahrten.AsNoTracking().ToListAsync(ct))
+            Fuege(TrefferArt.Fahrt, fahrt.Id,
+                string.IsNullOrWhiteSpace(fahrt.Ziel) ? Fahrtenbuchrechnung.Text(fahrt.Art) : fahrt.Ziel,
+                Text(fahrt.Zweck, Geld.FormatMenge(fahrt.Kilometer) + " km"),
+                fahrt.Datum, null,
                 abfrage.Bewerte(null, null,
-                    fhrt.Start, fhrt.Ziel, fhrt.Zweck, fhrt.Notiz, Name(fhrt.KundeId)));
+                    fahrt.Start, fahrt.Ziel, fahrt.Zweck, fahrt.Notiz, Name(fahrt.KundeId)));
 
         // Reminders pass their invoice id as BezugId.
         foreach (var m in await ctx.Mahnungen.AsNoTracking().ToListAsync(ct))
@@ -154,13 +154,13 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
         // Manuell eingetragene Ereignisse, also das Kundenjournal. Ohne wäre ein
         // Telefonat, das man am Kunden festgehalten hat, unauffindbar.
         // Der Treffer trägt die Kunden-Id, das Ereignis steht im Bezug.
-        foreach (var art in await ctx.Ereignisse.AsNoTracking()
+        foreach (var ereignis in await ctx.Ereignisse.AsNoTracking()
                      .Where(e => e.ManuellErfasst).ToListAsync(ct))
-            Fuege(TrefferArt.Notiz, art.KundeId, art.Titel,
-                Text(Name(art.KundeId), art.Details),
-                DateOnly.FromDateTime(art.Zeitpunkt.ToLocalTime()), null,
-                abfrage.Bewerte(null, null, art.Titel, art.Details, Name(art.KundeId)),
-                bezug: art.Id);
+            Fuege(TrefferArt.Notiz, ereignis.KundeId, ereignis.Titel,
+                Text(Name(ereignis.KundeId), ereignis.Details),
+                DateOnly.FromDateTime(ereignis.Zeitpunkt.ToLocalTime()), null,
+                abfrage.Bewerte(null, null, ereignis.Titel, ereignis.Details, Name(ereignis.KundeId)),
+                bezug: ereignis.Id);
 
         // Best rank comes first; within a rank, customers precede other kinds, then newer dates,
         // then titles ignoring case. Undated hits count as DateOnly.MinValue and so come last.
@@ -260,13 +260,13 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
 
             // After blank fields are dropped, a record with no text left cannot match by words and
             // is rejected.
-            var la = felder.Where(f => !string.IsNullOrWhiteSpace(f)).ToList();
-            if (la.Count == 0) return null;
+            var gefuellt = felder.Where(f => !string.IsNullOrWhiteSpace(f)).ToList();
+            if (gefuellt.Count == 0) return null;
 
             // Was zu einem Betrag passt, wurde eben schon eingeordnet (Rang 1).
             // Des Übrigen muss jedes Wort irgendwo auftauchen.
             foreach (var w in Woerter)
-                if (!la.Any(f => Vergleich.IndexOf(f, w, Optionen) >= 0)) return null;
+                if (!gefuellt.Any(f => Vergleich.IndexOf(f, w, Optionen) >= 0)) return null;
 
             // Reached only when every word was found. A number that starts with the query, as
             // "RE-2024-0012" does for "RE-20", ranks 1.
@@ -276,7 +276,7 @@ public sealed class SucheService(IDbContextFactory<GewerbeDbContext> fabrik)
             // The trimmed query starts with a non-space character, so Woerter has at least one
             // entry. Rank 2 applies when a field starts with the first word, as "Meier Bau" does
             // for "Mei"; otherwise the rank is 3.
-            return la.Any(f => Vergleich.IsPrefix(f, Woerter[0], Optionen)) ? 2 : 3;
+            return gefuellt.Any(f => Vergleich.IsPrefix(f, Woerter[0], Optionen)) ? 2 : 3;
         }
 
         /// <summary>

@@ -150,7 +150,7 @@ public sealed class TerminService
             default:
                 // Die ganze Reihe wandert um den Abstand; benannte Wochentage
                 // wandern mit. Eine Reihe ohne benannte Tage bleibt unberührt.
-                var angenommen = daten.Wiederholung is { Wochentage.Count: > 0 } woche && verschiebung != 0
+                var verschobeneWiederholung = daten.Wiederholung is { Wochentage.Count: > 0 } woche && verschiebung != 0
                     ? new Wiederholung(
                         woche.Frequenz, woche.Intervall,
                         woche.Wochentage.Select(x => (DayOfWeek)((((int)x + verschiebung) % 7 + 7) % 7)),
@@ -162,7 +162,7 @@ public sealed class TerminService
                 // daten spans 416 to 417, BisDatum becomes 403, keeping the one-day length.
                 termin.Setze(daten with
                 {
-                    Wiederholung = angenommen,
+                    Wiederholung = verschobeneWiederholung,
                     Datum = termin.Datum.AddDays(verschiebung),
                     BisDatum = daten.BisDatum is { } ende ? termin.Datum.AddDays(verschiebung + (ende.DayNumber - daten.Datum.DayNumber)) : null,
                 });

@@ -233,23 +233,23 @@ public sealed class VerfahrensdokuService
 
         // All number ranges are loaded and then sorted by Bezeichnung in memory, giving the
         // document a stable order.
-        var ka = (await ctx.Nummernkreise.AsNoTracking().ToListAsync(ct))
+        var nummernkreise = (await ctx.Nummernkreise.AsNoTracking().ToListAsync(ct))
             .OrderBy(k => k.Bezeichnung)
             .Select(k => (k.Bezeichnung, k.Muster))
             .ToList();
 
         // Three version parts such as "1.4.2"; "?" when there is no entry assembly or it carries
         // no version.
-        var version_ = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
+        var programmversion = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
         var basis = _pfade.Basis;
         // Portable mode is recognised only by a marker file next to the program.
         var portable = File.Exists(Path.Combine(AppContext.BaseDirectory, "portable.flag"));
 
         var systeme = new SystemAngaben(
-            AppVersion: version_,
+            AppVersion: programmversion,
             Datenordner: basis,
             Portabel: portable,
-            Nummernkreise: ka,
+            Nummernkreise: nummernkreise,
             ZusatzBackupOrdner: string.IsNullOrEmpty(_einstellungen.ZusatzBackupOrdner) || _einstellungen.Bestandskennung is null
                 ? _einstellungen.ZusatzBackupOrdner
                 : Data.Infrastruktur.BackupService.Bestandsordner(_einstellungen.ZusatzBackupOrdner, _einstellungen.Bestandskennung),

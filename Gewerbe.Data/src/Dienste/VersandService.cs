@@ -256,8 +256,8 @@ public sealed class VersandService
         werte["Betreff"] = beleg.Betreff;
         // Names the source document's number, for a correction the invoice it corrects; it is
         // empty when there is no source or the source has no number.
-        werte["Auftrag"] = beleg.QuellBelegId is { } muk
-            ? await ctx.Belege.AsNoTracking().Where(b => b.Id == muk).Select(b => b.Nummer).SingleOrDefaultAsync(ct) ?? ""
+        werte["Auftrag"] = beleg.QuellBelegId is { } quellBelegId
+            ? await ctx.Belege.AsNoTracking().Where(b => b.Id == quellBelegId).Select(b => b.Nummer).SingleOrDefaultAsync(ct) ?? ""
             : "";
         string vorlBetreff, vorlText;
         // Credit corrections use this fixed text instead of a profile template, so editing

@@ -205,13 +205,13 @@ public sealed class BackupService
         // The path is made absolute and stripped of a trailing separator, so a path with or
         // without a final slash gives the same folder name for the check below.
         var ziel = Path.TrimEndingDirectorySeparator(Path.GetFullPath(zielordner));
-        var schon = BestandsordnerPraefix + kennung;
+        var bestandsname = BestandsordnerPraefix + kennung;
         // Example with kennung abc: a target already named BestandsordnerPraefix plus abc is
         // returned as is; a target .../Backup yields .../Backup/ plus that name. The comparison
         // ignores case.
-        return string.Equals(Path.GetFileName(ziel), schon, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(Path.GetFileName(ziel), bestandsname, StringComparison.OrdinalIgnoreCase)
             ? ziel
-            : Path.Combine(ziel, schon);
+            : Path.Combine(ziel, bestandsname);
     }
 
     /// <summary>
@@ -446,15 +446,15 @@ public sealed class BackupService
     {
         // Whether a vault is set up, not whether its key is unlocked, decides, so a locked vault
         // still counts as protected data.
-        var vorhandene = _tresor?.Eingerichtet == true; // auch, wenn der Tresor gerade gesperrt ist
+        var tresorEingerichtet = _tresor?.Eingerichtet == true; // auch, wenn der Tresor gerade gesperrt ist
         // Example: an encrypted backup with no vault gives SicherungVerschluesselt, and an
         // unreadable backup gives Keiner.
         return IstVerschluesselt(backupPfad) switch
         {
             // Nicht lesbar: kein Urteil.
             null => Schutzwechsel.Keiner,
-            true => vorhandene ? Schutzwechsel.Keiner : Schutzwechsel.SicherungVerschluesselt,
-            false => vorhandene ? Schutzwechsel.SicherungUnverschluesselt : Schutzwechsel.Keiner,
+            true => tresorEingerichtet ? Schutzwechsel.Keiner : Schutzwechsel.SicherungVerschluesselt,
+            false => tresorEingerichtet ? Schutzwechsel.SicherungUnverschluesselt : Schutzwechsel.Keiner,
         };
     }
 

@@ -116,7 +116,7 @@ public static partial class Namensumstellung
             }
             // Erst die Begleitdateien, dann die Datenbank: was zwischendrin scheitert, wird rückgängig gemacht,
             // und die Umbenennung steht beim nächsten Start erneut an.
-            var geloest = new List<(string Geloest, string Urspruenglich)>();
+            var verschoben = new List<(string Geloest, string Urspruenglich)>();
             try
             {
                 foreach (var begleiter in Datenpfade.DatenbankBegleiter)
@@ -129,7 +129,7 @@ public static partial class Namensumstellung
                         Verschiebe(alt + begleiter, neu + begleiter);
                         // Each completed companion move is recorded so that a later failure can
                         // undo the moves in reverse order.
-                        geloest.Add((alt + begleiter, neu + begleiter));
+                        verschoben.Add((alt + begleiter, neu + begleiter));
                     }
                 // The main file moves last. If it fails, the companions go back to the old name
                 // and the old set stays whole for the next run.
@@ -140,7 +140,7 @@ public static partial class Namensumstellung
             {
                 // If a move back fails, the files would stay split across both names. The method
                 // then throws instead of returning an error text.
-                foreach (var (Geloest, Urspruenglich) in geloest.AsEnumerable().Reverse())
+                foreach (var (Geloest, Urspruenglich) in verschoben.AsEnumerable().Reverse())
                     try { Verschiebe(Urspruenglich, Geloest); }
                     catch (Exception rollback) when (rollback is IOException or UnauthorizedAccessException) { throw new GeschaeftsregelException("Die Datenbank ließ sich nicht von gewerbe.db in josta.db umbenennen – eine Datei ist gesperrt (z. B. vom Virenscanner oder einer Synchronisierung). Bitte Josta in einer Minute erneut starten; dabei wird die Umbenennung abgeschlossen. Es gehen keine Daten verloren.", rollback); }
                 // The Fehler text goes into Ergebnis; the rename is tried again on the next run.
@@ -253,14 +253,14 @@ public static partial class Namensumstellung
         try
         {
             // Nur die eigenen Arbeitsordner – Fremdes wird nicht angerührt.
-            foreach (var entfernter in Directory.GetDirectories(ordner).Where(d => ArbeitsordnerRegex().IsMatch(Path.GetFileName(d))))
+            foreach (var arbeitsordner in Directory.GetDirectories(ordner).Where(d => ArbeitsordnerRegex().IsMatch(Path.GetFileName(d))))
                 try
                 {
                     // A folder that fails to delete is left in place, and the loop goes on with
                     // the next matching folder.
-                    foreach (var datei in Directory.EnumerateFiles(entfernter, "*", SearchOption.AllDirectories))
+                    foreach (var datei in Directory.EnumerateFiles(arbeitsordner, "*", SearchOption.AllDirectories))
                         File.SetAttributes(datei, FileAttributes.Normal);  // schreibgeschützte Reste ließen sich sonst nicht löschen
-                    Directory.Delete(entfernter, true);
+                    Directory.Delete(arbeitsordner, true);
                     anzahl++;
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -470,10 +470,10 @@ public sealed class Tresor
         // A fresh random nonce is drawn on every call, so encrypting the same plaintext twice
         // gives different output.
         RandomNumberGenerator.Fill(nonce);
-        using var gelock = new AesGcm(schluessel, TagLaenge);
+        using var aes = new AesGcm(schluessel, TagLaenge);
         // The path binding, if present, is passed as associated data. It is authenticated but not
         // stored, so decryption must supply the same binding.
-        gelock.Encrypt(nonce, klartext, daten.AsSpan(32), daten.AsSpan(16, TagLaenge), zusatz);
+        aes.Encrypt(nonce, klartext, daten.AsSpan(32), daten.AsSpan(16, TagLaenge), zusatz);
         return daten;
     }
 
@@ -518,8 +518,8 @@ public sealed class Tresor
         var klartext = new byte[daten.Length - 32];
         try
         {
-            using var gelock = new AesGcm(schluessel, TagLaenge);
-            gelock.Decrypt(daten.AsSpan(4, NonceLaenge), daten.AsSpan(32), daten.AsSpan(16, TagLaenge), klartext, kontext);
+            using var aes = new AesGcm(schluessel, TagLaenge);
+            aes.Decrypt(daten.AsSpan(4, NonceLaenge), daten.AsSpan(32), daten.AsSpan(16, TagLaenge), klartext, kontext);
             return klartext;
         }
         catch (AuthenticationTagMismatchException)
@@ -797,20 +797,19 @@ public sealed class Tresor
         {
             // If the recovered key opens NeuMitAlt, it is the old key and the pending key comes
             // out of the envelope.
-            var imNeuenFormat = Oeffne(wechsel.NeuMitAlt, schluessel);
-            if (imNeuenFormat is not null)
+            var neuerSchluessel = Oeffne(wechsel.NeuMitAlt, schluessel);
+            if (neuerSchluessel is not null)
             {
                 alt = schluessel;
-                neu = imNeuenFormat;
+                neu = neuerSchluessel;
             }
             else
             {
                 // Otherwise the recovered key should be the new one, and it must open AltMitNeu to
                 // give back the old key.
-                var zumNeuen = Oeffne(wechsel.AltMitNeu, schluessel);
-                if (zumNeuen is { } gefuhrt)
+                if (Oeffne(wechsel.AltMitNeu, schluessel) is { } alterSchluessel)
                 {
-                    alt = gefuhrt;
+                    alt = alterSchluessel;
                     neu = schluessel;
                 }
                 else
@@ -945,8 +944,8 @@ public sealed class Tresor
         var nonce = RandomNumberGenerator.GetBytes(12);
         var tag = new byte[16];
         var verschluesselt = new byte[schluessel.Length];
-        using var gelock = new AesGcm(kek, 16);
-        gelock.Encrypt(nonce, schluessel, verschluesselt, tag);
+        using var aes = new AesGcm(kek, 16);
+        aes.Encrypt(nonce, schluessel, verschluesselt, tag);
         // Stored order is nonce, tag, ciphertext. For a 32-byte key that is 60 bytes, which is 80
         // Base64 characters.
         return Convert.ToBase64String([..nonce, ..tag, ..verschluesselt]);
@@ -978,10 +977,10 @@ public sealed class Tresor
         var schluessel = new byte[huelle.Length - NonceLaenge - TagLaenge];
         try
         {
-            using var gelock = new AesGcm(kek, TagLaenge);
+            using var aes = new AesGcm(kek, TagLaenge);
             // Reads the layout written by Schliesse: nonce at 0, tag at 12, and the wrapped key
             // from offset 28.
-            gelock.Decrypt(huelle.AsSpan(0, NonceLaenge), huelle.AsSpan(NonceLaenge + TagLaenge), huelle.AsSpan(NonceLaenge, TagLaenge), schluessel);
+            aes.Decrypt(huelle.AsSpan(0, NonceLaenge), huelle.AsSpan(NonceLaenge + TagLaenge), huelle.AsSpan(NonceLaenge, TagLaenge), schluessel);
             return schluessel;
         }
         catch (AuthenticationTagMismatchException)
