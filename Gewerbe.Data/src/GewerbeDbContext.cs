@@ -235,8 +235,6 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
 
     private void PruefeSperre()
     {
-        const string meldung = GesperrtMeldung;
-
         // Entsperren selbst ist die einzige an einen *gesperrten* Kunden erlaubte
         // Änderung – GesperrtAm der Originalkopie muss also geprüft werden, nicht der
         // gerade gesetzte Wert.
@@ -254,7 +252,7 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
                 && p.Metadata.Name is not (nameof(Kunde.GesperrtBis) or nameof(Kunde.GeaendertAm))
                 && !(p.Metadata.Name == nameof(Kunde.GesperrtAm) && p.CurrentValue is null));
             if (aenderung)
-                throw new GeschaeftsregelException(meldung);
+                throw new GeschaeftsregelException(GesperrtMeldung);
         }
 
         var gesperrteKundenIds = new HashSet<Guid>();
@@ -287,7 +285,7 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
                 .AsNoTracking()
                 .Any(k => gesperrteKundenIds.Contains(k.Id) && k.GesperrtAm != null);
             if (gesperrt)
-                throw new GeschaeftsregelException(meldung);
+                throw new GeschaeftsregelException(GesperrtMeldung);
         }
     }
 

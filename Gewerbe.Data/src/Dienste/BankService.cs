@@ -119,8 +119,7 @@ public sealed class BankService(
                     // The key is absent at this point, so this adds an entry. Later rows of the
                     // same loop are then checked against the rows accepted earlier in the loop.
                     vorhanden[hash] = [(konto, referenz)];
-                    Bankumsatz bankumsatz = new(u, hash, importId);
-                    neu.Add(bankumsatz);
+                    neu.Add(new Bankumsatz(u, hash, importId));
                 }
 
                 // With no new rows, nothing is inserted or archived, and the save and commit below

@@ -66,7 +66,7 @@ public sealed partial class DatenschutzService
             teile.Add(new FristTeil(new FristPosten(schluessel,
                 vorgang.Vorgang.HatRechnung ? "Rechnungsvorgang" : "Angebot/Auftrag",
                 vorgang.Nummern, Kundenname(vorgang.KundeId), vorgang.Datum, vorgang.Betrag,
-                vorgang.Vorgang.HatRechnung ? 8 : 6,
+                vorgang.Vorgang.HatRechnung ? Aufbewahrung.JahreBuchungsbeleg : Aufbewahrung.JahreGeschaeftsbrief,
                 bis, string.Join(", ", mit), Fingerabdruck(menge)), menge));
         }
 
@@ -78,11 +78,11 @@ public sealed partial class DatenschutzService
             var menge = new Loeschmenge(); menge.Nachweise.Add(nachweis.Id);
             teile.Add(new FristTeil(new FristPosten($"Nachweis:{nachweis.Id:N}", "Leistungsnachweis",
                 nachweis.Nummer, Kundenname(nachweis.KundeId), nachweis.Datum, null,
-                8, nEnde, "mit unterschriebenem PDF", Fingerabdruck(menge)), menge));
+                Aufbewahrung.JahreBuchungsbeleg, nEnde, "mit unterschriebenem PDF", Fingerabdruck(menge)), menge));
         }
 
         // 2. Fahrten: 10 Jahre, Frist ab Ende des Kalenderjahres
-        var grenzeFahrten = heute.Year - 10 - 1;
+        var grenzeFahrten = heute.Year - Aufbewahrung.JahreAufzeichnung - 1;
         // With heute in 2025 the limit is 2014, so a trip from December 2014 is listed and one
         // from January 2015 is not.
         foreach (var f in await ctx.Fahrten.AsNoTracking().Where(f => f.Datum.Year <= grenzeFahrten)
@@ -90,12 +90,12 @@ public sealed partial class DatenschutzService
         {
             var menge = new Loeschmenge(); menge.Fahrten.Add(f.Id);
             teile.Add(new FristTeil(new FristPosten($"Fahrt:{f.Id:N}", "Fahrt", f.Ziel, Kundenname(f.KundeId),
-                f.Datum, null, 10, Aufbewahrung.Ende(f.Datum.Year, 10),
+                f.Datum, null, Aufbewahrung.JahreAufzeichnung, Aufbewahrung.Ende(f.Datum.Year, Aufbewahrung.JahreAufzeichnung),
                 $"{Geld.FormatMenge(f.Kilometer)} km · {f.Zweck}", Fingerabdruck(menge)), menge));
         }
 
         // 3. Bankumsätze: 8 Jahre, Frist ab Ende des Kalenderjahres
-        var grenzeBank = heute.Year - 8 - 1;
+        var grenzeBank = heute.Year - Aufbewahrung.JahreBuchungsbeleg - 1;
         // With heute in 2025 the limit is 2016; bank entries carry no customer, so the name column
         // stays empty.
         foreach (var b in await ctx.Bankumsaetze.AsNoTracking().Where(b => b.Buchungsdatum.Year <= grenzeBank)
@@ -103,7 +103,7 @@ public sealed partial class DatenschutzService
         {
             var menge = new Loeschmenge(); menge.Bankumsaetze.Add(b.Id);
             teile.Add(new FristTeil(new FristPosten($"Bankumsatz:{b.Id:N}", "Bankumsatz", b.Name, "", b.Buchungsdatum,
-                b.Betrag, 8, Aufbewahrung.Ende(b.Buchungsdatum.Year, 8),
+                b.Betrag, Aufbewahrung.JahreBuchungsbeleg, Aufbewahrung.Ende(b.Buchungsdatum.Year, Aufbewahrung.JahreBuchungsbeleg),
                 b.Verwendungszweck, Fingerabdruck(menge)), menge));
         }
 
@@ -113,13 +113,13 @@ public sealed partial class DatenschutzService
         {
             // Subtracting the 10 years applied at archiving recovers the base year, e.g.
             // AufbewahrenBis in 2034 gives 2024, whose end is then recomputed with 8 years.
-            var ende = Aufbewahrung.Ende(a.AufbewahrenBis.Year - 10, 8);
+            var ende = Aufbewahrung.Ende(a.AufbewahrenBis.Year - ArchivService.AufbewahrungJahre, Aufbewahrung.JahreKontoauszug);
             if (!Aufbewahrung.Abgelaufen(ende, heute)) continue;
             var menge = new Loeschmenge(); menge.Archivdateien.Add(a.Id);
             // The listed date is the archive time converted to local time before its date part is
             // taken.
             teile.Add(new FristTeil(new FristPosten($"Kontoauszug:{a.Id:N}", "Kontoauszug", a.Dateiname, "",
-                DateOnly.FromDateTime(a.ArchiviertAm.ToLocalTime()), null, 8, ende,
+                DateOnly.FromDateTime(a.ArchiviertAm.ToLocalTime()), null, Aufbewahrung.JahreKontoauszug, ende,
                 "eingelesene Datei", Fingerabdruck(menge)), menge));
         }
 

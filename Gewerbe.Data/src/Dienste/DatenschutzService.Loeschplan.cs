@@ -131,7 +131,7 @@ public sealed partial class DatenschutzService
       {
         // A record with no end date gets a fallback end derived from the current year. It is then
         // always kept, because the check below requires a stored end date.
-        var frist = n.Ende ?? Aufbewahrung.Ende(heute.Year, 8);
+        var frist = n.Ende ?? Aufbewahrung.Ende(heute.Year, Aufbewahrung.JahreBuchungsbeleg);
         if (n.Ende.HasValue && Aufbewahrung.Abgelaufen(frist, heute))
         {
           menge.Nachweise.Add(n.Id);
@@ -150,7 +150,7 @@ public sealed partial class DatenschutzService
       f.Datum
     }).ToListAsync(ct);
     // Each trip's retention end is computed from the year of its date.
-    var abgelaufen = fahrten.Where(f => Aufbewahrung.Abgelaufen(Aufbewahrung.Ende(f.Datum.Year, 10), heute)).ToList();
+    var abgelaufen = fahrten.Where(f => Aufbewahrung.Abgelaufen(Aufbewahrung.Ende(f.Datum.Year, Aufbewahrung.JahreAufzeichnung), heute)).ToList();
     foreach (var fahrt in abgelaufen)
     {
       menge.Fahrten.Add(fahrt.Id);
@@ -161,7 +161,7 @@ public sealed partial class DatenschutzService
     if (inFrist.Count > 0)
     {
       // All kept trips appear as one locked entry, with the end taken from the latest trip year.
-      BisAktualisieren($"{inFrist.Count} Fahrt(en) im Fahrtenbuch", Aufbewahrung.Ende(inFrist.Max(f => f.Datum.Year), 10));
+      BisAktualisieren($"{inFrist.Count} Fahrt(en) im Fahrtenbuch", Aufbewahrung.Ende(inFrist.Max(f => f.Datum.Year), Aufbewahrung.JahreAufzeichnung));
     }
     // Kundenanliegen werden mit ihrem Dokumentenordner gelöscht.
     var anliegen = await ctx.Anliegen.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new

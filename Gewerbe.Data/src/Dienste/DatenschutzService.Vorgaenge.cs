@@ -79,7 +79,6 @@ public sealed partial class DatenschutzService
 
         VorgangInfo Info(Vorgang v)
         {
-            var aufbewahrenBis = v.AufbewahrenBis;
             // Customer id and date of the process come from its earliest document.
             var beleg = v.BelegIds.Select(id => nachId[id]).OrderBy(b => b.Belegdatum).First();
             // Drafts have no number and are left out, so a process made only of drafts yields an
@@ -94,7 +93,7 @@ public sealed partial class DatenschutzService
                 : glieder.OrderBy(b => b.Belegdatum).Last().SummeBrutto;
 
             // Reminder ids are collected for every invoice that belongs to the process.
-            return new VorgangInfo(v, beleg.KundeId, aufbewahrenBis, nummern.Length > 0 ? typ + " " + nummern : typ + " (Entwurf)",
+            return new VorgangInfo(v, beleg.KundeId, v.AufbewahrenBis, nummern.Length > 0 ? typ + " " + nummern : typ + " (Entwurf)",
                 mahnungen.Where(m => v.BelegIds.Contains(m.RechnungId)).Select(m => m.Id).ToList(),
                 nummern.Length > 0 ? nummern : "(Entwurf)", beleg.Belegdatum, betrag);
         }

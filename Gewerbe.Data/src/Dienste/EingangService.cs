@@ -156,8 +156,7 @@ public sealed class EingangService
         await using var ctx = await fabrik.CreateDbContextAsync(ct);
         // All stored archive hashes are loaded once into a set, so each candidate check is a
         // single lookup.
-        var verbucht = await ctx.Archivdateien.AsNoTracking().Select(a => a.Sha256).ToListAsync(ct);
-        var bekannt = verbucht.ToHashSet();
+        var bekannt = (await ctx.Archivdateien.AsNoTracking().Select(a => a.Sha256).ToListAsync(ct)).ToHashSet();
 
         // Was schon im Eingang liegt, gilt ebenfalls als bekannt.
         foreach (var datei in Liste())

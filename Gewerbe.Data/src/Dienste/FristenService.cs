@@ -318,7 +318,7 @@ public sealed class FristenService
             liste.Add(new Frist(
                 DateOnly.FromDateTime(eingang.Min(d => d.Eingegangen)).AddDays(1),
                 FristArt.Eingang,
-                $"{(eingang.Count == 1 ? "1 neuer Beleg im Eingang" : $"{eingang.Count} neue Belege im Eingang")}",
+                eingang.Count == 1 ? "1 neuer Beleg im Eingang" : $"{eingang.Count} neue Belege im Eingang",
                 string.Join(", ", eingang.Take(3).Select(d => d.Dateiname)) + (eingang.Count > 3 ? " …" : ""),
                 null, null, null,
                 FristAktion.EingangOeffnen, null, "Belege erfassen"));

@@ -125,8 +125,6 @@ internal static class Loeschung
                 if (zusaetzlich is not null)
                     await zusaetzlich(ctx);
 
-                const string Nichts = "";
-
                 // Vor dem Schwärzen zählen: danach ließe sich die Unversehrtheit nicht mehr prüfen.
                 var zuSchwaerzen = await ctx.AuditEintraege.AsNoTracking()
                     .Where(a => a.Version < 2 && a.GeschwaerztAm == null && protokollIds.Contains(a.EntitaetId))
@@ -145,11 +143,11 @@ internal static class Loeschung
                     ct);
 
                 // The newest hash, taken by highest Id after the blanking, becomes the predecessor
-                // of the new entry. When the table is empty, the constant Nichts is used instead.
+                // of the new entry. When the table is empty, an empty string is used instead.
                 var letzterHash = await ctx.AuditEintraege.AsNoTracking()
                     .OrderByDescending(a => a.Id)
                     .Select(a => a.Hash)
-                    .FirstOrDefaultAsync(ct) ?? Nichts;
+                    .FirstOrDefaultAsync(ct) ?? "";
 
                 // Der Protokolleintrag weist die Löschung nach, ohne die gelöschten Daten zu enthalten.
                 // Er wird nach dem Schwärzen angehängt, sonst würde er selbst geschwärzt.

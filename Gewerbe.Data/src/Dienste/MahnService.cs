@@ -93,7 +93,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
             // highest stage of 1 gives 2, and a highest stage of 2 gives 3, which the cap brings
             // back to 2. The last stage therefore repeats. An explicit stage is passed through
             // unchanged.
-            int naechste = stufe ?? Math.Min(2, bisher.Count == 0 ? 0 : bisher.Max(m => m.Stufe) + 1);
+            int naechste = stufe ?? Math.Min(Mahnwesen.HoechsteStufe, bisher.Count == 0 ? 0 : bisher.Max(m => m.Stufe) + 1);
             MahnBerechnung berechnung = Mahnwesen.Berechne(rechnung, bisher, kunde.Typ, profil.Mahnregeln, zinsen, uhr.Heute, naechste, mitZinsen, mitPauschale);
             // A missing invoice number becomes an empty string, and a missing due date falls back
             // to the document date, so the default wording always gets both dates.
@@ -182,7 +182,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
                 // calling the merge.
                 byte[] gesamt = pdfs.Count == 0 ? [] : pdfErzeuger.Zusammenfuegen(pdfs);
                 await tx.CommitAsync(ct);
-                return ((IReadOnlyList<Guid>)ids, gesamt);
+                return (ids, gesamt);
             }
             catch { foreach (string dateiname in geschrieben) archiv.Verwerfe(dateiname); throw; }
             finally { await tx.DisposeAsync(); }
@@ -200,7 +200,7 @@ public sealed class MahnService(IDbContextFactory<GewerbeDbContext> fabrik, IBel
             await LadeAsync(ctx, rechnungId, ct);
 
         // Same stage rule as the preview: 0 for the first reminder, then one higher, capped at 2.
-        int naechsteStufe = stufe ?? Math.Min(2, bisher.Count == 0 ? 0 : bisher.Max(m => m.Stufe) + 1);
+        int naechsteStufe = stufe ?? Math.Min(Mahnwesen.HoechsteStufe, bisher.Count == 0 ? 0 : bisher.Max(m => m.Stufe) + 1);
         // The same stage cannot be created twice on one day for the same invoice. A second stage-2
         // reminder today is rejected, while one tomorrow passes this check.
         if (bisher.Any(m => m.Datum == uhr.Heute && m.Stufe == naechsteStufe))

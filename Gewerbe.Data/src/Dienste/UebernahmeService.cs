@@ -49,9 +49,8 @@ public sealed class UebernahmeService(
         var inhalt = LeseDatei(pfad, TabellenEndungen, "Bitte eine Excel-Datei (.xlsx) oder eine CSV-Datei wählen.");
         if (endung == ".xlsx") return Core.Allgemein.Xlsx.Lese(inhalt, "Kunden");
 
-        // .csv and .txt are decoded and split by the bank statement reader, and each row is cast
-        // so both branches return the same shape.
-        return Core.Bank.KontoauszugLeser.CsvZeilen(Core.Bank.KontoauszugLeser.Dekodiere(inhalt)).Select(z => (IReadOnlyList<string>)z).ToList();
+        // .csv and .txt are decoded and split by the bank statement reader.
+        return Core.Bank.KontoauszugLeser.CsvZeilen(Core.Bank.KontoauszugLeser.Dekodiere(inhalt));
     }
 
     // --- Kunden ---------------------------------------------------------------

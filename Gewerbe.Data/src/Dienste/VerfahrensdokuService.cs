@@ -241,13 +241,12 @@ public sealed class VerfahrensdokuService
         // Three version parts such as "1.4.2"; "?" when there is no entry assembly or it carries
         // no version.
         var programmversion = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "?";
-        var basis = _pfade.Basis;
         // Portable mode is recognised only by a marker file next to the program.
         var portable = File.Exists(Path.Combine(AppContext.BaseDirectory, "portable.flag"));
 
         var systeme = new SystemAngaben(
             AppVersion: programmversion,
-            Datenordner: basis,
+            Datenordner: _pfade.Basis,
             Portabel: portable,
             Nummernkreise: nummernkreise,
             ZusatzBackupOrdner: string.IsNullOrEmpty(_einstellungen.ZusatzBackupOrdner) || _einstellungen.Bestandskennung is null

@@ -168,7 +168,7 @@ public sealed class Tresor
         }
 
         // 32 random bytes, which makes the data key an AES-256 key.
-        var schluessel = RandomNumberGenerator.GetBytes(32);
+        var schluessel = RandomNumberGenerator.GetBytes(KeyLaenge);
         // The key file is written before the pending-encryption marker is created, so a marker
         // never exists without a key file to unlock.
         Speichere(Huelle(schluessel, passwort, wiederherstellung));
@@ -321,7 +321,7 @@ public sealed class Tresor
         // The new key is wrapped three ways: in the new password and recovery envelopes, inside
         // the old key (NeuMitAlt), and with the old key inside the new one (AltMitNeu). Either key
         // can then recover the other.
-        var neu = RandomNumberGenerator.GetBytes(32);
+        var neu = RandomNumberGenerator.GetBytes(KeyLaenge);
         SpeichereWechsel(new Schluesselwechsel
         {
             Neu = Huelle(neu, neuesPasswort, neueWiederherstellung),
@@ -941,10 +941,10 @@ public sealed class Tresor
     /// </summary>
     private static string Schliesse(byte[] schluessel, byte[] kek)
     {
-        var nonce = RandomNumberGenerator.GetBytes(12);
-        var tag = new byte[16];
+        var nonce = RandomNumberGenerator.GetBytes(NonceLaenge);
+        var tag = new byte[TagLaenge];
         var verschluesselt = new byte[schluessel.Length];
-        using var aes = new AesGcm(kek, 16);
+        using var aes = new AesGcm(kek, TagLaenge);
         aes.Encrypt(nonce, schluessel, verschluesselt, tag);
         // Stored order is nonce, tag, ciphertext. For a 32-byte key that is 60 bytes, which is 80
         // Base64 characters.
@@ -1018,7 +1018,7 @@ public sealed class Tresor
     private const int TagLaenge = 16;
 
     /// <summary>
-    /// Data key length in bytes, used here only to check the envelope length.
+    /// Data key length in bytes, used for new data keys and to check the envelope length.
     /// </summary>
     private const int KeyLaenge = 32;
 

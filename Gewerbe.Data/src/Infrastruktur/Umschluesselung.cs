@@ -34,7 +34,7 @@ public static partial class Umschluesselung
     {
         // A missing file or one under 16 bytes (the header length) reports false; the length test
         // keeps ReadExactly from hitting end of stream.
-        if (!File.Exists(datenbank) || new FileInfo(datenbank).Length < 16)
+        if (!File.Exists(datenbank) || new FileInfo(datenbank).Length < SqliteKopf.Length)
             return false;
 
         var kopf = new byte[SqliteKopf.Length];
