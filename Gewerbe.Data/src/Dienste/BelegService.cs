@@ -209,7 +209,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return hinweise;
     }
 
-    /// <summary>Welche E-Rechnungs-Fassung der Beleg bekommt (M15 — Kunde und Sonderfälle entscheiden).</summary>
+    /// <summary>Welche E-Rechnungs-Fassung der Beleg bekommt (Kunde und Sonderfälle entscheiden).</summary>
     public async Task<ERechnungFormat> GeplantesFormatAsync(Guid id, CancellationToken ct = default)
     {
         // Unlike PruefenAsync, this also answers for finalized documents, from the stored format.
@@ -320,7 +320,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             // Archiviere writes the files immediately and adds their paths to geschrieben, so the
             // catch block can remove them if the save or commit below fails.
             Archiviere(ctx, beleg, kunde, profil, null, geschrieben, quelle);
-            await ctx.SaveChangesAsync(ct); // Beleg inkl. Archivverweis (M7)
+            await ctx.SaveChangesAsync(ct); // Beleg inkl. Archivverweis
             await tx.CommitAsync(ct);
             return beleg;
         }
@@ -439,7 +439,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             // Only a partial invoice that belongs to an order needs this check.
             if (original.Rechnungsart == Rechnungsart.Abschlag && original.QuellBelegId is { } auftragId)
             {
-                // Einen Abschlag, den eine gestellte Schlussrechnung abzieht, nicht stornieren (M10a).
+                // Einen Abschlag, den eine gestellte Schlussrechnung abzieht, nicht stornieren.
                 var schluss = await ctx.Belege.AsNoTracking().FirstOrDefaultAsync(b => b.QuellBelegId == auftragId
                     && b.Typ == BelegTyp.Rechnung && b.Rechnungsart == Rechnungsart.Schluss
                     && b.Festgeschrieben && b.Status != BelegStatus.Storniert, ct);
@@ -551,7 +551,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
     /// <summary>
     /// Rechnung aus einem Auftrag — ein offenes Angebot wird dabei angenommen.
     /// Ist bereits ein Rechnungs-Entwurf zu diesem Auftrag offen, wird dieser
-    /// zurückgegeben statt einer Dublette. Bereits gestellte Abschläge werden abgezogen (M10b).
+    /// zurückgegeben statt einer Dublette. Bereits gestellte Abschläge werden abgezogen.
     /// </summary>
     public async Task<Guid> RechnungAusAuftragAsync(Guid auftragId, CancellationToken ct = default)
     {
@@ -624,7 +624,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return ab.Id;
     }
 
-    /// <summary>Abschlagsstand eines Auftrags (M10a): Auftragssumme, gestellte Abschläge und deren Anzahl.</summary>
+    /// <summary>Abschlagsstand eines Auftrags: Auftragssumme, gestellte Abschläge und deren Anzahl.</summary>
     public async Task<(decimal Sollbetrag, decimal Gestellt, int Anzahl)> AbschlagsstandAsync(Guid auftragId,
         CancellationToken ct = default)
     {
@@ -640,7 +640,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
     }
 
     /// <summary>
-    /// Abschlagsrechnung aus einem Auftrag (M10a): als Betrag oder Prozent.
+    /// Abschlagsrechnung aus einem Auftrag: als Betrag oder Prozent.
     /// Ein offenes Angebot gilt dabei als angenommen.
     /// </summary>
     public async Task<Guid> AbschlagAsync(Guid auftragId,
@@ -924,7 +924,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return nummer;
     }
 
-    /// <summary>Bereits gestellte, nicht stornierte Abschlagsrechnungen zu einem Auftrag (M10a).</summary>
+    /// <summary>Bereits gestellte, nicht stornierte Abschlagsrechnungen zu einem Auftrag.</summary>
     static Task<List<Beleg>> GestellteAbschlaegeAsync(GewerbeDbContext ctx, Guid auftragId,
         CancellationToken ct) =>
         ctx.Belege.AsNoTracking().Include(b => b.Positionen)
@@ -986,7 +986,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         beleg.SetzeAbzuege(abschlaege);
     }
 
-    /// <summary>Beim Festschreiben: Abzüge aktualisieren, den offenen Auftrag prüfen und die Abschlagsnummer setzen (M10a/M10b).</summary>
+    /// <summary>Beim Festschreiben: Abzüge aktualisieren, den offenen Auftrag prüfen und die Abschlagsnummer setzen.</summary>
     static async Task AuftragsbezugAktualisierenAsync(GewerbeDbContext ctx, Beleg beleg, CancellationToken ct)
     {
         // Documents without a source order skip every order check below.

@@ -55,7 +55,7 @@ public sealed class DashboardService
         await using GewerbeDbContext ctx = await _fabrik.CreateDbContextAsync(ct);
         // ein Moment für heute UND für den Stichtag: Mitternacht zwischen den
         // zwei Lesungen verschöbe die Fristen sichtbar um einen Tag — genau am
-        // Jahreswechsel möglich (PRO0004)
+        // Jahreswechsel möglich
         // Even in a past-year view this stays the real today, so overdue invoices, open-item ages
         // and quote expiry are judged now, not at the cutoff.
         DateOnly heute = _uhr.Heute;
@@ -134,7 +134,7 @@ public sealed class DashboardService
 
         // —— zwölf Monate bis dato ——
         // Letzte zwölf Monate für das laufende Jahr, sonst Januar bis Dezember
-        // des gewählten Jahres (PRO0004)
+        // des gewählten Jahres
         DateOnly ersterMonat = gewaehlt == heute.Year
             ? new DateOnly(heute.Year, heute.Month, 1).AddMonths(-11)
             : new DateOnly(gewaehlt, 1, 1);
@@ -189,7 +189,7 @@ public sealed class DashboardService
         int offenerArbeitKunden = eintraege.Select(e => e.KundeId).Distinct().Count();
 
         // Rückblicks-Jahr: Stichtag Jahresende.
-        // Cent-genau gerundet (PRO0004)
+        // Cent-genau gerundet
         return new DashboardDaten(
             // der Stichtag deckelt den Zufluss: ein zukünftig datierter Eingang
             // zählt noch nicht

@@ -18,7 +18,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Gewerbe.Data.Dienste;
 
 /// <summary>
-/// Der E-Mail-Versand (ARCHITEKTUR 6.7): Entwürfe aus den Vorlagen bauen, über den eigenen
+/// Der E-Mail-Versand: Entwürfe aus den Vorlagen bauen, über den eigenen
 /// SMTP-Server versenden, die Kopie archivieren und den Versand vermerken.
 /// </summary>
 public sealed class VersandService
@@ -45,8 +45,8 @@ public sealed class VersandService
     /// absent, while the draft methods work without it.
     /// </summary>
     private readonly ISmtpVersand? _smtp;
-    /// <summary>Das SMTP-Passwort wird nicht im Klartext in der Datenbank gelesen
-    /// (ARCHITEKTUR 9, Sicherheitsaudit M-4): der Tresor schlüsselt es an der Grenze.</summary>
+    /// <summary>Das SMTP-Passwort wird nicht im Klartext in der Datenbank gelesen:
+    /// der Tresor schlüsselt es an der Grenze.</summary>
     private readonly Gewerbe.Data.Infrastruktur.Tresor? _tresor;
 
     /// <summary>
@@ -64,7 +64,7 @@ public sealed class VersandService
         _tresor = tresor;
     }
 
-    /// <summary>Der gewählte Absendeweg (ARCHITEKTUR 6.7.16).</summary>
+    /// <summary>Der gewählte Absendeweg.</summary>
     public async Task<EmailVersandweg> VersandwegAsync(CancellationToken ct = default)
     {
         await using var ctx = await _fabrik.CreateDbContextAsync(ct);
@@ -73,13 +73,12 @@ public sealed class VersandService
         return (await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct)).EmailVersandweg;
     }
 
-    /// <summary>Schützt ein frisch eingegebenes SMTP-Passwort am Tresor
-    /// (ARCHITEKTUR 9, Sicherheitsaudit M-4).</summary>
+    /// <summary>Schützt ein frisch eingegebenes SMTP-Passwort am Tresor.</summary>
     public string? PasswortSchuetzen(string? passwort)
         => Gewerbe.Data.Infrastruktur.Geheimnisschutz.Schuetze(passwort, _tresor);
 
     /// <summary>
-    /// Die Zugangsdaten des eigenen SMTP-Servers (ARCHITEKTUR 6.7.16). Ohne gewählten
+    /// Die Zugangsdaten des eigenen SMTP-Servers. Ohne gewählten
     /// SMTP-Weg oder ohne gespeicherten Servernamen wird nichts erraten, und ein
     /// fehlerhafter SMTP-Eintrag im Profil bricht den Versand mit seiner Meldung ab.
     /// </summary>
@@ -119,7 +118,7 @@ public sealed class VersandService
     }
 
     /// <summary>
-    /// Die E-Mail direkt versenden und die Kopie archivieren (ARCHITEKTUR 6.7.16.2) –
+    /// Die E-Mail direkt versenden und die Kopie archivieren –
     /// im EML-Format, Kategorie E-Mails; danach wird der Versand vermerkt.
     /// </summary>
     public async Task SmtpSendenAsync(Guid bezugId, EmailEntwurf mail, CancellationToken ct = default)
@@ -161,8 +160,7 @@ public sealed class VersandService
         await VermerkenAsync(bezugId, mail.An, "SMTP", ct);
     }
 
-    /// <summary>Die E-Mail direkt versenden, ohne Archivkopie und ohne Versandvermerk
-    /// (ARCHITEKTUR 6.7.7.1).</summary>
+    /// <summary>Die E-Mail direkt versenden, ohne Archivkopie und ohne Versandvermerk.</summary>
     public async Task OhneArchivSendenAsync(EmailEntwurf mail, CancellationToken ct = default)
     {
         var versand = _smtp ?? throw new InvalidOperationException("Kein SMTP-Versand eingerichtet.");
@@ -170,8 +168,7 @@ public sealed class VersandService
         await versand.SendeAsync(zugang, mail, ct);
     }
 
-    /// <summary>Eine kurze Testnachricht mit den aktuell gespeicherten Zugangsdaten senden
-    /// (ARCHITEKTUR 6.7.16.4).</summary>
+    /// <summary>Eine kurze Testnachricht mit den aktuell gespeicherten Zugangsdaten senden.</summary>
     public async Task<string> TestmailAsync(CancellationToken ct = default)
     {
         var versand = _smtp ?? throw new InvalidOperationException("Kein SMTP-Versand eingerichtet.");
@@ -186,7 +183,7 @@ public sealed class VersandService
         return zugang.AbsenderAdresse;
     }
 
-    /// <summary>Der Entwurf des Leistungsnachweises mit seiner Archiv-PDF (ARCHITEKTUR 6.7.3).</summary>
+    /// <summary>Der Entwurf des Leistungsnachweises mit seiner Archiv-PDF.</summary>
     public async Task<EmailEntwurf> NachweisAsync(Guid nachweisId, CancellationToken ct = default)
     {
         await using var ctx = await _fabrik.CreateDbContextAsync(ct);
@@ -222,7 +219,7 @@ public sealed class VersandService
     }
 
     /// <summary>Der Entwurf eines Beleges: PDF (und, wo vorhanden, die E-Rechnung-XML
-    /// vorneweg) als Anhang, eine Vorlage je Belegart (ARCHITEKTUR 6.7.3) – für
+    /// vorneweg) als Anhang, eine Vorlage je Belegart – für
     /// die Rechnungskorrektur eine eigene, bei der "Auftrag" die Mutterrechnung nennt.</summary>
     public async Task<EmailEntwurf> BelegAsync(Guid belegId, CancellationToken ct = default)
     {
@@ -321,8 +318,7 @@ public sealed class VersandService
             pdf.Dateiname, _archiv.Lese(pdf));
     }
 
-    /// <summary>Der Versand wird vermerkt – am Beleg, an der Mahnung oder am Nachweis
-    /// (ARCHITEKTUR 6.7.7).</summary>
+    /// <summary>Der Versand wird vermerkt – am Beleg, an der Mahnung oder am Nachweis.</summary>
     public async Task VermerkenAsync(Guid id, string empfaenger, string weg, CancellationToken ct = default)
     {
         // Entities are loaded with tracking so the changes made by VermerkeVersand are written by
