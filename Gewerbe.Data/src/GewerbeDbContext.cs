@@ -216,8 +216,8 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
         {
             // Detached and deleted entities add no events, and their queue is left untouched.
             if (e.State is EntityState.Detached or EntityState.Deleted) continue;
-            foreach (var ke in e.Entity.OffeneEreignisse)
-                ereignisse.Add(new Ereignis(ke.KundeId, jetzt, ke.Typ, ke.Titel, ke.Details, ke.BezugTyp, ke.BezugId, false));
+            foreach (var ereignis in e.Entity.OffeneEreignisse)
+                ereignisse.Add(new Ereignis(ereignis.KundeId, jetzt, ereignis.Typ, ereignis.Titel, ereignis.Details, ereignis.BezugTyp, ereignis.BezugId, false));
             e.Entity.EreignisseUebernommen();
         }
         // These Ereignis rows are added after PruefeSperre has run, so automatic events for
@@ -235,8 +235,6 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
 
     private void PruefeSperre()
     {
-        const string meldung = GesperrtMeldung;
-
         // Entsperren selbst ist die einzige an einen *gesperrten* Kunden erlaubte
         // Änderung – GesperrtAm der Originalkopie muss also geprüft werden, nicht der
         // gerade gesetzte Wert.
@@ -254,7 +252,7 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
                 && p.Metadata.Name is not (nameof(Kunde.GesperrtBis) or nameof(Kunde.GeaendertAm))
                 && !(p.Metadata.Name == nameof(Kunde.GesperrtAm) && p.CurrentValue is null));
             if (aenderung)
-                throw new GeschaeftsregelException(meldung);
+                throw new GeschaeftsregelException(GesperrtMeldung);
         }
 
         var gesperrteKundenIds = new HashSet<Guid>();
@@ -287,7 +285,7 @@ public sealed class GewerbeDbContext(DbContextOptions<GewerbeDbContext> options)
                 .AsNoTracking()
                 .Any(k => gesperrteKundenIds.Contains(k.Id) && k.GesperrtAm != null);
             if (gesperrt)
-                throw new GeschaeftsregelException(meldung);
+                throw new GeschaeftsregelException(GesperrtMeldung);
         }
     }
 

@@ -119,8 +119,7 @@ public sealed class BankService(
                     // The key is absent at this point, so this adds an entry. Later rows of the
                     // same loop are then checked against the rows accepted earlier in the loop.
                     vorhanden[hash] = [(konto, referenz)];
-                    Bankumsatz bankumsatz = new(u, hash, importId);
-                    neu.Add(bankumsatz);
+                    neu.Add(new Bankumsatz(u, hash, importId));
                 }
 
                 // With no new rows, nothing is inserted or archived, and the save and commit below
@@ -326,7 +325,7 @@ public sealed class BankService(
         // The partner falls back to "Bank". The description falls back to the purpose text, then
         // to "Bankumsatz", and is cut to 200 characters.
         string partner = string.IsNullOrWhiteSpace(u.Name) ? "Bank" : u.Name;
-        string beschreibung2 = string.IsNullOrWhiteSpace(beschreibung)
+        string buchungstext = string.IsNullOrWhiteSpace(beschreibung)
             ? (u.Verwendungszweck.Length > 0 ? u.Verwendungszweck : "Bankumsatz")
             : beschreibung;
 
@@ -336,7 +335,7 @@ public sealed class BankService(
             Belegdatum: u.Buchungsdatum,
             Partner: partner,
             Belegnummer: null,
-            Beschreibung: Grenzen.Kuerze(beschreibung2, 200),
+            Beschreibung: Grenzen.Kuerze(buchungstext, 200),
             Kategorie: kategorie,
             Brutto: Math.Abs(u.Betrag),
             UstSatz: ustSatz,

@@ -209,7 +209,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return hinweise;
     }
 
-    /// <summary>Welche E-Rechnungs-Fassung der Beleg bekommt (M15 — Kunde und Sonderfälle entscheiden).</summary>
+    /// <summary>Welche E-Rechnungs-Fassung der Beleg bekommt (Kunde und Sonderfälle entscheiden).</summary>
     public async Task<ERechnungFormat> GeplantesFormatAsync(Guid id, CancellationToken ct = default)
     {
         // Unlike PruefenAsync, this also answers for finalized documents, from the stored format.
@@ -320,7 +320,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             // Archiviere writes the files immediately and adds their paths to geschrieben, so the
             // catch block can remove them if the save or commit below fails.
             Archiviere(ctx, beleg, kunde, profil, null, geschrieben, quelle);
-            await ctx.SaveChangesAsync(ct); // Beleg inkl. Archivverweis (M7)
+            await ctx.SaveChangesAsync(ct); // Beleg inkl. Archivverweis
             await tx.CommitAsync(ct);
             return beleg;
         }
@@ -439,7 +439,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             // Only a partial invoice that belongs to an order needs this check.
             if (original.Rechnungsart == Rechnungsart.Abschlag && original.QuellBelegId is { } auftragId)
             {
-                // Einen Abschlag, den eine gestellte Schlussrechnung abzieht, nicht stornieren (M10a).
+                // Einen Abschlag, den eine gestellte Schlussrechnung abzieht, nicht stornieren.
                 var schluss = await ctx.Belege.AsNoTracking().FirstOrDefaultAsync(b => b.QuellBelegId == auftragId
                     && b.Typ == BelegTyp.Rechnung && b.Rechnungsart == Rechnungsart.Schluss
                     && b.Festgeschrieben && b.Status != BelegStatus.Storniert, ct);
@@ -551,7 +551,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
     /// <summary>
     /// Rechnung aus einem Auftrag — ein offenes Angebot wird dabei angenommen.
     /// Ist bereits ein Rechnungs-Entwurf zu diesem Auftrag offen, wird dieser
-    /// zurückgegeben statt einer Dublette. Bereits gestellte Abschläge werden abgezogen (M10b).
+    /// zurückgegeben statt einer Dublette. Bereits gestellte Abschläge werden abgezogen.
     /// </summary>
     public async Task<Guid> RechnungAusAuftragAsync(Guid auftragId, CancellationToken ct = default)
     {
@@ -624,7 +624,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return ab.Id;
     }
 
-    /// <summary>Abschlagsstand eines Auftrags (M10a): Auftragssumme, gestellte Abschläge und deren Anzahl.</summary>
+    /// <summary>Abschlagsstand eines Auftrags: Auftragssumme, gestellte Abschläge und deren Anzahl.</summary>
     public async Task<(decimal Sollbetrag, decimal Gestellt, int Anzahl)> AbschlagsstandAsync(Guid auftragId,
         CancellationToken ct = default)
     {
@@ -640,7 +640,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
     }
 
     /// <summary>
-    /// Abschlagsrechnung aus einem Auftrag (M10a): als Betrag oder Prozent.
+    /// Abschlagsrechnung aus einem Auftrag: als Betrag oder Prozent.
     /// Ein offenes Angebot gilt dabei als angenommen.
     /// </summary>
     public async Task<Guid> AbschlagAsync(Guid auftragId,
@@ -751,9 +751,9 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             var profil = await ctx.Firmenprofile.AsNoTracking().SingleAsync(ct);
             // The source document, if it still exists, goes into the print model just as in
             // Archiviere.
-            var belegdatei = beleg.QuellBelegId is { } qid
+            var quelle = beleg.QuellBelegId is { } qid
                 ? await ctx.Belege.AsNoTracking().SingleOrDefaultAsync(b => b.Id == qid, ct) : null;
-            var modell = BelegDruckModellFabrik.Erzeuge(beleg, kunde, profil, profilService.LogoLaden(profil), null, belegdatei);
+            var modell = BelegDruckModellFabrik.Erzeuge(beleg, kunde, profil, profilService.LogoLaden(profil), null, quelle);
             return (pdfErzeuger.Erzeuge(modell), modell.Dateiname, null);
         }
     }
@@ -856,12 +856,12 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         var daten = eRechnungLeser.Lese(inhalt, dateiname);
         // Hints starting with "Gutschrift" are ignored only for cancellations and corrections; for
         // every other type each hint counts as an error.
-        var zubehoer = daten?.Pruefhinweise
+        var relevanteHinweise = daten?.Pruefhinweise
             .Where(h => beleg.Typ is not (BelegTyp.Stornorechnung or BelegTyp.Rechnungskorrektur) || !h.StartsWith("Gutschrift", StringComparison.Ordinal))
             .ToList();
         // If nothing could be read, the list stays empty and the null case of the switch below
         // reports the failure.
-        zubehoer ??= [];
+        relevanteHinweise ??= [];
         // The first matching case wins. Example: number matches but the read amount is 119.00
         // against 119.01 on the document, so the amount message is returned and the format check
         // is not looked at.
@@ -872,7 +872,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
             _ when daten.Rechnungsnummer != beleg.Nummer => "Die Rechnungsnummer stimmt nicht.",
             _ when daten.Brutto != beleg.SummeBrutto =>
                 $"Der Betrag stimmt nicht ({Geld.Format(daten.Brutto)} statt {Geld.Format(beleg.SummeBrutto)}).",
-            _ when zubehoer.Count > 0 => string.Join(" ", zubehoer),
+            _ when relevanteHinweise.Count > 0 => string.Join(" ", relevanteHinweise),
             { Pruefung: null } => "Die offiziellen Prüfregeln fehlen im Programmordner (Pruefregeln).",
             { Pruefung: { Vollstaendig: false } p } => "Die Formatprüfung war unvollständig: "
                                                        + string.Join(" ", p.Meldungen.Where(m => m.Code is "AUSWERTUNG" or "PRUEFUNG")
@@ -924,7 +924,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         return nummer;
     }
 
-    /// <summary>Bereits gestellte, nicht stornierte Abschlagsrechnungen zu einem Auftrag (M10a).</summary>
+    /// <summary>Bereits gestellte, nicht stornierte Abschlagsrechnungen zu einem Auftrag.</summary>
     static Task<List<Beleg>> GestellteAbschlaegeAsync(GewerbeDbContext ctx, Guid auftragId,
         CancellationToken ct) =>
         ctx.Belege.AsNoTracking().Include(b => b.Positionen)
@@ -986,7 +986,7 @@ public sealed class BelegService(IDbContextFactory<GewerbeDbContext> fabrik,
         beleg.SetzeAbzuege(abschlaege);
     }
 
-    /// <summary>Beim Festschreiben: Abzüge aktualisieren, den offenen Auftrag prüfen und die Abschlagsnummer setzen (M10a/M10b).</summary>
+    /// <summary>Beim Festschreiben: Abzüge aktualisieren, den offenen Auftrag prüfen und die Abschlagsnummer setzen.</summary>
     static async Task AuftragsbezugAktualisierenAsync(GewerbeDbContext ctx, Beleg beleg, CancellationToken ct)
     {
         // Documents without a source order skip every order check below.

@@ -105,14 +105,14 @@ public sealed partial class DatenschutzService
     }
     // Arbeitseinträge, die zu einer noch aufbewahrungspflichtigen Rechnung gehören, bleiben bestehen.
     var arbeitseintraege = 0;
-    var zuBelegIds = (await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new
+    var eintraege = (await ctx.Arbeitseintraege.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new
     {
       a.Id,
       a.RechnungId
     }).ToListAsync(ct));
     // Example: an entry billed to a receipt in belegIdsInFrist is skipped, while an entry with no
     // invoice ID, or billed to an expired receipt, is deleted and counted.
-    foreach (var arbeit in zuBelegIds)
+    foreach (var arbeit in eintraege)
     {
       if (arbeit.RechnungId is { } rechnungId && belegIdsInFrist.Contains(rechnungId))
       {
@@ -131,7 +131,7 @@ public sealed partial class DatenschutzService
       {
         // A record with no end date gets a fallback end derived from the current year. It is then
         // always kept, because the check below requires a stored end date.
-        var frist = n.Ende ?? Aufbewahrung.Ende(heute.Year, 8);
+        var frist = n.Ende ?? Aufbewahrung.Ende(heute.Year, Aufbewahrung.JahreBuchungsbeleg);
         if (n.Ende.HasValue && Aufbewahrung.Abgelaufen(frist, heute))
         {
           menge.Nachweise.Add(n.Id);
@@ -150,7 +150,7 @@ public sealed partial class DatenschutzService
       f.Datum
     }).ToListAsync(ct);
     // Each trip's retention end is computed from the year of its date.
-    var abgelaufen = fahrten.Where(f => Aufbewahrung.Abgelaufen(Aufbewahrung.Ende(f.Datum.Year, 10), heute)).ToList();
+    var abgelaufen = fahrten.Where(f => Aufbewahrung.Abgelaufen(Aufbewahrung.Ende(f.Datum.Year, Aufbewahrung.JahreAufzeichnung), heute)).ToList();
     foreach (var fahrt in abgelaufen)
     {
       menge.Fahrten.Add(fahrt.Id);
@@ -161,7 +161,7 @@ public sealed partial class DatenschutzService
     if (inFrist.Count > 0)
     {
       // All kept trips appear as one locked entry, with the end taken from the latest trip year.
-      BisAktualisieren($"{inFrist.Count} Fahrt(en) im Fahrtenbuch", Aufbewahrung.Ende(inFrist.Max(f => f.Datum.Year), 10));
+      BisAktualisieren($"{inFrist.Count} Fahrt(en) im Fahrtenbuch", Aufbewahrung.Ende(inFrist.Max(f => f.Datum.Year), Aufbewahrung.JahreAufzeichnung));
     }
     // Kundenanliegen werden mit ihrem Dokumentenordner gelöscht.
     var anliegen = await ctx.Anliegen.AsNoTracking().Where(a => a.KundeId == kundeId).Select(a => new
@@ -169,12 +169,12 @@ public sealed partial class DatenschutzService
       a.Id,
       a.Nummer
     }).ToListAsync(ct);
-    foreach (var anlieg in anliegen)
+    foreach (var eintrag in anliegen)
     {
-      menge.Anliegen.Add(anlieg.Id);
+      menge.Anliegen.Add(eintrag.Id);
       // The folder is stored relative to the base directory, built from the documents directory,
       // an Anliegen subfolder and the cleaned request number.
-      menge.Ordner.Add(Path.GetRelativePath(_pfade.Basis, Path.Combine(_pfade.Dokumente, "Anliegen", Gewerbe.Core.Belege.Druck.Dateinamen.Bereinige(anlieg.Nummer))));
+      menge.Ordner.Add(Path.GetRelativePath(_pfade.Basis, Path.Combine(_pfade.Dokumente, "Anliegen", Gewerbe.Core.Belege.Druck.Dateinamen.Bereinige(eintrag.Nummer))));
     }
     if (anliegen.Count > 0)
     {
@@ -203,10 +203,10 @@ public sealed partial class DatenschutzService
     protokoll.Add("Kundenhistorie");
     // Gespeicherte E-Mail-Entwürfe an den Kunden.
     var dateien = EmailEntwuerfe(kunde.Email);
-    foreach (var ordner in dateien)
+    foreach (var datei in dateien)
     {
       // Paths are stored relative to the same base directory as the request folders.
-      menge.Dateien.Add(Path.GetRelativePath(_pfade.Basis, ordner));
+      menge.Dateien.Add(Path.GetRelativePath(_pfade.Basis, datei));
     }
     if (dateien.Count > 0)
     {

@@ -99,7 +99,7 @@ internal static class Loeschung
                 // Dependent rows come before their parents, for example Archivablagen before
                 // Archivdateien and Zahlungen and BelegPositionen before Belege. Each statement
                 // selects its rows through the Freigegeben subquery.
-                string[] unterstuetzung =
+                string[] loeschbefehle =
                 [
                     $"DELETE FROM Archivablagen WHERE ArchivdateiId IN {Loeschung.Freigegeben("Archivdateien")}",
                     $"DELETE FROM Archivdateien WHERE Id IN {Loeschung.Freigegeben("Archivdateien")}",
@@ -117,7 +117,7 @@ internal static class Loeschung
                     $"DELETE FROM Ereignisse WHERE KundeId IN {Loeschung.Freigegeben("Kunden")}",
                     $"DELETE FROM Kunden WHERE Id IN {Loeschung.Freigegeben("KundenLoeschen")}",
                 ];
-                foreach (string sql in unterstuetzung)
+                foreach (string sql in loeschbefehle)
                     await ctx.Database.ExecuteSqlRawAsync(sql, ct);
 
                 // The optional callback runs inside the same transaction, so its changes commit or
@@ -125,15 +125,13 @@ internal static class Loeschung
                 if (zusaetzlich is not null)
                     await zusaetzlich(ctx);
 
-                const string Nichts = "";
-
                 // Vor dem Schwärzen zählen: danach ließe sich die Unversehrtheit nicht mehr prüfen.
-                var geschwaerzt = await ctx.AuditEintraege.AsNoTracking()
+                var zuSchwaerzen = await ctx.AuditEintraege.AsNoTracking()
                     .Where(a => a.Version < 2 && a.GeschwaerztAm == null && protokollIds.Contains(a.EntitaetId))
                     .ToListAsync(ct);
                 // Example: if 10 unblanked entries with Version below 2 match and 2 fail
                 // IstUnversehrt, then GeschwaerztVersion1 is 10 and Version1VorherUnversehrt is 8.
-                var versehrt = geschwaerzt.Count(a => !a.IstUnversehrt());
+                var versehrt = zuSchwaerzen.Count(a => !a.IstUnversehrt());
 
                 // The affected-row count covers every version. Entries blanked earlier are skipped
                 // and keep their original GeschwaerztAm.
@@ -145,11 +143,11 @@ internal static class Loeschung
                     ct);
 
                 // The newest hash, taken by highest Id after the blanking, becomes the predecessor
-                // of the new entry. When the table is empty, the constant Nichts is used instead.
+                // of the new entry. When the table is empty, an empty string is used instead.
                 var letzterHash = await ctx.AuditEintraege.AsNoTracking()
                     .OrderByDescending(a => a.Id)
                     .Select(a => a.Hash)
-                    .FirstOrDefaultAsync(ct) ?? Nichts;
+                    .FirstOrDefaultAsync(ct) ?? "";
 
                 // Der Protokolleintrag weist die Löschung nach, ohne die gelöschten Daten zu enthalten.
                 // Er wird nach dem Schwärzen angehängt, sonst würde er selbst geschwärzt.
@@ -157,8 +155,8 @@ internal static class Loeschung
                 {
                     Protokoll = protokoll,
                     Geschwaerzt = geschwaerztGesamt,
-                    GeschwaerztVersion1 = geschwaerzt.Count,
-                    Version1VorherUnversehrt = geschwaerzt.Count - versehrt,
+                    GeschwaerztVersion1 = zuSchwaerzen.Count,
+                    Version1VorherUnversehrt = zuSchwaerzen.Count - versehrt,
                 };
                 // The entity id is a fresh Guid, so it matches no Protokoll tag. The payload holds
                 // only the counts and the caller's protokoll object.
