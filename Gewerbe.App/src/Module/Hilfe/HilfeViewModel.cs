@@ -3,7 +3,7 @@
  * Datenordner expose the injected services to the page. LadenAsync fills the release-note teaser
  * and the text that explains how feedback is sent. The image commands all go through Anhaengen,
  * which feeds the Bilder collection and the HatAenderungen flag. SendenAsync builds a draft from
- * Art, Text, Bilder and the optional report, hands it to ack, and clears the form only when ack
+ * Art, Text, Bilder and the optional report, hands it to _email, and clears the form only when _email
  * returns a result.
  */
 using System.Collections.ObjectModel;
@@ -28,14 +28,14 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     /// The injected services are kept under these field names and used only through them; the
     /// constructor assigns each one once.
     /// </summary>
-    private readonly EmailVersand ack;
-    private readonly Diagnosebericht acl;
-    private readonly Benachrichtigung acm;
-    private readonly IDatenpfade acn;
-    private readonly Aktualisierung aco;
-    private readonly Hilfeinhalte acp;
+    private readonly EmailVersand _email;
+    private readonly Diagnosebericht _diagnose;
+    private readonly Benachrichtigung _info;
+    private readonly IDatenpfade _pfade;
+    private readonly Aktualisierung _update;
+    private readonly Hilfeinhalte _hilfe;
     private readonly Lizenzanzeige acq;
-    private readonly Einrichtungsassistent acr;
+    private readonly Einrichtungsassistent _einrichtung;
     /// <summary>
     /// Caches the parsed release notes after the first Versionen call, so the embedded resource is
     /// read at most once per instance.
@@ -81,14 +81,14 @@ public sealed partial class HilfeViewModel : SeiteViewModel
         Einrichtungsassistent einrichtung)
         : base(dialoge)
     {
-        ack = email;
-        acl = diagnose;
-        acm = info;
-        acn = pfade;
-        aco = update;
-        acp = hilfe;
+        _email = email;
+        _diagnose = diagnose;
+        _info = info;
+        _pfade = pfade;
+        _update = update;
+        _hilfe = hilfe;
         acq = lizenz;
-        acr = einrichtung;
+        _einrichtung = einrichtung;
         // Builds one value–label pair for every FeedbackArt value, with the label taken from
         // Feedback.Bezeichnung, so a picker can bind to it.
         Arten = Enum.GetValues<FeedbackArt>().Select(a => new KeyValuePair<FeedbackArt, string>(a, Feedback.Bezeichnung(a))).ToList();
@@ -98,17 +98,17 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     public string Produktname => "Josta";
     public string Version => Gewerbe.App.Oberflaeche.Produkt.Version;
     public string Empfaenger => "support@feedback.example";
-    public string Datenordner => acn.Basis;
+    public string Datenordner => _pfade.Basis;
 
-    public IReadOnlyList<Hilfethema> Themen => acp.Themen;
+    public IReadOnlyList<Hilfethema> Themen => _hilfe.Themen;
     public Lizenzanzeige Lizenz => acq;
-    public Aktualisierung Update => aco;
+    public Aktualisierung Update => _update;
     /// <summary>
-    /// Stays empty while aco.Zustand is the default value. Hyphens in the server name become
+    /// Stays empty while _update.Zustand is the default value. Hyphens in the server name become
     /// non-breaking hyphens so the name is not split across lines.
     /// </summary>
-    public string UpdateHinweis => aco.Zustand != default ?
-        $"Josta fragt nur auf Knopfdruck bei {aco.Server.Replace("-", "‑")} nach. Übertragen wird dabei nur die Programmversion. Updates sind signiert, vor der Installation werden Ihre Daten gesichert." : "";
+    public string UpdateHinweis => _update.Zustand != default ?
+        $"Josta fragt nur auf Knopfdruck bei {_update.Server.Replace("-", "‑")} nach. Übertragen wird dabei nur die Programmversion. Updates sind signiert, vor der Installation werden Ihre Daten gesichert." : "";
 
     public int MaxTextLaenge => 5000;
     public string BilderHinweis => $"Bis zu 3 Bilder (PNG, JPG), je höchstens {Feedback.Groesse(3145728L)}. " +
@@ -145,7 +145,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
         {
             // Any failure while asking for the send route leaves the hint empty instead of
             // breaking the page load.
-            var weg = await ack.VersandwegAsync();
+            var weg = await _email.VersandwegAsync();
             VersandHinweis = weg == Gewerbe.Core.Versand.EmailVersandweg.Smtp
                 ? "Wird über Ihr E-Mail-Konto (SMTP) gesendet – Sie sehen die Nachricht vorher."
                 : "Öffnet einen E-Mail-Entwurf in Outlook bzw. Ihrem E-Mail-Programm – Sie senden ihn selbst ab.";
@@ -176,25 +176,25 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     private void HilfeZeigen(string schluessel)
     {
         // A command without a parameter opens the "installation" topic.
-        acp.Zeige(schluessel ?? "installation");
+        _hilfe.Zeige(schluessel ?? "installation");
     }
 
     [RelayCommand]
     private void Lizenzen()
     {
-        acp.Lizenzen();
+        _hilfe.Lizenzen();
     }
 
     [RelayCommand]
     private async Task EinrichtungStartenAsync()
     {
-        await SicherAsync(() => acr.StartenAsync(false));
+        await SicherAsync(() => _einrichtung.StartenAsync(false));
     }
 
     [RelayCommand]
     private void DatenordnerOeffnen()
     {
-        Extern.Ordner(acn.Basis);
+        Extern.Ordner(_pfade.Basis);
     }
 
     /// <summary>Bilder zum Feedback: auswählen, einfügen (fertiges Foto oder Bildschirmausschnitt), entfernen.</summary>
@@ -312,7 +312,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     {
         // Generates the report fresh on each call, in the same way SendenAsync does when the
         // report is included.
-        Dialoge.Text("Technischer Bericht", "Genau dieser Text wird als „bericht.txt“ angehängt, wenn „Technischen Bericht mitsenden“ angehakt ist.", acl.Erzeuge());
+        Dialoge.Text("Technischer Bericht", "Genau dieser Text wird als „bericht.txt“ angehängt, wenn „Technischen Bericht mitsenden“ angehakt ist.", _diagnose.Erzeuge());
     }
 
     [RelayCommand]
@@ -323,16 +323,16 @@ public sealed partial class HilfeViewModel : SeiteViewModel
             // The report is generated only when BerichtMitsenden is ticked; otherwise null is
             // passed.
             var entwurf = Feedback.Entwurf("support@feedback.example", "Josta", Gewerbe.App.Oberflaeche.Produkt.Version, Art, Text,
-                Bilder.Select(b => b.Bild).ToList(), BerichtMitsenden ? acl.Erzeuge() : null);
+                Bilder.Select(b => b.Bild).ToList(), BerichtMitsenden ? _diagnose.Erzeuge() : null);
 
-            var ergebnis = await ack.FeedbackSendenAsync(entwurf);
+            var ergebnis = await _email.FeedbackSendenAsync(entwurf);
             // A null result leaves text, images and the checkbox untouched, so the user can try
             // again.
             if (ergebnis == null) return;
 
             // Only the exact result "SMTP" counts as sent; any other non-null result is treated as
             // an opened draft.
-            acm.Zeige(ergebnis == "SMTP" ? "Danke! Ihr Feedback wurde gesendet." : "Danke! Bitte den E-Mail-Entwurf prüfen und absenden.");
+            _info.Zeige(ergebnis == "SMTP" ? "Danke! Ihr Feedback wurde gesendet." : "Danke! Bitte den E-Mail-Entwurf prüfen und absenden.");
             Text = "";
             // Assigning a new collection raises KannBildHinzufuegen through the attribute on the
             // field.

@@ -32,16 +32,16 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
     /// The injected services are kept under short field names; the constructor shows which
     /// parameter each field holds.
     /// </summary>
-    private readonly DashboardService vs;
-    private readonly BelegAktionen vt;
-    private readonly Navigation vu;
-    private readonly AppEinstellungen vv;
-    private readonly FristenService vw;
-    private readonly DatenschutzService vx;
+    private readonly DashboardService _dashboard;
+    private readonly BelegAktionen _belegAktionen;
+    private readonly Navigation _navigation;
+    private readonly AppEinstellungen _einstellungen;
+    private readonly FristenService _fristen;
+    private readonly DatenschutzService _datenschutz;
     private readonly LizenzService vy;
-    private readonly Aktualisierung vz;
-    private readonly Einrichtungsassistent wa;
-    private readonly IUhr wb;
+    private readonly Aktualisierung _aktualisierung;
+    private readonly Einrichtungsassistent _einrichtung;
+    private readonly IUhr _uhr;
 
     [ObservableProperty]
     private string? _updateHinweis;
@@ -100,8 +100,8 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
         DatenschutzService datenschutz, LizenzService lizenz,
         Aktualisierung aktualisierung, Einrichtungsassistent einrichtung, IUhr uhr) : base(dialoge)
     {
-        vs = dashboard; vt = belegAktionen; vu = navigation; vv = einstellungen; vw = fristen;
-        vx = datenschutz; vy = lizenz; vz = aktualisierung; wa = einrichtung; wb = uhr;
+        _dashboard = dashboard; _belegAktionen = belegAktionen; _navigation = navigation; _einstellungen = einstellungen; _fristen = fristen;
+        _datenschutz = datenschutz; vy = lizenz; _aktualisierung = aktualisierung; _einrichtung = einrichtung; _uhr = uhr;
         // Starts on the clock's current year, with only that year selectable, until the first load
         // supplies the real list.
         _jahr = uhr.Heute.Year;
@@ -187,29 +187,29 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
         // year.
         await KennzahlenLadenAsync();
 
-        var fristenM = await vw.LadenAsync(14);
-        var heuteFristen = wb.Heute;
+        var fristen = await _fristen.LadenAsync(14);
+        var heute = _uhr.Heute;
         // Only the first six deadlines are listed, but the summary text below counts all of them.
-        NaechsteFristen = fristenM.Take(6).Select(f => new FristZeile(f, heuteFristen)).ToList();
-        var ueberfaellig = fristenM.Count(f => f.Dringlichkeit(heuteFristen) == Gewerbe.Core.Termine.Dringlichkeit.Ueberfaellig);
-        FristenText = fristenM.Count == 0 ? "Nichts zu tun in den nächsten 14 Tagen."
-            : $"{(fristenM.Count == 1 ? "1 Eintrag" : $"{fristenM.Count} Einträge")} in den nächsten 14 Tagen"
+        NaechsteFristen = fristen.Take(6).Select(f => new FristZeile(f, heute)).ToList();
+        var ueberfaellig = fristen.Count(f => f.Dringlichkeit(heute) == Gewerbe.Core.Termine.Dringlichkeit.Ueberfaellig);
+        FristenText = fristen.Count == 0 ? "Nichts zu tun in den nächsten 14 Tagen."
+            : $"{(fristen.Count == 1 ? "1 Eintrag" : $"{fristen.Count} Einträge")} in den nächsten 14 Tagen"
               + (ueberfaellig > 0 ? $", davon {ueberfaellig} überfällig" : "");
 
-        var lage = Sicherungslage.Bewerte(vv, DateTime.Now);
+        var lage = Sicherungslage.Bewerte(_einstellungen, DateTime.Now);
         // Only the lowest backup level produces a hint; null hides it.
         BackupHinweis = lage.Stufe == Sicherungsstufe.Fehler ? lage.Text : null;
         AboHinweis = vy.Lage.AboErinnerung;
-        UpdateHinweis = vz.Erinnerung(DateTime.Now);
+        UpdateHinweis = _aktualisierung.Erinnerung(DateTime.Now);
 
         // Cleared first so a hint from an earlier load does not stay when the check below is
         // skipped or finds nothing.
         FristenHinweis = null;
         // Retention periods are only previewed if they were never checked or were last checked
         // before 1 January of the current year.
-        if (vv.FristenGeprueftAm is not { } geprueftAm || geprueftAm < new DateOnly(heuteFristen.Year, 1, 1))
+        if (_einstellungen.FristenGeprueftAm is not { } geprueftAm || geprueftAm < new DateOnly(heute.Year, 1, 1))
         {
-            var vorschau = await vx.FristenVorschauAsync();
+            var vorschau = await _datenschutz.FristenVorschauAsync();
             if (vorschau.Count > 0)
                 FristenHinweis = "Bei " + (vorschau.Count == 1 ? "einer Unterlage" : $"{vorschau.Count} Unterlagen")
                     + " ist die Aufbewahrungsfrist abgelaufen. Sie können sie unter „Einstellungen“ > „Aufbewahrung und Löschung“ ansehen und löschen – Obtelix löscht nichts von selbst.";
@@ -221,7 +221,7 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
         // The service may answer with a different year than asked for; daten.Jahr is taken as the
         // one actually shown.
         var nr = ++_ladeNr;
-        var daten = await vs.LadenAsync(Jahr);
+        var daten = await _dashboard.LadenAsync(Jahr);
         if (nr != _ladeNr) return;
         Daten = daten;
         _laedtJahr = true;
@@ -281,41 +281,41 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
     /// Every command passes its action through SicherAsync, the same way the year reload does.
     /// </summary>
     [RelayCommand]
-    private Task NeueRechnungAsync() => SicherAsync(() => vt.NeuAsync(BelegTyp.Rechnung));
+    private Task NeueRechnungAsync() => SicherAsync(() => _belegAktionen.NeuAsync(BelegTyp.Rechnung));
 
     [RelayCommand]
-    private Task NeuesAngebotAsync() => SicherAsync(() => vt.NeuAsync(BelegTyp.Angebot));
+    private Task NeuesAngebotAsync() => SicherAsync(() => _belegAktionen.NeuAsync(BelegTyp.Angebot));
 
     [RelayCommand]
     private Task NeuerKundeAsync() =>
-        SicherAsync(() => vu.GeheZuAsync<KundeDetailViewModel>(vm => vm.NeuAsync(), false));
+        SicherAsync(() => _navigation.GeheZuAsync<KundeDetailViewModel>(vm => vm.NeuAsync(), false));
 
     [RelayCommand]
     private Task PostenOeffnenAsync(OffenerPosten? posten) =>
-        posten is null ? Task.CompletedTask : SicherAsync(() => vt.OeffnenAsync(posten.BelegId));
+        posten is null ? Task.CompletedTask : SicherAsync(() => _belegAktionen.OeffnenAsync(posten.BelegId));
 
     [RelayCommand]
     private Task ProfilOeffnenAsync() =>
-        SicherAsync(() => vu.GeheZuAsync<ProfilViewModel>());
+        SicherAsync(() => _navigation.GeheZuAsync<ProfilViewModel>());
 
     [RelayCommand]
-    private Task EinrichtungStartenAsync() => SicherAsync(() => wa.StartenAsync(false));
+    private Task EinrichtungStartenAsync() => SicherAsync(() => _einrichtung.StartenAsync(false));
 
     [RelayCommand]
-    private Task FristenOeffnenAsync() => SicherAsync(() => EinstellungenViewModel.OeffneAsync(vu, "Fristen"));
+    private Task FristenOeffnenAsync() => SicherAsync(() => EinstellungenViewModel.OeffneAsync(_navigation, "Fristen"));
 
     [RelayCommand]
-    private Task HilfeOeffnenAsync() => SicherAsync(() => vu.GeheZuAsync<HilfeViewModel>());
+    private Task HilfeOeffnenAsync() => SicherAsync(() => _navigation.GeheZuAsync<HilfeViewModel>());
 
     [RelayCommand]
-    private Task TermineOeffnenAsync() => SicherAsync(() => vu.GeheZuAsync<TermineViewModel>());
+    private Task TermineOeffnenAsync() => SicherAsync(() => _navigation.GeheZuAsync<TermineViewModel>());
 
     [RelayCommand]
-    private Task ArbeitOeffnenAsync() => SicherAsync(() => vu.GeheZuAsync<ArbeitViewModel>());
+    private Task ArbeitOeffnenAsync() => SicherAsync(() => _navigation.GeheZuAsync<ArbeitViewModel>());
 
     [RelayCommand]
-    private Task AnliegenOeffnenAsync() => SicherAsync(() => vu.GeheZuAsync<AnliegenViewModel>());
+    private Task AnliegenOeffnenAsync() => SicherAsync(() => _navigation.GeheZuAsync<AnliegenViewModel>());
 
     [RelayCommand]
-    private Task RechnungenOeffnenAsync() => SicherAsync(() => vu.GeheZuAsync<RechnungenViewModel>());
+    private Task RechnungenOeffnenAsync() => SicherAsync(() => _navigation.GeheZuAsync<RechnungenViewModel>());
 }
