@@ -58,8 +58,8 @@ public static class PdfRenderer
         // Each page is disposed at the end of its own iteration.
         for (uint index = 0; index < zielAnzahl; index++)
         {
-            using var pakt = dokument.GetPage(index);
-            var (breite, hoehe) = Zielgroesse(pakt.Size.Width, pakt.Size.Height, dpi);
+            using var seite = dokument.GetPage(index);
+            var (breite, hoehe) = Zielgroesse(seite.Size.Width, seite.Size.Height, dpi);
             pixel += (double)breite * hoehe;
             // At 300 dpi an A4 page is 2481 × 3509 ≈ 8.7 million pixels, so the 46th page passes
             // 400 million and only 45 pages are returned. Anzahl still reports the full page
@@ -73,7 +73,7 @@ public static class PdfRenderer
             }
 
             using var ausgabe = new InMemoryRandomAccessStream();
-            await pakt.RenderToStreamAsync(ausgabe,
+            await seite.RenderToStreamAsync(ausgabe,
                 new PdfPageRenderOptions { DestinationWidth = breite, DestinationHeight = hoehe });
             var bytes = new byte[ausgabe.Size];
             using var reader = new Windows.Storage.Streams.DataReader(ausgabe.GetInputStreamAt(0));
@@ -90,8 +90,8 @@ public static class PdfRenderer
             // created it.
             bild.Freeze();
             // The display size is the page size in DIPs, with A4 values as the fallback.
-            seiten.Add(new PdfSeite(bild, Gueltig(pakt.Size.Width, BildBreiteDip),
-                Gueltig(pakt.Size.Height, 1123.0)));
+            seiten.Add(new PdfSeite(bild, Gueltig(seite.Size.Width, BildBreiteDip),
+                Gueltig(seite.Size.Height, 1123.0)));
         }
         return new GerenderteSeiten(seiten, anzahl);
     }

@@ -120,22 +120,22 @@ public partial class TerminFenster : Window
             var neueUhrzeit = Zeiteingabe.Lese(Uhrzeit.Text);
             // With an empty field, or with no confirmed time yet, the input is only recorded and
             // the end time is left alone.
-            if (neueUhrzeit is not { } altUhrzeit || Uhrzeit.Tag is not TimeOnly alt)
+            if (neueUhrzeit is not { } neueZeit || Uhrzeit.Tag is not TimeOnly alt)
             {
                 Uhrzeit.Tag = Zeiteingabe.Lese(Uhrzeit.Text);
                 return;
             }
             // The end moves only if it parses and the start really changed. Example: confirmed
             // 09:00, end 10:00, new 14:30 gives a one-hour duration, so the end becomes 15:30.
-            if (Zeiteingabe.Lese(BisUhrzeit.Text) is { } bis && altUhrzeit != alt)
+            if (Zeiteingabe.Lese(BisUhrzeit.Text) is { } bis && neueZeit != alt)
             {
                 var dauer = bis - alt;
                 // Ein Ende, das über Mitternacht hinaus rückte, bleibt stehen.
-                if (dauer > TimeSpan.Zero && altUhrzeit.Add(dauer, out int tageweiter) is var endzeit && tageweiter == 0)
+                if (dauer > TimeSpan.Zero && neueZeit.Add(dauer, out int tageweiter) is var endzeit && tageweiter == 0)
                     BisUhrzeit.Text = Zeiteingabe.Text(endzeit);
             }
             // The new start time becomes the base for the next comparison.
-            Uhrzeit.Tag = altUhrzeit;
+            Uhrzeit.Tag = neueZeit;
         }
         catch (GeschaeftsregelException)
         {
@@ -177,10 +177,10 @@ public partial class TerminFenster : Window
             catch (GeschaeftsregelException) { }
         }
         // Selected value 0 means no repetition. Values 1 to 4 map to Frequenz by subtracting one.
-        int art = FrequenzAuswahl.SelectedValue is int i ? i : 0;
-        WiederholungsKarte.Visibility = art > 0 ? Visibility.Visible : Visibility.Collapsed;
-        if (art == 0) return;
-        var frequenz = (Frequenz)(art - 1);
+        int frequenzIndex = FrequenzAuswahl.SelectedValue is int i ? i : 0;
+        WiederholungsKarte.Visibility = frequenzIndex > 0 ? Visibility.Visible : Visibility.Collapsed;
+        if (frequenzIndex == 0) return;
+        var frequenz = (Frequenz)(frequenzIndex - 1);
         // Unparsable text counts as 1 only for the unit label; LeseWiederholung rejects it with a
         // message.
         int abstand = int.TryParse(Intervall.Text, out var n) ? n : 1;
@@ -226,7 +226,7 @@ public partial class TerminFenster : Window
         // ellipsis when there are more.
         try
         {
-            // Never null here, because art 0 already returned above. Invalid inputs throw, and
+            // Never null here, because frequenzIndex 0 already returned above. Invalid inputs throw, and
             // their message replaces the preview.
             var w = LeseWiederholung()!;
             var termine = w.Vorkommen(_beginn).Take(5).ToList();
@@ -243,9 +243,9 @@ public partial class TerminFenster : Window
     /// </summary>
     private Wiederholung? LeseWiederholung()
     {
-        int art = FrequenzAuswahl.SelectedValue is int i ? i : 0;
-        if (art == 0) return null;
-        var frequenz = (Frequenz)(art - 1);
+        int frequenzIndex = FrequenzAuswahl.SelectedValue is int i ? i : 0;
+        if (frequenzIndex == 0) return null;
+        var frequenz = (Frequenz)(frequenzIndex - 1);
         if (!int.TryParse(Intervall.Text.Trim(), out var intervall))
             throw new GeschaeftsregelException("Bitte beim Abstand der Wiederholung eine Zahl angeben.");
 

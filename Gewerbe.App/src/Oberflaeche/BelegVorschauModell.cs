@@ -273,7 +273,7 @@ public sealed partial class BelegVorschauModell : ObservableObject
         var proSeite = Seiten.ToDictionary(s => s.Index, _ => new List<VorschauMarkierung>());
         foreach (var fund in funde)
         {
-            var text2 = text.Text.Substring(fund.Start, fund.Laenge);
+            var fundText = text.Text.Substring(fund.Start, fund.Laenge);
             foreach (var bereich in text.Bereiche(fund.Start, fund.Laenge))
             {
                 if (!proSeite.TryGetValue(bereich.Seite, out var list)) continue;
@@ -283,7 +283,7 @@ public sealed partial class BelegVorschauModell : ObservableObject
                 // Region coordinates are fractions of the page, scaled to DIP and widened by Luft
                 // on every side. For a 600 DIP page with Links 0.1 and Rechts 0.3: x = 60 − 2 =
                 // 58, width = 120 + 4 = 124.
-                list.Add(new VorschauMarkierung(fund.Feld, text2,
+                list.Add(new VorschauMarkierung(fund.Feld, fundText,
                     bereich.Links * seite.Breite - Luft, bereich.Oben * seite.Hoehe - Luft,
                     (bereich.Rechts - bereich.Links) * seite.Breite + Luft * 2,
                     (bereich.Unten - bereich.Oben) * seite.Hoehe + Luft * 2)

@@ -387,7 +387,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         // The null-forgiving operator is valid here because vorziehbar already required BezahltAm;
         // Jahreswechsel yields the new year N around whose turn the payment lies.
         var jahr = EuerBerechnung.Jahreswechsel(DateOnly.FromDateTime(BezahltAm!.Value));
-        var angebot = new List<KeyValuePair<int, string>>
+        var jahresauswahl = new List<KeyValuePair<int, string>>
         {
             new(jahr - 1, $"{jahr - 1} (zum alten Jahr)"),
             new(jahr, $"{jahr} (zum neuen Jahr)")
@@ -397,7 +397,7 @@ public sealed partial class AusgabenViewModel : SeiteViewModel
         // keeps its items and selection while unrelated fields change.
         if (!(Zugehoerigkeitsjahre.Count == 2 && Zugehoerigkeitsjahre[0].Key == jahr - 1))
         {
-            Zugehoerigkeitsjahre = angebot;
+            Zugehoerigkeitsjahre = jahresauswahl;
         }
 
         // Wahl nicht überschreiben, solange sie noch zum Angebot passt – nur neu vorschlagen,

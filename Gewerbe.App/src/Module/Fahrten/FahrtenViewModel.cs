@@ -184,8 +184,8 @@ public sealed partial class FahrtenViewModel : SeiteViewModel
                 string.IsNullOrWhiteSpace(k.Ort) ? k.Name : $"{k.Name}, {k.Ort}")));
             KundenAuswahl = [.. liste];
 
-            var absender = await profil.LadenAsync();
-            _startVorschlag = string.IsNullOrWhiteSpace(absender.Ort) ? "Betrieb" : $"Betrieb, {absender.Ort}";
+            var firma = await profil.LadenAsync();
+            _startVorschlag = string.IsNullOrWhiteSpace(firma.Ort) ? "Betrieb" : $"Betrieb, {firma.Ort}";
         }
         finally { _laedt = false; }
 

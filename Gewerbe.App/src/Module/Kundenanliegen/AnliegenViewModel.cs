@@ -263,7 +263,7 @@ public sealed partial class AnliegenViewModel(
         Beschreibung = a.Beschreibung ?? "";
         Kanal = a.Kanal;
         Prioritaet = a.Prioritaet;
-        // Stored dates are DateOnly; they become midnight DateTime values for the form, and D
+        // Stored dates are DateOnly; they become midnight DateTime values for the form, and AlsDatum
         // turns them back.
         EingangAm = a.EingangAm.ToDateTime(TimeOnly.MinValue);
         Wunschtermin = a.Wunschtermin?.ToDateTime(TimeOnly.MinValue);
@@ -357,7 +357,7 @@ public sealed partial class AnliegenViewModel(
     /// <summary>
     /// Drops the time of day; null stays null.
     /// </summary>
-    private static DateOnly? D(DateTime? d)
+    private static DateOnly? AlsDatum(DateTime? d)
     {
         return d is { } datum ? DateOnly.FromDateTime(datum) : null;
     }
@@ -367,7 +367,7 @@ public sealed partial class AnliegenViewModel(
         // An empty receipt date is stored as today.
         return new AnliegenDaten(
             KundeId, TitelText, Beschreibung, Kanal, Prioritaet,
-            D(EingangAm) ?? uhr.Heute, D(Wunschtermin), D(Wiedervorlage), Notiz);
+            AlsDatum(EingangAm) ?? uhr.Heute, AlsDatum(Wunschtermin), AlsDatum(Wiedervorlage), Notiz);
     }
 
     /// <summary>
@@ -524,7 +524,7 @@ public sealed partial class AnliegenViewModel(
             }
 
             // The visit falls on the wish date, or on tomorrow if none is set.
-            var tag = D(Wunschtermin) ?? uhr.Heute.AddDays(1);
+            var tag = AlsDatum(Wunschtermin) ?? uhr.Heute.AddDays(1);
             var daten = new TerminDaten(
                 tag,
                 null,
