@@ -510,7 +510,7 @@ public sealed class BelegPdfErzeuger : IBelegPdfErzeuger
 
     private static void Fusszeile(IContainer c, BelegDruckModell m)
     {
-        var der = m.Absender;
+        var absender = m.Absender;
         c.Column(col =>
         {
             col.Item().LineHorizontal(0.5f).LineColor(Linie);
@@ -520,10 +520,10 @@ public sealed class BelegPdfErzeuger : IBelegPdfErzeuger
             {
                 r.RelativeItem().Column(s =>
                 {
-                    s.Item().Text(der.Firmenname).SemiBold();
-                    s.Item().Text(der.Strasse);
-                    s.Item().Text(der.Plz + " " + der.Ort);
-                    foreach (var z in der.Pflichtangaben)
+                    s.Item().Text(absender.Firmenname).SemiBold();
+                    s.Item().Text(absender.Strasse);
+                    s.Item().Text(absender.Plz + " " + absender.Ort);
+                    foreach (var z in absender.Pflichtangaben)
                     {
                         s.Item().Text(z);
                     }
@@ -532,17 +532,17 @@ public sealed class BelegPdfErzeuger : IBelegPdfErzeuger
                 {
                     // Blank contact and bank fields are skipped, so no labels are left without a
                     // value.
-                    if (!string.IsNullOrWhiteSpace(der.Telefon)) s.Item().Text("Tel. " + der.Telefon);
-                    if (!string.IsNullOrWhiteSpace(der.Email)) s.Item().Text(der.Email);
-                    if (!string.IsNullOrWhiteSpace(der.Website)) s.Item().Text(der.Website);
+                    if (!string.IsNullOrWhiteSpace(absender.Telefon)) s.Item().Text("Tel. " + absender.Telefon);
+                    if (!string.IsNullOrWhiteSpace(absender.Email)) s.Item().Text(absender.Email);
+                    if (!string.IsNullOrWhiteSpace(absender.Website)) s.Item().Text(absender.Website);
                 });
                 r.RelativeItem().Column(s =>
                 {
-                    if (!string.IsNullOrWhiteSpace(der.Bankname)) s.Item().Text(der.Bankname);
-                    if (!string.IsNullOrWhiteSpace(der.Iban)) s.Item().Text("IBAN " + der.Iban);
-                    if (!string.IsNullOrWhiteSpace(der.Bic)) s.Item().Text("BIC " + der.Bic);
-                    if (!string.IsNullOrWhiteSpace(der.Steuernummer)) s.Item().Text("Steuernummer " + der.Steuernummer);
-                    if (!string.IsNullOrWhiteSpace(der.UstIdNr)) s.Item().Text("USt-IdNr. " + der.UstIdNr);
+                    if (!string.IsNullOrWhiteSpace(absender.Bankname)) s.Item().Text(absender.Bankname);
+                    if (!string.IsNullOrWhiteSpace(absender.Iban)) s.Item().Text("IBAN " + absender.Iban);
+                    if (!string.IsNullOrWhiteSpace(absender.Bic)) s.Item().Text("BIC " + absender.Bic);
+                    if (!string.IsNullOrWhiteSpace(absender.Steuernummer)) s.Item().Text("Steuernummer " + absender.Steuernummer);
+                    if (!string.IsNullOrWhiteSpace(absender.UstIdNr)) s.Item().Text("USt-IdNr. " + absender.UstIdNr);
                 });
             });
 

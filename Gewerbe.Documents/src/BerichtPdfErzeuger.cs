@@ -278,12 +278,12 @@ public sealed class BerichtPdfErzeuger : IBerichtPdfErzeuger
                                 // section, so they fill the first row and are not repeated when
                                 // the table breaks across pages. The seven titles line up with the
                                 // seven cells written per asset.
-                                foreach ((string t1, bool re) in new[]
+                                foreach ((string titel, bool rechts) in new[]
                                 {
                                     ("Nr.", false), ("Wirtschaftsgut", false), ("Anschaffung", false),
                                     ("Kosten", true), ("ND", true), ($"AfA {e.Jahr}", true), ("Restwert", true)
                                 })
-                                    Kopf(t.Cell(), t1, re, 8.5f);
+                                    Kopf(t.Cell(), titel, rechts, 8.5f);
                                 foreach (AnlageZeile az in e.Anlagen)
                                 {
                                     t.Cell().Element(AnlagenZelle).Text(az.Nummer);

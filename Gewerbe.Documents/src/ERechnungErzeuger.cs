@@ -110,10 +110,10 @@ public sealed class ERechnungErzeuger : IERechnungErzeuger
 		{
 			throw new GeschaeftsregelException("E-Rechnungen werden nur für gestellte Rechnungen erzeugt.");
 		}
-		// Both credit types are sent as credit notes; vz is -1 for them, so a line of 2 units
+		// Both credit types are sent as credit notes; vorzeichen is -1 for them, so a line of 2 units
 		// totalling 100.00 is written as -2 and -100.00.
 		var gutschrift = beleg.Typ is BelegTyp.Gutschrift or BelegTyp.Stornorechnung;
-		var vz = gutschrift ? -1m : 1m;
+		var vorzeichen = gutschrift ? -1m : 1m;
 
 		var d = InvoiceDescriptor.CreateInvoice(beleg.Nummer, Datum(beleg.Belegdatum), CurrencyCodes.EUR);
 		d.Type = gutschrift
@@ -204,8 +204,8 @@ public sealed class ERechnungErzeuger : IERechnungErzeuger
 		// print order rather than list order.
 		foreach (var (p, n) in beleg.Positionen.OrderBy(p => p.Reihenfolge).Select((p, i) => (p, i + 1)))
 		{
-			var menge = vz * p.Menge;
-			var gesamt = vz * p.Gesamt;
+			var menge = vorzeichen * p.Menge;
+			var gesamt = vorzeichen * p.Gesamt;
 			var zeile = d.AddTradeLineItem(
 				n.ToString(),
 				p.Bezeichnung,
@@ -233,22 +233,22 @@ public sealed class ERechnungErzeuger : IERechnungErzeuger
 		}
 
 		// The tax breakdown and totals are recomputed from the positions by BelegSummenBerechnung
-		// and then signed with vz, so they carry the same sign as the line amounts.
+		// and then signed with vorzeichen, so they carry the same sign as the line amounts.
 		var s = BelegSummenBerechnung.Berechne(beleg.Positionen);
 		foreach (var z in s.SteuerZeilen)
 		{
 			// Small-business lines are written with rate 0, category O and an exemption reason.
-			d.AddApplicableTradeTax(vz * z.Basis,
-				z.Kategorie == UstKategorie.Kleinunternehmer ? 0 : z.Satz, vz * z.Steuer, TaxTypes.VAT,
+			d.AddApplicableTradeTax(vorzeichen * z.Basis,
+				z.Kategorie == UstKategorie.Kleinunternehmer ? 0 : z.Satz, vorzeichen * z.Steuer, TaxTypes.VAT,
 				Kategorie(z.Kategorie), null,
 				null,
 				z.Kategorie == UstKategorie.Kleinunternehmer ? "Kleinunternehmer gemäß § 19 UStG" : null);
 		}
 
-		var brutto = vz * s.Brutto;
+		var brutto = vorzeichen * s.Brutto;
 		// No document-level charges, allowances or prepayments are used, so the amount due equals
 		// gross.
-		d.SetTotals(vz * s.Netto, 0, 0, vz * s.Netto, vz * s.Steuer, brutto, 0, brutto);
+		d.SetTotals(vorzeichen * s.Netto, 0, 0, vorzeichen * s.Netto, vorzeichen * s.Steuer, brutto, 0, brutto);
 
 		// Bank-transfer details are added only for invoices with an IBAN. Credit types get
 		// clearing between partners as payment means instead.

@@ -52,10 +52,10 @@ public static class Mahnwesen
         // March.
         var zugang = ersteMahnung is { } e ? Max(e, faellig).AddDays(ZugangTage) : (DateOnly?)null;
         if (verbraucher) return zugang;           // B2C: Verzug erst ab dem Zugang der Mahnung
-        var plus30 = faellig.AddDays(30);         // B2B: ... spätestens 30 Tage nach Fälligkeit
+        var spaetesterVerzug = faellig.AddDays(30);         // B2B: ... spätestens 30 Tage nach Fälligkeit
         // Businesses take whichever comes first: due 1 March gives 31 March, but a reminder on 10
         // March is received on 13 March and wins.
-        return zugang is { } z && z < plus30 ? z : plus30;
+        return zugang is { } z && z < spaetesterVerzug ? z : spaetesterVerzug;
     }
 
     /// <summary>Verzugszinssatz zu einem Tag: zuletzt gültiger Basiszinssatz + 9 (Unternehmer) bzw. + 5 (Verbraucher) Prozentpunkte.</summary>
@@ -199,19 +199,19 @@ public static class Mahnwesen
             // the next step.
             var letzte = mahnungen.Where(m => m.RechnungId == r.Id).OrderBy(m => m.Datum).ThenBy(m => m.Stufe).LastOrDefault();
             int tage = heute.DayNumber - faellig.DayNumber;
-            int naechste; bool faellig_; string hinweis;
+            int naechste; bool istFaellig; string hinweis;
             if (letzte is null)
             {
                 // The first step is always a payment reminder, due once TageNachFaelligkeit days
                 // have passed since the due date.
-                naechste = 0; faellig_ = tage >= e.TageNachFaelligkeit;
-                hinweis = faellig_ ? $"seit {tage} Tagen überfällig" : $"überfällig – Erinnerung ab {Geld.FormatDatum(faellig.AddDays(e.TageNachFaelligkeit))}";
+                naechste = 0; istFaellig = tage >= e.TageNachFaelligkeit;
+                hinweis = istFaellig ? $"seit {tage} Tagen überfällig" : $"überfällig – Erinnerung ab {Geld.FormatDatum(faellig.AddDays(e.TageNachFaelligkeit))}";
             }
             else if (letzte.Stufe >= HoechsteStufe)
             {
                 // At the final level no further reminder is proposed; only the hint changes once
                 // its deadline has passed.
-                naechste = HoechsteStufe; faellig_ = false;
+                naechste = HoechsteStufe; istFaellig = false;
                 hinweis = heute > letzte.NeueFrist ? "Mahnstufen ausgeschöpft – gerichtliches Mahnverfahren prüfen" : $"letzte Mahnung läuft bis {Geld.FormatDatum(letzte.NeueFrist)}";
             }
             else
@@ -221,12 +221,12 @@ public static class Mahnwesen
                 // AbstandTage after the previous reminder: reminder 1 March, deadline 15 March and
                 // 10 days spacing gives 16 March.
                 var moeglich = Max(letzte.NeueFrist.AddDays(1), letzte.Datum.AddDays(e.AbstandTage));
-                faellig_ = heute >= moeglich;
-                hinweis = faellig_ ? $"{letzte.Bezeichnung} vom {Geld.FormatDatum(letzte.Datum)} ohne Zahlung" : $"Frist der {letzte.Bezeichnung} läuft bis {Geld.FormatDatum(letzte.NeueFrist)}";
+                istFaellig = heute >= moeglich;
+                hinweis = istFaellig ? $"{letzte.Bezeichnung} vom {Geld.FormatDatum(letzte.Datum)} ohne Zahlung" : $"Frist der {letzte.Bezeichnung} läuft bis {Geld.FormatDatum(letzte.NeueFrist)}";
             }
             // -1 marks an invoice without reminders; a missing invoice number becomes an empty
             // string.
-            ergebnis.Add(new(r.Id, r.Nummer ?? "", r.KundeId, kunde, faellig, r.OffenerBetrag, tage, letzte?.Stufe ?? -1, naechste, letzte?.Datum, letzte?.NeueFrist, faellig_, hinweis));
+            ergebnis.Add(new(r.Id, r.Nummer ?? "", r.KundeId, kunde, faellig, r.OffenerBetrag, tage, letzte?.Stufe ?? -1, naechste, letzte?.Datum, letzte?.NeueFrist, istFaellig, hinweis));
         }
         // Proposals list the most recently due invoices first.
         return ergebnis.OrderByDescending(v => v.Faellig).ThenByDescending(v => v.TageUeberfaellig).ToList();

@@ -56,14 +56,14 @@ public static class UmsatzgrenzenWaechter
         decimal grenzeLaufend = 100000m)
     {
         // The payments are enumerated twice below, so they are materialised once here.
-        var eineListe = zahlungseingaenge.ToList();
+        var zahlungen = zahlungseingaenge.ToList();
         var jahr = heute.Year;
 
         // Teilperiodisch: nur was bis heute eingegangen ist – kein Umsatz aus der Zukunft.
-        var umsatzJahr = eineListe.Where(z => z.Datum.Year == jahr && z.Datum <= heute).Sum(z => z.Betrag);
+        var umsatzJahr = zahlungen.Where(z => z.Datum.Year == jahr && z.Datum <= heute).Sum(z => z.Betrag);
         // No cut-off by day is applied to the previous year: every payment dated in that year
         // counts.
-        var umsatzVorjahr = eineListe.Where(z => z.Datum.Year == jahr - 1).Sum(z => z.Betrag);
+        var umsatzVorjahr = zahlungen.Where(z => z.Datum.Year == jahr - 1).Sum(z => z.Betrag);
 
         // Projection example: 20,000 € received by 1 March of a non-leap year (DayOfYear 60) gives
         // 20,000 / 60 × 365 = 121,666.67 €.
@@ -75,8 +75,8 @@ public static class UmsatzgrenzenWaechter
 
         // Both limits are measured against this year's turnover; the 25,000 € limit reached now
         // matters for the following year.
-        var stand25000 = Stand(grenzeVorjahr, umsatzJahr, heute, vergangen);
-        var stand100000 = Stand(grenzeLaufend, umsatzJahr, heute, vergangen);
+        var vorjahresgrenze = Stand(grenzeVorjahr, umsatzJahr, heute, vergangen);
+        var jahresgrenze = Stand(grenzeLaufend, umsatzJahr, heute, vergangen);
 
         var hinweise = new List<string>();
 
@@ -92,7 +92,7 @@ public static class UmsatzgrenzenWaechter
             hinweise.Add("Die Grenze von " + Tsd(grenzeLaufend) +
                          " ist überschritten. Ab dem Umsatz, mit dem sie überschritten wurde, gilt die Regelbesteuerung!");
         }
-        else if (stand100000.Ampel != Ampel.Gruen)
+        else if (jahresgrenze.Ampel != Ampel.Gruen)
         {
             hinweise.Add("Sie nähern sich der Grenze von " + Tsd(grenzeLaufend) +
                          ". Bei Überschreiten muss ab diesem Umsatz Umsatzsteuer berechnet werden.");
@@ -105,7 +105,7 @@ public static class UmsatzgrenzenWaechter
             hinweise.Add(
                 $"Der Umsatz {jahr} liegt über {Tsd(grenzeVorjahr)}. Im Folgejahr gilt die Kleinunternehmerregelung voraussichtlich nicht mehr.");
         }
-        else if (stand25000.VoraussichtlichErreichtAm is { } am)
+        else if (vorjahresgrenze.VoraussichtlichErreichtAm is { } am)
         {
             hinweise.Add(
                 $"Bei gleichbleibendem Tempo erreichen Sie {Tsd(grenzeVorjahr)} etwa am {Geld.FormatDatum(am)}.");
@@ -113,7 +113,7 @@ public static class UmsatzgrenzenWaechter
 
         return new UmsatzgrenzenStatus(
             jahr, umsatzJahr, umsatzVorjahr, prognose,
-            stand25000, stand100000, vorjahrUeberschritten, hinweise);
+            vorjahresgrenze, jahresgrenze, vorjahrUeberschritten, hinweise);
     }
 
     private static string Tsd(decimal betrag) => betrag.ToString("#,##0", Geld.De) + " €";

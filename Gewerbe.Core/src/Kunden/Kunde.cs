@@ -3,7 +3,7 @@
  * letter greeting and the printed address block. The constructor insists on a customer number and
  * then hands a creation event to Melde; VermerkeErgaenzung and VermerkeDatenauskunft hand further
  * KundenEreignis records the same way. Pruefe runs each field through Eingabepruefung and uses
- * Anders to collect only the failures. Sperren clears contact details and marks the customer
+ * MerkeFehler to collect only the failures. Sperren clears contact details and marks the customer
  * archived, while ErzeugeAnschrift still builds the address from the retained fields.
  */
 using Gewerbe.Core.Allgemein;
@@ -259,14 +259,14 @@ public sealed class Kunde : Entitaet
         // Each Eingabepruefung call returns null when the value passes and a message when it
         // fails. An empty dictionary therefore means every check passed.
         var fehler = new Dictionary<string, string>();
-        Anders(fehler, "Email", Eingabepruefung.Email(Email));
-        Anders(fehler, "Website", Eingabepruefung.Website(Website));
-        Anders(fehler, "Telefon", Eingabepruefung.Telefon(Telefon));
-        Anders(fehler, "Land", Eingabepruefung.Land(Land));
+        MerkeFehler(fehler, "Email", Eingabepruefung.Email(Email));
+        MerkeFehler(fehler, "Website", Eingabepruefung.Website(Website));
+        MerkeFehler(fehler, "Telefon", Eingabepruefung.Telefon(Telefon));
+        MerkeFehler(fehler, "Land", Eingabepruefung.Land(Land));
         // The postcode is judged against the stored country code, so the same Plz can pass for one
         // Land and fail for another.
-        Anders(fehler, "Plz", Eingabepruefung.Plz(Plz, Land));
-        Anders(fehler, "UstIdNr", Eingabepruefung.UstIdNr(UstIdNr));
+        MerkeFehler(fehler, "Plz", Eingabepruefung.Plz(Plz, Land));
+        MerkeFehler(fehler, "UstIdNr", Eingabepruefung.UstIdNr(UstIdNr));
         // A null payment term is not checked at all, and both bounds are allowed: 0 and 365 pass,
         // while -1 and 366 add a message.
         if (ZahlungszielTage is < 0 or > 365)
@@ -293,7 +293,7 @@ public sealed class Kunde : Entitaet
             "Datenauskunft nach Art. 15 DSGVO erstellt", null,
             "Kunde", Id));
 
-    private static void Anders(Dictionary<string, string> fehler, string feld,
+    private static void MerkeFehler(Dictionary<string, string> fehler, string feld,
         string? ergebnis)
     {
         // The indexer overwrites any existing entry, but Pruefe passes each field name only once,

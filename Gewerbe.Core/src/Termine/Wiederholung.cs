@@ -186,7 +186,7 @@ public sealed record Wiederholung
                 var ersterMonat = new DateOnly(beginn.Year, beginn.Month, 1);
                 // Gives which occurrence of its weekday beginn is within its month: days 1 to 7
                 // give 1, day 15 gives 3, and days 29 to 31 give 5.
-                var wiederwahl = (beginn.Day - 1) / 7 + 1;
+                var wocheImMonat = (beginn.Day - 1) / 7 + 1;
                 for (var schritt = 0; schritt < MaxSchritte; schritt++)
                 {
                     var monat = ersterMonat.AddMonths(schritt * Intervall);
@@ -201,7 +201,7 @@ public sealed record Wiederholung
                     // and on the last day of February.
                     var datum = MonatsRegel switch
                     {
-                        MonatsRegel.AmWochentag => NterWochentag(monat, beginn.DayOfWeek, wiederwahl),
+                        MonatsRegel.AmWochentag => NterWochentag(monat, beginn.DayOfWeek, wocheImMonat),
                         MonatsRegel.AmLetztenWochentag => (DateOnly?)LetzterWochentag(monat, beginn.DayOfWeek),
                         _ => new DateOnly(monat.Year, monat.Month, Math.Min(beginn.Day, DateTime.DaysInMonth(monat.Year, monat.Month)))
                     };

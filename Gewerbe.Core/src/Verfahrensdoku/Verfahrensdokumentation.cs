@@ -3,7 +3,7 @@
  * printable process-documentation object, with no state kept between calls. A single static method
  * builds a fixed list of chapters in output order. Each chapter holds sections of text lines. Many
  * lines pick one of two fixed texts depending on a flag from one of the three inputs, and
- * free-text answers fall back to default wording through the helper A. An optional chapter is
+ * free-text answers fall back to default wording through the helper OderErsatz. An optional chapter is
  * added from the owner's free text. The header pairs, the address lines and the chapters are then
  * passed together into the print record.
  */
@@ -39,7 +39,7 @@ public static class Verfahrensdokumentation
         // is "M. Muster", the result is "M. Muster". The display name is the last fallback and is
         // used as it stands, without trimming. The value is computed once and reused in the
         // organisation section, the header and the record, so all three always agree.
-        string verantwortlich = A(a.Verantwortlich, A(p.Unterzeichner, p.Anzeigename));
+        string verantwortlich = OderErsatz(a.Verantwortlich, OderErsatz(p.Unterzeichner, p.Anzeigename));
         // The standard VAT rate is only mentioned under regular taxation. For a small business it
         // is not shown at all, because no VAT is charged.
         string ust = p.IstKleinunternehmer
@@ -50,7 +50,7 @@ public static class Verfahrensdokumentation
         // heading stands directly under its chapter title. The activity and the tax number are
         // only added when they are not blank. The address line is interpolated without checks, so
         // a missing part becomes empty text. The numbering-scheme section has one line per entry
-        // in the settings and no lines when there are none. Unlike A, the scan-folder and
+        // in the settings and no lines when there are none. Unlike OderErsatz, the scan-folder and
         // second-backup-folder checks treat only null or empty as unset, so a folder of spaces
         // counts as set. The retention rule lines are joined with "; ". The archive file count is
         // inserted as the number it is at the moment of generation.
@@ -70,15 +70,15 @@ public static class Verfahrensdokumentation
                 new DokuAbschnitt("Organisation und Verantwortlichkeiten",
                 [
                     $"Verantwortlich für Buchführung, Belegablage und diese Dokumentation: {verantwortlich}.",
-                    $"Zugriff auf das System: {A(a.Zugriff, "nur die verantwortliche Person")}",
-                    $"Steuerberatung: {A(a.Steuerberatung, p.MitSteuerberatung ? "ja (siehe Einstellungen)" : "keine")}.",
+                    $"Zugriff auf das System: {OderErsatz(a.Zugriff, "nur die verantwortliche Person")}",
+                    $"Steuerberatung: {OderErsatz(a.Steuerberatung, p.MitSteuerberatung ? "ja (siehe Einstellungen)" : "keine")}.",
                 ]),
                 new DokuAbschnitt("Eingesetzte Systeme",
                 [
                     $"• Josta (Version {s.AppVersion}; bis Version 0.7.0 „Gewerbe“) für Angebote, Rechnungen, Zahlungen, Ausgaben, Belegarchiv und EÜR – "
                         + (s.Portabel ? "als portable Anwendung ohne Installation." : "als lokal installierte Anwendung."),
-                    $"• Rechner und Speicherort: {A(a.Geraet, "Windows-PC")}; Datenordner: {s.Datenordner}.",
-                    $"• Weitere Systeme: {A(a.WeitereSysteme, "Online-Banking der Hausbank (Kontoauszüge)")}.",
+                    $"• Rechner und Speicherort: {OderErsatz(a.Geraet, "Windows-PC")}; Datenordner: {s.Datenordner}.",
+                    $"• Weitere Systeme: {OderErsatz(a.WeitereSysteme, "Online-Banking der Hausbank (Kontoauszüge)")}.",
                 ]),
             ]),
             new("Anwenderdokumentation (Abläufe)",
@@ -113,7 +113,7 @@ public static class Verfahrensdokumentation
                     s.ScanOrdner is { Length: > 0 } so
                         ? "Papierbelege werden gescannt; neue Dateien im Scan-Ordner (" + so + ") übernimmt das Programm in den Belegeingang. Die Texterkennung (offline, Windows) schlägt Angaben vor; jeder Beleg wird vor dem Erfassen manuell geprüft."
                         : "Papierbelege werden bei Bedarf gescannt oder fotografiert und der Ausgabe beigefügt; erkannte Angaben werden manuell geprüft.",
-                    $"Aufbewahrung der Papierbelege: {A(a.Papierablage, "im Büro, chronologisch nach Jahr abgelegt")}.",
+                    $"Aufbewahrung der Papierbelege: {OderErsatz(a.Papierablage, "im Büro, chronologisch nach Jahr abgelegt")}.",
                     a.ErsetzendesScannen
                         ? "Ersetzendes Scannen: Papierbelege werden nach dem Scannen und der Kontrolle von Lesbarkeit und Vollständigkeit vernichtet. Ausgenommen sind Belege, deren Original aufbewahrt werden muss (z. B. Zollbelege)."
                         : "Papierbelege werden auch nach dem Scannen im Original aufbewahrt (kein ersetzendes Scannen).",
@@ -153,7 +153,7 @@ public static class Verfahrensdokumentation
                     s.ZusatzBackupOrdner is { Length: > 0 } zo
                         ? "Jede Sicherung wird zusätzlich nach " + zo + " kopiert (eigener Unterordner dieses Datenbestands). Die Kopie wird erst unter einem vorläufigen Namen geschrieben und mit dem Original verglichen; scheitert sie, zeigt das Programm bis zur nächsten gelungenen Sicherung eine Warnung an."
                         : "Ein zweiter Sicherungsort ist nicht eingerichtet.",
-                    $"Weitere Sicherung: {A(a.Datensicherung, "keine")}.",
+                    $"Weitere Sicherung: {OderErsatz(a.Datensicherung, "keine")}.",
                     "Vor jedem Programm-Update mit Datenbankänderung wird automatisch eine Sicherung angelegt. Die Wiederherstellung ist über die Einstellungen möglich; die Sicherung wird dabei vorher vollständig geprüft, bei Fehlern bleibt der bisherige Stand unverändert.",
                 ]),
                 new DokuAbschnitt("Aufbewahrung und Löschung",
@@ -216,10 +216,10 @@ public static class Verfahrensdokumentation
 
     /// <summary>
     /// Returns the trimmed value when it holds any non-whitespace text. Otherwise it returns the
-    /// fallback exactly as given, without trimming it. For example, A("  Büro  ", "x") gives
-    /// "Büro", while A(null, "keine") and A("   ", "keine") both give "keine". Nesting calls forms
+    /// fallback exactly as given, without trimming it. For example, OderErsatz("  Büro  ", "x") gives
+    /// "Büro", while OderErsatz(null, "keine") and OderErsatz("   ", "keine") both give "keine". Nesting calls forms
     /// a chain of fallbacks, as the responsible-person line shows. The method is internal, so other
     /// code in the same assembly can use it.
     /// </summary>
-    internal static string A(string? wert, string ersatz) => string.IsNullOrWhiteSpace(wert) ? ersatz : wert.Trim();
+    internal static string OderErsatz(string? wert, string ersatz) => string.IsNullOrWhiteSpace(wert) ? ersatz : wert.Trim();
 }

@@ -155,8 +155,8 @@ public static class EmlErzeuger
         for (var i = 0; i < s.Length; i++)
         {
             var paar = char.IsHighSurrogate(s[i]) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]) ? 2 : 1;
-            var znr = s.Substring(i, paar);
-            var bytes = System.Text.Encoding.UTF8.GetByteCount(znr);
+            var zeichen = s.Substring(i, paar);
+            var bytes = System.Text.Encoding.UTF8.GetByteCount(zeichen);
             // Caps each encoded word at 45 UTF-8 bytes, which is 60 base64 characters plus 12 for
             // the markers. With 'ä' at 2 bytes, 22 of them fit and the 23rd starts a new word; a
             // surrogate pair is measured and kept as one unit.
@@ -166,7 +166,7 @@ public static class EmlErzeuger
                 wort.Clear();
                 laenge = 0;
             }
-            wort.Append(znr);
+            wort.Append(zeichen);
             laenge += bytes;
             i += paar - 1;
         }

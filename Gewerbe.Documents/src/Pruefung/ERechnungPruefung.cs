@@ -229,11 +229,11 @@ public sealed class ERechnungPruefer
         // If loading fails or the check below throws, PublicationOnly caches nothing, so the next
         // call retries and raises the exception to Pruefe's caller again.
         var dok = XDocument.Load(Path.Combine(_ordner, d));
-        var anweisung = new SchematronXslt(dok);
+        var regeln = new SchematronXslt(dok);
         // The message lists at most the first three load errors.
-        if (anweisung.Ladefehler.Count > 0)
-            throw new InvalidOperationException("Prüfregeln " + d + " unvollständig geladen: " + string.Join("; ", anweisung.Ladefehler.Take(3)));
-        return anweisung;
+        if (regeln.Ladefehler.Count > 0)
+            throw new InvalidOperationException("Prüfregeln " + d + " unvollständig geladen: " + string.Join("; ", regeln.Ladefehler.Take(3)));
+        return regeln;
     }, LazyThreadSafetyMode.PublicationOnly)).Value;
 
     private XmlSchemaSet Schema(string datei) => _schemas.GetOrAdd(datei, d => new Lazy<XmlSchemaSet>(() =>
@@ -276,8 +276,8 @@ public sealed class ERechnungPruefer
         foreach (var element in register.Root!.Elements(S + "scenario"))
         {
             var namensraeume = new XmlNamespaceManager(new NameTable());
-            foreach (var übereinstimmung in element.Elements(S + "namespace"))
-                namensraeume.AddNamespace(übereinstimmung.Attribute("prefix")!.Value, übereinstimmung.Value.Trim());
+            foreach (var namensraum in element.Elements(S + "namespace"))
+                namensraeume.AddNamespace(namensraum.Attribute("prefix")!.Value, namensraum.Value.Trim());
 
             var stufen = new Dictionary<string, PruefStufe>();
             // Null separators split on any whitespace. A later customLevel for the same id
