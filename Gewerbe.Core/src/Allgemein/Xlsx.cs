@@ -45,7 +45,7 @@ public static class Xlsx
         var zeilen = blatt.LastRowUsed()?.RowNumber() ?? 0;
         var spalten = blatt.LastColumnUsed()?.ColumnNumber() ?? 0;
         return Enumerable.Range(1, zeilen)
-            .Select(z => (IReadOnlyList<string>)Enumerable.Range(1, spalten).Select(s => blatt.Cell(z, s).GetFormattedString()).ToList())
+            .Select(z => Enumerable.Range(1, spalten).Select(s => blatt.Cell(z, s).GetFormattedString()).ToList())
             .ToList();
     }
 }

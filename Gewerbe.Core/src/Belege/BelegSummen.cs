@@ -122,7 +122,7 @@ public sealed record BelegSummen(decimal Netto, decimal Steuer, decimal Brutto,
 {
     /// <summary>Null-Objekt statt null.</summary>
     public static BelegSummen Null { get; } =
-        new(0m, 0m, 0m,(IReadOnlyList<SteuerZeile>) Array.Empty<SteuerZeile>());
+        new(0m, 0m, 0m, Array.Empty<SteuerZeile>());
 }
 
 /// <summary>Belegrechnung seit 0.5.4: Netto je Position (gerundet) → Steuer je (Kategorie, Satz)-Gruppe

@@ -72,12 +72,11 @@ public static class Mahnwesen
         // zero days.
         if (betrag <= 0 || bis <= verzugsbeginn) return (0m, 0);
         decimal summe = 0m; var von = verzugsbeginn;
-        var bisDatum = bis;
         // A rate valid from date D ends a segment on D-1, and only changes strictly inside the
         // period count; the period end closes the last segment. Example: start 20 Dec, end 10 Jan,
         // new rate from 1 Jan gives 21–31 Dec (11 days, old rate) and 1–10 Jan (10 days, new
         // rate).
-        foreach (var grenze in basis.Select(b => b.gueltigAb.AddDays(-1)).Where(d => d > verzugsbeginn && d < bisDatum).Order().ToList().Append(bisDatum))
+        foreach (var grenze in basis.Select(b => b.gueltigAb.AddDays(-1)).Where(d => d > verzugsbeginn && d < bis).Order().ToList().Append(bis))
         {
             var tage = grenze.DayNumber - von.DayNumber;
             // The rate is looked up on the segment's first day (von+1); a duplicate boundary gives
@@ -113,7 +112,7 @@ public static class Mahnwesen
         var verzugsbeginn = Verzugsbeginn(faellig, ersteMahnung, verbraucher);
         // A start date still in the future counts as not in default, so fees, interest and the
         // flat fee wait until that day.
-        bool inVerzug = verzugsbeginn.HasValue && (DateOnly)verzugsbeginn <= heute;
+        bool inVerzug = verzugsbeginn.HasValue && verzugsbeginn <= heute;
         // For businesses the start is never null, which the null-forgiving access relies on.
         if (!inVerzug) hinweise.Add(verbraucher ? "Privatkunden kommen erst mit Zugang der ersten Mahnung in Verzug – Gebühren und Zinsen sind daher noch nicht möglich."
             : $"Verzug tritt spätestens am {Geld.FormatDatum(verzugsbeginn!.Value)} ein (30 Tage nach Fälligkeit) – vorher keine Gebühren und Zinsen.");

@@ -52,9 +52,9 @@ public static class Aufbewahrung
     /// <summary>Die Rechtstexte zu den Aufbewahrungsfristen.</summary>
     public static IReadOnlyList<(int Jahre, string Beschreibung)> Regeln { get; } =
     [
-        (10, "Bücher und Aufzeichnungen: Fahrtenbuch, EÜR und Buchungsjournal (EÜR und Journal löscht Josta nicht)"),
-        (8, "Buchungsbelege: Rechnungen mit allem, was dazugehört (Storno, Rechnungskorrektur, Zahlungen, Mahnungen, Leistungsnachweise, Anlagen, E-Mail-Kopien), Kontoauszüge und Bankumsätze, Belege Ihrer Ausgaben (erhaltene Rechnungen, Quittungen – löscht Josta nicht)"),
-        (6, "Geschäftsbriefe: Angebote und Auftragsbestätigungen, aus denen keine Rechnung wurde"),
+        (JahreAufzeichnung, "Bücher und Aufzeichnungen: Fahrtenbuch, EÜR und Buchungsjournal (EÜR und Journal löscht Josta nicht)"),
+        (JahreBuchungsbeleg, "Buchungsbelege: Rechnungen mit allem, was dazugehört (Storno, Rechnungskorrektur, Zahlungen, Mahnungen, Leistungsnachweise, Anlagen, E-Mail-Kopien), Kontoauszüge und Bankumsätze, Belege Ihrer Ausgaben (erhaltene Rechnungen, Quittungen – löscht Josta nicht)"),
+        (JahreGeschaeftsbrief, "Geschäftsbriefe: Angebote und Auftragsbestätigungen, aus denen keine Rechnung wurde"),
     ];
 
     /// <summary>Hängt verbundene Belege zu Vorgängen zusammen und gibt je Vorgang die verbindliche Frist

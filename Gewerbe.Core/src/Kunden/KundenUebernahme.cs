@@ -264,10 +264,9 @@ public static partial class KundenUebernahme
             "frau" or "ms" or "fr" or "mrs" => "Frau",
             _ => "",
         };
-        string anredeWert = anredeErgebnis;
         // A salutation starting with "Firma" is dropped without a hint. Every other unmatched
         // non-empty salutation adds a hint, but the row stays valid.
-        if (anredeWert.Length == 0 && anrede.Length > 0
+        if (anredeErgebnis.Length == 0 && anrede.Length > 0
             && !anrede.StartsWith("firma", StringComparison.OrdinalIgnoreCase))
             hinweise.Add($"Anrede „{anrede}“ nicht übernommen (nur Herr/Frau).");
         string ziel = w(Feld.Zahlungsziel);
@@ -294,7 +293,7 @@ public static partial class KundenUebernahme
         return new KundenStammdaten
         {
             Typ = Typ(w(Feld.Typ), firma, leitweg),
-            Firmenname = firma, Anrede = anredeWert,
+            Firmenname = firma, Anrede = anredeErgebnis,
             Vorname = w(Feld.Vorname), Nachname = nachname, Zusatz = w(Feld.Zusatz),
             Strasse = strasse, Plz = plz, Ort = w(Feld.Ort), Land = land,
             Email = email.Trim(),

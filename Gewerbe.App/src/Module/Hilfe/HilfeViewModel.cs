@@ -110,8 +110,8 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     public string UpdateHinweis => _update.Zustand != default ?
         $"Josta fragt nur auf Knopfdruck bei {_update.Server.Replace("-", "‑")} nach. Übertragen wird dabei nur die Programmversion. Updates sind signiert, vor der Installation werden Ihre Daten gesichert." : "";
 
-    public int MaxTextLaenge => 5000;
-    public string BilderHinweis => $"Bis zu 3 Bilder (PNG, JPG), je höchstens {Feedback.Groesse(3145728L)}. " +
+    public int MaxTextLaenge => Feedback.MaxTextLaenge;
+    public string BilderHinweis => $"Bis zu 3 Bilder (PNG, JPG), je höchstens {Feedback.Groesse(Feedback.MaxBildGroesse)}. " +
         "Tipp: Bildschirmausschnitt mit Windows+Umschalt+S, dann „Aus Zwischenablage“.";
 
     public IReadOnlyList<KeyValuePair<FeedbackArt, string>> Arten { get; }
@@ -123,7 +123,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     /// <summary>
     /// Turns false at the third image, which disables further adding.
     /// </summary>
-    public bool KannBildHinzufuegen => Bilder.Count < 3;
+    public bool KannBildHinzufuegen => Bilder.Count < Feedback.MaxBilder;
 
     partial void OnTextChanged(string value)
     {
@@ -207,9 +207,9 @@ public sealed partial class HilfeViewModel : SeiteViewModel
         {
             // Checks the file length against 3145728 bytes before reading the file. The
             // GeschaeftsregelException is caught below and shown to the user as a notice.
-            if (new FileInfo(pfad).Length > 3145728L)
+            if (new FileInfo(pfad).Length > Feedback.MaxBildGroesse)
                 throw new GeschaeftsregelException($"„{Path.GetFileName(pfad)}“ ist {Feedback.Groesse(new FileInfo(pfad).Length)} groß – " +
-                    $"erlaubt sind höchstens {Feedback.Groesse(3145728L)} je Bild.");
+                    $"erlaubt sind höchstens {Feedback.Groesse(Feedback.MaxBildGroesse)} je Bild.");
             Anhaengen(Path.GetFileName(pfad), File.ReadAllBytes(pfad));
         }
         catch (GeschaeftsregelException e)
