@@ -15,7 +15,7 @@ using Serilog;
 namespace Gewerbe.App.Infrastruktur;
 
 /// <summary>
-/// Beleg per E-Mail versenden (Haupt-Plan §14.3): über SMTP, wenn ein Postfach
+/// Beleg per E-Mail versenden: über SMTP, wenn ein Postfach
 /// eingerichtet ist – der Versand wird archiviert –, sonst als vorbereiteter
 /// Entwurf (Outlook oder .eml) mit Archiv-PDF im Anhang.
 /// </summary>
@@ -34,7 +34,7 @@ public sealed class EmailVersand
 
     /// <summary>
     /// Mit SMTP zeigt dem Betreiber Absender und Empfänger zur Bestätigung
-    /// (Plan §17.6) und archiviert den gesendeten Beleg; ohne SMTP öffnet
+    /// und archiviert den gesendeten Beleg; ohne SMTP öffnet
     /// sich ein Entwurfsfenster mit Archiv-PDFs im Anhang.
     /// Gibt den Versandweg zurück.
     /// </summary>
@@ -59,7 +59,7 @@ public sealed class EmailVersand
     }
 
     /// <summary>
-    /// Supportanfrage (Plan §17.5/§6.12). Mit konfiguriertem SMTP wird sie –
+    /// Supportanfrage. Mit konfiguriertem SMTP wird sie –
     /// nach Bestätigung wie jeder E-Mail-Versand – direkt gesendet; ohne SMTP
     /// öffnet sich der Entwurf. Archiviert wird sie nicht.
     /// </summary>
@@ -82,7 +82,7 @@ public sealed class EmailVersand
         ? $"E-Mail an {an} gesendet – Kopie archiviert"
         : $"E-Mail an {an} vorbereitet ({weg}) – bitte prüfen und senden";
 
-    /// <summary>Mit Outlook: geöffneter Nachrichtenentwurf (Plan §14.3/§17.6); sonst .eml-Datei.</summary>
+    /// <summary>Mit Outlook: geöffneter Nachrichtenentwurf; sonst .eml-Datei.</summary>
     public string Oeffnen(EmailEntwurf mail)
     {
         // Attachments are written to temporary files first because Outlook takes them as file

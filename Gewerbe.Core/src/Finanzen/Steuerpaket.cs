@@ -11,7 +11,7 @@ using Gewerbe.Core.Allgemein;
 namespace Gewerbe.Core.Finanzen;
 
 /// <summary>
-/// Alles, was ins Steuerpaket wandert (ADR-027), das <b>nicht</b> die
+/// Alles, was ins Steuerpaket wandert, das <b>nicht</b> die
 /// EÜR <see cref="EuerErgebnis"/> selbst ist: Stammdaten des Betriebs,
 /// Umfang der beigelegten Unterlagen und der Inhalt des DATEV-Exports –
 /// fertig formatiert, damit die Inhaltsdatei
@@ -20,7 +20,7 @@ namespace Gewerbe.Core.Finanzen;
 /// </summary>
 public sealed record SteuerpaketAngaben
 {
-    /// <summary>die EÜR des Jahres (ADR-026), wird nur gelesen.</summary>
+    /// <summary>die EÜR des Jahres, wird nur gelesen.</summary>
     public required EuerErgebnis Ergebnis { get; init; }
 
     public required string Unternehmen { get; init; }
@@ -36,7 +36,7 @@ public sealed record SteuerpaketAngaben
     public string Steuernummer { get; init; } = "";
 
     /// <summary>der DATEV-Stapel, <c>null</c> wenn es keinen gibt
-    /// (kein <c>Empfaengernummer</c> eingestellt, ADR-014) – dann steht kein
+    /// (kein <c>Empfaengernummer</c> eingestellt) – dann steht kein
     /// DATEV-Stapel im Inhalt.</summary>
     public DatevEinstellungen? Datev { get; init; }
 
@@ -68,19 +68,18 @@ public sealed record SteuerpaketAngaben
 /// <summary>
 /// Bausteine, die das Steuerpaket über <c>SteuerM.Export</c> und den
 /// DATEV-Export hinaus braucht: Dateinamen der PDF / CSV (damit Docs und
-/// Code sich nie auseinander leben), die Unterordner und die Inhaltsdatei
-/// (ADR-027).
+/// Code sich nie auseinander leben), die Unterordner und die Inhaltsdatei.
 /// </summary>
 public static class Steuerpaket
 {
-    /// <summary>Ordner für die Ausgangsrechnungen (ADR-021).</summary>
+    /// <summary>Ordner für die Ausgangsrechnungen.</summary>
     public const string OrdnerAusgangsrechnungen = "Ausgangsrechnungen";
 
     /// <summary>Ordner für die Belege zu Eingangsrechnungen, Quittungen und
-    /// sonstigen Einnahmen (ADR-004, ADR-019).</summary>
+    /// sonstigen Einnahmen.</summary>
     public const string OrdnerBelege = "Belege";
 
-    /// <summary>Ordner für die Kontoauszüge als Originaldatei (ADR-023 §3).</summary>
+    /// <summary>Ordner für die Kontoauszüge als Originaldatei.</summary>
     public const string OrdnerKontoauszuege = "Kontoauszuege";
 
     /// <summary>Die Inhaltsdatei im Steuerpaket-Wurzelordner: verbindliche
@@ -94,14 +93,14 @@ public static class Steuerpaket
     public static string CsvName(int jahr) => $"Buchungsliste_{jahr}.csv";
 
     /// <summary>Welcher Beleg gehört zu Ausgangsrechnungen? Die Rechnungsarten
-    /// und die Korrekturen (ADR-020/021) werden kopiert, alle anderen
-    /// Belegtypen nicht (ADR-027 §1).</summary>
+    /// und die Korrekturen werden kopiert, alle anderen
+    /// Belegtypen nicht.</summary>
     public static bool IstAusgangsrechnung(Belege.BelegTyp typ) =>
         typ is Belege.BelegTyp.Rechnung or Belege.BelegTyp.Rechnungskorrektur;
 
     /// <summary>Die Inhaltsdatei des Steuerpakets: verbindliche Übersicht
     /// über Ergebnis, beigelegte Unterlagen und das, was ggf. noch zu tun
-    /// ist (ADR-027 §4). Reiner Text, ohne Dateisystemzugriff – die
+    /// ist. Reiner Text, ohne Dateisystemzugriff – die
     /// Erstellung bleibt beim Aufrufer.</summary>
     public static string Inhalt(SteuerpaketAngaben a)
     {

@@ -16,11 +16,11 @@ public sealed record Schrittstand(
     bool Erledigt,
     string Hinweis);
 
-/// <summary>Zwei Fragen, die im täglichen Gebrauch weh tun, wenn sie offen bleiben (Anforderung 2.1 + 4.8).</summary>
+/// <summary>Zwei Fragen, die im täglichen Gebrauch weh tun, wenn sie offen bleiben.</summary>
 public sealed record Einrichtungslage(bool ZweiterSicherungsort, bool Passwortschutz);
 
 /// <summary>
-/// Die reine Regelschicht hinter dem geführten Start (Anforderung 2.1).
+/// Die reine Regelschicht hinter dem geführten Start.
 ///
 /// Entscheidungen, die vorher im Dialogfenster steckten und damit ohne Oberfläche unprüfbar waren:
 /// Wann der Assistent von allein aufgehen darf, welche Angaben zu welchem Schritt gehören, und was

@@ -12,7 +12,7 @@ using System.Text;
 namespace Gewerbe.Core.Protokoll;
 
 /// <summary>
-/// Ein unveränderbarer Eintrag im Audit-Protokoll (Anforderung 4.9).
+/// Ein unveränderbarer Eintrag im Audit-Protokoll.
 ///
 /// Löschen oder Ändern bestehender Einträge ist nicht vorgesehen. Jeder Eintrag enthält einen
 /// Hash über seinen Inhalt und den Hash des Vorgängers; ein nachträglich geänderter Eintrag

@@ -15,7 +15,7 @@ using Gewerbe.Data.Dienste;
 
 namespace Gewerbe.App.Module.Kunden;
 
-/// <summary>Ein fester Assistenten-Schritt (R4) – nummeriert, mit Klartext.</summary>
+/// <summary>Ein fester Assistenten-Schritt – nummeriert, mit Klartext.</summary>
 public sealed class Schritt
 {
     /// <summary>Nummer</summary>
@@ -29,7 +29,7 @@ public sealed class Schritt
 }
 
 /// <summary>
-/// Die Massenübernahme (R4): Datei hinein, Spalten zuordnen, Vorschau,
+/// Die Massenübernahme: Datei hinein, Spalten zuordnen, Vorschau,
 /// übernehmen.
 /// </summary>
 public partial class KundenUebernahmeView : UserControl

@@ -86,7 +86,7 @@ public sealed partial class KundenListeViewModel : SeiteViewModel
     /// <summary>Archivierte – lädt richtig neu</summary>
     partial void OnMitArchiviertenChanged(bool value) => _ = SicherAsync(LadenAsync);
 
-    /// <summary>(R4) Massenübernahme</summary>
+    /// <summary>Massenübernahme</summary>
     [RelayCommand]
     private Task UebernehmenAsync() => SicherAsync(
         () => _navigation.GeheZuAsync<KundenUebernahmeViewModel>());
