@@ -34,7 +34,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     private readonly IDatenpfade _pfade;
     private readonly Aktualisierung _update;
     private readonly Hilfeinhalte _hilfe;
-    private readonly Lizenzanzeige acq;
+    private readonly Lizenzanzeige _lizenz;
     private readonly Einrichtungsassistent _einrichtung;
     /// <summary>
     /// Caches the parsed release notes after the first Versionen call, so the embedded resource is
@@ -87,7 +87,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
         _pfade = pfade;
         _update = update;
         _hilfe = hilfe;
-        acq = lizenz;
+        _lizenz = lizenz;
         _einrichtung = einrichtung;
         // Builds one value–label pair for every FeedbackArt value, with the label taken from
         // Feedback.Bezeichnung, so a picker can bind to it.
@@ -101,7 +101,7 @@ public sealed partial class HilfeViewModel : SeiteViewModel
     public string Datenordner => _pfade.Basis;
 
     public IReadOnlyList<Hilfethema> Themen => _hilfe.Themen;
-    public Lizenzanzeige Lizenz => acq;
+    public Lizenzanzeige Lizenz => _lizenz;
     public Aktualisierung Update => _update;
     /// <summary>
     /// Stays empty while _update.Zustand is the default value. Hyphens in the server name become

@@ -29,8 +29,7 @@ namespace Gewerbe.App.Module.Uebersicht;
 public sealed partial class UebersichtViewModel : SeiteViewModel
 {
     /// <summary>
-    /// The injected services are kept under short field names; the constructor shows which
-    /// parameter each field holds.
+    /// The injected services, each in a field named after the constructor parameter it holds.
     /// </summary>
     private readonly DashboardService _dashboard;
     private readonly BelegAktionen _belegAktionen;
@@ -38,7 +37,7 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
     private readonly AppEinstellungen _einstellungen;
     private readonly FristenService _fristen;
     private readonly DatenschutzService _datenschutz;
-    private readonly LizenzService vy;
+    private readonly LizenzService _lizenz;
     private readonly Aktualisierung _aktualisierung;
     private readonly Einrichtungsassistent _einrichtung;
     private readonly IUhr _uhr;
@@ -101,7 +100,7 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
         Aktualisierung aktualisierung, Einrichtungsassistent einrichtung, IUhr uhr) : base(dialoge)
     {
         _dashboard = dashboard; _belegAktionen = belegAktionen; _navigation = navigation; _einstellungen = einstellungen; _fristen = fristen;
-        _datenschutz = datenschutz; vy = lizenz; _aktualisierung = aktualisierung; _einrichtung = einrichtung; _uhr = uhr;
+        _datenschutz = datenschutz; _lizenz = lizenz; _aktualisierung = aktualisierung; _einrichtung = einrichtung; _uhr = uhr;
         // Starts on the clock's current year, with only that year selectable, until the first load
         // supplies the real list.
         _jahr = uhr.Heute.Year;
@@ -199,7 +198,7 @@ public sealed partial class UebersichtViewModel : SeiteViewModel
         var lage = Sicherungslage.Bewerte(_einstellungen, DateTime.Now);
         // Only the lowest backup level produces a hint; null hides it.
         BackupHinweis = lage.Stufe == Sicherungsstufe.Fehler ? lage.Text : null;
-        AboHinweis = vy.Lage.AboErinnerung;
+        AboHinweis = _lizenz.Lage.AboErinnerung;
         UpdateHinweis = _aktualisierung.Erinnerung(DateTime.Now);
 
         // Cleared first so a hint from an earlier load does not stay when the check below is
