@@ -116,7 +116,7 @@ public static partial class Namensumstellung
             }
             // Erst die Begleitdateien, dann die Datenbank: was zwischendrin scheitert, wird rückgängig gemacht,
             // und die Umbenennung steht beim nächsten Start erneut an.
-            var verschoben = new List<(string Geloest, string Urspruenglich)>();
+            var verschoben = new List<(string Alt, string Neu)>();
             try
             {
                 foreach (var begleiter in Datenpfade.DatenbankBegleiter)
@@ -140,8 +140,8 @@ public static partial class Namensumstellung
             {
                 // If a move back fails, the files would stay split across both names. The method
                 // then throws instead of returning an error text.
-                foreach (var (Geloest, Urspruenglich) in verschoben.AsEnumerable().Reverse())
-                    try { Verschiebe(Urspruenglich, Geloest); }
+                foreach (var (altPfad, neuPfad) in verschoben.AsEnumerable().Reverse())
+                    try { Verschiebe(neuPfad, altPfad); }
                     catch (Exception rollback) when (rollback is IOException or UnauthorizedAccessException) { throw new GeschaeftsregelException("Die Datenbank ließ sich nicht von gewerbe.db in josta.db umbenennen – eine Datei ist gesperrt (z. B. vom Virenscanner oder einer Synchronisierung). Bitte Josta in einer Minute erneut starten; dabei wird die Umbenennung abgeschlossen. Es gehen keine Daten verloren.", rollback); }
                 // The Fehler text goes into Ergebnis; the rename is tried again on the next run.
                 return (false, beiseite, $"Die Datenbank ließ sich noch nicht in josta.db umbenennen ({e.Message}) – beim nächsten Start erneut.");

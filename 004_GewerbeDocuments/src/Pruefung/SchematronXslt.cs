@@ -425,14 +425,14 @@ namespace Gewerbe.Documents.Pruefung
         else if (a is Sequenz s)
           wert = Puffer(s.Ausdruck.Evaluate(provider, vars));
         else if (a is Fallunterscheidung f)
-          foreach ((XPath2Expression? test, List<Anweisung> alz) in f.Faelle)
+          foreach ((XPath2Expression? test, List<Anweisung> fallAnweisungen) in f.Faelle)
           {
             // Only the first case whose test gives true runs; a case without a test is always
             // taken.
             if (test != null && test.Evaluate(provider, vars) is not (true))
               continue;
             // A case that produces nothing keeps the value from earlier statements.
-            wert = Fuehre(alz, provider, vars) ?? wert;
+            wert = Fuehre(fallAnweisungen, provider, vars) ?? wert;
             break;
           }
       }
