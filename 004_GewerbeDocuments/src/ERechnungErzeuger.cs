@@ -92,8 +92,8 @@ public sealed class ERechnungErzeuger : IERechnungErzeuger
 	{
 		var d = Beschreibung(q);
 		// Format XRechnung is saved with the XRechnung profile and any other format with
-		// Basic; both use schema version 2.3.
-		var profil = q.Format == ERechnungFormat.XRechnung ? Profile.XRechnung : Profile.Basic;
+		// Comfort, the EN 16931 level that the embedded XMP declares; both use schema version 2.3.
+		var profil = q.Format == ERechnungFormat.XRechnung ? Profile.XRechnung : Profile.Comfort;
 		using var ms = new MemoryStream();
 		d.Save(ms, ZUGFeRDVersion.Version23, profil);
 		return ms.ToArray();

@@ -162,6 +162,8 @@ public sealed class Buchung : Entitaet
             throw new GeschaeftsregelException(
                 "Das Jahr der wirtschaftlichen Zugehörigkeit muss das Jahr der Zahlung oder das angrenzende Jahr sein.");
 
+        // The info text carries the last check, so it is set before any other property.
+        InfotextSetzen(d.Infotext);
         Belegdatum = d.Belegdatum;
         Partner = d.Partner.Trim();
         Belegnummer = string.IsNullOrWhiteSpace(d.Belegnummer) ? null : d.Belegnummer.Trim();
@@ -183,7 +185,6 @@ public sealed class Buchung : Entitaet
         Zugehoerigkeitsjahr = d.Wiederkehrend ? d.Zugehoerigkeitsjahr : null;
         Nutzungsdauer = kat.Abschreibung == Abschreibungsart.Linear ? d.Nutzungsdauer : null;
         Notiz = string.IsNullOrWhiteSpace(d.Notiz) ? null : d.Notiz.Trim();
-        InfotextSetzen(d.Infotext);
     }
 
     /// <summary>

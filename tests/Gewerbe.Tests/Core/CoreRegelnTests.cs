@@ -36,6 +36,17 @@ public class CoreRegelnTests
     }
 
     [Fact]
+    public void Buchung_mit_zu_langem_Infotext_bleibt_unveraendert()
+    {
+        var daten = new BuchungDaten(new DateOnly(2026, 3, 2), "Farbenhandel", "F-77", "Wandfarbe", "waren",
+            59.50m, 19m, null, null, null, false, null, "");
+        var buchung = new Buchung("A-1", BuchungsArt.Ausgabe, daten);
+
+        Assert.Throws<GeschaeftsregelException>(() => buchung.Setze(daten with { Partner = "Baumarkt", Infotext = new string('x', 151) }));
+        Assert.Equal("Farbenhandel", buchung.Partner);
+    }
+
+    [Fact]
     public void Ausgefuellte_Kundenvorlage_wird_gelesen_und_geprueft()
     {
         var kopf = Xlsx.Lese(KundenUebernahme.Vorlage(), KundenUebernahme.Blattname)[0];

@@ -30,6 +30,7 @@ public class DokumenteTests
         var daten = new ERechnungLeser().Lese(pdf, name)!;
         Assert.Equal(("RE-2026-0001", 119m), (daten.Rechnungsnummer, daten.Brutto));
         Assert.True(daten.Pruefung!.Angenommen);
+        Assert.Equal("ZUGFeRD/Factur-X (Profil Comfort)", daten.Format);
     }
 
     [Fact]
